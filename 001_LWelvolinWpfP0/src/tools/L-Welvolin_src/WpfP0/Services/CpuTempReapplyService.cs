@@ -1,0 +1,47 @@
+using System;
+using System.Threading.Tasks;
+using L_Welvolin.WpfP0;
+using CalleVel.Helpers;
+using CalleVel.Mode;
+
+namespace L_Welvolin.WpfP0.Services
+{
+    using CalleVel;
+    using PawnIO;
+
+    /// <summary>
+    /// 解锁后 CPU 温度墙重放：延迟 2s 后，仅在 AMD、已开启 ApplyUV 且以管理员运行时，
+    /// 把配置中的 cpu_temp 经 SharedSmu 重新写入。失败只记日志。
+    /// </summary>
+    internal static class CpuTempReapplyService
+    {
+        internal static async Task ReapplyAfterUnlockAsync()
+        {
+            try
+            {
+                await Task.Delay(TimeSpan.FromSeconds(2)).ConfigureAwait(false);
+
+                // 仅 AMD
+                if (!CpuInfo.IsAMD)
+                    return;
+                if (!AppConfig.IsApplyUV() || !ProcessHelper.IsUserAdministrator())
+                    return;
+                int mt = AppConfig.GetMode("cpu_temp", -1);
+                if (mt < CpuInfo.MinTemp || mt > CpuInfo.DefaultTemp)
+                    return;
+
+                var smu = ModeControl.SharedSmu;
+                if (smu == null)
+                    return; // SMU 未就绪则跳过
+
+                var st = smu.SetThm(mt);
+                Logger.WriteLine("[session] 解锁后重放 CPU 温度墙=" + mt + "℃ ⇒ " + st);
+            }
+            catch (Exception ex)
+            {
+                // 失败只记日志，不影响解锁结果
+                Logger.WriteLine("[session] 解锁后重放 CPU 温度墙失败（已吞掉）：" + ex.Message);
+            }
+        }
+    }
+}

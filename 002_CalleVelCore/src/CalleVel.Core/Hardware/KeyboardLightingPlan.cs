@@ -1,0 +1,3 @@
+namespace CalleVel.Hardware;
+
+internal readonly record struct KeyboardLightingPlan(bool Write, bool ClearExplicitOff);

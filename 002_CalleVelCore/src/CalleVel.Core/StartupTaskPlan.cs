@@ -1,0 +1,6 @@
+namespace CalleVel;
+
+internal readonly record struct StartupTaskPlan(
+    TimeSpan TriggerDelay,
+    int RestartCount,
+    TimeSpan RestartInterval);

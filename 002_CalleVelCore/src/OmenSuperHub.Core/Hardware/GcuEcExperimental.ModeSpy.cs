@@ -1,0 +1,5 @@
+namespace CalleVel.Hardware;
+
+internal static partial class GcuEcExperimental
+{
+}
