@@ -112,7 +112,7 @@ internal static class InpOutDriverInstaller
         return "";
     }
 
-    private static bool RunSc(string arguments, out string output)
+    internal static bool RunSc(string arguments, out string output)
     {
         output = "";
         try
