@@ -227,11 +227,12 @@ internal sealed record MachineIdentity(
     }
 
     /// <summary>测试用：不做任何探测，按参数构造身份。</summary>
-    internal static MachineIdentity ForTest(string board = "", bool whitelisted = false, string generation = "Unknown",
-                                            bool gcuInstalled = false, bool mifsClass = false, string model = "",
+    internal static MachineIdentity ForTest(string board = "", bool obtaza = false, string generation = "Unknown",
+                                            bool gcuInstalled = false, bool mifsLegacy = false, string model = "",
                                             string projectId = "", string gcuVariant = "", bool wujieApu = false,
-                                            bool gcuPayload = true)
+                                            bool gcuPayloadPresent = true)
     {
+        bool whitelisted = obtaza, mifsClass = mifsLegacy, gcuPayload = gcuPayloadPresent;
         string b = board ?? string.Empty;
         string gen = string.IsNullOrEmpty(generation) ? "Unknown" : generation;
         string m = model ?? string.Empty;
@@ -396,7 +397,7 @@ internal sealed record MachineIdentity(
     }
 
     /// <summary>读取 <see cref="GcuRegistryKey"/> 下的 <c>GcuVariant</c> 值；读不到返回空串。</summary>
-    static string ReadGcuVariant()
+    internal static string ReadGcuVariant()
     {
         try { using var key = Registry.LocalMachine.OpenSubKey(GcuRegistryKey, writable: false); return ((key?.GetValue("GcuVariant") as string) ?? string.Empty).Trim(); }
         catch { return string.Empty; }

@@ -144,4 +144,87 @@ internal static partial class FeatureGate
 
         return string.Join(Environment.NewLine, lines);
     }
+    private static MachineFacts Facts(BackendKind backend, string model)
+        => new(model.Length == 0 ? null : MachineIdentity.ForTest(model: model), backend, BackendKind.None);
+
+    private static void Check(List<string> lines, string scenario, MachineFacts facts, FeatureProbe probe,
+        FeatureAvailability state, BackendChannel channel, FeatureId feature)
+    {
+        var d = Get(feature, facts, probe);
+        Report(lines, scenario, d.State == state && d.Channel == channel, d.State + "/" + d.Channel, state + "/" + channel);
+    }
+
+    private static void CheckReason(List<string> lines, string scenario, MachineFacts facts, FeatureProbe probe,
+        FeatureAvailability state, FeatureId feature, string reasonFragment)
+    {
+        var d = Get(feature, facts, probe);
+        Report(lines, scenario, d.State == state && d.Reason.Contains(reasonFragment, StringComparison.Ordinal),
+            d.State + "「" + d.Reason + "」", state + "「…" + reasonFragment + "…」");
+    }
+
+    private static void CheckBackend(List<string> lines, string scenario, BackendKind actual, BackendKind expected)
+        => Report(lines, scenario, actual == expected, actual.ToString(), expected.ToString());
+
+    /// <summary>消费规则：Supported+通道 ⇒ 真；Unsupported ⇒ 假；未覆盖 ⇒ legacy；仅厂商自报 ⇒ 假；有本地证据的 Unknown ⇒ legacy。</summary>
+    private static void CheckResolve(List<string> lines, FeatureId feature)
+    {
+        FeatureDecision D(FeatureAvailability state, BackendChannel channel, params string[] sources)
+            => new(feature, state, BackendKind.TongfangEc, channel, "", sources);
+        bool ok = Resolve(D(FeatureAvailability.Supported, BackendChannel.Local, "ec:probe"), false)
+            && !Resolve(D(FeatureAvailability.Unsupported, BackendChannel.None), true)
+            && Resolve(D(FeatureAvailability.Unknown, BackendChannel.None), true)
+            && !Resolve(D(FeatureAvailability.Unknown, BackendChannel.None), false)
+            && !Resolve(D(FeatureAvailability.Unknown, BackendChannel.None, "registry:Capabilities", "gcu:Seen", "bios:ProjectId"), true)
+            && Resolve(D(FeatureAvailability.Unknown, BackendChannel.None, "registry:Capabilities", "usb:Ite"), true);
+        Report(lines, "resolve-" + feature, ok, ok ? "规则一致" : "规则不一致", "规则一致");
+    }
+
+    private static void Report(List<string> lines, string scenario, bool ok, string actual, string expected)
+        => lines.Add((ok ? "  ✓ " : "  ✗ ") + scenario + " ⇒ " + actual + "（期望 " + expected + "）");
+
+    /// <summary>
+    /// 后端声明一致性：每个后端种类恰有一个模块；声明的 Kind 与模块一致；
+    /// Supported 必须带通道与证据，非 Supported 不得带通道。空探针与满探针各跑一遍。
+    /// </summary>
+    internal static string RunDeclarationAudit()
+    {
+        var lines = new List<string>();
+        var empty = new FeatureProbe(false, false, false, null, null);
+        var full = new FeatureProbe(true, true, true, true, true, true, true, true, true, true, true, true, true, true, true,
+            true, true, true, true, true, true, true, true, new IteLightingCapability(0x0B, false), "HidPerKey",
+            true, true, true, true, true, true, FeatureAvailability.Supported, true);
+        foreach (var kind in Enum.GetValues<BackendKind>())
+        {
+            if (kind == BackendKind.None) continue;
+            int count = 0;
+            foreach (var m in BackendModuleRegistry.All) if (m.Kind == kind) count++;
+            Report(lines, "registry-" + kind, count == 1, count + " 个模块", "1 个模块");
+        }
+        foreach (var module in BackendModuleRegistry.All)
+        {
+            foreach (var (probe, label) in new[] { (empty, "空探针"), (full, "满探针") })
+            {
+                var problems = new List<string>();
+                try
+                {
+                    var declaration = module.Declare(Facts(module.Kind, ""), probe);
+                    if (declaration.Kind != module.Kind) problems.Add("Kind=" + declaration.Kind);
+                    foreach (var (feature, claim) in declaration.Features)
+                    {
+                        bool supported = claim.State == FeatureAvailability.Supported;
+                        if (supported && (claim.Channel == BackendChannel.None || claim.Sources.Length == 0))
+                            problems.Add(feature + " 支持却无通道/证据");
+                        if (!supported && claim.Channel != BackendChannel.None)
+                            problems.Add(feature + " " + claim.State + " 却带通道 " + claim.Channel);
+                    }
+                }
+                catch (Exception ex) { problems.Add("声明异常：" + ex.Message); }
+                Report(lines, module.DisplayName + "·" + label, problems.Count == 0,
+                    problems.Count == 0 ? "一致" : string.Join("；", problems), "一致");
+            }
+        }
+        int fail = lines.Count(l => l.StartsWith("  ✗", StringComparison.Ordinal));
+        lines.Insert(0, "[后端声明一致性] PASS=" + (lines.Count - fail) + " FAIL=" + fail);
+        return string.Join(Environment.NewLine, lines);
+    }
 }

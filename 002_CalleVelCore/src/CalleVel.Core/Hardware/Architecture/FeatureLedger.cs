@@ -14,7 +14,7 @@ internal sealed record FeatureDeclaration(
     FeatureAvailability State,
     BackendChannel Channel,
     string Reason,
-    string[] Sources);
+    params string[] Sources);
 
 internal sealed record BackendFeatureDeclaration(
     BackendKind Kind,

@@ -3,7 +3,7 @@ using CalleVel.Cli;
 namespace CalleVel.Hardware.Architecture;
 
 /// <summary>功能门（单轨）：后端显式声明 ± 证据矛盾提示。零隐式能力分类。</summary>
-internal static class FeatureGate
+internal static partial class FeatureGate
 {
     /// <summary>本地 Native probe 证据钩子（默认 null；自动化测试可注入）。非 true 即 false（不反向降级）。</summary>
     internal static Func<FeatureId, bool?>? LocalChannelEvidenceProvider { get; set; }
