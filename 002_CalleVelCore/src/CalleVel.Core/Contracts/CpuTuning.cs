@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using CalleVel.Hardware;
 
 namespace CalleVel.Contracts;
 
@@ -25,4 +26,11 @@ internal sealed record CpuTuningProbe(
 internal sealed record CpuTuningResult(
     bool Success,
     bool Verified,
+    string Detail);
+
+/// <summary>FMax 探测结果：能力、读回值（0xFFFFF 掩码后的 MHz，读不到为 null）、SMU 原始响应与说明。</summary>
+internal sealed record CpuFMaxProbe(
+    FMaxCapability Capability,
+    decimal? Current,
+    uint Raw,
     string Detail);

@@ -115,3 +115,6 @@ internal static class CpuCoAutoApplyGuard {
          : CpuCoShutdownVerdict.NotEvaluated;
     private static string? GetStringOrNull(string key) => AppConfig.Exists(key) ? AppConfig.GetString(key, null) : null;
 }
+
+/// <summary>上次关机判定：NotEvaluated = 本进程尚未判定。</summary>
+internal enum CpuCoShutdownVerdict { NotEvaluated, FirstRun, Clean, Abnormal }

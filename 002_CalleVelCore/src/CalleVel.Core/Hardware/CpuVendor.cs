@@ -1,0 +1,10 @@
+using CalleVel.Helpers;
+
+namespace CalleVel.Hardware;
+
+/// <summary>CPU 厂商：Intel 按 CPUID 厂商串，AMD 按处理器制造商。</summary>
+internal static class CpuVendor
+{
+    internal static bool IsIntel => RuntimeCpuTuning.IsIntel();
+    internal static bool IsAmd => CpuInfo.IsAMD;
+}
