@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using CalleVel.Hardware;
+using PawnIO;
 
 namespace CalleVel.Contracts;
 

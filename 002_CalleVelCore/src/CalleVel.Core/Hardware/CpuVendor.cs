@@ -1,8 +1,8 @@
-using CalleVel.Helpers;
+using PawnIO;
 
 namespace CalleVel.Hardware;
 
-/// <summary>CPU 厂商：Intel 按 CPUID 厂商串，AMD 按处理器制造商。</summary>
+/// <summary>CPU 厂商：Intel 按 CPUID 厂商串，AMD 按 PawnIO.CpuInfo。</summary>
 internal static class CpuVendor
 {
     internal static bool IsIntel => RuntimeCpuTuning.IsIntel();

@@ -1,5 +1,4 @@
 using System.Reflection;
-using CalleVel.Helpers;
 using PawnIO;
 
 namespace CalleVel.Hardware;
@@ -36,15 +35,6 @@ internal enum CpuCodeName
     Turin,
     TurinD,
     ShimadaPeak,
-}
-
-/// <summary>FMax（频率上限）邮箱能力：按代号有无 Get/Set 命令区分。</summary>
-internal enum FMaxCapability
-{
-    None,
-    ReadOnly,
-    ReadWrite,
-    WriteNoReadback,
 }
 
 /// <summary>

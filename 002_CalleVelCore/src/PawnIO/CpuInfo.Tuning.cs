@@ -3,22 +3,20 @@ using System.Runtime.Intrinsics.X86;
 using System.Text.RegularExpressions;
 using CalleVel.Hardware;
 
-namespace CalleVel.Helpers;
+namespace PawnIO;
 
 /// <summary>
-///   CPU 事实：名称 / 厂商 / 物理核数取自 WMI Win32_Processor；AMD 代号按 CPUID family/model 判定。
+///   CPU 调校事实：物理核数取自 WMI Win32_Processor；AMD 代号按 CPUID family/model 判定。
 ///   能力判定（UV / 核显 UV / 锁频）看该代号在 <see cref="RyzenSmuService"/> 有无对应命令。
 /// </summary>
-internal static class CpuInfo
+public static partial class CpuInfo
 {
     // 低功耗 U 系列与 EPYC：AMD 不开放 Curve Optimizer
     private static readonly Regex LockedSku = new(@"\bEPYC\b|\b\d{4}U\b", RegexOptions.IgnoreCase);
-    private static readonly Lazy<(string Name, bool Amd, int Cores)> Processor = new(QueryProcessor);
+    private static readonly Lazy<int> Cores = new(QueryPhysicalCores);
     private static readonly Lazy<CpuCodeName> CodeName = new(DetectCodeName);
 
-    internal static string Name => Processor.Value.Name;
-    internal static bool IsAMD => Processor.Value.Amd;
-    internal static int PhysicalCoreCount => Processor.Value.Cores;
+    internal static int PhysicalCoreCount => Cores.Value;
     internal static CpuCodeName DetectedAmdCodeName => CodeName.Value;
 
     internal static bool IsSupportedUV() => IsAMD && RyzenSmuService.CurveCommand(DetectedAmdCodeName) is not null;
@@ -27,27 +25,22 @@ internal static class CpuInfo
 
     /// <summary>该 SKU 不开放电压调节时返回原因，否则 null。</summary>
     internal static string? SkuTuningRejection(CpuCodeName codeName)
-        => LockedSku.IsMatch(Name) ? $"{Name} ({codeName}) is a locked SKU (U-series / EPYC): no Curve Optimizer" : null;
+        => LockedSku.IsMatch(Name ?? "") ? $"{Name} ({codeName}) is a locked SKU (U-series / EPYC): no Curve Optimizer" : null;
 
-    private static (string Name, bool Amd, int Cores) QueryProcessor()
+    private static int QueryPhysicalCores()
     {
         try
         {
-            using var searcher = new ManagementObjectSearcher("SELECT Name, Manufacturer, NumberOfCores FROM Win32_Processor");
-            var (name, amd, cores) = ("", false, 0);
+            using var searcher = new ManagementObjectSearcher("SELECT NumberOfCores FROM Win32_Processor");
+            var cores = 0;
             foreach (ManagementObject cpu in searcher.Get())
-                using (cpu)
-                {
-                    if (name.Length == 0) name = (cpu["Name"] as string ?? "").Trim();
-                    amd |= cpu["Manufacturer"] as string == "AuthenticAMD";
-                    cores += Convert.ToInt32(cpu["NumberOfCores"] ?? 0);
-                }
-            return (name, amd, cores);
+                using (cpu) cores += Convert.ToInt32(cpu["NumberOfCores"] ?? 0);
+            return cores;
         }
         catch (Exception ex)
         {
-            Logger.WriteLine("[cpu] Win32_Processor 查询失败：" + ex.Message);
-            return ("", false, 0);
+            Logger.WriteLine("[cpu] Win32_Processor.NumberOfCores 查询失败：" + ex.Message);
+            return 0;
         }
     }
 
