@@ -65,7 +65,7 @@ internal sealed class RyzenSmuService : IDisposable
         new(true, 0x07), new(true, 0x06), new(true, 0xD5), null, new(true, 0x5D), new(true, 0x5F), new(true, 0x5E), 6_000, 0x6E, 0x70);
 
     private static readonly object PciGate = new();
-    private PawnIOWrapper _io = new();
+    private readonly PawnIOWrapper _io = new();
     private Route? _route;
 
     internal bool IsInitialized { get; private set; }
