@@ -56,8 +56,7 @@ internal sealed class RyzenSmuService : IDisposable
     private const int WaitAttempts = 8192;
 
     // APU（RyzenAdj / G-Helper）：MP1 0x4C 全核 CO、0x4B 每核 CO，PSMU 0xB7 核显 CO
-    private static readonly Mailbox ApuPsmu = new(0x3B10A20, 0x3B10A80, 0x3B10A88);
-    private static readonly Route Apu = new(new(0x3B10528, 0x3B10578, 0x3B10998), ApuPsmu, 0xFFFFF,
+    private static readonly Route Apu = new(new(0x3B10528, 0x3B10578, 0x3B10998), new(0x3B10A20, 0x3B10A80, 0x3B10A88), 0xFFFFF,
         new(false, 0x4C), new(false, 0x4B), null, new(true, 0xB7), null, null, null, 0, 0, 0);
     private static readonly Route Strix = Apu with { Mp1 = new(0x3B10928, 0x3B10978, 0x3B10998) };
     // 桌面 / HX / 服务器（ZenStates-Core Zen4+）：RSMU 0x7 全核、0x6 每核、0xD5 读每核，OC 模式 0x5D/0x5F/0x5E，FMax 0x6E/0x70
