@@ -169,7 +169,7 @@ internal sealed class PerfModeService
     internal void RememberIntent(string modeId) => PerfModeStore.Intent = modeId;
 
     /// <summary>重放当前档：自定义档重发固件槽字段；includeLight 时连同本机系统项一起重放。</summary>
-    internal Task ReplayAsync(string reason, bool includeLight = false)
+    internal Task ReplayAsync(string reason, bool includeLight)
     {
         PerfModeDefinition? mode = Modes.FirstOrDefault(m => m.Id == DisplayedModeId);
         return mode == null
@@ -181,9 +181,9 @@ internal sealed class PerfModeService
     internal async Task ReplayBootIntentOnStartupAsync()
     {
         string? intent = PerfModeStore.Intent;
-        if (intent == null || Modes.All(m => m.Id != intent)) return;
+        if (_service == null || intent == null || Modes.All(m => m.Id != intent)) return;
         int visual = PerfModeDefinition.VisualIndexFrom(intent);
-        if (visual != 3 && (_service == null || _service.CurrentMode == visual)) return;
+        if (visual != 3 && _service.CurrentMode == visual) return;
         await ActivateAsync(intent, "开机恢复上次选择", false).ConfigureAwait(false);
     }
 
