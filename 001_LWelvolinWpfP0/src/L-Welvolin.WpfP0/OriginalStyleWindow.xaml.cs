@@ -239,7 +239,7 @@ public partial class OriginalStyleWindow
         if (!hw.TryReadKeyboardLightingViaBackend(out var hwOn, out _, out var hwBrightness, out _)
             || !hwOn)
             return;
-        if (hwBrightness <= 0 && WpfBackend.DgpuGeneration == DgpuGenerationKind.Tradition9)
+        if (hwBrightness <= 0 && WpfBackend.DgpuGeneration == DgpuGenerationKind.Gen30)
             WpfBackend.ReadEcKeyboardBrightness(out hwBrightness);  // 读不到则退 EC
         if (hwBrightness <= 0) return;
         var max = Math.Max(1, WpfBackend.KeyboardBrightnessMax());

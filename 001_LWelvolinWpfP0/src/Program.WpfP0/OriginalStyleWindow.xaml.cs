@@ -75,7 +75,7 @@ public partial class OriginalStyleWindow : Window
           try
           {
             var hw1030 = _backendProbe?.Hw;
-            if (hw1030 is null || !WpfBackend.MachineIsIntelNuc || WpfBackend.DgpuGeneration != DgpuGenerationKind.LC_1030NX) return;
+            if (hw1030 is null || !WpfBackend.MachineIsIntelNuc || WpfBackend.DgpuGeneration != DgpuGenerationKind.Gen30) return;
             if (CalleVel.AppConfig.Get("perf_30_builtin_reset_v1", 0) == 1) return;
             foreach (var id in new[]{ "silent", "balanced", "turbo" })
                 if (ModeSettings.Load(id).NeedsFirmwareSlot)

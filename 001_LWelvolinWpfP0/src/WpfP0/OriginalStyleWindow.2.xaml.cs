@@ -224,13 +224,13 @@ public partial class OriginalStyleWindow
         hw = probe.Hw;
         if (hw == null) return;
         var dgenKind = WpfBackend.DgpuGeneration;
-        bool discrete = dgenKind == DgpuGenerationKind.Discrete;
+        bool discrete = dgenKind == DgpuGenerationKind.Unknown;
         bool hideGpuStat = discrete && !hw.DgpuEverPresent && !(WpfBackend.MachineIsWujieSmuApu || WpfBackend.MachineIsSmuCustomApu);
         GpuStat.Visibility = hideGpuStat ? WpfVisibility.Collapsed : WpfVisibility.Visible;
         RefreshMiniSensorLines();
         using (UiTrace.Phase("mini-igpu"))
         {
-            if ((!(WpfBackend.DgpuGeneration == DgpuGenerationKind.Discrete && !hw.DgpuEverPresent)
+            if ((!(WpfBackend.DgpuGeneration == DgpuGenerationKind.Unknown && !hw.DgpuEverPresent)
                     && (WpfBackend.SupportsGpuHotSwap || hw.CanOfferGpuModeSwitch))
                 || UiQaShowAll.Enabled)
             {

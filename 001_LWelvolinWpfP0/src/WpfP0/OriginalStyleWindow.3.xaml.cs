@@ -55,7 +55,7 @@ public partial class OriginalStyleWindow : Window, IComponentConnector
         }
         if (hw != null
             && !(service != null && (!IsEcModeActive || hw.IsGcuConnected)
-                 && WpfBackend.DgpuGeneration == DgpuGenerationKind.Nvidia5070)
+                 && WpfBackend.DgpuGeneration == DgpuGenerationKind.Gen50)
             && WpfBackend.IgpuLocalSilenceAvailable)
         {
             await SwitchAcpiIgpuSavingAsync(mode);
@@ -157,7 +157,7 @@ public partial class OriginalStyleWindow : Window, IComponentConnector
         }
         bool highEnergyApplies =
             WpfBackend.SilentTurboStateOf(_backendProbe?.Capabilities) == 1
-            || (IsEcModeActive && WpfBackend.DgpuGeneration == DgpuGenerationKind.Nvidia5070);
+            || (IsEcModeActive && WpfBackend.DgpuGeneration == DgpuGenerationKind.Gen50);
         string osdValueText = mode switch
         {
             PerfMode.Silent   => WpfStrings.ModeSilent,

@@ -110,7 +110,7 @@ namespace L_Welvolin.WpfP0
             {
                 try
                 {
-                    return _backendProbe?.Hw != null && WpfBackend.DgpuGeneration != DgpuGenerationKind.RTX50 &&
+                    return _backendProbe?.Hw != null && WpfBackend.DgpuGeneration != DgpuGenerationKind.Gen50 &&
                            _backendProbe?.GpuOcSupported == true && WideCurrentMode == 1;
                 }
                 catch { return false; }

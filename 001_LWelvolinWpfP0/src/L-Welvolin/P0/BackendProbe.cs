@@ -1169,7 +1169,7 @@ internal sealed class BackendProbe : IDisposable
         if (string.Equals(key, "highperf", StringComparison.OrdinalIgnoreCase))
         {
             if (_hw?.IsGcuConnected == true && !_hw.UsesObtaza && !_hw.IsNucUmiFamily
-                && _hw.DgpuGeneration == DgpuGenerationKind.Intel && _hw.QuickSwitches.TryGetValue("highperf", out var cachedHp))
+                && _hw.DgpuGeneration == DgpuGenerationKind.Unknown && _hw.QuickSwitches.TryGetValue("highperf", out var cachedHp))
                 return cachedHp;
             return AppConfig.Get("bd_power_overlay", 1) != 0;
         }

@@ -249,7 +249,7 @@ namespace L_Welvolin.WpfP0
             => (string.Equals(topic, "HidLightbar/Ctrl", StringComparison.Ordinal)
                 || string.Equals(topic, "HidLightbar_Logo/Ctrl", StringComparison.Ordinal))
                && WpfBackend.Hw is { } hw && !WpfBackend.MachineIsObtaza
-               && WpfBackend.DgpuGeneration == DgpuGenerationKind.Family3;
+               && WpfBackend.DgpuGeneration == DgpuGenerationKind.Gen3;
 
         /// <summary>OSD 渠道标题（与 WpfStrings 对应）。</summary>
         internal static string LightChannelTitle(string topic) => topic switch

@@ -58,7 +58,7 @@ internal static class LightingCatalog
         }
 
         var lineageGen40 = hw is not null
-            ? !hw.UsesObtaza && hw.DgpuGeneration is DgpuGenerationKind.DedicatedGpuP0 or DgpuGenerationKind.DedicatedGpuRtx30
+            ? !hw.UsesObtaza && hw.DgpuGeneration is DgpuGenerationKind.Gen40 or DgpuGenerationKind.Gen50
             : !ObtazaBackend.IsObtazaModelWhitelisted(out _) &&
               string.Equals(AppConfig.GetString("dgpu_generation", null), "Gen40", StringComparison.OrdinalIgnoreCase);
         if (!lineageGen40)

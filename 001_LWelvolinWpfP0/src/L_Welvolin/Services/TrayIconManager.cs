@@ -90,7 +90,7 @@ namespace L_Welvolin.WpfP0.Services
             Try(CalleVel.Hardware.LightCompatibilitySwitches.LogStartupState, nameof(CalleVel.Hardware.LightCompatibilitySwitches));
             Try(CalleVel.Hardware.KeyboardCtrlPublishSwitch.LogStartupState, nameof(CalleVel.Hardware.KeyboardCtrlPublishSwitch));
             Try(CalleVel.Hardware.KeyboardCtrlBlockCountSwitch.LogStartupState, nameof(CalleVel.Hardware.KeyboardCtrlBlockCountSwitch));
-            Try(CalleVel.Diagnostics.MachineCodeProbe.LogStartupState, nameof(CalleVel.Diagnostics.MachineCodeProbe));
+            Try(CalleVel.Hardware.MachineProbeReadOnly.LogOnce, nameof(CalleVel.Hardware.MachineProbeReadOnly));
             Try(ModelScopeDiagnosticsService.LogStatus, "ModelScope");
         }
         private static void Try(Action action, string name)

@@ -29,7 +29,7 @@ namespace L_Welvolin.WpfP0.Services
                 // Turbo 模式在支持 Turbo，或已见到风扇状态且显卡代际不是 Maxsun 时提供
                 PerfModeKind.Turbo => hw.Capabilities.TurboMode
                                       || (hw.FanStatusSeen
-                                          && hw.DgpuGeneration != DgpuGenerationKind.Maxsun),
+                                          && hw.DgpuGeneration != DgpuGenerationKind.Unknown),
                 // 其余模式不单独按能力裁剪
                 _ => true,
             };
@@ -57,15 +57,15 @@ namespace L_Welvolin.WpfP0.Services
                 }
 
                 if (hw is not null
-                    && (hw.DgpuGeneration == DgpuGenerationKind.Nvidia40
-                        || hw.DgpuGeneration == DgpuGenerationKind.Nvidia50))
+                    && (hw.DgpuGeneration == DgpuGenerationKind.Gen40
+                        || hw.DgpuGeneration == DgpuGenerationKind.Gen50))
                 {
                     return true;
                 }
 
                 DgpuGenerationKind detected = GpuGenerationProvider.Current().Generation;
-                return detected == DgpuGenerationKind.Nvidia40
-                       || detected == DgpuGenerationKind.Nvidia50;
+                return detected == DgpuGenerationKind.Gen40
+                       || detected == DgpuGenerationKind.Gen50;
             }
             catch (System.Exception ex)
             {

@@ -106,9 +106,10 @@ namespace L_Welvolin.WpfP0
             var route = await WmiDisplayRouteProbe.ProbeAsync().ConfigureAwait(true);
             var preflight = GpuScenarioGuard.Evaluate(
                 route,
-                dgpuOwnsCurrentGraphics: true,
-                hasDgpuApplication: closable.Count > 0,
-                acknowledgedOccupancy: false);
+                occupancySnapshotAvailable: true,
+                occupied: closable.Count > 0,
+                forceConfirmed: false,
+                userOverrideDgpuOwnsDisplay: false);
 
             if (preflight.Refused)
             {
@@ -159,10 +160,10 @@ namespace L_Welvolin.WpfP0
 
             var readyCheck = GpuScenarioGuard.Evaluate(
                 route,
-                dgpuOwnsCurrentGraphics: true,
-                hasDgpuApplication: true,
-                acknowledgedOccupancy: true,
-                acknowledgedDisplayAuthority: acknowledgedAuthority);
+                occupancySnapshotAvailable: true,
+                occupied: true,
+                forceConfirmed: true,
+                userOverrideDgpuOwnsDisplay: acknowledgedAuthority);
             if (readyCheck.Refused || !readyCheck.ForceAllowed)
                 return false;
 
@@ -170,7 +171,7 @@ namespace L_Welvolin.WpfP0
                 closable,
                 Environment.ProcessId,
                 System.Diagnostics.Process.GetCurrentProcess().SessionId,
-                canReadPath: true,
+                forceConfirmed: true,
                 readImagePath: ReadProcessImagePath);
             if (killPlan.Refused || killPlan.SafeToKill.Count == 0)
             {

@@ -389,7 +389,7 @@ public static class CloudIccFetcher
         }
     }
 
-    private static bool IsIcc(byte[] data) =>
+    internal static bool IsIcc(byte[] data) =>
         data.Length >= 40 && data[36] == 'a' && data[37] == 'c' && data[38] == 's' && data[39] == 'p';
 
     /// <summary>ZIP 文件头 <c>PK</c>。</summary>
@@ -552,7 +552,7 @@ public static class CloudIccFetcher
     /// <summary>
     /// 挑首选文件：先取非默认名且非标准档的文件，其次默认名，最后第一个。
     /// </summary>
-    private static string PickPrimary(IReadOnlyList<string> files)
+    internal static string PickPrimary(IReadOnlyList<string> files)
     {
         string? primary = files.FirstOrDefault(
             file => !IccHelper.IsDefaultIccName(file) && IccHelper.StandardLevelFor(file) == 0);

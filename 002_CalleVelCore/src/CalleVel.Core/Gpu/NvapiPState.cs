@@ -23,6 +23,9 @@ internal static class NvapiPStates
     private const uint FunctionIdEnumPhysicalGpus = 0xE5AC921F;
     private const uint FunctionIdGpuGetPstates20 = 0x6FF81213;
     private const uint FunctionIdGpuSetPstates20 = 0x0F4DAE6B;
+    private const uint FunctionIdGpuQueryActiveApps = 0x65B1C5F5;
+    private const int MaxActiveApps = 128;
+    private const int ActiveAppSize = 8 + 4096;
 
     private static readonly object Gate = new();
     private static readonly uint PstatesInfoVersion = (uint)(Marshal.SizeOf<NvapiPstatesInfo>() | 0x10000);
@@ -224,6 +227,58 @@ internal static class NvapiPStates
             catch (Exception ex)
             {
                 _lastError = $"NVAPI 写 P0 偏移异常: {ex.GetType().Name}: {ex.Message}";
+                return false;
+            }
+            finally
+            {
+                Close(api);
+            }
+        }
+    }
+
+    /// <summary>NvAPI_GPU_QueryActiveApps：正在使用独显的进程（PID + 进程名），即驱动"GPU 活动"列表。</summary>
+    internal static bool TryQueryActiveApps(out List<(int Pid, string Name)> apps)
+    {
+        apps = new List<(int Pid, string Name)>();
+        lock (Gate)
+        {
+            _lastError = string.Empty;
+            NvapiApi? api = null;
+            try
+            {
+                if (!TryOpen(out api, out var gpu, out var error))
+                {
+                    _lastError = error;
+                    return false;
+                }
+
+                var buffer = new byte[ActiveAppSize * MaxActiveApps];
+                for (var i = 0; i < MaxActiveApps; i++)
+                {
+                    BitConverter.TryWriteBytes(buffer.AsSpan(i * ActiveAppSize), (uint)ActiveAppSize | (2u << 16));
+                }
+
+                uint count = MaxActiveApps;
+                var status = GetDelegate<NvapiGpuQueryActiveAppsDelegate>(FunctionIdGpuQueryActiveApps)(gpu, buffer, ref count);
+                if (status != 0)
+                {
+                    _lastError = $"NvAPI_GPU_QueryActiveApps 返回 {api!.Error(status)}";
+                    return false;
+                }
+
+                for (var i = 0; i < Math.Min(count, MaxActiveApps); i++)
+                {
+                    var entry = buffer.AsSpan(i * ActiveAppSize, ActiveAppSize);
+                    var name = entry.Slice(8);
+                    var end = name.IndexOf((byte)0);
+                    apps.Add((BitConverter.ToInt32(entry.Slice(4)), System.Text.Encoding.Default.GetString(end < 0 ? name : name.Slice(0, end))));
+                }
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                _lastError = $"NVAPI 查询独显占用进程异常: {ex.GetType().Name}: {ex.Message}";
                 return false;
             }
             finally
@@ -463,6 +518,9 @@ internal static class NvapiPStates
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate int NvapiGpuSetPstates20Delegate(nint gpu, ref NvapiPstatesInfo info);
+
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    private delegate int NvapiGpuQueryActiveAppsDelegate(nint gpu, [In, Out] byte[] apps, ref uint count);
 
     [StructLayout(LayoutKind.Sequential, Pack = 8)]
     private struct NvapiParamDelta

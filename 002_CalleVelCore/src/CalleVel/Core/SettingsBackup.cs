@@ -42,7 +42,7 @@ internal static class SettingsBackup
 
     private static readonly UTF8Encoding Utf8Bom = new UTF8Encoding(true);
 
-    private static bool IsIccFile(string path)
+    internal static bool IsIccFile(string path)
     {
         var extension = Path.GetExtension(path);
         foreach (var candidate in IccExtensions)

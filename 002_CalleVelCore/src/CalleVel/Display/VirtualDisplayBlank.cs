@@ -73,7 +73,7 @@ internal static class VirtualDisplayBlank
     // EnumDisplayDevices (user32) — the device list includes the usbmmidd
     // virtual display, so it is used to count live virtual monitors.
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct DISPLAY_DEVICE
+    internal struct DISPLAY_DEVICE
     {
         public int cb;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string DeviceName;
@@ -84,7 +84,7 @@ internal static class VirtualDisplayBlank
     }
 
     [DllImport("user32.dll", EntryPoint = "EnumDisplayDevices", CharSet = CharSet.Unicode)]
-    private static extern bool EnumDisplayDevices(string? lpDevice, uint iDevNum, ref DISPLAY_DEVICE lpDisplayDevice, uint dwFlags);
+    internal static extern bool EnumDisplayDevices(string? lpDevice, uint iDevNum, ref DISPLAY_DEVICE lpDisplayDevice, uint dwFlags);
 
     [StructLayout(LayoutKind.Sequential)]
     private struct POINT { public int X, Y; }
@@ -410,13 +410,13 @@ internal static class VirtualDisplayBlank
     {
         try
         {
-            var rc = DisplayNative.GetDisplayConfigBufferSizes(DisplayNative.QUERY_DEVICE_CONFIG_FLAGS.QDC_ONLY_ACTIVE_PATHS, out uint pathCount, out uint modeCount);
+            var rc = DisplayNative.GetDisplayConfigBufferSizes(DisplayNative.QUERY_DEVICE_CONFIG_FLAGS.QDC_DATABASE_CURRENT, out uint pathCount, out uint modeCount);
             if (rc != 0) return DisplayNative.DISPLAYCONFIG_TOPOLOGY_ID.DISPLAYCONFIG_TOPOLOGY_INTERNAL;
             pathCount = Math.Max(1u, pathCount);
             modeCount = Math.Max(1u, modeCount);
             var paths = new DisplayNative.DISPLAYCONFIG_PATH_INFO[pathCount];
             var modes = new DisplayNative.DISPLAYCONFIG_MODE_INFO[modeCount];
-            var rc2 = DisplayNative.QueryDisplayConfig(DisplayNative.QUERY_DEVICE_CONFIG_FLAGS.QDC_ONLY_ACTIVE_PATHS, ref pathCount, paths, ref modeCount, modes, out var topology);
+            var rc2 = DisplayNative.QueryDisplayConfig(DisplayNative.QUERY_DEVICE_CONFIG_FLAGS.QDC_DATABASE_CURRENT, ref pathCount, paths, ref modeCount, modes, out var topology);
             return rc2 != 0 ? DisplayNative.DISPLAYCONFIG_TOPOLOGY_ID.DISPLAYCONFIG_TOPOLOGY_INTERNAL : topology;
         }
         catch { return DisplayNative.DISPLAYCONFIG_TOPOLOGY_ID.DISPLAYCONFIG_TOPOLOGY_INTERNAL; }

@@ -561,7 +561,7 @@ namespace L_Welvolin.WpfP0
                 }
             }
             var vram = HardwareControl.vramUsedMb
-                ?? (hw != null && L_Welvolin.WpfP0.Services.WpfBackend.DgpuGeneration.GetValueOrDefault() != DgpuGenerationKind.Pascal
+                ?? (hw != null && L_Welvolin.WpfP0.Services.WpfBackend.DgpuGeneration.GetValueOrDefault() != DgpuGenerationKind.Unknown
                     && L_Welvolin.WpfP0.Services.WpfBackend.VramUsedMb > 0
                     ? L_Welvolin.WpfP0.Services.WpfBackend.VramUsedMb
                     : -1);

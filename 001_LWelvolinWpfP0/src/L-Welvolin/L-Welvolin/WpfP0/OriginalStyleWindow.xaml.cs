@@ -152,7 +152,7 @@ namespace L_Welvolin.WpfP0 {
                     var cached = _backendProbe?.Hw;
                     if (!WpfBackend.MachineIsObtaza
                         && !(cached != null
-                             && (WpfBackend.DgpuGeneration == DgpuGenerationKind.Rtx50 || cached.HasReliableIgpuOnlyCapability))) {
+                             && (WpfBackend.DgpuGeneration == DgpuGenerationKind.Gen50 || cached.HasReliableIgpuOnlyCapability))) {
                         AppConfig.Set("igpu_only_asked", 1);
                         AppConfig.Flush();
                         new FirstRunGuideWindow(true) { Owner = this }.ShowDialog();

@@ -123,7 +123,7 @@ public partial class LightEditorWindow : Window
 		_hideSpeedForNucLightbar = string.Equals(topic, "HidLightbar/Ctrl", StringComparison.Ordinal) && WpfBackend.Hw?.IsNucUmiFamily == true;
 		base.Title = title;
 		TitleText.Text = title;
-		bool gradeCapable = hw != null && !WpfBackend.MachineIsObtaza && (WpfBackend.DgpuGeneration == DgpuGenerationKind.Discrete09 || WpfBackend.DgpuGeneration == DgpuGenerationKind.Discrete20);
+		bool gradeCapable = hw != null && !WpfBackend.MachineIsObtaza && WpfBackend.DgpuGeneration == DgpuGenerationKind.Gen3;
 		_logoGrade = gradeCapable && string.Equals(topic, "HidLightbar_Logo/Ctrl", StringComparison.Ordinal);
 		bool lightbarGrade = gradeCapable && string.Equals(topic, "HidLightbar/Ctrl", StringComparison.Ordinal);
 		_gradeColors = _logoGrade || lightbarGrade;
