@@ -49,7 +49,7 @@ internal static class NvidiaGpuControl
         catch
         {
             // 进程已退出：会话 / 启动时间留空，安全检查会把它当作"已退出"跳过
-            return new DgpuApplication(pid, Path.GetFileNameWithoutExtension(driverName.Replace('\\', '/')), 0, null);
+            return new DgpuApplication(pid, Path.GetFileNameWithoutExtension(driverName), 0, null);
         }
     }
 
