@@ -375,7 +375,7 @@ internal sealed record MachineIdentity(
         @"SOFTWARE\OEM\ControlCenter\MySetting\GpuConfig"
     };
     static readonly string[] ProjectValueNames = new[] { "BIOS_PROJECT_ID", "BIOSProjectID", "BIOSProjectId", "ProjectID", "ProjectId" };
-    static string ReadProjectId(out string source)
+    internal static string ReadProjectId(out string source)
     {
         for (int i = 0; i < ProjectRegistryPaths.Length; i++)
         {
