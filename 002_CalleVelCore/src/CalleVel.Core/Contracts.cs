@@ -42,7 +42,7 @@ internal static class KeyboardLightPathPolicy
 /// <param name="PowerExplicit">電源狀態是否為明確指定。</param>
 /// <param name="MixColors">循環顏色模式的 ARGB 色表。</param>
 /// <param name="BrightnessPct">亮度百分比 0-100。-1=從 Light 反推（Light×25）。</param>
-internal readonly record struct LightChannelSettings(
+internal record struct LightChannelSettings(
     string Effect, int Light, int Speed, int ColorArgb, bool PowerOn,
     int[]? ManualIndexes = null, int BreathingIndex = 1, int MonochromeIndex = 4,
     bool UsePresetColor = false, bool PowerExplicit = false, int[]? MixColors = null,

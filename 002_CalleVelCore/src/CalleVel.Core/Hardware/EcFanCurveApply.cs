@@ -98,5 +98,5 @@ internal static class FanCurvePersistence {
 
 internal sealed record FanCurveLoadResult(
     byte[]? CpuTemps, byte[]? CpuDuties, byte[]? GpuTemps, byte[]? GpuDuties,
-    bool? ObtazaLoop, bool? ObtazaSync, bool PersistIfMissing,
-    int[]? CpuSaved, int[]? GpuSaved);
+    bool? ObtazaLoop = null, bool? ObtazaSync = null, bool PersistIfMissing = false,
+    int[]? CpuSaved = null, int[]? GpuSaved = null);

@@ -142,13 +142,13 @@ internal static class EcLpcIo
     internal static bool IsKeyboardBrightnessValue(byte value) =>
         Array.IndexOf(KeyboardBrightnessValues, value) >= 0;
 
-    internal static bool TryReadByteStable(int address, out int value, out string note, int attempts = 3)
+    internal static bool TryReadByteStable(int address, out int value, out string note, int stableReads = 3)
     {
         value = -1;
-        var readings = new int[attempts];
+        var readings = new int[stableReads];
         int okCount = 0;
         string detail = "";
-        for (int i = 0; i < attempts; i++)
+        for (int i = 0; i < stableReads; i++)
         {
             bool ok = TryReadByte(address, out readings[i]);
             if (ok) okCount++;
@@ -156,15 +156,15 @@ internal static class EcLpcIo
         }
         if (okCount < 2)
         {
-            note = $"读 {attempts} 次仅成功 {okCount} 次（{detail}）";
+            note = $"读 {stableReads} 次仅成功 {okCount} 次（{detail}）";
             return false;
         }
         int best = -1, bestCount = 0;
-        for (int i = 0; i < attempts; i++)
+        for (int i = 0; i < stableReads; i++)
         {
             if (readings[i] < 0) continue;
             int c = 0;
-            for (int j = 0; j < attempts; j++) if (readings[j] == readings[i]) c++;
+            for (int j = 0; j < stableReads; j++) if (readings[j] == readings[i]) c++;
             if (c > bestCount) { bestCount = c; best = readings[i]; }
         }
         if (bestCount < 2)

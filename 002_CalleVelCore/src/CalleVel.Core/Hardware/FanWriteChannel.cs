@@ -5,3 +5,12 @@ public sealed record FeatureBitDefinition(
     FeatureBit Bit,
     string Key,
     FeatureMissingPolicy Missing);
+
+/// <summary>风扇目标 / 接管掩码的写入通道（见 FanWriter 的候选顺序）。</summary>
+internal enum FanWriteChannel
+{
+    None,
+    AcpiEc,
+    SmuEcLpc,
+    VendorEc,
+}

@@ -164,11 +164,11 @@ internal sealed class RuntimeCpuTuning : IDisposable
                                 detail += "; per-core CO write: this codename has no per-core write command in the SMU reference" + (voltage ? " (all-core CO write only)" : " (no CO write path at all)");
                             var writable = voltage || coWritable;
                             var (min, max) = CoRange();
-                            options.Add(new CpuTuningOption("amd-co", "CpuTuneCurve", min, max, "CO", voltageValue, writable, coreMargins, PerCoreWrite: coWritable, UnsupportedReason: reason));
+                            options.Add(new CpuTuningOption("amd-co", "CpuTuneCurve", min, max, "CO", voltageValue, writable, coreMargins, PerCoreWrite: coWritable, Note: reason));
                         }
                         var clock = RyzenSmuService.SupportsClock(_smu.CpuCodeName);
                         if (clock)
-                            options.Add(new CpuTuningOption("amd-clock", "CpuTuneClock", 1_000, RyzenSmuService.MaximumClock(_smu.CpuCodeName), "MHz", null, true, Reason: "CpuTuneClockNoReadback"));
+                            options.Add(new CpuTuningOption("amd-clock", "CpuTuneClock", 1_000, RyzenSmuService.MaximumClock(_smu.CpuCodeName), "MHz", null, true, ReadbackNoteKey: "CpuTuneClockNoReadback"));
                         if ((voltage || RyzenSmuService.SupportsPerCoreCurve(_smu.CpuCodeName)) && sku is not null)
                         {
                             detail += $"; amd-co unavailable: {sku}";

@@ -293,13 +293,13 @@ internal static class EcPortIo
             or WujieFan2DutyAddress;
 
     /// <summary>连续读同一地址 attempts 次 · 至少两次一致才当成可信寄存器值 · 取众数。</summary>
-    internal static bool TryReadByteStable(int address, out int value, out string note, int attempts = 3)
+    internal static bool TryReadByteStable(int address, out int value, out string note, int stableReads = 3)
     {
         value = -1;
-        var got = new int[attempts];
+        var got = new int[stableReads];
         var okCount = 0;
         string part = "";
-        for (var i = 0; i < attempts; i++)
+        for (var i = 0; i < stableReads; i++)
         {
             var ok = TryReadByte(address, out got[i]);
             if (ok) okCount++;
@@ -308,18 +308,18 @@ internal static class EcPortIo
 
         if (okCount < 2)
         {
-            note = $"读 {attempts} 次仅成功 {okCount} 次（{part}）";
+            note = $"读 {stableReads} 次仅成功 {okCount} 次（{part}）";
             return false;
         }
 
         // 众数裁决：取出现次数 ≥ 2 的值
         var best = -1;
         var bestCount = 0;
-        for (var i = 0; i < attempts; i++)
+        for (var i = 0; i < stableReads; i++)
         {
             if (got[i] < 0) continue;
             var cnt = 0;
-            for (var j = 0; j < attempts; j++)
+            for (var j = 0; j < stableReads; j++)
                 if (got[j] == got[i]) cnt++;
             if (cnt > bestCount)
             {

@@ -98,9 +98,9 @@ internal static class FanCurveReader
                 FanCurve.FanCurveDefaults.CpuDutyBytes,
                 FanCurve.FanCurveDefaults.GpuTemperatures,
                 FanCurve.FanCurveDefaults.GpuDutyBytes,
-                CpuDuty: ecCpu,
-                GpuDuty: ecGpu,
-                IsGcuConnected: hw.IsGcuConnected);
+                PersistIfMissing: hw.IsGcuConnected,
+                CpuSaved: ecCpu,
+                GpuSaved: ecGpu);
         }
 
         if (FanTableLooksSane(hw.CpuCurveUpT, hw.CpuCurveDuty) && FanTableLooksSane(hw.GpuCurveUpT, hw.GpuCurveDuty))

@@ -87,7 +87,7 @@ namespace CalleVel.Hardware {
 
         private static bool ReadByteAny(int address, out int value, out string note) {
             // 驱动通道 → ACPI-EC 双通道。
-            if (EcIo.Active == EcIo.Backend.None) EcIo.TrySelect(out _);
+            if (EcIo.Active == EcTransport.None) EcIo.TrySelect(out _);
             if (EcIo.TryReadByte(address, out value, out var errDrv)) { note = EcIo.Detail; return true; }
             if (EcPortIo.TryReadByteStable(address, out value, out var errAcpi, 3)) { note = "ACPI-EC"; return true; }
             note = errDrv + "；ACPI-EC：" + errAcpi; return false;

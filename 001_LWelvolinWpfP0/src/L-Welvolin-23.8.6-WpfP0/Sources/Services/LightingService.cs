@@ -36,7 +36,7 @@ internal sealed class LightingService : ILightingService
     public LightChannelSettings LoadChannel(string topic, string defaultEffect)
     {
         try { return LightingSettingsStore.Load(topic, defaultEffect); }
-        catch { return new LightChannelSettings(defaultEffect); }
+        catch { return new LightChannelSettings(defaultEffect, 4, 1, -1, true); }
     }
 
     public bool TryLoadChannel(string topic, out LightChannelSettings settings)
