@@ -227,10 +227,10 @@ internal sealed record MachineIdentity(
     }
 
     /// <summary>测试用：不做任何探测，按参数构造身份。</summary>
-    internal static MachineIdentity ForTest(string board = "", bool obtaza = false, string generation = "Unknown",
-                                            bool gcuInstalled = false, bool mifsLegacy = false, string model = "",
+    internal static MachineIdentity ForTest(string board = "", bool whitelisted = false, string generation = "Unknown",
+                                            bool gcuInstalled = false, bool mifsClass = false, string model = "",
                                             string projectId = "", string gcuVariant = "", bool wujieApu = false,
-                                            bool gcuPayloadPresent = true)
+                                            bool gcuPayload = true)
     {
         string b = board ?? string.Empty;
         string gen = string.IsNullOrEmpty(generation) ? "Unknown" : generation;
@@ -238,20 +238,20 @@ internal sealed record MachineIdentity(
         string pid = projectId ?? string.Empty;
         string variant = gcuVariant ?? string.Empty;
         string family = variant.Length == 0 ? string.Empty : CalleVel.Hardware.GcuVariantFamily.Resolve(variant);
-        string mifs = mifsLegacy ? "present(guid=legacy)" : "absent";
+        string mifs = mifsClass ? "present(guid=legacy)" : "absent";
         string boardSource = b.Length == 0 ? "unknown" : "test";
         string modelSource = m.Length == 0 ? "unknown" : "test";
         string pidSource = pid.Length == 0 ? "unknown" : "test";
-        bool tongfang = ProbeTongfangFamily(b, m, gen, gcuInstalled, obtaza, out string tongfangSource);
+        bool tongfang = ProbeTongfangFamily(b, m, gen, gcuInstalled, whitelisted, out string tongfangSource);
 
-        return new MachineIdentity(b, boardSource, obtaza, gen, gcuInstalled, m, modelSource,
-                                   mifs, mifsLegacy, mifsLegacy, pid, pidSource,
+        return new MachineIdentity(b, boardSource, whitelisted, gen, gcuInstalled, m, modelSource,
+                                   mifs, mifsClass, mifsClass, pid, pidSource,
                                    variant, family, wujieApu, "test", string.Empty)
         {
             TongfangFamily = tongfang,
-            GcuPayloadPresent = gcuPayloadPresent,
+            GcuPayloadPresent = gcuPayload,
             TongfangFamilySource = tongfangSource,
-            Summary = BuildSummary(b, boardSource, obtaza, gen, gcuInstalled, m, modelSource, mifs, pid, pidSource, variant, family, wujieApu, "test", gcuPayloadPresent, ""),
+            Summary = BuildSummary(b, boardSource, whitelisted, gen, gcuInstalled, m, modelSource, mifs, pid, pidSource, variant, family, wujieApu, "test", gcuPayload, ""),
         };
     }
 
