@@ -4,8 +4,8 @@ namespace CalleVel.Hardware;
 
 internal static class EcPortIo
 {
-    private const ushort PortData = 0x62;
-    private const ushort PortStatus = 0x66;
+    private const int PortData = 0x62;
+    private const int PortStatus = 0x66;
 
     private const byte EcCmdRead = 0x92;
     private const byte EcCmdWrite = 0x93;
