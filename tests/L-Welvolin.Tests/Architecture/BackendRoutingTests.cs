@@ -2,6 +2,8 @@ using CalleVel.Hardware;
 using CalleVel.Hardware.Architecture;
 using static CalleVel.Hardware.BackendRouter;
 
+using Xunit;
+
 namespace LWelvolin.Tests.Architecture;
 
 public class BackendRoutingTests

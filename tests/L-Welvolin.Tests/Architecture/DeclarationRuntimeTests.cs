@@ -2,6 +2,8 @@ using CalleVel.Contracts;
 using CalleVel.Hardware;
 using CalleVel.Hardware.Architecture;
 
+using Xunit;
+
 namespace LWelvolin.Tests.Architecture;
 
 public class DeclarationRuntimeTests

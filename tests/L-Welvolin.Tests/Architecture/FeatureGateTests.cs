@@ -1,6 +1,8 @@
 using CalleVel.Hardware;
 using CalleVel.Hardware.Architecture;
 
+using Xunit;
+
 namespace LWelvolin.Tests.Architecture;
 
 public class FeatureGateTests
