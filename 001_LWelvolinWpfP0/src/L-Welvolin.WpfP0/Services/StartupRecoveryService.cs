@@ -126,7 +126,7 @@ internal static class StartupRecoveryService
             });
         });
 
-        Try("PowerWallRestore.RunOnce", PowerWallRestore.RunOnce);
+        Try("PowerWallRestore.RunOnce", () => PowerWallRestore.RunOnce());
 
         Try("WaterCoolerRestore.RunOnce", () =>
         {

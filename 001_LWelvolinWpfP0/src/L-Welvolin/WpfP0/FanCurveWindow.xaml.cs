@@ -359,7 +359,7 @@ namespace L_Welvolin.WpfP0
                 try
                 {
                     var save = FanCurveSaveService.SaveWujie(this, _modeId, CpuCurve.Duties, GpuCurve.Duties,
-                        CpuCurve.Temperatures, GpuCurve.Temperatures, predefined: false);
+                        CpuCurve.Temperatures, GpuCurve.Temperatures, independent: false);
                     if (!save.PreserveDirty) _dirty = save.Dirty;
                     StatusText.Text = save.Detail;
                 }

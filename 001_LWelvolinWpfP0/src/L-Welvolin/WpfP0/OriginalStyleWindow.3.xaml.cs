@@ -21,7 +21,6 @@ using L_Welvolin.WpfP0.Resources;
 using MH = CalleVel.Hardware;
 using MK = CalleVel.NativeKeyboard;
 using NK = CalleVel.NativeKeyboard;
-using W = CalleVel.Hardware.WMI;
 using WF = System.Windows.Forms;
 using L = L_Welvolin;
 using Forms = System.Windows.Forms;
@@ -33,7 +32,6 @@ using CheckBox = System.Windows.Controls.CheckBox;
 using TextBlock = System.Windows.Controls.TextBlock;
 using MenuItem = System.Windows.Controls.MenuItem;
 using Image = System.Windows.Controls.Image;
-using DpiLevel = CalleVel.Hardware.WMI.DpiLevel;
 using Screen = System.Windows.Forms.Screen;
 using DialogResult = System.Windows.Forms.DialogResult;
 using MessageBox = System.Windows.MessageBox;
@@ -42,7 +40,6 @@ using MessageBoxImage = System.Windows.MessageBoxImage;
 using MessageBoxResult = System.Windows.MessageBoxResult;
 using Color = System.Windows.Media.Color;
 using ListViewItem = System.Windows.Controls.ListViewItem;
-using MiB = L_Welvolin.WpfP0.BackendModels.MiBandDeviceSnapshot;
 
 namespace L_Welvolin.WpfP0;
 

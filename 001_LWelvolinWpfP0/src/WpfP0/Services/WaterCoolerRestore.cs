@@ -15,14 +15,14 @@ namespace L_Welvolin.WpfP0.Services
 
         private static bool _ran;
 
-        internal static void Save(int pump, int fan)
+        internal static void Save(int pump = -2, int fanProfile = -2)
         {
             try
             {
                 if (pump >= -1) AppConfig.Set(PumpKey, pump);
-                if (fan >= -1) AppConfig.Set(FanKey, fan);
+                if (fanProfile >= -1) AppConfig.Set(FanKey, fanProfile);
                 AppConfig.Flush();
-                Logger.WriteLine($"[water-cooler] saved: pump={pump} fan={fan}");
+                Logger.WriteLine($"[water-cooler] saved: pump={pump} fan={fanProfile}");
             }
             catch (Exception ex)
             {

@@ -125,7 +125,7 @@ internal sealed class ObtazaFanCurveSettings
         };
     }
 
-    private static int[] DutiesToRpms(int[] duties, int fullRpm, int count)
+    internal static int[] DutiesToRpms(int[] duties, int fullRpm, int count)
     {
         int[] results = new int[count];
         for (int i = 0; i < count; i++)

@@ -107,13 +107,13 @@ internal sealed class ChargeLimitService : IChargeLimitService
 
         return new ChargeLimitState(
             Supported: supported,
-            DriverLimitOn: on,
-            StartSpin: start,
-            EndSpin: end,
-            ModeRegister: mode,
+            Enabled: on,
+            LowPercent: start,
+            HighPercent: end,
+            Mode: mode,
             SliderEnabled: AppConfig.Is(SliderKey),
-            EffectiveLimitPercent: sessionLimit,
-            ModePercent: modePct);
+            DisplayLimitPercent: sessionLimit,
+            SelectedModePercent: modePct);
     }
 
     public ServiceResult EnableThresholdRaw(int lowPercent, int highPercent)
