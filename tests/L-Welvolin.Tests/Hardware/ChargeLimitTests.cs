@@ -4,6 +4,7 @@ using Xunit;
 namespace LWelvolin.Tests.Hardware;
 
 /// <summary>Charge limit: stepped mode bits, upper-register encoding, the write gate and the verdict record.</summary>
+[Collection("charge-limit")]
 public class ChargeLimitTests
 {
     [Theory]
