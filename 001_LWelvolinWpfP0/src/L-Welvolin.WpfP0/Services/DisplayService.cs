@@ -57,21 +57,36 @@ internal sealed class DisplayService : IDisplayService
 
     public Task<ServiceResult> SetRefreshRateAsync(int hertz) => Task.Run(() =>
     {
-        int rc = ScreenNative.SetRefreshRate(null, hertz);
-        return ScreenNative.IsDisplayChangeSuccess(rc)
-            ? ServiceResult.Success(hertz + " Hz")
-            : ServiceResult.Fail(WpfStrings.L("刷新率切换失败 rc=", "Refresh rate switch failed rc=") + rc);
+        try
+        {
+            int rc = ScreenNative.SetRefreshRate(null, hertz);
+            return ScreenNative.IsDisplayChangeSuccess(rc)
+                ? ServiceResult.Success(hertz + " Hz")
+                : ServiceResult.Fail(WpfStrings.L("刷新率切换失败 rc=", "Refresh rate switch failed rc=") + rc);
+        }
+        catch (Exception ex)
+        {
+            return ServiceResult.Fail(WpfStrings.L("刷新率切换失败：", "Refresh rate switch failed: ") + ex.Message);
+        }
     });
 
     public async Task<ServiceResult> SetAutoRefreshAsync(bool on)
     {
         bool ok;
-        if (_backend.Probe is { IsGcuConnected: true } probe)
-            ok = await probe.SwitchAutoRefreshAsync(on).ConfigureAwait(false);
-        else
+        try
         {
-            ScreenControl.SetAutoRefresh(on ? 1 : 0);
-            ok = ScreenControl.AutoScreen();
+            if (_backend.Probe is { IsGcuConnected: true } probe)
+                ok = await probe.SwitchAutoRefreshAsync(on).ConfigureAwait(false);
+            else
+            {
+                ScreenControl.SetAutoRefresh(on ? 1 : 0);
+                ok = ScreenControl.AutoScreen();
+            }
+        }
+        catch (Exception ex)
+        {
+            ok = false;
+            Logger.WriteLine("[auto-refresh] 切换失败：" + ex.Message);
         }
         if (ok)
         {

@@ -112,7 +112,7 @@ internal static class ChargeLimitMonitor
         if (target < 0 || (now - _armedAt).TotalMilliseconds < EcChargeLimit.EffectCheckDelayMs) return;
         var power = SystemInformation.PowerStatus;
         int battery = (int)Math.Round(power.BatteryLifePercent * 100);
-        if (power.PowerLineStatus != PowerLineStatus.Online || battery < target) return;
+        if (power.PowerLineStatus != PowerLineStatus.Online || power.BatteryLifePercent > 1 || battery < target) return;
         if (!EcChargeLimit.TryReadByteAt(EcChargeLimit.EffectRegister, out int effect)) return;
         bool charging = power.BatteryChargeStatus.HasFlag(BatteryChargeStatus.Charging);
         var verdict = (effect & EcChargeLimit.EffectBitMask) != 0 ? ChargeLimitVerdict.Verified
