@@ -137,7 +137,7 @@ public partial class OriginalStyleWindow
     {
         try
         {
-            return _services?.Lighting.LoadChannelPower(topic).ReportedOn ?? false;
+            return _services?.Lighting.LoadChannelPower(topic).On ?? false;
         }
         catch
         {
