@@ -296,7 +296,10 @@ public partial class OriginalStyleWindow
     }
 
     /// <summary>刷新/连接水冷状态。</summary>
-    private async void LiquidStatus_Click(object sender, System.Windows.RoutedEventArgs e)
+    private async void LiquidStatus_Click(object sender, System.Windows.RoutedEventArgs e) => await WideLiquidStatusActionAsync();
+
+    /// <summary>刷新/连接水冷状态；宽屏水冷卡也走这里。</summary>
+    internal async Task<bool> WideLiquidStatusActionAsync()
     {
         var route = EnsureWaterCoolerRouting();
         if (route?.IsBleRoute == true)
@@ -304,7 +307,7 @@ public partial class OriginalStyleWindow
             route.Disconnect();
             RefreshLiquidCoolingUi();
             StatusText.Text = WpfStrings.LiquidBleDisconnected;
-            return;
+            return true;
         }
         if (route?.IsObservedBle == true)
         {
@@ -314,17 +317,17 @@ public partial class OriginalStyleWindow
                 var ok = await route.ReconnectAsync();
                 RefreshLiquidCoolingUi();
                 StatusText.Text = ok ? WpfStrings.LiquidConnected : WpfStrings.LiquidDisconnected;
+                return ok;
             }
             finally
             {
                 LiquidStatusButton.IsEnabled = true;
             }
-            return;
         }
         if (_backendProbe?.Service is null)
         {
             StatusText.Text = WpfStrings.OriginalStyleWindow_xaml_Text_51;
-            return;
+            return false;
         }
         try
         {
@@ -332,10 +335,12 @@ public partial class OriginalStyleWindow
             await _backendProbe.Service.RefreshLiquidCoolingStatus();
             RefreshLiquidCoolingUi();
             StatusText.Text = WpfStrings.OriginalStyleWindow_xaml_Text_52;
+            return true;
         }
         catch (Exception ex)
         {
             StatusText.Text = WpfStrings.OriginalStyleWindow_xaml_Text_53 + ex.Message;
+            return false;
         }
         finally
         {

@@ -21,33 +21,37 @@ using CalleVel.Platforms.Huawei;
 namespace L_Welvolin.WpfP0;
 public partial class OriginalStyleWindow : Window
 {
-    private async void OnButtonClick(object sender, RoutedEventArgs e)
+    private async void DockButton_Click(object sender, RoutedEventArgs e)
     {
         if (sender is Button { Tag: string tag })
+            await WideDockActionAsync(tag);
+    }
+
+    /// <summary>停靠栏动作（按 Tag 名）；宽屏停靠栏也走这里。</summary>
+    internal async Task WideDockActionAsync(string tag)
+    {
+        switch (tag)
         {
-            switch (tag)
-            {
-                case "退出":
-                    Close();
-                    System.Windows.Application.Current.Shutdown();
-                    return;
-                case "设置":
-                    new SettingsWindow(this).ShowDialog();
-                    return;
-                case "检查更新":
-                    CheckForUpdatesAsync();
-                    return;
-                case "悬浮窗":
-                    ToggleTrayOverlay();
-                    StatusText.Text = _overlayWindow?.IsVisible == true ? L_Welvolin.WpfP0.Resources.WpfStrings.OverlayOpened : L_Welvolin.WpfP0.Resources.WpfStrings.OverlayClosed;
-                    return;
-                case "赞助":
-                    new SponsorWindow { Owner = this }.ShowDialog();
-                    return;
-                case "诊断":
-                    await ExportDiagnosticPackAsync();
-                    return;
-            }
+            case "退出":
+                Close();
+                System.Windows.Application.Current.Shutdown();
+                return;
+            case "设置":
+                new SettingsWindow(this).ShowDialog();
+                return;
+            case "检查更新":
+                CheckForUpdatesAsync();
+                return;
+            case "悬浮窗":
+                ToggleTrayOverlay();
+                StatusText.Text = _overlayWindow?.IsVisible == true ? L_Welvolin.WpfP0.Resources.WpfStrings.OverlayOpened : L_Welvolin.WpfP0.Resources.WpfStrings.OverlayClosed;
+                return;
+            case "赞助":
+                new SponsorWindow { Owner = this }.ShowDialog();
+                return;
+            case "诊断":
+                await ExportDiagnosticPackAsync();
+                return;
         }
     }
 
@@ -73,13 +77,13 @@ public partial class OriginalStyleWindow : Window
                 {
                     _pendingMode = 3;
                     _pendingModeTick = Environment.TickCount64;
-                    await OpenCustomModeFormAsync(switchModeOnSave: true);
+                    await OpenCustomModeFormAsync(switchMode: true);
                 }
                 else
                 {
                     _pendingMode = nucMode;
                     _pendingModeTick = Environment.TickCount64;
-                    SwitchModeAsync(nucMode, null);
+                    await SwitchModeAsync(nucMode, null);
                 }
             }
             return;
@@ -114,7 +118,7 @@ public partial class OriginalStyleWindow : Window
                 _pendingMode = 3;
                 _pendingModeTick = Environment.TickCount64;
                 await SwitchModeAsync(3);
-                await OpenCustomModeFormAsync(switchModeOnSave: true);
+                await OpenCustomModeFormAsync(switchMode: true);
                 return;
             }
 
@@ -122,12 +126,12 @@ public partial class OriginalStyleWindow : Window
             {
                 _pendingMode = mode;
                 _pendingModeTick = Environment.TickCount64;
-                SwitchModeAsync(mode, subTurbo);
+                await SwitchModeAsync(mode, subTurbo);
             }
         }
     }
 
-    private async void PerformanceKeyPollTimer_Tick(object? sender, EventArgs e)
+    private async void OnPerformanceKeyPressed()
     {
         try
         {

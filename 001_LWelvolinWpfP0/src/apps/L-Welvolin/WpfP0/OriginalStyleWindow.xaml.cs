@@ -465,16 +465,6 @@ public partial class OriginalStyleWindow : Window, System.Windows.Markup.ICompon
         Dispatcher.BeginInvoke(new Action(UpdateContentWidth), DispatcherPriority.Loaded);
     }
 
-    private async void ModeButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is not ModeSegBtn btn)
-            return;
-        var mode = PerfModeDefinition.VisualIndexFrom(btn.Tag?.ToString());
-        if (mode < 0)
-            return;
-        await SwitchModeAsync(mode, mode == 1 ? false : null);
-    }
-
     // ===== 选中态视觉 =====
     private static void ClearSegmentBorders(Panel panel)
     {

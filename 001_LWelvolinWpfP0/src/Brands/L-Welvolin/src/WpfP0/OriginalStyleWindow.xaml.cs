@@ -135,7 +135,7 @@ namespace L_Welvolin.WpfP0
             catch { }
         }
 
-        private async Task RestoreSavedChannelAsync(string topic, CheckBox powerSwitch)
+        private async Task RestoreSavedChannelCoreAsync(string topic, CheckBox powerSwitch)
         {
             if (_backendProbe == null) return;
 
