@@ -35,7 +35,7 @@ public partial class MainWindow
         header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         var icon = new Viewbox { Width = 18, Height = 18, Margin = new Thickness(0, 0, 8, 0) };
-        icon.Child = new Path
+        icon.Child = new System.Windows.Shapes.Path
         {
             Data = System.Windows.Media.Geometry.Parse("M8,1 C8,1 3,7 3,10.5 A5,5 0 0 0 13,10.5 C13,7 8,1 8,1 Z"),
             Fill = (System.Windows.Media.Brush)FindResource("MutedBrush"),

@@ -18,10 +18,6 @@ public partial class OriginalStyleWindow
     /// <summary>最近一次校色文件导入（云端取档）的结果。</summary>
     internal IccHelper.ImportOutcome? LastCalibrationImport { get; private set; }
 
-    internal bool IsTongfangFamilyForSettings => WpfBackend.IsTongfangFamily;
-
-    internal string ControlModeCardReason => WpfBackend.IsTongfangFamily ? "同方机型指纹" : "非同方机型";
-
     /// <summary>唤醒后 10 秒内的通道恢复属于系统强制重放（非用户操作），本次不弹提示。</summary>
     private bool ConsumeForcedRestore()
         => _lastWakeRestoreTick > 0 && Environment.TickCount64 - _lastWakeRestoreTick < 10000;
@@ -125,11 +121,7 @@ public partial class OriginalStyleWindow
             .ToArray();
     }
 
-    internal async Task<string> WideCheckForUpdatesAsync()
-    {
-        await CheckForUpdatesAsync();
-        return StatusText.Text;
-    }
+    internal Task<string> WideCheckForUpdatesAsync() => CheckForUpdatesAsync();
 
     // ---- 灯光 ----
     internal (string Label, int Seconds)[] WideLightIdleOptions()
