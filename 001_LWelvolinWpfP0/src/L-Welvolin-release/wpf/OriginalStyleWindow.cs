@@ -266,7 +266,6 @@ namespace L_Welvolin.WpfP0
                 CloudIccFetcher.Result fetched = await CloudIccFetcher
                     .FetchAsync(cts.Token)
                     .ConfigureAwait(true);
-                LastCalibrationImport = new IccHelper.ImportOutcome(fetched.Ok && !string.IsNullOrWhiteSpace(fetched.FileName), fetched.Ok ? fetched.FileName : fetched.Detail);
                 if (!fetched.Ok || string.IsNullOrWhiteSpace(fetched.FileName))
                 {
                     StatusText.Text = string.IsNullOrWhiteSpace(fetched.Detail) ? WpfStrings.DisplayIccMissing : fetched.Detail;

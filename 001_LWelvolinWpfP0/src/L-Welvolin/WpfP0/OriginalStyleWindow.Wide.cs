@@ -15,9 +15,6 @@ public partial class OriginalStyleWindow
 
     internal BackendProbe? CurrentBackend => _backendProbe;
 
-    /// <summary>最近一次校色文件导入（云端取档）的结果。</summary>
-    internal IccHelper.ImportOutcome? LastCalibrationImport { get; private set; }
-
     /// <summary>唤醒后 10 秒内的通道恢复属于系统强制重放（非用户操作），本次不弹提示。</summary>
     private bool ConsumeForcedRestore()
         => _lastWakeRestoreTick > 0 && Environment.TickCount64 - _lastWakeRestoreTick < 10000;
