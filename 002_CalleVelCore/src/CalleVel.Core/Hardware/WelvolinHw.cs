@@ -273,6 +273,9 @@ internal sealed partial class WelvolinHw : IDisposable
     /// <summary>本程序主动切模式：之后 3 秒内的模式推送不当作外部切换。</summary>
     internal void MarkUserModeSwitch() => Interlocked.Exchange(ref _userModeSwitchTick, Environment.TickCount64);
 
+    /// <summary>某主题最近一次上报的字段原文（数字按原样文本）；未收到为 null。</summary>
+    internal string? StatusText(string topic, string key) => Field(topic, key)?.ToString();
+
     private JsonElement? Field(string topic, string key)
     {
         lock (_gate)

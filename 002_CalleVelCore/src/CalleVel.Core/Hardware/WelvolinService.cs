@@ -91,6 +91,12 @@ internal sealed class WelvolinService
         return CurrentMode >= 0 ? CurrentMode : fallback;
     }
 
+    /// <summary>自定义档明细（PL1/PL2/CpuTccOffset/CustomProfileIndex …）：一次 SET，按性能状态逐项回读确认。</summary>
+    internal Task<bool> SetCustomDetail(Dictionary<string, string> fields) =>
+        Set(WelvolinHw.PerfTopic,
+            fields.ToDictionary(kv => kv.Key, kv => (object?)(int.TryParse(kv.Value, out var n) ? n : kv.Value)),
+            hw => fields.All(kv => hw.StatusText(WelvolinHw.PerfTopic, kv.Key) == kv.Value));
+
     internal Task<bool> SwitchTurboSubMode(bool silent) =>
         Set(WelvolinHw.PerfTopic, new() { ["TurboSubMode"] = silent ? 1 : 0 }, _ => true);
 
