@@ -18,6 +18,8 @@ internal static class HardwareControl
     internal static int gpuTemp;
     internal static int? vramUsedMb;
     internal static int? vramUsage;
+    internal static int ramUsage;
+    internal static long ramUsedMb;
     /// <summary>电池功率（W）：充电为正，放电为负；读不到为 null。</summary>
     internal static decimal? batteryRate;
     internal static PowerInputSample? PowerInput;
@@ -98,6 +100,7 @@ internal static class HardwareControl
         try
         {
             cpuTemp = ReadCpuTemperature();
+            if (TryGetLocalRam(out int percent, out long usedMb)) (ramUsage, ramUsedMb) = (percent, usedMb);
             ReadGpu();
             SampleLocalPower();
         }

@@ -25,7 +25,7 @@ internal static partial class WpfBackend
 
     /// <summary>后端明确上报过纯核显能力时给出结论（被固件锁住的不提供），未上报为 null。</summary>
     internal static bool? CanOfferIgpuOnlyIfKnown
-        => HwOrProgram is { IgpuOnlyStatusSupport: { } supported } hw ? supported && !hw.IgpuSwitchBlocked : null;
+        => HwOrProgram is { IgpuOnlyStatusSupport: { } supported } hw ? supported && hw.IgpuSwitchBlocked != true : null;
 
     // ---- GPU 功耗（TGP / 动态加速）----
     internal static int GpuTgp => HwOrProgram?.GpuTgp ?? 0;
@@ -34,13 +34,30 @@ internal static partial class WpfBackend
     internal static bool GpuTgpAdjustable => RangeAdjustable(GpuTgpMinimum, GpuTgpMaximum);
     internal static bool GpuDbSwitch => HwOrProgram?.GpuDynamicBoostSwitch == true;
     internal static int GpuDb => HwOrProgram?.GpuDynamicBoost ?? 0;
-    internal static int GpuDbMinimum => HwOrProgram?.GpuDynamicBoostMinimum ?? -1;
-    internal static int GpuDbMaximum => HwOrProgram?.GpuDynamicBoostMaximum ?? -1;
+
+    // 动态加速范围：GCU 上报，否则按 EC 的 GPU 功耗区间（0…DB 上限）。
+    internal static int GpuDbMinimum => HwOrProgram is { } hw
+        ? hw.GpuDynamicBoostMinimum >= 0 ? hw.GpuDynamicBoostMinimum : TryGetGpuTgpRange(hw, out _) ? 0 : -1
+        : -1;
+    internal static int GpuDbMaximum => HwOrProgram is { } hw
+        ? hw.GpuDynamicBoostMaximum >= 0 ? hw.GpuDynamicBoostMaximum : TryGetGpuTgpRange(hw, out var range) ? range.DbMaxWatts : -1
+        : -1;
     internal static bool GpuDynamicBoostAdjustable => RangeAdjustable(GpuDbMinimum, GpuDbMaximum);
 
-    /// <summary>EC 的 GPU 功耗区间（基础档下限/上限、DB 上限）：NVML → nvidia-smi → 后端 TGP 范围。</summary>
+    private static readonly object TgpRangeGate = new();
+    private static (long Tick, bool Ok, EcGpuPower.Capabilities Range) _tgpRange = (long.MinValue, false, default);
+
+    /// <summary>EC 的 GPU 功耗区间（基础档下限/上限、DB 上限）：NVML → nvidia-smi → 后端 TGP 范围；30 秒内复用。</summary>
     internal static bool TryGetGpuTgpRange(WelvolinHw? hw, out EcGpuPower.Capabilities range)
-        => EcGpuPower.TryGetCapabilities(hw, out range, out _);
+    {
+        lock (TgpRangeGate)
+        {
+            if (Environment.TickCount64 - _tgpRange.Tick >= 30_000)
+                _tgpRange = (Environment.TickCount64, EcGpuPower.TryGetCapabilities(hw, out var caps, out _), caps);
+            range = _tgpRange.Range;
+            return _tgpRange.Ok;
+        }
+    }
 
     /// <summary>GPU 动态加速可经 EC 同步：能算出本机 GPU 功耗区间。</summary>
     internal static bool GpuDbAvailable => HwOrProgram is { } hw && TryGetGpuTgpRange(hw, out _);

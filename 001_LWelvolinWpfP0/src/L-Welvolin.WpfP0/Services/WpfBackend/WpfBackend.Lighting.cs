@@ -97,11 +97,13 @@ internal static partial class WpfBackend
     /// <summary>开关显示态：硬件开着且灯光没被临时挂起。</summary>
     internal static bool LightSwitchOn(bool on, bool suspended) => on && !suspended;
 
-    /// <summary>宝龙达键盘亮度上限：读回校准后的安全上限，读不到为 0（调用方按 1 兜底）。</summary>
+    /// <summary>宝龙达键盘亮度上限：校准后的安全上限，未校准按机型声明；无后端为 0（调用方按 1 兜底）。</summary>
     internal static int KeyboardBrightnessMax()
     {
-        try { return HwOrProgram?.EnsureKeyboardLightingCalibration().BrightnessMax ?? 0; }
-        catch { return 0; }
+        var hw = HwOrProgram;
+        if (hw == null) return 0;
+        hw.EnsureKeyboardLightingCalibration();
+        return hw.KeyboardCalibration?.BrightnessMax ?? ObtazaProfile.BrightnessMax(hw.DgpuGeneration);
     }
 
     /// <summary>30 系 EC 键盘亮度档（0x1807）。</summary>
@@ -119,6 +121,9 @@ internal static partial class WpfBackend
 
     internal static void SaveLightChannelPower(string topic, bool powerOn, string trigger)
         => LightingSettingsStore.SavePower(topic, powerOn, trigger);
+
+    /// <summary>逐键自定义模式刚重建：向 GCU 重新要一份键盘状态，让缓存的键盘状态以此刻为基线。</summary>
+    internal static void MarkKeyboardCustomStatusBaseline() => Service?.RequestLightStatus("Keyboard/Ctrl");
 
     /// <summary>用户亲手改了灯光：解除空闲挂起，后续自动恢复以用户设置为准。</summary>
     internal static void NotifyLightingUserIntent()

@@ -17,9 +17,11 @@ internal static partial class WpfBackend
     internal static int BatteryPercent => HwOrProgram?.BatteryPercent ?? -1;
     internal static int CpuTemp => HwOrProgram?.CpuTemp ?? 0;
     internal static int GpuTemp => HwOrProgram?.GpuTemp ?? 0;
-    internal static int RamUsage => HwOrProgram?.RamUsage ?? 0;
-    internal static double RamUsedGb => HwOrProgram?.RamUsedGb ?? 0;
-    internal static int VramUsedMb => HwOrProgram?.VramUsedMb ?? -1;
+    /// <summary>本地采样循环最近一次的内存占用（未开采样时为 0，调用方再即时读一次）。</summary>
+    internal static int RamUsage => HardwareControl.ramUsage;
+    internal static double RamUsedGb => HardwareControl.ramUsedMb / 1024.0;
+    /// <summary>独显显存已用（NVML 即时读）；读不到为 -1。</summary>
+    internal static int VramUsedMb => NvmlHelper.GetMemoryInfo() is { } mem ? (int)mem.UsedMb : -1;
 
     internal static int CpuFanRpm => FanRpm().Cpu;
     internal static int GpuFanRpm => FanRpm().Gpu;
