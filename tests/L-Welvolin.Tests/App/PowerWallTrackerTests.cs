@@ -15,15 +15,15 @@ public class PowerWallTrackerTests
     }
 
     [Theory]
-    [InlineData(0, 0, PowerWallVerdict.Unknown, 20.0, 40.0)]
-    [InlineData(45, 65, PowerWallVerdict.Unknown, 40.0)]
-    [InlineData(45, 65, PowerWallVerdict.ClimbingToPl1, 20.0, 30.0)]
-    [InlineData(45, 65, PowerWallVerdict.Below, 30.0, 30.0)]
-    [InlineData(45, 65, PowerWallVerdict.ClimbingToPl2, 40.0, 50.0)]
-    [InlineData(45, 65, PowerWallVerdict.AtPl2, 60.0, 64.0)]
-    [InlineData(45, 45, PowerWallVerdict.Below, 40.0, 50.0)]
-    public void Evaluate(int pl1, int pl2, PowerWallVerdict expected, params double[] watts)
-        => Assert.Equal(expected, Track(pl1, pl2, watts).Evaluate(T0.AddSeconds(watts.Length)));
+    [InlineData(0, 0, "Unknown", 20.0, 40.0)]
+    [InlineData(45, 65, "Unknown", 40.0)]
+    [InlineData(45, 65, "ClimbingToPl1", 20.0, 30.0)]
+    [InlineData(45, 65, "Below", 30.0, 30.0)]
+    [InlineData(45, 65, "ClimbingToPl2", 40.0, 50.0)]
+    [InlineData(45, 65, "AtPl2", 60.0, 64.0)]
+    [InlineData(45, 45, "Below", 40.0, 50.0)]
+    public void Evaluate(int pl1, int pl2, string expected, params double[] watts)
+        => Assert.Equal(expected, Track(pl1, pl2, watts).Evaluate(T0.AddSeconds(watts.Length)).ToString());
 
     [Fact]
     public void OldSamplesDropOutAndDescribeNamesTheWall()
