@@ -187,8 +187,8 @@ internal sealed class BackendProbe : IDisposable
             try
             {
                 var suggested = _hw?.SupportsColorCalibration == true || HasLocalIccProfile();
-                var result = FeatureGate.ResolveSupportOrLegacy(FeatureId.DisplayCalibration, _hw, suggested);
-                FeatureGateShadow.LogFeature(FeatureId.DisplayCalibration, _hw, suggested, "probe-calibration", "visibility");
+                var result = FeatureGate.ResolveSupportOrLegacy(FeatureId.ColorCalibration, _hw, suggested);
+                FeatureGateShadow.LogFeature(FeatureId.ColorCalibration, _hw, suggested, "probe-calibration", "visibility");
                 return result;
             }
             catch { return false; }

@@ -234,7 +234,7 @@ internal sealed class LightingService : ILightingService
             effectId, WpfStrings.HidKeyboardWindow_Text_9);
 
     public Task<ServiceResult> SetLightbarEffectAsync(string effectId)
-        => RunProbeGatedAsync(FeatureId.LightbarLight,
+        => RunProbeGatedAsync(FeatureId.Lightbar,
             _backend.Probe?.SupportsLightbar ?? false,
             (probe, effect) => probe.SetLightbarEffectAsync(effect),
             effectId, WpfStrings.LightChannelLightbar);
@@ -434,7 +434,7 @@ internal sealed class LightingService : ILightingService
     private static FeatureId? FeatureForLightTopic(string topic) => topic switch
     {
         "HidLightbar_Logo/Ctrl" => FeatureId.LogoLight,
-        "HidLightbar/Ctrl" => FeatureId.LightbarLight,
+        "HidLightbar/Ctrl" => FeatureId.Lightbar,
         "HidLightbar_Hinge/Ctrl" => FeatureId.HingeLight,
         "HidLightbar_Sync/Ctrl" => FeatureId.SyncLight,
         _ => null,

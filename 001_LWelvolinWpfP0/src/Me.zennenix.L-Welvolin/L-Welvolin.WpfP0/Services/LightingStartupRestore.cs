@@ -77,11 +77,11 @@ namespace L_Welvolin.WpfP0.Services
 
                 await RestoreChannelAsync(hw, LightbarTopic, FeatureId.Lightbar,
                     StripUiKey, WpfStrings.LightChannelLightbar).ConfigureAwait(false);
-                await RestoreChannelAsync(hw, LogoTopic, FeatureId.Logo,
+                await RestoreChannelAsync(hw, LogoTopic, FeatureId.LogoLight,
                     LogoUiKey, WpfStrings.LightChannelLogo).ConfigureAwait(false);
-                await RestoreChannelAsync(hw, HingeTopic, FeatureId.Hinge,
+                await RestoreChannelAsync(hw, HingeTopic, FeatureId.HingeLight,
                     null, WpfStrings.LightChannelHinge).ConfigureAwait(false);
-                await RestoreChannelAsync(hw, SyncTopic, FeatureId.Sync,
+                await RestoreChannelAsync(hw, SyncTopic, FeatureId.SyncLight,
                     null, WpfStrings.LightChannelSync).ConfigureAwait(false);
             }
             catch (Exception ex)

@@ -1,6 +1,6 @@
 namespace CalleVel.Hardware.Architecture;
 
-/// <summary>功能门判定的功能项；同义名（旧调用点的叫法）与正名取同一值。</summary>
+/// <summary>功能门判定的功能项。</summary>
 internal enum FeatureId
 {
     ChargeLimit,
@@ -25,12 +25,6 @@ internal enum FeatureId
     SilentTurbo,
     PerfTuning,
     ControlModeSwitch,
-    BatteryChargeLimit = ChargeLimit,
-    Logo = LogoLight,
-    LightbarLight = Lightbar,
-    Hinge = HingeLight,
-    Sync = SyncLight,
-    DisplayCalibration = ColorCalibration,
 }
 
 /// <summary>实际承载功能的后端模块。</summary>
