@@ -126,7 +126,7 @@ public sealed class WaterCoolerCurveCanvas : FrameworkElement
         }
     }
 
-    private static void DrawText(
+    internal static void DrawText(
         DrawingContext dc,
         string text,
         double x,

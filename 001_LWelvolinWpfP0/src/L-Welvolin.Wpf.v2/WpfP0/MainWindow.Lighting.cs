@@ -65,14 +65,14 @@ public partial class MainWindow
         }
         var cards = new[]
         {
-            ("Keyboard/Ctrl", Resources.WpfStrings.LightingKeyboard, keyboardEffects),
-            ("HidLightbar/Ctrl", Resources.WpfStrings.LightingStrip,
+            ("Keyboard/Ctrl", WpfP0.Resources.WpfStrings.LightingKeyboard, keyboardEffects),
+            ("HidLightbar/Ctrl", WpfP0.Resources.WpfStrings.LightingStrip,
                 WpfBackend.MachineIsIntelNuc
                     ? new[] { ("Single", CalleVel.Properties.Strings.EffectSingle), ("Rainbow", CalleVel.Properties.Strings.EffectRainbow) }
                     : LightingCatalog.LightbarEffects),
-            ("HidLightbar_Logo/Ctrl", Resources.WpfStrings.LightingLogo, LightingCatalog.CurrentLogoEffects()),
-            ("HidLightbar_Hinge/Ctrl", Resources.WpfStrings.LightingHinge, LightingCatalog.HingeEffects),
-            ("HidLightbar_Sync/Ctrl", Resources.WpfStrings.LightingSync, LightingCatalog.SyncEffects)
+            ("HidLightbar_Logo/Ctrl", WpfP0.Resources.WpfStrings.LightingLogo, LightingCatalog.CurrentLogoEffects()),
+            ("HidLightbar_Hinge/Ctrl", WpfP0.Resources.WpfStrings.LightingHinge, LightingCatalog.HingeEffects),
+            ("HidLightbar_Sync/Ctrl", WpfP0.Resources.WpfStrings.LightingSync, LightingCatalog.SyncEffects)
         };
         bool keyboard = WpfBackend.FeatureState("KeyboardLight") == 1;
         if (WpfBackend.MachineIsNucUmiFamily) keyboard=keyboard||WpfBackend.rgb?.IsConnected==true||(info?.IsNucOnly==true&&WpfBackend.IsNucSingleZoneKeyboard());
@@ -160,7 +160,7 @@ public partial class MainWindow
         editor.Content = null;          // 摘下来嵌进卡片
         var power = new ToggleButton
         {
-            Content = Resources.WpfStrings.PowerOn,
+            Content = WpfP0.Resources.WpfStrings.PowerOn,
             Style = (Style)FindResource("SegmentButton"),
             IsChecked = editor.PowerOn,
             Margin = new Thickness(12, 0, 0, 0),
@@ -176,7 +176,7 @@ public partial class MainWindow
         {
             Text = whiteBacklightOnly
                 ? "\u952E\u76D8\u7C7B\u578B\uFF1A\u767D\u5149"
-                : Resources.WpfStrings.LightEditorWindow_xaml_Text,
+                : WpfP0.Resources.WpfStrings.LightEditorWindow_xaml_Text,
             Style = (Style)FindResource("MutedText"),
             Margin = new Thickness(0, 8, 0, 0),
             TextWrapping = TextWrapping.Wrap

@@ -19,7 +19,7 @@ public partial class MainWindow
 
         if (_liquidStatusButton != null)
             _liquidStatusButton.Content = supported
-                ? (_owner.WideLiquidConnected ? Resources.WpfStrings.LiquidConnected : Resources.WpfStrings.LiquidDisconnected)
+                ? (_owner.WideLiquidConnected ? WpfP0.Resources.WpfStrings.LiquidConnected : WpfP0.Resources.WpfStrings.LiquidDisconnected)
                 : _owner.WideLiquidStatus;
         if (_liquidPumpCombo != null) _liquidPumpCombo.IsEnabled = supported;
         if (_liquidFanCombo != null) _liquidFanCombo.IsEnabled = supported;
@@ -93,7 +93,7 @@ public partial class MainWindow
                     _liquidLightColorButton.IsEnabled = true;
                 }
                 if (_liquidLightStatus != null)
-                    _liquidLightStatus.Text = string.IsNullOrWhiteSpace(current) ? "" : Resources.WpfStrings.L("已保存：", "Saved: ") + current;
+                    _liquidLightStatus.Text = string.IsNullOrWhiteSpace(current) ? "" : WpfP0.Resources.WpfStrings.L("已保存：", "Saved: ") + current;
             }
             finally { _liquidLightSyncing = false; }
         }
