@@ -17,8 +17,7 @@ internal static partial class WpfBackend
 
     internal static DgpuGenerationKind? DgpuGeneration => HwOrProgram?.DgpuGeneration;
 
-    internal static bool SupportsGpuHotSwap => HwOrProgram is { } hw
-        && FeatureGate.ResolveSupportOrLegacy(FeatureId.GpuHotSwap, hw, hw.Capabilities?.GpuHotSwap == true);
+    internal static bool SupportsGpuHotSwap => SupportsFeature("GpuHotSwap", CapabilityFlag("GpuHotSwap"));
 
     /// <summary>后端明确上报过独显直连能力时给出结论，未上报为 null。</summary>
     internal static bool? SupportsDgpuDirectIfKnown => HwOrProgram?.DgpuDirectStatusSupport;
@@ -148,8 +147,7 @@ internal static partial class WpfBackend
 
     internal static bool IgpuSwitchUsesAcpi => IgpuLocalSilenceAvailable && !MachineGcuConnected;
 
-    internal static bool IgpuSwitchSupported => HwOrProgram is { } hw
-        && FeatureGate.ResolveSupportOrLegacy(FeatureId.IgpuOnly, hw, hw.Capabilities?.IgpuOnly == true || IgpuLocalSilenceAvailable);
+    internal static bool IgpuSwitchSupported => SupportsFeature("IgpuOnly", CapabilityFlag("IgpuOnly") || IgpuLocalSilenceAvailable);
 
     /// <summary>核显省电档：0=开 1=关 3=自动 -1=未知；ACPI 通道按本机记录的开关，其余按后端回读。</summary>
     internal static int IgpuOnlySaveMode => IgpuSwitchUsesAcpi

@@ -1,7 +1,6 @@
 using System;
 using CalleVel;
 using CalleVel.Hardware;
-using CalleVel.Hardware.Architecture;
 
 namespace L_Welvolin.WpfP0.Services;
 
@@ -52,11 +51,7 @@ internal static partial class WpfBackend
     internal static bool FanCurveSupported() => ResolveFanCurveSupport(FanCurveTarget.LegacyFanCurve);
 
     /// <summary>风扇曲线可用：功能门有定论按定论，否则按旧判据。</summary>
-    internal static bool ResolveFanCurveSupport(bool legacyFanCurve)
-    {
-        var hw = HwOrProgram;
-        return hw == null ? legacyFanCurve : FeatureGate.ResolveSupportOrLegacy(FeatureId.FanCurve, hw, legacyFanCurve);
-    }
+    internal static bool ResolveFanCurveSupport(bool legacyFanCurve) => SupportsFeature("FanCurve", legacyFanCurve);
 
     internal static bool FanSwitchSpeedEnabled => HwOrProgram?.FanSwitchSpeedEnabled == true;
     internal static int FanSwitchSpeed => HwOrProgram?.FanSwitchSpeed ?? 0;
