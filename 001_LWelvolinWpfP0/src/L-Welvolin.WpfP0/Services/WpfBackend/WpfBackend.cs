@@ -33,7 +33,7 @@ internal static partial class WpfBackend
     {
         Hw = hw;
         Service = service;
-        Logger.WriteLine("[backend] 挂载后端：hw=" + (hw == null ? "无" : hw.ActiveBackend.ToString()) + " · GCU 服务=" + (service != null ? "有" : "无"));
+        Logger.WriteLineIfChanged("backend-attach", "[backend] 挂载后端：hw=" + (hw == null ? "无" : hw.ActiveBackend.ToString()) + " · GCU 服务=" + (service != null ? "有" : "无"));
     }
 
     /// <summary>EC-only 启动用的离线后端：不连 GCU，只走本地通道。</summary>
