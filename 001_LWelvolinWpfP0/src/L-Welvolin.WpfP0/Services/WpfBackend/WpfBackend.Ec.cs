@@ -98,8 +98,8 @@ internal static partial class WpfBackend
 
     internal static bool EcPl4TrySetDouble(bool doubleUnit, out string detail) => EcPl4Unit.TrySetDouble(doubleUnit, out detail);
 
-    /// <summary>撤销后端的 PL4 单位覆盖，回到后端回报的口径。</summary>
-    internal static void ClearPl4UnitOverride() => HwOrProgram?.SetPl4UnitDouble(null);
+    /// <summary>撤销 EC 倍率口径，PL4 回到后端回报的单倍口径。</summary>
+    internal static void ClearPl4UnitOverride() => HwOrProgram?.SetPl4UnitDouble(false);
 
     /// <summary>狂暴档 PL4 的 EC 原始值（未乘单位）。</summary>
     internal static bool TryReadTurboPl4(out int pl4)

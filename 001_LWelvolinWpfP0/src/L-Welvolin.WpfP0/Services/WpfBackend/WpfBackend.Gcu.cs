@@ -10,6 +10,7 @@ internal static partial class WpfBackend
 {
     private const int GcuControlPort = 13688;
     private const int GcuPortProbeTimeoutMs = 500;
+    private const int GcuWarmupSeconds = 120;
 
     private static volatile bool _ecMarked;
 
@@ -75,7 +76,7 @@ internal static partial class WpfBackend
             try
             {
                 GcuIdentity.Prewarm();
-                if (!GcuControlPortReachable) GcuWarmup.Begin("进程启动：GCU 控制端口 " + GcuControlPort + " 未就绪");
+                if (!GcuControlPortReachable) GcuWarmup.Begin("进程启动：GCU 控制端口 " + GcuControlPort + " 未就绪", GcuWarmupSeconds);
             }
             catch (Exception ex) { Logger.WriteLine("[gcu-warmup] 预热失败：" + ex.Message); }
         });

@@ -24,7 +24,7 @@ internal static partial class WpfBackend
 
     internal static bool MachineConnected => HwOrProgram?.IsConnected == true;
     internal static bool MachineGcuConnected => HwOrProgram?.IsGcuConnected == true;
-    internal static bool MachineIsGcu => HwOrProgram?.ActiveBackend == WelvolinBackendKind.Gcu;
+    internal static bool MachineIsGcu => HwOrProgram?.ActiveBackend == WelvolinBackendKind.WelvolinGcuMqtt;
     internal static bool MachineIsObtaza => HwOrProgram?.UsesObtaza == true;
     internal static bool MachineIsObtaza30 => HwOrProgram?.IsObtaza30Series == true;
     internal static bool MachineIsNucUmiFamily => HwOrProgram?.IsNucUmiFamily == true;

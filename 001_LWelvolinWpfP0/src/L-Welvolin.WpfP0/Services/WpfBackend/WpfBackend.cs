@@ -49,14 +49,14 @@ internal static partial class WpfBackend
     {
         if (HwOrProgram is not { } hw) return;
         hw.LightingStateChanged += lightingChanged;
-        hw.OperatingModeChanged += modeChanged;
+        hw.ModeChanged += modeChanged;
     }
 
     internal static void UnhookHwStateChanged(WelvolinHw? hw, Action<string> lightingChanged, Action<int> modeChanged)
     {
         if (hw == null) return;
         hw.LightingStateChanged -= lightingChanged;
-        hw.OperatingModeChanged -= modeChanged;
+        hw.ModeChanged -= modeChanged;
     }
 
     /// <summary>性能模式服务未建时按当前后端补建；返回服务是否可用。</summary>
