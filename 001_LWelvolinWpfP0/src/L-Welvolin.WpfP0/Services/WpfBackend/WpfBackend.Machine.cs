@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.InteropServices;
 using CalleVel;
 using CalleVel.Contracts;
 using CalleVel.Hardware;
@@ -45,6 +46,42 @@ internal static partial class WpfBackend
     internal static bool TwoByteFixedpointLayout => DeclarationRuntime.Flag("performanceMode", "twoByteFixedpoint");
 
     internal static bool UefiMuxVariablePresent => UefiGpuMux.HasMuxVariable;
+
+    [DllImport("kernel32.dll", EntryPoint = "GetFirmwareEnvironmentVariableExW", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern uint GetFirmwareEnvironmentVariableEx(string name, string guid, byte[] buffer, uint size, out uint attributes);
+
+    [DllImport("kernel32.dll", EntryPoint = "SetFirmwareEnvironmentVariableExW", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool SetFirmwareEnvironmentVariableEx(string name, string guid, byte[] value, uint size, uint attributes);
+
+    /// <summary>写 UEFI NVRAM 显卡模式变量（冷切换，重启后由固件生效）：只改首字节的显示模式编码。</summary>
+    internal static bool UefiWriteColdMode(int mode, out string detail)
+    {
+        if (!UefiGpuMux.TryRead(out int current, out string name, out Guid vendor))
+        {
+            detail = "NVRAM 中没有显卡模式变量";
+            return false;
+        }
+        bool amd = HwOrProgram?.IsAmdPlatformForLimits == true || CpuVendor.IsAmd;
+        int code = Enumerable.Range(0, 256).FirstOrDefault(b =>
+            GpuRouteInference.DecodeOemDisplayMode((byte)b, amd) is { } decoded && GpuRouteInference.ToGpuMode(decoded) == mode, -1);
+        if (code < 0)
+        {
+            detail = $"模式 {mode} 没有对应的 {name} 编码";
+            return false;
+        }
+        string guid = vendor.ToString("B");
+        var buffer = new byte[256];
+        uint length = GetFirmwareEnvironmentVariableEx(name, guid, buffer, (uint)buffer.Length, out uint attributes);
+        if (length == 0)
+        {
+            detail = $"读取 {name} 失败（Win32 错误 {Marshal.GetLastWin32Error()}）";
+            return false;
+        }
+        buffer[0] = (byte)code;
+        bool ok = SetFirmwareEnvironmentVariableEx(name, guid, buffer, length, attributes);
+        detail = ok ? $"{name} 0x{current:X2} → 0x{code:X2}" : $"写入 {name} 失败（Win32 错误 {Marshal.GetLastWin32Error()}）";
+        return ok;
+    }
 
     // ---- 能力位与功能门 ----
 
