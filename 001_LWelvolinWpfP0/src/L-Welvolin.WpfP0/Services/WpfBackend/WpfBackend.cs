@@ -137,14 +137,13 @@ internal static partial class WpfBackend
 
     internal static void StopWujieFanActive(string reason) => WujieFanEcController.StopActive(reason);
 
-    /// <summary>宝龙达：把两路风扇交还固件自动调速（退出或离开自定义档时）。</summary>
+    /// <summary>宝龙达：退出或离开自定义档时，把两路风扇的最大目标值恢复为本机真实满速（撤销软件曲线的限速）。</summary>
     internal static void RestoreObtazaFanOnExit()
     {
-        if (HwOrProgram?.UsesObtaza != true) return;
-        using var wmi = ObtazaWmi.TryCreate();
-        if (wmi == null) return;
-        bool large = wmi.TrySetFanManualSwitch(ObtazaProfile.FanTypeLarge, false);
-        bool small = wmi.TrySetFanManualSwitch(ObtazaProfile.FanTypeSmall, false);
-        Logger.WriteLine($"[obtaza-fan] 风扇交还固件：大风扇={large} 小风扇={small}");
+        if (HwOrProgram is not { UsesObtaza: true, ObtazaWmi: { } wmi } hw) return;
+        byte max = (byte)(hw.IsObtaza30Series ? ObtazaProfile.FanTrueMaxUnits30Series : ObtazaProfile.FanTrueMaxUnits40Series);
+        bool large = wmi.TrySetMaxFanSpeed(ObtazaProfile.FanTypeLarge, max);
+        bool small = wmi.TrySetMaxFanSpeed(ObtazaProfile.FanTypeSmall, max);
+        Logger.WriteLine($"[obtaza-fan] 风扇最大目标恢复 {max * 100} RPM：大风扇={large} 小风扇={small}");
     }
 }
