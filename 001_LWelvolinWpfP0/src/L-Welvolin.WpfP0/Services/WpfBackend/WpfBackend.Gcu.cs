@@ -17,7 +17,7 @@ internal static partial class WpfBackend
     // ---- EC 直控模式 ----
 
     /// <summary>EC 直控模式：配置/自动进入的 EC 模式，或本次运行已启动 EC-only 后台。</summary>
-    internal static bool EcModeActive => _ecMarked || GcuEcMode.IsEcMode;
+    internal static bool EcModeActive => _ecMarked || GcuEcExperimental.Enabled;
 
     /// <summary>标记本次运行由 EC 栈接管（EC-only 首页或 EC 模式启动）。</summary>
     internal static void EcMarkActive()
