@@ -11,8 +11,8 @@ internal static partial class WpfBackend
     /// <summary>极限狂暴标记：EC 里极限与狂暴是同一档，靠这个标记区分。</summary>
     private const string NucExtremeKey = "nuc_extreme_turbo";
 
-    /// <summary>NUC 单区键盘的灯效速度档数。</summary>
-    internal const int NucKbdSpeedLevels = 3;
+    /// <summary>NUC 单区键盘的灯效速度档数（Manual 轮播间隔 1–10 秒）。</summary>
+    internal const int NucKbdSpeedLevels = 10;
 
     /// <summary>切 NUC 档位：平衡/狂暴/静音直写 EC 档位寄存器并换对应默认风扇表；极限按狂暴写并记标记；自定义下发当前自定义档。</summary>
     internal static bool NucApplyMode(int mode, out string detail)
@@ -83,12 +83,9 @@ internal static partial class WpfBackend
 
     internal static bool NucKbdTryReadBrightness(out int level) => NucKeyboardLighting.TryReadBrightness(out level);
 
-    /// <summary>单区键盘下发：手动多色效果取首色（单区只有一种颜色）。</summary>
-    internal static void NucKbdApply(string effect, bool on, int level, int speed, int colorArgb, int[] manualColors)
-    {
-        bool manual = string.Equals(effect, "Manual", StringComparison.Ordinal) && manualColors.Length > 0;
-        NucKeyboardLighting.Apply(effect, on, level, speed, manual ? manualColors[0] : colorArgb);
-    }
+    /// <summary>单区键盘下发；Manual 由 NucKeyboardLighting 按速度（秒）轮播预设色，单区只有一个颜色通道，多色表不下发。</summary>
+    internal static void NucKbdApply(string effect, bool on, int level, int speed, int colorArgb, int[] manualColors) =>
+        NucKeyboardLighting.Apply(effect, on, level, speed, colorArgb);
 
     internal static bool NucLightbarSetPower(bool on) => UmiLightbar.SetPower(on);
 
