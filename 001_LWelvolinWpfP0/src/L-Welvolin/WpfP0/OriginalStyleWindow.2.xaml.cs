@@ -36,7 +36,7 @@ public partial class OriginalStyleWindow
             bool forceLiquid = AppConfig.Is("force_liquid_cooling_menu");
             bool hasHardware = _backendProbe?.Hw?.SupportsLiquidCooling == true;
             bool hasRoute = WpfBackend.CapabilityFlag("LiquidCooling");
-            bool hasWaterDevice = EnsureWaterCoolerRouting()?.Route != WaterCoolerRoute.None;
+            bool hasWaterDevice = EnsureWaterCoolerRouting()?.Route != LiquidCoolingControlRoute.None;
             LiquidSection.Visibility = forceLiquid || hasHardware || hasRoute || hasWaterDevice
                 ? System.Windows.Visibility.Visible
                 : System.Windows.Visibility.Collapsed;
@@ -47,7 +47,7 @@ public partial class OriginalStyleWindow
         {
             var route = EnsureWaterCoolerRouting();
             bool forceLiquid = AppConfig.Is("force_liquid_cooling_menu");
-            bool hasControl = forceLiquid || route?.Route != WaterCoolerRoute.None || _backendProbe?.Hw?.SupportsLiquidCooling == true || WpfBackend.CapabilityFlag("LiquidCooling");
+            bool hasControl = forceLiquid || route?.Route != LiquidCoolingControlRoute.None || _backendProbe?.Hw?.SupportsLiquidCooling == true || WpfBackend.CapabilityFlag("LiquidCooling");
             LiquidSection.Visibility = hasControl ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
             if (!hasControl)
             {

@@ -19,8 +19,6 @@ using F = CalleVel.Features;
 using HookMod = System.Windows.Forms.Keys;
 using L_Welvolin.WpfP0.Resources;
 using MH = CalleVel.Hardware;
-using MK = CalleVel.NativeKeyboard;
-using NK = CalleVel.NativeKeyboard;
 using WF = System.Windows.Forms;
 using L = L_Welvolin;
 using Forms = System.Windows.Forms;
