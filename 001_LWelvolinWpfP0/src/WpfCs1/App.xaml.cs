@@ -196,7 +196,7 @@ namespace L_Welvolin.WpfP0
             ApplyFont();
 
             // 无 UI 启动项检测
-            _ = Task.Run(() => Startup.StartupCheck());
+            _ = Task.Run(() => CalleVel.Startup.StartupCheck());
 
             // 启用本地监控
             _ = Task.Run(() => HardwareControl.EnableLocalMonitoring());

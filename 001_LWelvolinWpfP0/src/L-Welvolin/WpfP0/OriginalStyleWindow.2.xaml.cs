@@ -2,7 +2,6 @@ using CalleVel;
 using CalleVel.Core;
 using CalleVel.Hardware;
 using CalleVel.Mode;
-using Microsoft.Windows.AppNotifications;
 using L_Welvolin.WpfP0.Resources;
 using L_Welvolin.WpfP0.Services;
 using System.Runtime.InteropServices;
