@@ -18,7 +18,7 @@ internal static partial class WpfBackend
     private const uint KeyboardSleepAlwaysOn = 0;
     private const uint KeyboardSleepSeconds = 10;
 
-    private static bool XingyaoPmc(uint command, uint argument, out uint result, out string detail)
+    internal static bool XingyaoPmc(uint command, uint argument, out uint result, out string detail)
     {
         result = 0;
         try
