@@ -1006,6 +1006,19 @@ internal sealed class BackendProbe : IDisposable
     }
     internal bool CanSwitchGpuMode(int mode) { try { return _hw?.CanSwitchGpuMode(mode) == true; } catch { return false; } }
 
+    /// <summary>GCU 显卡模式编号：0 集显，1 混合（自动切换）。</summary>
+    internal const int GcuModeIgpu = 0;
+    internal const int GcuModeAuto = 1;
+
+    /// <summary>仅集显省电模式的“自动”编号（0 开 / 1 关 / 3 自动）。</summary>
+    internal const int IgpuOnlySaveModeAuto = 3;
+
+    /// <summary>免重启热切换只在混合模式下、且机型支持时可用。</summary>
+    internal static bool SupportsGpuHotSwap(int currentMode) => currentMode == GcuModeAuto && WpfBackend.SupportsGpuHotSwap;
+
+    /// <summary>GCU 上报的仅集显省电模式；未上报为 null。</summary>
+    internal int? IgpuSaveMode => _hw?.IgpuOnlySaveMode is >= 0 and var mode ? mode : null;
+
     /// <summary>当前控制面（WelvolinHw.ActiveBackend）。</summary>
     internal WelvolinBackendKind ActiveBackend
     {

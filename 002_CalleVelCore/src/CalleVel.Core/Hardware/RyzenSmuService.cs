@@ -48,16 +48,17 @@ internal sealed class RyzenSmuService : IDisposable
 
     private readonly record struct Mailbox(uint Msg, uint Rsp, uint Arg);
     private sealed record Route(Mailbox Mp1, Mailbox Psmu, uint CoMask, SmuCommand? CoAll, SmuCommand? CoPerCore, SmuCommand? CoRead,
-        SmuCommand? CoGfx, SmuCommand? EnableOc, SmuCommand? OcClock, SmuCommand? DisableOc, int MaxClock, uint FMaxGet, uint FMaxSet);
+        SmuCommand? CoGfx, SmuCommand? EnableOc, SmuCommand? OcClock, SmuCommand? DisableOc, int MaxClock, uint FMaxGet, uint FMaxSet,
+        SmuCommand? Thm = null);
 
     private const string ModuleResourceName = "LWelvolin.RyzenSMU.bin";
     private const uint GetSmuVersion = 0x02;
     private const int ArgCount = 6;
     private const int WaitAttempts = 8192;
 
-    // APU（RyzenAdj / G-Helper）：MP1 0x4C 全核 CO、0x4B 每核 CO，PSMU 0xB7 核显 CO
+    // APU（RyzenAdj / G-Helper）：MP1 0x4C 全核 CO、0x4B 每核 CO，PSMU 0xB7 核显 CO，MP1 0x19 温度墙
     private static readonly Route Apu = new(new(0x3B10528, 0x3B10578, 0x3B10998), new(0x3B10A20, 0x3B10A80, 0x3B10A88), 0xFFFFF,
-        new(false, 0x4C), new(false, 0x4B), null, new(true, 0xB7), null, null, null, 0, 0, 0);
+        new(false, 0x4C), new(false, 0x4B), null, new(true, 0xB7), null, null, null, 0, 0, 0, new(false, 0x19));
     private static readonly Route Strix = Apu with { Mp1 = new(0x3B10928, 0x3B10978, 0x3B10998) };
     // 桌面 / HX / 服务器（ZenStates-Core Zen4+）：RSMU 0x7 全核、0x6 每核、0xD5 读每核，OC 模式 0x5D/0x5F/0x5E，FMax 0x6E/0x70
     private static readonly Route Desktop = new(new(0x3B10530, 0x3B1057C, 0x3B109C4), new(0x3B10524, 0x3B10570, 0x3B10A40), 0xFFFF,
@@ -154,6 +155,9 @@ internal sealed class RyzenSmuService : IDisposable
         var status = Send(_route?.EnableOc, 0, out _);
         return status == SmuStatus.OK ? Send(_route?.OcClock, (uint)mhz, out _) : status;
     }
+
+    /// <summary>CPU 温度墙（℃）。</summary>
+    internal SmuStatus SetThm(int celsius) => Send(_route?.Thm, (uint)celsius, out _);
 
     internal SmuStatus DisableOc() => Send(_route?.DisableOc, 0, out _);
 

@@ -80,6 +80,9 @@ internal sealed partial class WelvolinHw
     internal bool? LchwocSupportReported => Tri(SystemTopic, "LchwocSupport");
     internal bool? DgpuDirectStatusSupport => Tri(SystemTopic, "DgpuDirectStatusSupport");
     internal bool? IgpuOnlyStatusSupport => Tri(SystemTopic, "IgpuOnlyStatusSupport");
+
+    /// <summary>仅集显能力有 GCU 实时上报作证（注册表能力位只说明厂商自报过）。</summary>
+    internal bool HasReliableIgpuOnlyCapability => IgpuOnlyStatusSupport == true;
     internal bool? IgpuSwitchBlocked => Tri(SystemTopic, "IgpuSwitchBlocked");
     internal bool? LightbarLogoSupport => Tri(SystemTopic, "LightbarLogoSupport");
     internal bool? LightbarBaseSupport => Tri(SystemTopic, "LightbarBaseSupport");
