@@ -12,14 +12,14 @@ namespace L_Welvolin.WpfP0
         private static Window? _current;
         private static DispatcherTimer? _timer;
 
-        internal static void Show(string text, bool failure = false)
+        internal static void Show(string text, bool isError = false)
         {
             if (string.IsNullOrWhiteSpace(text))
             {
                 return;
             }
             var app = Application.Current;
-            app?.Dispatcher.BeginInvoke(() => ShowCore(text, failure));
+            app?.Dispatcher.BeginInvoke(() => ShowCore(text, isError));
         }
 
         private static void ShowCore(string text, bool failure)

@@ -52,7 +52,7 @@ public partial class OriginalStyleWindow : Window
          ("winupdate", QuickSwitchService.Label("winupdate", "禁用Win更新"), "\uE895"),
      ];
 
-     internal static bool IsCustomModeId(string? id) =>
+     internal static bool IsCustomId(string? id) =>
          id is not null && ModeSettings.Modes.Any(m => m.IsCustom && string.Equals(m.Id, id, StringComparison.Ordinal));
 
      private static readonly Dictionary<string, System.Windows.Media.SolidColorBrush> StatusBrushes = new(StringComparer.OrdinalIgnoreCase);

@@ -137,7 +137,7 @@ public partial class OriginalStyleWindow : Window, IComponentConnector
 
     // ================================================================== //
     /// <summary>主性能模式切换入口。</summary>
-    private async Task SwitchPerfModeAsync(int mode, bool? silentTurbo = null)
+    private async Task SwitchModeAsync(int mode, bool? silentTurbo = null)
     {
         int myId = ++_modeRequestId;
         _pendingMode = mode;                 // 乐观预览：手势预览与写入成败解耦

@@ -191,7 +191,7 @@ namespace L_Welvolin.WpfP0
                 }
                 bool wasPending = _backendProbe?.HasPendingGpuRestart == true;
                 if (closeAll && wasPending)
-                    _backendProbe?.ClearGpuRestartPending("强制核显省电已直接完成链式切换，不再静默重启");
+                    _backendProbe?.ClearGpuRestartPending();
                 RefreshFromBackend();
                 ApplyIgpuVisual(new IgpuVisualSnapshot(
                     _backendProbe?.CurrentGpuMode ?? hw.GpuMode,
@@ -309,7 +309,7 @@ namespace L_Welvolin.WpfP0
                     _backendProbe?.IgpuSaveMode ?? WpfBackend.IgpuOnlySaveMode,
                     WpfBackend.IgpuSwitchSupported));
 
-                await SwitchUmiGpuColdAsync(BackendProbe.GcuModeIgpu);
+                await SwitchUmiGpuColdAsync(BackendProbe.GcuModeIgpu, GpuEcoButton);
                 return;
             }
             if (_backendProbe == null) return;

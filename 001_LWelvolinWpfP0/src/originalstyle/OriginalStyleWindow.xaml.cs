@@ -137,7 +137,7 @@ public partial class OriginalStyleWindow
     {
         try
         {
-            return _services?.Lighting.LoadChannelPower(topic).ReportedOn ?? false;
+            return _services?.Lighting.LoadChannelPower(topic).On ?? false;
         }
         catch
         {
@@ -353,10 +353,10 @@ public partial class OriginalStyleWindow
             KeyboardLightSwitch.IsChecked = false;
         }
         // 灯带/Logo/铰链/同步：按已存电源状态显示。
-        LightStripSwitch.IsChecked = LoadChannelPower("HidLightbar/Ctrl", LightingCatalog.LightbarEffects[0].Code);
+        LightStripSwitch.IsChecked = LoadChannelPower("HidLightbar/Ctrl", LightingCatalog.LightbarEffects[0].Item1);
         LogoLightSwitch.IsChecked = LoadChannelPower("HidLightbar_Logo/Ctrl", CurrentLogoEffectsForBackend()[0].Code);
-        LightHingeSwitch.IsChecked = LoadChannelPower("HidLightbar_Hinge/Ctrl", LightingCatalog.HingeEffects[0].Code);
-        LightSyncSwitch.IsChecked = LoadChannelPower("HidLightbar_Sync/Ctrl", LightingCatalog.SyncEffects[0].Code);
+        LightHingeSwitch.IsChecked = LoadChannelPower("HidLightbar_Hinge/Ctrl", LightingCatalog.HingeEffects[0].Item1);
+        LightSyncSwitch.IsChecked = LoadChannelPower("HidLightbar_Sync/Ctrl", LightingCatalog.SyncEffects[0].Item1);
         FillLightIdleOptions();
     }
 

@@ -92,7 +92,7 @@ namespace L_Welvolin.WpfP0
             if (_backendProbe == null) return false;
 
             int modeBefore = _backendProbe.CurrentMode;
-            bool apply = await _backendProbe.ApplyGpuOverclockAsync(on, userInitiated: true);
+            bool apply = await _backendProbe.ApplyGpuOverclockAsync(on, rememberIntent: true);
             WpfBackend.GpuOverclockEnabled = apply && on;
             if (apply && modeBefore == 1)
             {

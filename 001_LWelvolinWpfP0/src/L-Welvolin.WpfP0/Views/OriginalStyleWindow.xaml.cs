@@ -67,7 +67,7 @@ public partial class OriginalStyleWindow : Window
                 {
                     await RestoreLightingOnStartupAsync();
                     await RestoreKeyboardLightAfterWakeAsync();
-                    await MaybeAutoWelcomeAsync(preferWake: true);
+                    await MaybeAutoWelcomeAsync(wake: true);
                 }));
             });
             _ = Task.Run(async () =>

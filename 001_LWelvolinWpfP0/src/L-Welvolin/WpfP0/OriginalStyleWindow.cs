@@ -408,7 +408,7 @@ namespace L_Welvolin.WpfP0
             catch (Exception ex) { Logger.WriteLine("[calib] 刷新宽屏档位失败（已吞掉）：" + ex.Message); }
         }
 
-        internal (bool Enabled, (string Label, object? Tag)[] Items, int SelectedIndex) WideCalibration()
+        internal (bool On, (string Name, object? Tag)[] Options, int SelectedIndex) WideCalibration()
         {
             var items = new List<(string Label, object? Tag)>();
             foreach (var obj in CalibrationCombo.Items)
@@ -431,7 +431,7 @@ namespace L_Welvolin.WpfP0
         {
             CalibrationSettings_Click(CalibrationSettingsButton, new RoutedEventArgs());
         }
-        internal (bool Enabled, (string Label, object? Tag)[] Items, int SelectedIndex) WideDisplayEffect()
+        internal (bool On, (string Name, object? Tag)[] Options, int SelectedIndex) WideDisplayEffect()
         {
             var items = new List<(string Label, object? Tag)>();
             foreach (var obj in DisplayEffectCombo.Items)

@@ -73,7 +73,7 @@ public partial class OriginalStyleWindow : Window
                 {
                     _pendingMode = 3;
                     _pendingModeTick = Environment.TickCount64;
-                    await OpenCustomModeFormAsync(switchModeOnSave: true);
+                    await OpenCustomModeFormAsync(switchMode: true);
                 }
                 else
                 {
@@ -114,7 +114,7 @@ public partial class OriginalStyleWindow : Window
                 _pendingMode = 3;
                 _pendingModeTick = Environment.TickCount64;
                 await SwitchModeAsync(3);
-                await OpenCustomModeFormAsync(switchModeOnSave: true);
+                await OpenCustomModeFormAsync(switchMode: true);
                 return;
             }
 
@@ -239,10 +239,10 @@ public partial class OriginalStyleWindow : Window
         if (hid <= 0)
             return;
         Logger.WriteLine($"[light] 插电恢复：重发 HID 键盘效果 mode={hid}");
-        await ApplyHidKeyboardAsync(hid, forceSend: true, markTheme: true);
+        await ApplyHidKeyboardAsync(hid, true);
     }
 
-    private async Task ReapplyEcLocalBootModeAsync()
+    private async Task RestoreEcBootModeOnStartupAsync()
     {
         try
         {

@@ -56,7 +56,7 @@ namespace L_Welvolin.WpfP0
                         _ => ""
                     };
                     if (localFx.Length > 0 && _services is { } localSvc &&
-                        localSvc.Lighting.TryApplyLocalLightChannel(topic, localFx, applyHardware: true, R: 4, G: 2, B: -1,
+                        localSvc.Lighting.TryApplyLocalLightChannel(topic, localFx, true, 4, 2, -1,
                             out _))
                     {
                         Logger.WriteLine($"[welcome] {topic} 本地迎宾已下发");
@@ -209,6 +209,9 @@ namespace L_Welvolin.WpfP0
         private static Window? _window;
         private static DispatcherTimer? _timer;
         private static int _suppressed;
+
+        /// <summary>键盘当前保存的灯光模式标签（"hid:N" / "mcu:…" / 固件效果名）。</summary>
+        internal static string LightingMode => WpfBackend.LoadLightChannelSettings("Keyboard/Ctrl", null).Effect;
 
         internal static void Show(string glyph, string title, string value)
         {

@@ -543,7 +543,7 @@ namespace L_Welvolin.WpfP0
                 _welcomeSentForWake = false;
                 await RestoreLightingOnStartupAsync();
                 await RestoreKeyboardLightAfterWakeAsync();
-                await MaybeAutoWelcomeAsync(force: true);
+                await MaybeAutoWelcomeAsync(wake: true);
             }));
             return IntPtr.Zero;
         }

@@ -558,55 +558,6 @@ public partial class OriginalStyleWindow : Window, System.Windows.Markup.ICompon
         }
     }
 
-    private async Task SwitchModeAsync(int mode, bool? silentTurbo = null)
-    {
-        if (_pendingMode == mode || ModeRaw(mode) == _lastObservedGcuMode)
-            return;
-        if (BatteryModePanel?.IsEnabled != true)
-        {
-            StatusText.Text = WpfStrings.OriginalStyleWindow_xaml_Text_28;
-            return;
-        }
-        _pendingMode = mode;
-        BatteryLimitSlider.IsEnabled = false;
-        try
-        {
-            SyncGpuDbForMode(mode, $"点击 模式{mode}");
-            SyncCustomWindowMode(mode);
-            var raw = ModeRaw(mode);
-            if (raw != _lastObservedGcuMode)
-                _lastObservedGcuMode = -2;
-            _lastObservedGcuRawMode = -2;
-            StatusText.Text = WpfStrings.OriginalStyleWindow_xaml_Text_29 + ModeText(mode) + WpfStrings.OriginalStyleWindow_xaml_Text_30;
-            ApplyModeHighlight(mode);
-            bool sw = _backendProbe?.Hw != null && L_Welvolin.WpfP0.Services.WpfBackend.TwoByteFixedpointLayout
-                ? HardwareService.PerfModeCommand((byte)(raw & 0x0F))
-                : _services != null && silentTurbo.HasValue
-                    ? await _services.Performance.SwitchToVisualModeAsync(mode, silentTurbo.Value)
-                    : _backendProbe != null
-                        ? await _backendProbe.SwitchModeAsync(mode, raw, silentTurbo)
-                        : false;
-            if (!sw)
-            {
-                StatusText.Text = WpfStrings.OriginalStyleWindow_xaml_Text_31 + ModeText(mode);
-                await RefreshModeStateAsync();
-                return;
-            }
-            _lastObservedGcuMode = raw;
-            StatusText.Text = WpfStrings.OriginalStyleWindow_xaml_Text_32 + ModeText(mode);
-            OsdService.Show(string.Empty, WpfStrings.OsdPerformance, ModeOsdName(mode));
-            await Task.Delay(600);
-            await RefreshModeStateAsync();
-        }
-        finally
-        {
-            _modeSwitchInFlight = false;
-            _pendingMode = -1;
-            BatteryLimitSlider.IsEnabled = true;
-            await RefreshBatteryLimitStateAsync();
-        }
-    }
-
     // ===== 外置 UI 给切换台使用的稳定入口 =====
     internal bool WideModeSwitchPending => _modeSwitchInFlight || _pendingMode >= 0;
 

@@ -24,7 +24,7 @@ namespace L_Welvolin.WpfP0
     /// </summary>
     public partial class OriginalStyleWindow : Window
     {
-        private async Task RestoreLightingStateAsync()
+        private async Task RestoreKeyboardLightAfterWakeAsync()
         {
             if ((!_sleepKeyboardLightWasOn && WpfBackend.rgb?.KbPowerOn != true)
                 || _backendProbe == null)
@@ -36,7 +36,7 @@ namespace L_Welvolin.WpfP0
                 _syncingLighting = false;
                 var reconnected = WpfBackend.ReconnectHidKeyboardForResume();
                 Logger.WriteError($"[light] 唤醒重放：HID 重连={reconnected}");
-                await ApplyKeyboardLightAsync(fromUi: false);
+                await ApplyKeyboardLightAsync(showStatus: false);
             }
             catch { }
         }
@@ -47,7 +47,7 @@ namespace L_Welvolin.WpfP0
             if (now - _lastLightingRestoreTick < 5000)
                 return;
             _lastLightingRestoreTick = now;
-            MaybeAutoWelcomeAsync();
+            MaybeAutoWelcomeAsync(false);
 
             // 无探针：绝不往下走。
             if (_backendProbe == null)
@@ -98,7 +98,7 @@ namespace L_Welvolin.WpfP0
                     _syncingLighting = false;
                     if (swPower)
                     {
-                        await ApplyKeyboardLightAsync(fromUi: false);
+                        await ApplyKeyboardLightAsync(showStatus: false);
                     }
                     else
                     {
