@@ -59,6 +59,12 @@ public partial class OriginalStyleWindow
 
     private bool ChargeLimitUsesSteppedLevels => EcChargeLimit.UsesSteppedLevels;
 
+    /// <summary>设置里的「控制模式」卡片只给同方系机型（后端身份或机型指纹）。</summary>
+    internal bool IsTongfangFamilyForSettings => _backendProbe?.Hw?.IsTongfangFamily == true || WpfBackend.IsTongfangFamily;
+
+    internal string ControlModeCardReason => _backendProbe?.Hw?.IsTongfangFamily == true ? "后端身份=同方"
+        : WpfBackend.IsTongfangFamily ? "机型指纹=同方" : "非同方机型";
+
     /// <summary>开机自启且 GCU 已在线：GCU 开机时会重置自动关灯计时器。</summary>
     private bool IsGcuSustainedBoot() => IsStartupLaunch() && WpfBackend.MachineGcuConnected;
 
