@@ -141,9 +141,9 @@ namespace L_Welvolin.WpfP0
                 {
                     var closed = await Task.Run(CloseAllDiscreteGpuApps);
                     var targets = closed.Applications.ToList();
-                    if (targets.Count > 0 && !CloseDiscreteApps(
+                    if (!CloseDiscreteApps(
                             new GpuOccupancyInfo(targets, closed.Drivers, closed.LockReasons, closed.InconclusiveDevices, "准备强制核显省电"),
-                            out var reopen))
+                            out var reopen) && targets.Count > 0)
                     {
                         StatusText.Text = "仍有后台显卡进程未结束，已停止切换";
                         RefreshFromBackend();
@@ -398,9 +398,9 @@ namespace L_Welvolin.WpfP0
             {
                 var closed = await Task.Run(CloseAllDiscreteGpuApps);
                 var targets = closed.Applications.ToList();
-                if (targets.Count > 0 && !CloseDiscreteApps(
+                if (!CloseDiscreteApps(
                         new GpuOccupancyInfo(targets, closed.Drivers, closed.LockReasons, closed.InconclusiveDevices, "准备切换传统 MUX 核显省电"),
-                        out var reopen))
+                        out var reopen) && targets.Count > 0)
                 {
                     _igpuSavingBusy = false;
                     StatusText.Text = "仍有后台显卡进程未结束，已停止切换";

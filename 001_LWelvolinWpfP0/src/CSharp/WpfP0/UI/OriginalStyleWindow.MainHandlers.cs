@@ -538,7 +538,7 @@ namespace L_Welvolin.WpfP0
             try
             {
                 var power = L_Welvolin.WpfP0.Services.PowerStatusService.Read();
-                if (percent < 0 && power.Percent >= 0) percent = (int)Math.Round(power.Percent);
+                if (percent < 0 && power.Percent >= 0) percent = power.Percent;
             }
             catch { }
             var charging = false;
