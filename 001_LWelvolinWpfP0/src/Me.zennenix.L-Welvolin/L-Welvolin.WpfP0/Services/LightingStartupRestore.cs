@@ -278,7 +278,7 @@ namespace L_Welvolin.WpfP0.Services
                 if (!okP || !saved.PowerOn) return okP;
                 return await svc.SetLightEffect(
                     topic, saved.Effect, saved.Light, saved.Speed, "None",
-                    System.Drawing.Color.FromArgb(saved.ColorArgb), ambient: true).ConfigureAwait(false);
+                    System.Drawing.Color.FromArgb(saved.ColorArgb), true).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
