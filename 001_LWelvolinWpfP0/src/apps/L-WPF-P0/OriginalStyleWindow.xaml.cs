@@ -243,10 +243,10 @@ public partial class OriginalStyleWindow : Window
         if (hid <= 0)
             return;
         Logger.WriteLine($"[light] 插电恢复：重发 HID 键盘效果 mode={hid}");
-        await ApplyHidKeyboardAsync(hid, forceSend: true, markTheme: true);
+        await ApplyHidKeyboardAsync(hid, true);
     }
 
-    private async Task ReapplyEcLocalBootModeAsync()
+    private async Task RestoreEcBootModeOnStartupAsync()
     {
         try
         {
