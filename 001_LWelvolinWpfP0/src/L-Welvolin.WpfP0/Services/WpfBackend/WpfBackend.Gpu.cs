@@ -44,7 +44,7 @@ internal static partial class WpfBackend
     internal static bool GpuDynamicBoostAdjustable => RangeAdjustable(GpuDbMinimum, GpuDbMaximum);
 
     private static readonly object TgpRangeGate = new();
-    private static (long Tick, bool Ok, EcGpuPower.Capabilities Range) _tgpRange = (long.MinValue, false, default);
+    private static (long Tick, bool Ok, EcGpuPower.Capabilities Range) _tgpRange = (-30_000, false, default);
 
     /// <summary>EC 的 GPU 功耗区间（基础档下限/上限、DB 上限）：NVML → nvidia-smi → 后端 TGP 范围；30 秒内复用。</summary>
     internal static bool TryGetGpuTgpRange(WelvolinHw? hw, out EcGpuPower.Capabilities range)
