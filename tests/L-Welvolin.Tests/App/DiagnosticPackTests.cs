@@ -5,6 +5,7 @@ using Xunit;
 
 namespace LWelvolin.Tests.App;
 
+[Collection("roaming")]
 public class DiagnosticPackTests
 {
     /// <summary>诊断按钮的 zip：没有硬件也能生成，带四节报告、日志与设置，登记过的敏感值一律打码。</summary>
