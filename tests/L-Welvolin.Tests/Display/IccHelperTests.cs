@@ -3,6 +3,7 @@ using Xunit;
 
 namespace LWelvolin.Tests.Display;
 
+[Collection("roaming")]
 public class IccHelperTests
 {
     private static string MakeProfile(string name, bool valid = true)
