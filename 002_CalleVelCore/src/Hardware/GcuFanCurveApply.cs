@@ -80,6 +80,7 @@ internal static class GcuFanCurveApply
     private static bool CurveMatches(int[] request, byte[] actual, byte[] temps, out string diff)
     {
         diff = "";
+        if (actual.Length < Math.Min(2, request.Length)) { diff = "GCU 没有回报曲线"; return false; }
         int count = Math.Min(request.Length, Math.Min(actual.Length, temps.Length));
         // 点数按 UpT 口径：该温度档起为 255/0=未启用，只统计有效点位。
         for (int i = 1; i < count; i++)

@@ -1,20 +1,20 @@
 namespace CalleVel.Hardware;
 
-/// <summary>风扇曲线保存 / 应用的结果。</summary>
+/// <summary>风扇曲线保存 / 应用的结果（同义名取同一值：窗口文案与各后端用的是不同叫法）。</summary>
 internal enum FanCurveApplyStatus
 {
     Pending,
     Applied,
     SavedOnly,
-    SavedNotPushed,
+    SavedNotPushed = SavedOnly,
     SavedInactiveProfile,
     Blocked,
     SaveFailed,
-    WriteFailed,
-    Failed,
+    WriteFailed = SaveFailed,
+    Failed = SaveFailed,
 }
 
-/// <summary>恢复默认曲线走的是哪条路。</summary>
+/// <summary>恢复默认曲线走的是哪条路（同义名取同一值）。</summary>
 internal enum FanCurveRestoreKind
 {
     None,
@@ -22,8 +22,8 @@ internal enum FanCurveRestoreKind
     GcuBuiltin,
     EcTable,
     NucTable,
-    EcDefault,
-    NucDefault,
-    ObtazaDefault,
-    DefaultCurve,
+    EcDefault = EcTable,
+    NucDefault = NucTable,
+    ObtazaDefault = Restored,
+    DefaultCurve = GcuBuiltin,
 }

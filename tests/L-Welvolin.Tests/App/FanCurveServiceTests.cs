@@ -1,0 +1,118 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using CalleVel;
+using CalleVel.Contracts;
+using CalleVel.Hardware;
+using CalleVel.Mode;
+using GcuBroker;
+using L_Welvolin.WpfP0.Resources;
+using L_Welvolin.WpfP0.Services;
+using MQTTnet;
+using Xunit;
+
+namespace LWelvolin.Tests.App;
+
+/// <summary>
+/// Fan-curve window services against the backend the window sees (WpfBackend): save then load on the EC path,
+/// save with readback and restore of the built-in curve over a loopback GCU.
+/// </summary>
+[Collection("backend")]
+public sealed class FanCurveServiceTests : IAsyncLifetime
+{
+    private static readonly byte[] Temps = Enumerable.Range(0, 16).Select(i => (byte)(30 + i * 4)).ToArray();
+    private static readonly int[] Duties = Enumerable.Range(0, 16).Select(i => 20 + i * 5).ToArray();
+    private LoopbackBroker _broker = null!;
+    private IMqttClient _gcu = null!;
+    private int? _readbackOffset = 0;
+
+    public async Task InitializeAsync()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        AppConfig.Set(WelvolinHw.BrokerConfigKey, "127.0.0.1:" + port);
+        _broker = await LoopbackBroker.StartAsync(port);
+        _gcu = new MqttClientFactory().CreateMqttClient();
+        // 假 GCU：收到设曲线命令就把曲线作为 Fan/Status 推回（第一点可偏差；null = 不回报）。
+        _gcu.ApplicationMessageReceivedAsync += async e =>
+        {
+            var fields = JsonNode.Parse(e.ApplicationMessage.ConvertPayloadToString())!.AsObject();
+            if ((string?)fields["Action"] != "SET_FAN_SPEED_CURVE_SETTING" || _readbackOffset is not { } offset) return;
+            fields.Remove("Action");
+            if (fields["CpuCurveDuty"] is JsonArray cpu) cpu[0] = (int)cpu[0]! + offset;
+            await _gcu.PublishStringAsync("Fan/Status", fields.ToJsonString());
+        };
+        await _gcu.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", port).Build());
+        await _gcu.SubscribeAsync("Fan/Control");
+    }
+
+    public async Task DisposeAsync()
+    {
+        WpfBackend.Attach(null, null);
+        _gcu.Dispose();
+        await _broker.DisposeAsync();
+    }
+
+    private static async Task<WelvolinHw> AttachAsync(bool gcu)
+    {
+        var hw = new WelvolinHw(caps: new WelvolinDeviceCapabilities());
+        if (gcu) Assert.True(await hw.ConnectAsync());
+        WpfBackend.Attach(hw, null);
+        return hw;
+    }
+
+    [Fact]
+    public async Task EcCurve_SavedWithoutApplying_LoadsBack()
+    {
+        using var _ = await AttachAsync(gcu: false);
+        var save = FanCurveSaveService.SaveEc("custom79", Duties, Duties, Temps, Temps, push: false);
+        Assert.Equal(new FanCurveSaveResult(true, false, WpfStrings.FanCurveWindow_xaml_Text_4), save);
+
+        var load = FanCurveLoadService.Load("custom79");
+        Assert.Equal(Duties, load.CpuDuties.Select(d => (int)d));
+        Assert.Equal(Temps, load.GpuTemps);
+        ModeSettings.Reset("custom79");
+        AppConfig.Remove("ec_fan_cputemps_custom79");
+        AppConfig.Remove("ec_fan_gputemps_custom79");
+    }
+
+    [Theory]
+    [InlineData(0, true)]
+    [InlineData(5, false)]     // 回读不符 ⇒ 编辑保持未保存
+    [InlineData(null, false)]  // GCU 没回报曲线
+    public async Task GcuCurve_AppliedOnlyWhenReadBack(int? readbackOffset, bool applied)
+    {
+        using var hw = await AttachAsync(gcu: true);
+        _readbackOffset = readbackOffset;
+        var save = await FanCurveSaveService.SaveGcuAsync("custom78", Duties, Duties, push: true, Temps, Temps);
+        var detail = applied ? WpfStrings.FanCurveWindow_xaml_Text_5 : WpfStrings.FanCurveWindow_xaml_Text_6;
+        Assert.Equal((applied, !applied, detail), (save.Success, save.Dirty, save.Detail));
+        Assert.Equal(applied ? Duties : null, ModeSettings.Load("custom78").CpuFanDuty);
+        ModeSettings.Reset("custom78");
+    }
+
+    [Theory]
+    [InlineData(true, "已恢复默认：已写回内置默认风扇曲线", "Restored: built-in default fan curve written")]
+    [InlineData(false, "找不到内置默认曲线资源", "Built-in default curve resource not found")]
+    public async Task Restore_WritesGcuBuiltInCurve(bool reported, string zh, string en)
+    {
+        using var hw = await AttachAsync(gcu: true);
+        if (reported)
+        {
+            var axis = new JsonArray(Temps.Select(t => (JsonNode)(int)t).ToArray());
+            var duty = new JsonArray(Duties.Select(d => (JsonNode)d).ToArray());
+            await _gcu.PublishStringAsync("Fan/Status", new JsonObject
+            {
+                ["CpuDefaultCurveUpT"] = axis, ["CpuDefaultCurveDuty"] = duty,
+                ["GpuDefaultCurveUpT"] = axis.DeepClone(), ["GpuDefaultCurveDuty"] = duty.DeepClone(),
+            }.ToJsonString());
+            for (int i = 0; i < 100 && !hw.TryGetBuiltInDefaultFanCurve(out _, out _, out _, out _); i++) await Task.Delay(50);
+        }
+
+        var outcome = await FanCurveRestoreService.RestoreAsync();
+        Assert.Equal((true, reported, reported, WpfStrings.L(zh, en)), (outcome.Handled, outcome.Success, outcome.ClearSaved, outcome.Detail));
+        if (reported) Assert.Equal(Duties, outcome.CpuDuties.Select(d => (int)d));
+    }
+}
