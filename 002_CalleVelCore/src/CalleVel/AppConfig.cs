@@ -16,6 +16,7 @@ internal static class AppConfig
     private const int SaveDelayMs = 2000;
 
     private static readonly object Gate = new();
+    private static readonly object FileGate = new();
     private static Dictionary<string, object>? _values;
     private static bool _dirty;
     private static Timer? _saveTimer;
@@ -100,6 +101,11 @@ internal static class AppConfig
     /// <summary>立即把未保存的改动写盘。</summary>
     internal static void Flush()
     {
+        lock (FileGate) FlushLocked();
+    }
+
+    private static void FlushLocked()
+    {
         string json;
         lock (Gate)
         {
@@ -111,10 +117,8 @@ internal static class AppConfig
         {
             var file = RoamingFile;
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-            if (File.Exists(file)) File.Copy(file, file + ".bak", overwrite: true);
-            var temp = file + ".tmp";
-            File.WriteAllText(temp, json);
-            File.Move(temp, file, overwrite: true);
+            if (File.Exists(file)) Replace(file + ".bak", temp => File.Copy(file, temp, overwrite: true));
+            Replace(file, temp => File.WriteAllText(temp, json));
         }
         catch (Exception ex)
         {
@@ -125,12 +129,20 @@ internal static class AppConfig
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ProgramDataFile)!);
-            File.WriteAllText(ProgramDataFile, json);
+            Replace(ProgramDataFile, temp => File.WriteAllText(temp, json));
         }
         catch (Exception ex)
         {
             Logger.WriteLineThrottled("config-programdata", "[config] ProgramData 兜底副本写入失败：" + ex.Message, 60000);
         }
+    }
+
+    /// <summary>先写临时文件再整体替换：读者（设置导出等）只会看到旧版或新版，不会撞上写到一半的文件。</summary>
+    private static void Replace(string path, Action<string> writeTemp)
+    {
+        var temp = path + ".tmp";
+        writeTemp(temp);
+        File.Move(temp, path, overwrite: true);
     }
 
     private static void Put(string key, object value)
