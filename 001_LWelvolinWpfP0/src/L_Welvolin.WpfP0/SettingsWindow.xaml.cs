@@ -137,6 +137,7 @@ public partial class SettingsWindow : Window
         if (dialog.ShowDialog(this) != true) return;
         try
         {
+            AppConfig.Flush();
             var result = SettingsBackup.Export(dialog.FileName, now);
             StatusText.Text = $"已导出 {result.Included.Count} 个文件：{result.ZipPath}";
         }
