@@ -7,7 +7,8 @@ using Xunit;
 
 namespace LWelvolin.Tests.App;
 
-/// <summary>Start-up recovery after an EC-only start: every step runs once, in order, and the saved charge threshold is written back.</summary>
+/// <summary>Start-up recovery after an EC-only start: the offline backend carries the machine identity and is Program.hw,
+/// every step runs once, in order, and the saved charge threshold is written back.</summary>
 [Collection("backend")]
 public class StartupRecoveryTests
 {
@@ -19,9 +20,12 @@ public class StartupRecoveryTests
         EcChargeLimit.TrySetOverride = p => { lock (writes) writes.Add(p); return (true, p); };
         BatteryLimitRestore.SaveConfig(true, 60, 75);
         WpfBackend.EcMarkActive();
-        WpfBackend.AttachOfflineHw(WpfBackend.CreateOfflineHw());
+        var offline = WpfBackend.CreateOfflineHw();
+        WpfBackend.AttachOfflineHw(offline);
         try
         {
+            Assert.Same(offline, Program.hw);
+            Assert.NotNull(offline.Identity);
             StartupRecoveryService.Schedule();
             string log = "";
             for (int i = 0; i < 200 && !log.Contains("[startup-recovery] 启动恢复调度结束"); i++)

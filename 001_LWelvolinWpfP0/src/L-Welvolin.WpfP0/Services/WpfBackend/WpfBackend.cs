@@ -33,11 +33,12 @@ internal static partial class WpfBackend
     {
         Hw = hw;
         Service = service;
+        CalleVel.Program.hw = hw;
         Logger.WriteLineIfChanged("backend-attach", "[backend] 挂载后端：hw=" + (hw == null ? "无" : hw.ActiveBackend.ToString()) + " · GCU 服务=" + (service != null ? "有" : "无"));
     }
 
-    /// <summary>EC-only 启动用的离线后端：不连 GCU，只走本地通道。</summary>
-    internal static WelvolinHw CreateOfflineHw() => new();
+    /// <summary>EC-only 启动用的离线后端：不连 GCU，只走本地通道；带上本机机型身份（路由已采集的优先）。</summary>
+    internal static WelvolinHw CreateOfflineHw() => new() { Identity = Machine };
 
     internal static void AttachOfflineHw(WelvolinHw hw)
     {
