@@ -25,6 +25,19 @@ public class BackendRoutingTests
         Assert.Equal(kind, MachineFacts.ToBackendKind(decision.Backend).ToString());
     }
 
+    // 本机后端就绪即算已连接，且每次连接只记一代（NUC 超时补救后 ConnectAsync 再判一次仍是同一次连接）。
+    [Fact]
+    public void LocalRoutes_AreConnected_AndCountOneGenerationEach()
+    {
+        using var nuc = new WelvolinHw(new CalleVel.Contracts.WelvolinDeviceCapabilities());
+        using var xingyao = new WelvolinHw(new CalleVel.Contracts.WelvolinDeviceCapabilities());
+        nuc.MarkNucLocalReady();
+        nuc.MarkNucLocalReady();
+        xingyao.MarkXingyaoLocalReady();
+        Assert.Equal((true, WelvolinBackendKind.NucUmiLocal, 1), (nuc.IsConnected, nuc.ActiveBackend, nuc.ConnectionGeneration));
+        Assert.Equal((true, WelvolinBackendKind.XingyaoPmc, 1), (xingyao.IsConnected, xingyao.ActiveBackend, xingyao.ConnectionGeneration));
+    }
+
     [Fact]
     public void RouterSelfTestPasses() => Assert.Contains("FAIL=0", RunSelfTest());
 

@@ -48,6 +48,7 @@ internal sealed class BackendProbe : IDisposable
             var ok = await _hw.ConnectAsync().ConfigureAwait(false);
             if (!ok && _hw != null && _hw.IsNucUmiFamily)
             {
+                _hw.MarkNucLocalReady();
                 ok = true;          // NUC/UMI：GCU 不通也可用本地直验 ACPI/EC
                 LastError = "";
                 Logger.WriteLine("[backend] NUC/UMI GCU 未连接，使用本地 ACPI/EC 模式");

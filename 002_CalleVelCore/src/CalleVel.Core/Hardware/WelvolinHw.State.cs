@@ -42,13 +42,16 @@ internal sealed partial class WelvolinHw
 
     internal void MarkNucLocalReady()
     {
+        if (NucLocalReady) return;
         NucLocalReady = true;
+        Interlocked.Increment(ref _generation);
         Logger.WriteLine("[gcu] NUC/UMI 本地后端就绪");
     }
 
     internal void MarkXingyaoLocalReady()
     {
         XingyaoLocalReady = true;
+        Interlocked.Increment(ref _generation);
         Logger.WriteLine("[gcu] 星耀 WMAA 本地后端就绪");
     }
 

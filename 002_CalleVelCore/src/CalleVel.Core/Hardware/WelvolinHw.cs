@@ -82,7 +82,7 @@ internal sealed partial class WelvolinHw : IDisposable
     /// <summary>会话已建却尚无真数据（连上后还没收到任何 Status）。</summary>
     internal bool IsSessionAwaitingSubscribe => IsGcuConnected && !_statusSinceConnect;
 
-    /// <summary>成功连上 GCU 的次数（每次重连 +1）。</summary>
+    /// <summary>后端成功连接的次数：GCU 每次重连 +1，本机后端（宝龙达/MIFS/NUC/星耀）就绪时 +1。</summary>
     internal int ConnectionGeneration => Volatile.Read(ref _generation);
 
     internal static (string Host, int Port) BrokerEndpoint()
@@ -95,7 +95,11 @@ internal sealed partial class WelvolinHw : IDisposable
     internal async Task<bool> ConnectAsync()
     {
         if (!_synthetic) ProbeBackend();
-        if (UsesObtaza || UsesLegacyMifs) return true;
+        if (UsesObtaza || UsesLegacyMifs)
+        {
+            Interlocked.Increment(ref _generation);
+            return true;
+        }
         return await ConnectMqttAsync().ConfigureAwait(false);
     }
 
