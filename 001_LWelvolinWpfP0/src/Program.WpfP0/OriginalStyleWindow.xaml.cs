@@ -37,7 +37,7 @@ public partial class OriginalStyleWindow : Window
             if (askOnce && CalleVel.AppConfig.Get("gcu_startup_choice_v1", 0) == 1)
                 return;
             var hw = _backendProbe?.Hw ?? WpfBackend.HwOrProgram;
-            if (hw == null || hw.ActiveBackend == WelvolinBackendKind.Nb || hw.ActiveBackend == WelvolinBackendKind.Em || hw.SmuCustomApu || hw.IsNucUmiFamily)
+            if (hw == null || hw.ActiveBackend == WelvolinBackendKind.Obtaza || hw.ActiveBackend == WelvolinBackendKind.LegacyMifs || hw.SmuCustomApu || hw.IsNucUmiFamily)
                 return;
             if (WelvolinHw.IsGcuServiceInstalled)
                 return;

@@ -1612,7 +1612,7 @@ namespace L_Welvolin.WpfP0
         private void UpdateGpuOcWarnings()
         {
             if (CoreOffsetText is null || MemoryOffsetText is null) return;
-            var isBlackwell = WpfBackend.HwOrProgram?.DgpuGeneration == CalleVel.Gpu.DgpuGenerationKind.NvBlackwell;
+            var isBlackwell = WpfBackend.HwOrProgram?.DgpuGeneration == CalleVel.Gpu.DgpuGenerationKind.Gen50;
             var core = (int)Math.Round(CoreOffsetSlider.Value);
             var mem = (int)Math.Round(MemoryOffsetSlider.Value);
             var coreLimit = isBlackwell ? 300 : 150;
