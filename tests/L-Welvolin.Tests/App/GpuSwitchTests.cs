@@ -62,6 +62,14 @@ public class GpuSwitchTests
         Assert.Equal(-1, GpuRestartVerifier.PendingTargetSinceMark);
     }
 
+    /// <summary>切换门按界面编号（0 集显 / 1 混合 / 2 独显）：只登记了独显直连的机型能切混合与独显，不能切集显。</summary>
+    [Fact]
+    public void SwitchGate_UsesAppModeNumbers()
+    {
+        var probe = new BackendProbe(new CalleVel.Hardware.WelvolinHw(new CalleVel.Contracts.WelvolinDeviceCapabilities { DgpuDirect = true }));
+        Assert.Equal(new[] { false, true, true }, new[] { 0, 1, 2 }.Select(probe.CanSwitchGpuMode));
+    }
+
     [Fact]
     public void IgpuOnlyGuard_RouteUnreadable_Refuses()
     {

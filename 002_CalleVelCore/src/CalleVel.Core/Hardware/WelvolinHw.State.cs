@@ -159,12 +159,12 @@ internal sealed partial class WelvolinHw
     internal bool CanOfferGpuModeSwitch =>
         Capabilities.DgpuDirect || Capabilities.IgpuOnly || DgpuDirectStatusSupport == true || IgpuOnlyStatusSupport == true;
 
-    /// <summary>0 = 混合，1 = 核显直连（省电），2 = 独显直连。</summary>
+    /// <summary>同界面编号：0 = 核显直连（省电），1 = 混合，2 = 独显直连；宝龙达经 VDisplay 切混合/独显。</summary>
     internal bool CanSwitchGpuMode(int mode) => mode switch
     {
-        0 => CanOfferGpuModeSwitch,
-        1 => (IgpuOnlyStatusSupport ?? Capabilities.IgpuOnly) && IgpuSwitchBlocked != true,
-        2 => DgpuDirectStatusSupport ?? Capabilities.DgpuDirect,
+        0 => (IgpuOnlyStatusSupport ?? Capabilities.IgpuOnly) && IgpuSwitchBlocked != true,
+        1 => UsesObtaza || CanOfferGpuModeSwitch,
+        2 => UsesObtaza || (DgpuDirectStatusSupport ?? Capabilities.DgpuDirect),
         _ => false,
     };
 
