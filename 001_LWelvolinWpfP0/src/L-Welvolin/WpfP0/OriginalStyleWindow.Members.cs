@@ -100,6 +100,10 @@ public partial class OriginalStyleWindow
         LightingSection.Visibility = VisibleIf(anyLight);
         RefreshMiniledSwitch();
         ApplyModeSegmentDensity();
+        ApplyBatteryLimitVisibility();
+        InitScreenColorControls();
+        InitPerfConfigRow();
+        InitLightingControls();
     }
 
     /// <summary>预热期能力变化：重算显隐并通知宽屏跟随。</summary>
