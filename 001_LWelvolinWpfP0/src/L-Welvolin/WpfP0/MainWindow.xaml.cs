@@ -191,7 +191,7 @@ namespace L_Welvolin.WpfP0
                         ToolTip = QuickSwitchService.Tooltip(switchKey)
                     };
                     _moreSwitchTiles[switchKey] = tile;
-                    tile.Click += (_, _) => MoreSwitch_Click(tile, new RoutedEventArgs());
+                    tile.Click += CreateQuickSwitchHandler(tile, switchKey, displayLabel);
                     panel.Children.Add(tile);
                 }
                 MoreSwitchGrid.Children.Add(panel);
