@@ -16,7 +16,8 @@ internal static class WindowWorkAreaPolicy
     {
         window.Loaded += (_, _) =>
         {
-            Clamp(window, minWidth, minHeight);
+            // 启动时停在屏幕外的透明窗口（静默启动 / 上次宽屏）不拉回工作区
+            if (window.Opacity > 0 || window.ShowInTaskbar) Clamp(window, minWidth, minHeight);
             HwndSource.FromHwnd(new WindowInteropHelper(window).Handle)?.AddHook((IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) =>
             {
                 if (msg == WmExitSizeMove) Clamp(window, minWidth, minHeight);
