@@ -25,9 +25,9 @@ internal static class LightingSettingsStore
         }
     }
 
-    /// <summary>读保存值；从未保存过则给默认（效果=defaultEffect，电源未显式指定）。</summary>
+    /// <summary>读保存值；从未保存过则给默认（效果=defaultEffect，亮度 4、速度 1、白色，电源未显式指定）。</summary>
     internal static LightChannelSettings Load(string topic, string defaultEffect)
-        => TryLoad(topic, out var settings) ? settings : new LightChannelSettings(defaultEffect, 0, 0, 0, false);
+        => TryLoad(topic, out var settings) ? settings : new LightChannelSettings(defaultEffect, 4, 1, -1, false);
 
     internal static void Save(string topic, LightChannelSettings settings)
         => AppConfig.Set(KeyPrefix + topic, JsonSerializer.Serialize(settings));
