@@ -546,9 +546,9 @@ internal sealed class LightingService : ILightingService
         }
     }
 
-    /// <summary>当前保存效果是否为指定效果（不区分大小写）。</summary>
+    /// <summary>当前保存效果是否为指定效果（不区分大小写）；从未保存过的通道不算。</summary>
     public bool ChannelEffectIs(string topic, string effect)
-        => string.Equals(LightingSettingsStore.Load(topic, effect).Effect, effect, StringComparison.OrdinalIgnoreCase);
+        => LightingSettingsStore.TryLoad(topic, out var ch) && string.Equals(ch.Effect, effect, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>按通道判活：未知通道原样返回 legacy；其余经 <see cref="FeatureGate.ResolveSupportOrLegacy"/> 并记影子日志。</summary>
     public bool ResolveChannelSupport(string topic, bool legacySupport, string callSite)
