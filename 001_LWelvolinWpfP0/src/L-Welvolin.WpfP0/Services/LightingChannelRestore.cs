@@ -32,12 +32,14 @@ internal static class LightingChannelRestore
         return (effect.Ok, false);
     }
 
-    /// <summary>开机重放灯带类通道：只动保存过开关的通道；同一实体灯条时 Logo 跟随灯条，不单独重放。</summary>
+    /// <summary>开机重放灯带类通道：只动保存过开关的通道；同一实体灯条时 Logo 跟随灯条，不单独重放；
+    /// 灯光临时挂起或离电自动关灯生效中整体不重放。</summary>
     internal static async Task<LightStartupOutcome> RestoreChannelsOnStartAsync(this ILightingService lighting, bool samePhysicalLightbar)
     {
         var hw = WpfBackend.HwOrProgram;
         var results = new LightChannelRestoreResult[Topics.Length];
         bool sawUnknown = false;
+        bool holdOff = WpfBackend.IsLightingTemporarilySuspended || LightingStartupRestore.IsLightOffOnBatteryNow();
         for (int i = 0; i < Topics.Length; i++)
         {
             var topic = Topics[i];
@@ -45,7 +47,7 @@ internal static class LightingChannelRestore
             string? hex = null;
             bool singleZone = false;
             var effect = "";
-            if (!(samePhysicalLightbar && i == 1) && lighting.TryLoadChannel(topic, out var saved) && saved.PowerExplicit)
+            if (!holdOff && !(samePhysicalLightbar && i == 1) && lighting.TryLoadChannel(topic, out var saved) && saved.PowerExplicit)
             {
                 effect = saved.Effect;
                 if ((await lighting.ApplyLightPowerIntentAsync(new SetLightPowerIntent(topic, saved.PowerOn)).ConfigureAwait(true)).Ok)

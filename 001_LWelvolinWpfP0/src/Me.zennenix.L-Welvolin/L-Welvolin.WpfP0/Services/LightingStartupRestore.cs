@@ -95,7 +95,7 @@ namespace L_Welvolin.WpfP0.Services
         /// True when the lights-off-on-battery setting is on and the machine is
         /// not running on AC power.
         /// </summary>
-        private static bool IsLightOffOnBatteryNow()
+        internal static bool IsLightOffOnBatteryNow()
         {
             if (!AppConfig.Is("lighting_off_on_battery")) return false;
             try
