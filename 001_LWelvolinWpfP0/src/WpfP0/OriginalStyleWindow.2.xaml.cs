@@ -216,6 +216,7 @@ public partial class OriginalStyleWindow
                     _lastLightingConnectionGeneration = _gen;
                     RestoreLightingOnStartupAsync();
                     ScheduleLightingReassert();
+                    _ = MaybeAutoWelcomeAsync(false);   // 开机自动迎宾灯效（本进程只放一次）
                 }
             }
         }
