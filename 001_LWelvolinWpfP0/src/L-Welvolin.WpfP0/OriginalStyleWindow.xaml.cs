@@ -34,7 +34,7 @@ public partial class OriginalStyleWindow
         var backendMinutes = _backendProbe?.Hw?.CloseTimerMinutes ?? -1;
         var backendUnknown = backendMinutes < 0;
         var backendSeconds = backendUnknown ? -1 : backendMinutes * 60;
-        var hardwareMatches = !backendUnknown && backendSeconds == timeoutSeconds;
+        var hardwareMatches = LightingIdleTimerPolicy.Matches(timeoutSeconds, backendMinutes);
         if (hardwareMatches)
         {
             _gcuIdleTimerPushedThisRun = true;

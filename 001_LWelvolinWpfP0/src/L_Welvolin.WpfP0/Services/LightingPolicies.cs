@@ -35,6 +35,10 @@ namespace L_Welvolin.WpfP0.Services
             => LightingCatalog.LightingCloseTimerOptions.Select(o => o.Seconds)
                 .OrderBy(s => Math.Abs(s - seconds)).ThenByDescending(s => s).First();
 
+        /// <summary>后端分钟数与本地秒数一致：按下发时的折算（不足一分钟进一）比较。</summary>
+        internal static bool Matches(int localSeconds, int estimatedMinutes)
+            => estimatedMinutes >= 0 && estimatedMinutes == WelvolinService.CloseTimerMinutesOf(localSeconds);
+
         /// <summary>
         /// 用户改过 ⇒ 推送本地值；后端值未知或与本地相同 ⇒ 跳过；
         /// 本地更长 ⇒ 推送；后端更长 ⇒ 采用后端值（不缩小后端的关灯时间）。
@@ -44,7 +48,7 @@ namespace L_Welvolin.WpfP0.Services
             if (userChanged) return IdleTimerAction.Push;
             if (estimatedMinutes < 0) return IdleTimerAction.Skip;
             int backendSeconds = estimatedMinutes * 60;
-            return localSeconds == backendSeconds ? IdleTimerAction.Skip
+            return Matches(localSeconds, estimatedMinutes) ? IdleTimerAction.Skip
                  : localSeconds > backendSeconds ? IdleTimerAction.Push
                  : IdleTimerAction.Adopt;
         }

@@ -221,7 +221,10 @@ internal sealed class WelvolinService
 
     /// <summary>GCU 自动关灯计时器（按分钟上报，不足一分钟进一）。</summary>
     internal void PublishKeyboardCloseTimerSeconds(int seconds) =>
-        _ = _hw?.Publish("Keyboard/Ctrl", new() { ["Action"] = "SET", ["closeTimer"] = seconds <= 0 ? 0 : (seconds + 59) / 60 });
+        _ = _hw?.Publish("Keyboard/Ctrl", new() { ["Action"] = "SET", ["closeTimer"] = CloseTimerMinutesOf(seconds) });
+
+    /// <summary>秒数折成 GCU 计时器的分钟数：不足一分钟进一。</summary>
+    internal static int CloseTimerMinutesOf(int seconds) => seconds <= 0 ? 0 : (seconds + 59) / 60;
 
     internal void RequestLightStatus(string topic) => _ = _hw?.Publish(topic, new() { ["Action"] = "GET" });
 
