@@ -1,11 +1,8 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using CalleVel;
 using CalleVel.Contracts;
 using CalleVel.Hardware;
 using CalleVel.Mode;
-using GcuBroker;
 using L_Welvolin.WpfP0.Resources;
 using L_Welvolin.WpfP0.Services;
 using MQTTnet;
@@ -22,37 +19,25 @@ public sealed class FanCurveServiceTests : IAsyncLifetime
 {
     private static readonly byte[] Temps = Enumerable.Range(0, 16).Select(i => (byte)(30 + i * 4)).ToArray();
     private static readonly int[] Duties = Enumerable.Range(0, 16).Select(i => 20 + i * 5).ToArray();
-    private LoopbackBroker _broker = null!;
-    private IMqttClient _gcu = null!;
+    private FakeGcu _gcu = null!;
     private int? _readbackOffset = 0;
 
     public async Task InitializeAsync()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        AppConfig.Set(WelvolinHw.BrokerConfigKey, "127.0.0.1:" + port);
-        _broker = await LoopbackBroker.StartAsync(port);
-        _gcu = new MqttClientFactory().CreateMqttClient();
         // 假 GCU：收到设曲线命令就把曲线作为 Fan/Status 推回（第一点可偏差；null = 不回报）。
-        _gcu.ApplicationMessageReceivedAsync += async e =>
+        _gcu = await FakeGcu.StartAsync(async (_, fields) =>
         {
-            var fields = JsonNode.Parse(e.ApplicationMessage.ConvertPayloadToString())!.AsObject();
             if ((string?)fields["Action"] != "SET_FAN_SPEED_CURVE_SETTING" || _readbackOffset is not { } offset) return;
             fields.Remove("Action");
             if (fields["CpuCurveDuty"] is JsonArray cpu) cpu[0] = (int)cpu[0]! + offset;
-            await _gcu.PublishStringAsync("Fan/Status", fields.ToJsonString());
-        };
-        await _gcu.ConnectAsync(new MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", port).Build());
-        await _gcu.SubscribeAsync("Fan/Control");
+            await _gcu.Client.PublishStringAsync("Fan/Status", fields.ToJsonString());
+        }, "Fan/Control");
     }
 
     public async Task DisposeAsync()
     {
         WpfBackend.Attach(null, null);
-        _gcu.Dispose();
-        await _broker.DisposeAsync();
+        await _gcu.DisposeAsync();
     }
 
     private static async Task<WelvolinHw> AttachAsync(bool gcu)
@@ -103,7 +88,7 @@ public sealed class FanCurveServiceTests : IAsyncLifetime
         {
             var axis = new JsonArray(Temps.Select(t => (JsonNode)(int)t).ToArray());
             var duty = new JsonArray(Duties.Select(d => (JsonNode)d).ToArray());
-            await _gcu.PublishStringAsync("Fan/Status", new JsonObject
+            await _gcu.Client.PublishStringAsync("Fan/Status", new JsonObject
             {
                 ["CpuDefaultCurveUpT"] = axis, ["CpuDefaultCurveDuty"] = duty,
                 ["GpuDefaultCurveUpT"] = axis.DeepClone(), ["GpuDefaultCurveDuty"] = duty.DeepClone(),

@@ -1,7 +1,10 @@
 using System.Drawing;
 using CalleVel;
+using CalleVel.Contracts;
 using CalleVel.Hardware;
+using L_Welvolin.WpfP0;
 using L_Welvolin.WpfP0.Services;
+using MQTTnet;
 using Xunit;
 
 namespace LWelvolin.Tests.App;
@@ -57,6 +60,28 @@ public class LightingTests
     [InlineData(-1, "Single")]
     public void EffectCode_MapsToFirmwareEffectName(long code, string expected)
         => Assert.Equal(expected, new KeyboardRgb().ConsumptionNameFromEffectCode(code, "Single"));
+
+    [Fact]
+    public void UnsavedChannel_TurnedOnByUser_GetsTheServiceDefaults()
+    {
+        var lighting = new AppServices().Lighting;
+        AppConfig.Remove("light_channel_HidLightbar_Hinge/Ctrl");
+        lighting.SaveChannelPower("HidLightbar_Hinge/Ctrl", true, "用户点击「灯光」开关");
+        var saved = lighting.LoadChannel("HidLightbar_Hinge/Ctrl", "Single");
+        Assert.Equal((4, 1, -1, true), (saved.Light, saved.Speed, saved.ColorArgb, saved.PowerOn));  // 不是 0/0/#000000
+        AppConfig.Remove("light_channel_HidLightbar_Hinge/Ctrl");
+    }
+
+    [Fact]
+    public void ChannelEffectIs_OnlyMatchesASavedEffect()
+    {
+        var lighting = new AppServices().Lighting;
+        AppConfig.Remove("light_channel_HidLightbar_Sync/Ctrl");
+        Assert.False(lighting.ChannelEffectIs("HidLightbar_Sync/Ctrl", "Rainbow"));
+        lighting.SaveChannelEffect("HidLightbar_Sync/Ctrl", "Rainbow");
+        Assert.True(lighting.ChannelEffectIs("HidLightbar_Sync/Ctrl", "Rainbow"));
+        AppConfig.Remove("light_channel_HidLightbar_Sync/Ctrl");
+    }
 
     [Theory]
     [InlineData(60, 1, false, IdleTimerAction.Skip)]    // 一致
@@ -120,5 +145,64 @@ public class LightingTests
         });
         Assert.Equal(65535, warm[255]);
         Assert.True(warm[767] < 50000);
+    }
+}
+
+/// <summary>Lighting services over a loopback GCU as the main window drives them: start-up channel replay and the idle-off timer.</summary>
+[Collection("backend")]
+public sealed class LightingGcuTests : IAsyncLifetime
+{
+    private FakeGcu _gcu = null!;
+    private readonly List<string> _commands = [];  // 设置命令（GET 不记）
+
+    // 假 GCU：记下设置命令，字段原样作为状态推回。
+    public async Task InitializeAsync() => _gcu = await FakeGcu.StartAsync(async (topic, fields) =>
+    {
+        if ((string?)fields["Action"] == "GET") return;
+        lock (_commands) _commands.Add(topic);
+        fields.Remove("Action");
+        await _gcu.Client.PublishStringAsync(WelvolinHw.StatusTopicOf(topic), fields.ToJsonString());
+    }, "+/Ctrl");
+
+    public Task DisposeAsync() => _gcu.DisposeAsync().AsTask();
+
+    private static async Task<(WelvolinHw Hw, ILightingService Lighting)> ConnectAsync()
+    {
+        var hw = new WelvolinHw(caps: new WelvolinDeviceCapabilities { SyncLight = true });
+        Assert.True(await hw.ConnectAsync());
+        return (hw, new AppServices(new BackendProbe(hw, new WelvolinService(hw))).Lighting);
+    }
+
+    /// <summary>挂起与离电关灯走同一道门；离电一半在这里测不了（读不到 WinForms 电源状态）。</summary>
+    [Fact]
+    public async Task StartupReplay_LeavesSavedChannelsDarkWhileLightingIsHeldOff()
+    {
+        var (hw, lighting) = await ConnectAsync();
+        using var _ = hw;
+        lighting.SaveChannelPower("HidLightbar_Sync/Ctrl", true, "用户点击「灯光」开关");
+        WpfBackend.LightingIdleSuspended = true;
+        try
+        {
+            var held = await lighting.RestoreChannelsOnStartAsync(false);
+            Assert.All(held.Results, r => Assert.Null(r.PowerOn));
+            lock (_commands) Assert.Empty(_commands);
+        }
+        finally
+        {
+            WpfBackend.LightingIdleSuspended = false;
+            AppConfig.Remove("light_channel_HidLightbar_Sync/Ctrl");
+        }
+    }
+
+    [Fact]
+    public async Task IdleTimerUnderAMinute_MatchesGcuReadbackAfterOnePush()
+    {
+        var (hw, lighting) = await ConnectAsync();
+        using var _ = hw;
+        lighting.SetLightIdleSeconds(10);
+        for (int i = 0; i < 200 && hw.CloseTimerMinutes < 0; i++) await Task.Delay(50);
+        Assert.True(LightingIdleTimerPolicy.Matches(10, hw.CloseTimerMinutes));  // 窗口对账不再补发
+        lock (_commands) Assert.Single(_commands);
+        AppConfig.Remove("lighting_idle_seconds");
     }
 }
