@@ -98,6 +98,17 @@ internal static class AppConfig
         lock (Gate) return new Dictionary<string, object>(Values, StringComparer.Ordinal);
     }
 
+    /// <summary>设置文件被外部整体替换后（设置导入）：丢掉内存里的值与未保存的改动，下次读取时从磁盘重新加载。</summary>
+    internal static void Reload()
+    {
+        lock (FileGate)
+        lock (Gate)
+        {
+            _values = null;
+            _dirty = false;
+        }
+    }
+
     /// <summary>立即把未保存的改动写盘。</summary>
     internal static void Flush()
     {

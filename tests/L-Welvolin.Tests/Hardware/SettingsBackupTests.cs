@@ -53,3 +53,26 @@ public class SettingsBackupTests
         Assert.Throws<InvalidDataException>(() => SettingsBackup.Import(zip, Stamp));
     }
 }
+
+/// <summary>Import replaces what the running program holds: a later Set/Flush keeps the imported config.json.</summary>
+[Collection("backend")]
+public class SettingsImportConfigTests
+{
+    [Fact]
+    public void Import_ThenSetAndFlush_KeepsImportedValue()
+    {
+        var stamp = new DateTime(2024, 5, 7, 7, 8, 9);
+        AppConfig.Set("test_import_value", "exported");
+        AppConfig.Flush();
+        var zip = Path.Combine(TestEnvironment.Root, "config-" + SettingsBackup.BuildFileName(stamp));
+        SettingsBackup.Export(zip, stamp);
+        AppConfig.Set("test_import_value", "changed");
+
+        SettingsBackup.Import(zip, stamp);
+        AppConfig.Set("test_import_marker", 1);
+        AppConfig.Flush();
+
+        Assert.Equal("exported", AppConfig.GetString("test_import_value"));
+        Assert.Contains("\"exported\"", File.ReadAllText(Path.Combine(SettingsBackup.RoamingDirectory, "config.json")));
+    }
+}
