@@ -21,6 +21,12 @@ public partial class SettingsWindow : Window
         DarkThemeCheck.IsChecked = AppTheme.IsDark;
         FollowSystemCheck.IsChecked = AppConfig.Is("ui_theme_follow_system");
         BackgroundCheck.IsChecked = owner.IsBackgroundEnabled;
+        BackgroundImageText.Text = AppConfig.GetString("ui_bg_image") ?? "内置背景图";
+        BackgroundOpacitySlider.Value = AppConfig.Get("ui_bg_opacity", 65);
+        BackgroundScrimSlider.Value = AppConfig.Get("ui_bg_scrim", 50);
+        BackgroundBlurSlider.Value = AppConfig.Get("ui_bg_blur", 12);
+        CardOpacitySlider.Value = AppConfig.Get("ui_card_opacity", 100);
+        DockOpacitySlider.Value = AppConfig.Get("ui_dock_opacity", 70);
         Select(LanguageCombo, AppConfig.GetString("language") ?? "zh-CN");
 
         OverlayVisibleCheck.IsChecked = AppConfig.Is("overlay_wpf_visible");
@@ -67,6 +73,54 @@ public partial class SettingsWindow : Window
     }
 
     private void Background_Click(object sender, RoutedEventArgs e) => _owner.SetBackgroundFromSettings(BackgroundCheck.IsChecked == true);
+
+    private void BackgroundImage_Click(object sender, RoutedEventArgs e)
+    {
+        var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "图片|*.jpg;*.jpeg;*.png;*.bmp" };
+        if (dialog.ShowDialog(this) != true) return;
+        AppConfig.Set("ui_bg_image", dialog.FileName);
+        AppConfig.Flush();
+        BackgroundImageText.Text = dialog.FileName;
+        _owner.ReloadBackgroundImage();
+        _owner.RefreshWideBackground();
+    }
+
+    private void BackgroundAppearance_Changed(object sender, RoutedEventArgs e)
+    {
+        if (!SaveSlider(sender)) return;
+        _owner.ApplyBackgroundAppearance();
+        _owner.RefreshWideBackground();
+    }
+
+    private void CardOpacity_Changed(object sender, RoutedEventArgs e)
+    {
+        if (SaveSlider(sender)) AppTheme.ApplyCardOpacity();
+    }
+
+    private void DockOpacity_Changed(object sender, RoutedEventArgs e)
+    {
+        if (SaveSlider(sender)) _owner.ApplyDockOpacity();
+    }
+
+    /// <summary>滑块的值按 Tag 里的键写入 AppConfig；加载中不写。</summary>
+    private bool SaveSlider(object sender)
+    {
+        if (_loading || sender is not Slider { Tag: string key } slider) return false;
+        AppConfig.Set(key, (int)Math.Round(slider.Value));
+        return true;
+    }
+
+    private void Accent_Click(object sender, RoutedEventArgs e)
+    {
+        var current = (System.Windows.Media.Color)Application.Current.Resources["AccentColor"];
+        var picker = new ColorPickerWindow(System.Drawing.Color.FromArgb(current.R, current.G, current.B)) { Owner = this };
+        if (picker.ShowDialog() != true || picker.Result is not { } color) return;
+        AppConfig.Set("ui_accent_color", $"#{color.R:X2}{color.G:X2}{color.B:X2}");
+        AppConfig.Flush();
+        OriginalStyleWindow.ApplySavedAccent();
+    }
+
+    private void Feedback_Click(object sender, RoutedEventArgs e) => new FeedbackWindow(_owner) { Owner = this }.ShowDialog();
 
     private void Language_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {

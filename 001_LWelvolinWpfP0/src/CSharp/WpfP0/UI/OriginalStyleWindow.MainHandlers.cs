@@ -392,6 +392,7 @@ namespace L_Welvolin.WpfP0
             AppConfig.Flush();
             if (on) ReloadBackgroundImage();
             UpdateBackgroundVisibility();
+            RefreshWideBackground();
         }
         private void ThemeButton_Click(object sender, RoutedEventArgs e)
         {

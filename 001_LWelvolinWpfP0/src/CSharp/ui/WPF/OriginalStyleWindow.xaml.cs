@@ -98,7 +98,7 @@ namespace L_Welvolin.WpfP0
             }
             catch { return true; }
         }
-        private static void ApplySavedAccent()
+        internal static void ApplySavedAccent()
         {
             try
             {
