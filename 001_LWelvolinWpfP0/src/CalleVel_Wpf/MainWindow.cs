@@ -314,10 +314,10 @@ public partial class MainWindow : Window
             if (marketing.Length > 0) return marketing;
 
             var adapters = CalleVel.Gpu.GpuAdapterReader.ReadFromRegistry(out _);
-            var adapter = adapters.FirstOrDefault(a => a.IsNvidia && up(a))
-                          ?? adapters.FirstOrDefault(a => up(a) && a.Name.Contains("Radeon", StringComparison.OrdinalIgnoreCase))
-                          ?? adapters.FirstOrDefault(a => up(a) && a.Name.Contains("Intel", StringComparison.OrdinalIgnoreCase))
-                          ?? adapters.FirstOrDefault(a => up(a) && !string.IsNullOrWhiteSpace(a.VendorId));
+            var adapter = adapters.FirstOrDefault(a => a.IsNvidia && IsUsableGpuAdapter(a))
+                          ?? adapters.FirstOrDefault(a => IsUsableGpuAdapter(a) && a.Name.Contains("Radeon", StringComparison.OrdinalIgnoreCase))
+                          ?? adapters.FirstOrDefault(a => IsUsableGpuAdapter(a) && a.Name.Contains("Intel", StringComparison.OrdinalIgnoreCase))
+                          ?? adapters.FirstOrDefault(a => IsUsableGpuAdapter(a) && !string.IsNullOrWhiteSpace(a.VendorId));
             // Only trust the OS adapter list; never surface GCU-private GPU profile names.
             var osName = adapter?.Name?.Trim() ?? "";
             return osName.Length == 0 ? "GPU" : osName;

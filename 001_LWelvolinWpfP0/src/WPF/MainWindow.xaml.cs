@@ -422,7 +422,7 @@ public partial class MainWindow : Window
         return nint.Zero;
     }
 
-    internal static bool up(CalleVel.Gpu.GpuAdapter adapter)
+    internal static bool IsUsableGpuAdapter(CalleVel.Gpu.GpuAdapter adapter)
     {
         return !string.IsNullOrWhiteSpace(adapter.Name)
             && !IsVirtualDisplayName(adapter.Name)
