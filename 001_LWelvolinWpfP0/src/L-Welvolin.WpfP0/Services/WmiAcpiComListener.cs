@@ -4,7 +4,7 @@ namespace L_Welvolin.WpfP0.Services;
 
 /// <summary>
 /// root\WMI:AcpiTest_EventULong 的 COM 半同步订阅：WbemScripting.SWbemLocator → ExecNotificationQuery → NextEvent(超时)。
-/// 在调用线程（MTA）上取事件；TryNext 超时返回 false，其它异常记到 <see cref="LastError"/>。
+/// 在调用线程（MTA）上取事件；TryNext 超时返回 false，其它异常记到 <see cref="LastError"/> 并等满超时再返回 false。
 /// </summary>
 internal sealed class WmiAcpiComListener : IDisposable
 {
@@ -40,6 +40,7 @@ internal sealed class WmiAcpiComListener : IDisposable
         code = 0;
         if (_events == null) return false;
         object? ev = null;
+        long start = Environment.TickCount64;
         try
         {
             ev = ((dynamic)_events).NextEvent(timeoutMs);
@@ -53,6 +54,8 @@ internal sealed class WmiAcpiComListener : IDisposable
         catch (Exception ex)
         {
             LastError = ex.Message;
+            // 连接断开等错误会立即返回：补足剩余的等待，调用方的循环才不会空转占满一个核。
+            Thread.Sleep((int)Math.Max(0, timeoutMs - (Environment.TickCount64 - start)));
             return false;
         }
         finally
