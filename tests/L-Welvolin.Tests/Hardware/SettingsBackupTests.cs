@@ -62,17 +62,18 @@ public class SettingsImportConfigTests
     public void Import_ThenSetAndFlush_KeepsImportedValue()
     {
         var stamp = new DateTime(2024, 5, 7, 7, 8, 9);
-        AppConfig.Set("test_import_value", "exported");
+        var exported = Guid.NewGuid().ToString("N");  // 每次不同：Set 一定记为改动，Flush 一定写出 config.json
+        AppConfig.Set("test_import_value", exported);
         AppConfig.Flush();
         var zip = Path.Combine(TestEnvironment.Root, "config-" + SettingsBackup.BuildFileName(stamp));
         SettingsBackup.Export(zip, stamp);
         AppConfig.Set("test_import_value", "changed");
 
         SettingsBackup.Import(zip, stamp);
-        AppConfig.Set("test_import_marker", 1);
+        AppConfig.Set("test_import_later", "later-" + exported);
         AppConfig.Flush();
 
-        Assert.Equal("exported", AppConfig.GetString("test_import_value"));
-        Assert.Contains("\"exported\"", File.ReadAllText(Path.Combine(SettingsBackup.RoamingDirectory, "config.json")));
+        Assert.Equal(exported, AppConfig.GetString("test_import_value"));
+        Assert.Contains(exported, File.ReadAllText(Path.Combine(SettingsBackup.RoamingDirectory, "config.json")));
     }
 }

@@ -207,8 +207,8 @@ internal static class SettingsBackup
             }
         }
 
-        // 正在运行的程序按导入的文件重新读取设置，之后的 Set/Flush 不会把旧值写回去。
-        AppConfig.Reload();
+        // 导入了 config.json：正在运行的程序按导入的文件重新读取设置，之后的 Set/Flush 不会把旧值写回去。
+        if (written.Contains(RoamingEntryFolder + "/config.json")) AppConfig.Reload();
         return new SettingsBackupImportResult(
             fullZipPath,
             backupDirectory,
