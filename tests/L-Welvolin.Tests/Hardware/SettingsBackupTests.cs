@@ -53,3 +53,27 @@ public class SettingsBackupTests
         Assert.Throws<InvalidDataException>(() => SettingsBackup.Import(zip, Stamp));
     }
 }
+
+/// <summary>Import replaces what the running program holds: a later Set/Flush keeps the imported config.json.</summary>
+[Collection("backend")]
+public class SettingsImportConfigTests
+{
+    [Fact]
+    public void Import_ThenSetAndFlush_KeepsImportedValue()
+    {
+        var stamp = new DateTime(2024, 5, 7, 7, 8, 9);
+        var exported = Guid.NewGuid().ToString("N");  // 每次不同：Set 一定记为改动，Flush 一定写出 config.json
+        AppConfig.Set("test_import_value", exported);
+        AppConfig.Flush();
+        var zip = Path.Combine(TestEnvironment.Root, "config-" + SettingsBackup.BuildFileName(stamp));
+        SettingsBackup.Export(zip, stamp);
+        AppConfig.Set("test_import_value", "changed");
+
+        SettingsBackup.Import(zip, stamp);
+        AppConfig.Set("test_import_later", "later-" + exported);
+        AppConfig.Flush();
+
+        Assert.Equal(exported, AppConfig.GetString("test_import_value"));
+        Assert.Contains(exported, File.ReadAllText(Path.Combine(SettingsBackup.RoamingDirectory, "config.json")));
+    }
+}
