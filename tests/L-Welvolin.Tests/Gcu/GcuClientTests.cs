@@ -115,6 +115,17 @@ public sealed class GcuClientTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ColorCalibration_ChosenTierIsConfirmed_OfferedTiersStay()
+    {
+        using var hw = await ConnectedHwAsync();
+        await _gcu.PublishStringAsync("Display/Status", "{\"ColorCalibrationLevel\":4}");
+        await WaitUntil(() => hw.MqttColorCalibrationLevel == 4);
+
+        Assert.True(await new WelvolinService(hw).SetColorCalibration(2));
+        Assert.Equal((2, 4), (hw.ColorCalibrationMode, hw.MqttColorCalibrationLevel));
+    }
+
+    [Fact]
     public async Task LightEffect_PublishesChannelPayload()
     {
         using var hw = await ConnectedHwAsync();

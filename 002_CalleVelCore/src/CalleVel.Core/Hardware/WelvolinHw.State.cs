@@ -188,6 +188,8 @@ internal sealed partial class WelvolinHw
     internal int? MqttColorCalibrationLevel => Field(DisplayTopic, "ColorCalibrationLevel") is null ? null : Int(DisplayTopic, "ColorCalibrationLevel");
     internal bool ColorCalibrationSeen => MqttColorCalibrationLevel.HasValue;
     internal bool ColorCalibrationModeSeen => Field(DisplayTopic, "ColorCalibrationMode") != null;
+    /// <summary>GCU 上报的当前校色档（ColorCalibrationLevel 是面板支持的最高档）。</summary>
+    internal int ColorCalibrationMode => Int(DisplayTopic, "ColorCalibrationMode");
     internal bool SupportsColorCalibration => Capabilities.ColorCalibration || ColorCalibrationSeen;
     internal string DisplayEffectMode => Str(DisplayTopic, "DisplayEffectMode");
     internal bool DisplayEffectOn => Bool(DisplayTopic, "DisplayEffectSwitch");

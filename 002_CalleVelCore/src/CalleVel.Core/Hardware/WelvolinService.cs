@@ -178,7 +178,7 @@ internal sealed class WelvolinService
         Set(WelvolinHw.DisplayTopic, new() { ["CurrentHz"] = hz }, hw => hw.CurrentHz == hz);
 
     internal Task<bool> SetColorCalibration(int level) =>
-        Set(WelvolinHw.DisplayTopic, new() { ["ColorCalibrationLevel"] = level }, hw => hw.MqttColorCalibrationLevel == level);
+        Set(WelvolinHw.DisplayTopic, new() { ["ColorCalibrationMode"] = level }, hw => hw.ColorCalibrationModeSeen && hw.ColorCalibrationMode == level);
 
     internal Task<bool> SetDisplayEffectSwitch(bool on) =>
         Set(WelvolinHw.DisplayTopic, new() { ["DisplayEffectSwitch"] = on ? 1 : 0 }, hw => hw.DisplayEffectOn == on);
