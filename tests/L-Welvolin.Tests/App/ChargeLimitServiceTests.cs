@@ -1,3 +1,4 @@
+using System.Reflection;
 using CalleVel;
 using CalleVel.Battery;
 using CalleVel.Contracts;
@@ -85,5 +86,34 @@ public class ChargeLimitServiceTests : IDisposable
         var result = await ChargeLimitApplyService.WriteBackFullChargeAsync(_hw);
         Assert.Equal(full, result.Ok);
         Assert.Equal((writes, full), (_writes.Count, BatteryControl.chargeFull));
+    }
+}
+
+/// <summary>Obtaza board bridge: the panel reads the threshold as on from the mode register (board and EC answered by stand-ins).</summary>
+[Collection("backend")]
+public class ObtazaThresholdReadTests
+{
+    private static void SetBoardCache(object? evidence, bool cached)
+    {
+        typeof(BoardWhitelist).GetField("_cachedEvidence", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, evidence);
+        typeof(BoardWhitelist).GetField("_cached", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, cached);
+    }
+
+    [Fact]
+    public void Threshold_ReadBackAsOn_FromModeRegister()
+    {
+        BatteryLimitRestore.SaveConfig(false, 0, 0);
+        SetBoardCache(new BoardWhitelist.BoardProductEvidence("MRID6-23", "", "", "", "MRID6-23", "reg.BaseBoardProduct"), true);
+        EcPortIo.ReadByteOverride = address => address switch { 0x814F => 80, 0x8150 => 60, 0x8149 => 15, 0x83C0 => 0x48, _ => -1 };
+        try
+        {
+            var state = new AppServices(new BackendProbe(new WelvolinHw(caps: new WelvolinDeviceCapabilities()))).ChargeLimit.Read();
+            Assert.Equal((true, true, 60, 80, 72), (state.Supported, state.Enabled, state.LowPercent, state.HighPercent, state.Mode));
+        }
+        finally
+        {
+            EcPortIo.ReadByteOverride = null;
+            SetBoardCache(null, false);
+        }
     }
 }

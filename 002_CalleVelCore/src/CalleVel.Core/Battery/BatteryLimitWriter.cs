@@ -32,7 +32,7 @@ internal static class BatteryLimitWriter
         return Send(CommandFull, ref detail);
     }
 
-    /// <summary>读板载桥现值：停充、起充与命令寄存器；非白名单板子直接返回 false。</summary>
+    /// <summary>读板载桥现值：停充、起充与模式寄存器 0x83C0（0x48 = 阈值生效）；非白名单板子直接返回 false。</summary>
     internal static bool TryReadState(out int high, out int low, out int mode, out string detail)
     {
         high = low = mode = -1;
@@ -43,8 +43,8 @@ internal static class BatteryLimitWriter
         }
         bool ok = EcPortIo.TryReadByteStable(EcPortIo.BatteryHighParamRegister, out high, out string highNote)
                   & EcPortIo.TryReadByteStable(EcPortIo.BatteryLowParamRegister, out low, out string lowNote)
-                  & EcPortIo.TryReadByteStable(EcPortIo.BatteryCommandRegister, out mode, out string modeNote);
-        detail = $"停充 {highNote} · 起充 {lowNote} · 命令 {modeNote}";
+                  & EcPortIo.TryReadByteStable(EcPortIo.BatteryModeRegister, out mode, out string modeNote);
+        detail = $"停充 {highNote} · 起充 {lowNote} · 模式 {modeNote}";
         return ok;
     }
 

@@ -54,6 +54,8 @@ internal static class EcPortIo
     internal const int BatteryLowParamRegister = 0x8150;
     internal const int BatteryCommandRegister = 0x8149;
     internal const int BatteryTriggerRegister = 0x8148;
+    /// <summary>电池模式（只读）：0x48 = 自定义阈值生效。</summary>
+    internal const int BatteryModeRegister = 0x83C0;
     
     internal static bool IsPoisoned { get { lock (Gate) return _poisoned; } }
 
@@ -157,9 +159,14 @@ internal static class EcPortIo
         }
     }
 
+    /// <summary>测试替身：设置后按地址给出字节（负数 = 读不到），不碰端口。</summary>
+    internal static Func<int, int>? ReadByteOverride { get; set; }
+
     internal static bool TryReadByte(int address, out int value)
     {
         value = -1;
+        var hook = ReadByteOverride;
+        if (hook != null) return (value = hook(address)) >= 0;
         lock (Gate)
         {
             if (_poisoned)
