@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using CalleVel;
+using CalleVel.Display;
 using CalleVel.Hardware;
 using L_Welvolin.WpfP0;
 using L_Welvolin.WpfP0.Services;
@@ -7,7 +8,7 @@ using Xunit;
 
 namespace LWelvolin.Tests.App;
 
-/// <summary>Start-up recovery after an EC-only start: every step runs once, in order, and the saved charge threshold is written back.</summary>
+/// <summary>Start-up recovery after an EC-only start: every step runs once, in order, the saved charge threshold is written back and the saved calibration is applied.</summary>
 [Collection("backend")]
 public class StartupRecoveryTests
 {
@@ -18,6 +19,10 @@ public class StartupRecoveryTests
         AppConfig.Set("ec_charge_limit", "1");
         EcChargeLimit.TrySetOverride = p => { lock (writes) writes.Add(p); return (true, p); };
         BatteryLimitRestore.SaveConfig(true, 60, 75);
+        Directory.CreateDirectory(IccHelper.CustomIccDir);
+        File.WriteAllBytes(Path.Combine(IccHelper.CustomIccDir, "startup-panel.icm"), new byte[2048]);
+        foreach (var (key, value) in new[] { ("calib_apply_on_startup", "1"), ("calib_enabled", "1"), ("calib_mode", "999"), ("calib_custom_icc", "startup-panel.icm") })
+            AppConfig.Set(key, value);
         WpfBackend.EcMarkActive();
         WpfBackend.AttachOfflineHw(WpfBackend.CreateOfflineHw());
         try
@@ -38,17 +43,20 @@ public class StartupRecoveryTests
                 "OfficialConsoleIsolation.AlignBeforeReady", "PerfModeService.EnsureCreated", "ChargeGateKeepAlive.ResumeIfPinned",
                 "BatteryLimitRestore.RunOnce", "RunDeferredFanStartupCleanup", "RuntimeCpuTuning.ApplySavedOnStartup",
                 "WujieFanCurveAutoApply.Schedule", "EcFanCurveAutoApply.Schedule", "DisplayToggleRestore.RunOnceAsync",
-                "LightingStartupRestore.RunOnce", "PowerWallRestore.RunOnce", "WaterCoolerRestore.RunOnce",
+                "CalibrationMode.ApplyOnStartup", "LightingStartupRestore.RunOnce", "PowerWallRestore.RunOnce", "WaterCoolerRestore.RunOnce",
                 "Pl4UnitAutoApply.ApplyIfNeeded", "OfficialConsoleIsolation.SyncServicesForMode",
             }, steps);
             lock (writes) Assert.Equal(new[] { 75 }, writes);
+            Assert.Contains("[calib] 本机校色 档位=999 文件=startup-panel.icm", log);
         }
         finally
         {
             EcChargeLimit.TrySetOverride = null!;
             WpfBackend.Attach(null, null);
-            foreach (var key in new[] { "ec_charge_limit", "charge_threshold_on", "charge_threshold_low", "charge_threshold_high" })
+            foreach (var key in new[] { "ec_charge_limit", "charge_threshold_on", "charge_threshold_low", "charge_threshold_high",
+                         "calib_apply_on_startup", "calib_enabled", "calib_mode", "calib_custom_icc" })
                 AppConfig.Remove(key);
+            File.Delete(Path.Combine(IccHelper.CustomIccDir, "startup-panel.icm"));
         }
     }
 }

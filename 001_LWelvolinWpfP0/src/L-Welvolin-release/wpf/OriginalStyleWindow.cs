@@ -315,31 +315,7 @@ namespace L_Welvolin.WpfP0
                     ok = true;
                 }
                 else
-                {
-                    string path = string.Empty;
-                    if (mode == 999)
-                    {
-                        string custom = AppConfig.GetString("calib_custom_icc", string.Empty) ?? string.Empty;
-                        path = string.IsNullOrWhiteSpace(custom) ? string.Empty : Path.Combine(IccHelper.CustomIccDir, custom);
-                    }
-                    else
-                    {
-                        string standard = mode <= 1
-                            ? IccHelper.ResolveDefaultIccFile()
-                            : (IccHelper.FindStandardIcc(mode) ?? string.Empty);
-                        path = string.IsNullOrWhiteSpace(standard) ? string.Empty : Path.Combine(IccHelper.OfficialIccDir, standard);
-                    }
-
-                    if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
-                        ok = await Task.Run(() => IccHelper.ApplyIcc(path));
-                    else if (mode <= 1)
-                    {
-                        await Task.Run(() => IccHelper.ClearAllIcc());
-                        ok = true;
-                    }
-                    else
-                        ok = false;
-                }
+                    ok = await Task.Run(() => CalibrationMode.ApplyLocal(mode));
 
                 if (ok)
                 {

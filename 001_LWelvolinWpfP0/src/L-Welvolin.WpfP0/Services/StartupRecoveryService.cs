@@ -22,11 +22,12 @@ namespace L_Welvolin.WpfP0.Services;
 /// 6. RuntimeCpuTuning.ApplySavedOnStartup（被保护跳过时提示）
 /// 7. WujieFanCurveAutoApply.Schedule / EcFanCurveAutoApply.Schedule
 /// 8. DisplayToggleRestore.RunOnceAsync（延迟 2.5s）
-/// 9. LightingStartupRestore.RunOnceAsync（延迟 3s）
-/// 10. PowerWallRestore.RunOnce
-/// 11. WaterCoolerRestore.RunOnce（有保存值时延迟 4s 重放）
-/// 12. Pl4UnitAutoApply.ApplyIfNeeded
-/// 13. OfficialConsoleIsolation.SyncServicesForMode（EC 暂停 / GCU 恢复官方服务）
+/// 9. CalibrationMode.ApplyOnStartup（「启动时应用校色」开启时本机重放校色档）
+/// 10. LightingStartupRestore.RunOnceAsync（延迟 3s）
+/// 11. PowerWallRestore.RunOnce
+/// 12. WaterCoolerRestore.RunOnce（有保存值时延迟 4s 重放）
+/// 13. Pl4UnitAutoApply.ApplyIfNeeded
+/// 14. OfficialConsoleIsolation.SyncServicesForMode（EC 暂停 / GCU 恢复官方服务）
 ///
 /// 每站点 1 个 try/catch，失败吞掉、不重试。
 /// </summary>
@@ -116,6 +117,8 @@ internal static class StartupRecoveryService
                 await DisplayToggleRestore.RunOnceAsync().ConfigureAwait(false);
             });
         });
+
+        Try("CalibrationMode.ApplyOnStartup", CalibrationMode.ApplyOnStartup);
 
         Try("LightingStartupRestore.RunOnce", () =>
         {
