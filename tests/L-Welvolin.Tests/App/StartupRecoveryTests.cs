@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.RegularExpressions;
 using CalleVel;
 using CalleVel.Display;
@@ -8,7 +9,8 @@ using Xunit;
 
 namespace LWelvolin.Tests.App;
 
-/// <summary>Start-up recovery after an EC-only start: every step runs once, in order, the saved charge threshold is written back and the saved calibration is applied.</summary>
+/// <summary>Start-up recovery after an EC-only start: every step runs once, in order, the saved charge threshold is written back and the saved calibration is applied;
+/// the liquid cooler has a route without the GCU service and gets its saved levels once the saved device connects.</summary>
 [Collection("backend")]
 public class StartupRecoveryTests
 {
@@ -57,6 +59,43 @@ public class StartupRecoveryTests
                          "calib_apply_on_startup", "calib_enabled", "calib_mode", "calib_custom_icc" })
                 AppConfig.Remove(key);
             File.Delete(Path.Combine(IccHelper.CustomIccDir, "startup-panel.icm"));
+        }
+    }
+
+    [Fact]
+    public async Task EcOnlyStart_CoolerRestoreRunsOnceSavedDeviceConnects()
+    {
+        WaterCoolerRestore.Save(pump: 1, fanProfile: 2);
+        WpfBackend.AttachOfflineHw(WpfBackend.CreateOfflineHw());
+        try
+        {
+            var routing = WpfBackend.CreateWaterCoolerRouting();
+            Assert.NotNull(routing);
+            Assert.Same(routing, WpfBackend.CreateWaterCoolerRouting());
+            await routing.InitializeAsync();
+            await WaterCoolerRestore.RunOnce(routing);
+
+            // 已保存的 BLE 水冷在后台连上：链路由设备给出，这里直接置路由并发路由变化事件
+            Logger.Flush();
+            int before = File.ReadAllText(Logger.LogFile).Length;
+            const BindingFlags member = BindingFlags.NonPublic | BindingFlags.Instance;
+            typeof(WaterCoolerRoutingService).GetProperty(nameof(routing.Route), member)!.SetValue(routing, LiquidCoolingControlRoute.ManufacturerBle);
+            ((Action?)typeof(WaterCoolerRoutingService).GetField("RouteChanged", member)!.GetValue(routing))?.Invoke();
+            string log = "";
+            for (int i = 0; i < 100 && !log.Contains("[water-cooler] startup restore"); i++)
+            {
+                await Task.Delay(50);
+                Logger.Flush();
+                log = File.ReadAllText(Logger.LogFile)[before..];
+            }
+            Assert.Contains("[water-ble] 泵档=1", log);
+            Assert.Contains("[water-ble] 风扇档=2", log);
+        }
+        finally
+        {
+            WpfBackend.Attach(null, null);
+            AppConfig.Remove(WaterCoolerRestore.PumpKey);
+            AppConfig.Remove(WaterCoolerRestore.FanKey);
         }
     }
 }

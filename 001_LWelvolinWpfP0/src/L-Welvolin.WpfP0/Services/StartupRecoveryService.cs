@@ -25,7 +25,7 @@ namespace L_Welvolin.WpfP0.Services;
 /// 9. CalibrationMode.ApplyOnStartup（「启动时应用校色」开启时本机重放校色档）
 /// 10. LightingStartupRestore.RunOnceAsync（延迟 3s）
 /// 11. PowerWallRestore.RunOnce
-/// 12. WaterCoolerRestore.RunOnce（有保存值时延迟 4s 重放）
+/// 12. WaterCoolerRestore.RunOnce（有保存值时延迟 4s 重放；水冷还没连上时等连上再重放）
 /// 13. Pl4UnitAutoApply.ApplyIfNeeded
 /// 14. OfficialConsoleIsolation.SyncServicesForMode（EC 暂停 / GCU 恢复官方服务）
 ///

@@ -35,7 +35,7 @@ public partial class OriginalStyleWindow
             bool forceLiquid = AppConfig.Is("force_liquid_cooling_menu");
             bool hasHardware = _backendProbe?.Hw?.SupportsLiquidCooling == true;
             bool hasRoute = WpfBackend.CapabilityFlag("LiquidCooling");
-            bool hasWaterDevice = EnsureWaterCoolerRouting()?.Route != LiquidCoolingControlRoute.None;
+            bool hasWaterDevice = EnsureWaterCoolerRouting() is { Route: not LiquidCoolingControlRoute.None };
             LiquidSection.Visibility = forceLiquid || hasHardware || hasRoute || hasWaterDevice
                 ? System.Windows.Visibility.Visible
                 : System.Windows.Visibility.Collapsed;
@@ -46,7 +46,7 @@ public partial class OriginalStyleWindow
         {
             var route = EnsureWaterCoolerRouting();
             bool forceLiquid = AppConfig.Is("force_liquid_cooling_menu");
-            bool hasControl = forceLiquid || route?.Route != LiquidCoolingControlRoute.None || _backendProbe?.Hw?.SupportsLiquidCooling == true || WpfBackend.CapabilityFlag("LiquidCooling");
+            bool hasControl = forceLiquid || route is { Route: not LiquidCoolingControlRoute.None } || _backendProbe?.Hw?.SupportsLiquidCooling == true || WpfBackend.CapabilityFlag("LiquidCooling");
             LiquidSection.Visibility = hasControl ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
             if (!hasControl)
             {

@@ -99,6 +99,7 @@ public partial class OriginalStyleWindow
         }
         LightingSection.Visibility = VisibleIf(anyLight);
         RefreshMiniledSwitch();
+        RefreshLiquidCoolingUi();
         ApplyModeSegmentDensity();
     }
 
@@ -266,7 +267,10 @@ public partial class OriginalStyleWindow
     private WaterCoolerRoutingService? EnsureWaterCoolerRouting()
     {
         if (_waterCoolerRouting == null && (_waterCoolerRouting = WpfBackend.CreateWaterCoolerRouting()) != null)
+        {
+            _waterCoolerRouting.RouteChanged += () => Dispatcher.BeginInvoke(new Action(() => { RefreshLiquidCoolingUi(); _wideWindow?.RefreshLiquidCooling(); }));
             _ = _waterCoolerRouting.InitializeAsync();
+        }
         return _waterCoolerRouting;
     }
 

@@ -48,6 +48,14 @@ namespace L_Welvolin.WpfP0.Services
             if (!routing.IsGcuRoute && !routing.IsBleRoute)
             {
                 Logger.WriteLine("[water-cooler] 启动重放跳过：水冷路由不可用");
+                // 已保存的蓝牙水冷在后台连接：路由可用后再重放一次
+                void OnRouteChanged()
+                {
+                    if (!routing.IsGcuRoute && !routing.IsBleRoute) return;
+                    routing.RouteChanged -= OnRouteChanged;
+                    _ = RunOnce(routing);
+                }
+                routing.RouteChanged += OnRouteChanged;
                 return;
             }
             _ran = true;

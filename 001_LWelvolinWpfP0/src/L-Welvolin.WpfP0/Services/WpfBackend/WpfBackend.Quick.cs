@@ -23,7 +23,13 @@ internal static partial class WpfBackend
         return true;
     }
 
-    /// <summary>水冷路由（BLE 优先，其次 GCU）；后端未连接时为 null。</summary>
+    private static readonly object WaterCoolerGate = new();
+    private static WaterCoolerRoutingService? _waterCoolerRouting;
+
+    /// <summary>水冷路由（BLE 优先，其次 GCU；EC 直控没有服务时只走 BLE）：窗口与启动重放共用一个；后端未连接时为 null。</summary>
     internal static WaterCoolerRoutingService? CreateWaterCoolerRouting()
-        => Hw is { } hw && Service is { } svc ? new WaterCoolerRoutingService(hw, svc) : null;
+    {
+        if (Hw is not { } hw) return null;
+        lock (WaterCoolerGate) return _waterCoolerRouting ??= new WaterCoolerRoutingService(hw, Service!);
+    }
 }
