@@ -25,7 +25,7 @@ internal static class NvapiPStates
     private const uint FunctionIdGpuSetPstates20 = 0x0F4DAE6B;
     private const uint FunctionIdGpuQueryActiveApps = 0x65B1C5F5;
     private const int MaxActiveApps = 128;
-    private const int ActiveAppSize = 8 + 4096;
+    private const int ActiveAppSize = 8 + 256;  // NV_ACTIVE_APP_V2：version + PID + NvAPI_LongString（256 字节）
 
     private static readonly object Gate = new();
     private static readonly uint PstatesInfoVersion = (uint)(Marshal.SizeOf<NvapiPstatesInfo>() | 0x10000);
