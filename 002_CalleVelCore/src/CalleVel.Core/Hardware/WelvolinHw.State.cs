@@ -127,7 +127,7 @@ internal sealed partial class WelvolinHw
     internal int Pl2 => Int(PerfTopic, "PL2");
     internal int Pl4 => Int(PerfTopic, "PL4");
     internal int TccOffset => Int(PerfTopic, "CpuTccOffset");
-    internal int TccTarget => Int(PerfTopic, "CpuTccTarget");
+    internal int TccTarget => Int(PerfTopic, "CpuTccOffset");
     internal int GpuTgp => Int(PerfTopic, "GpuConfigurableTGPTarget");
     internal int GpuTgpMinimum => Int(PerfTopic, "GpuConfigurableTGPMin", 0);
     internal int GpuTgpMaximum => Int(PerfTopic, "GpuConfigurableTGPMax", 0);
