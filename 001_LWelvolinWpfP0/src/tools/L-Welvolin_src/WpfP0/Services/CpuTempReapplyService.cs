@@ -10,8 +10,8 @@ namespace L_Welvolin.WpfP0.Services
     using PawnIO;
 
     /// <summary>
-    /// 解锁后 CPU 温度墙重放：延迟 2s 后，仅在 AMD、已开启 ApplyUV 且以管理员运行时，
-    /// 把配置中的 cpu_temp 经 SharedSmu 重新写入。失败只记日志。
+    /// 解锁后 CPU 温度墙重放：延迟 2s 后，仅在 AMD、当前档开了温度墙且以管理员运行时，
+    /// 把当前档的温度墙经 SharedSmu 重新写入。失败只记日志。
     /// </summary>
     internal static class CpuTempReapplyService
     {
@@ -24,9 +24,10 @@ namespace L_Welvolin.WpfP0.Services
                 // 仅 AMD
                 if (!CpuInfo.IsAMD)
                     return;
-                if (!AppConfig.IsApplyUV() || !ProcessHelper.IsUserAdministrator())
+                PerfModeSettings mode = ModeSettings.Load(ModeSettings.ActiveModeId);
+                if (mode.TccOn != true || !ProcessHelper.IsUserAdministrator())
                     return;
-                int mt = AppConfig.GetMode("cpu_temp", -1);
+                int mt = mode.TccTarget ?? -1;
                 if (mt < CpuInfo.MinTemp || mt > CpuInfo.DefaultTemp)
                     return;
 
