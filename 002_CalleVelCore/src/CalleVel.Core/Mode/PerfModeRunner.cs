@@ -5,7 +5,7 @@ using CalleVel.Hardware;
 namespace CalleVel.Mode;
 
 /// <summary>
-/// 把一个模式拆成下发步骤并逐步执行：切档与固件槽字段走 GCU（MQTT），
+/// 把一个模式拆成下发步骤并逐步执行：切档与固件槽字段走 GCU（MQTT），EC 直控（无 GCU）时走 EC 档位寄存器与自定义功耗组，
 /// 电源计划 / Windows 电源模式 / 睿频模式 / 处理器最大频率 / 刷新率走本机系统接口并当场回读。
 /// </summary>
 internal static class PerfModeRunner
@@ -60,6 +60,11 @@ internal static class PerfModeRunner
             var batch = new List<PerfApplyStep>();
             while (i < steps.Count && steps[i].Kind == PerfApplyStepKind.WriteFirmwareField)
                 batch.Add(steps[i++]);
+            if (service == null && GcuEcExperimental.Enabled)
+            {
+                results.AddRange(EcFields(batch));
+                continue;
+            }
             string detail = "";
             bool ok = false;
             try
@@ -101,22 +106,60 @@ internal static class PerfModeRunner
 
     private static async Task<PerfApplyStepOutcome> SwitchAsync(PerfApplyStep step, WelvolinService? service)
     {
-        if (service == null)
+        bool ec = service == null && GcuEcExperimental.Enabled;
+        if (service == null && !ec)
             return new PerfApplyStepOutcome(step, PerfApplyResult.Failed, RejectedDetail(null, ""));
-        if (step.Extra is [int slot]
-            && !await service.SetCustomDetail(new Dictionary<string, string> { ["CustomProfileIndex"] = slot.ToString(CultureInfo.InvariantCulture) }).ConfigureAwait(false))
-            return new PerfApplyStepOutcome(step, PerfApplyResult.Failed, RejectedDetail(service, "GCU 未接受自定义槽 " + (slot + 1)));
-        var result = await service.SwitchMode(step.Number).ConfigureAwait(false);
-        Logger.WriteLine("[perfmode] 切档 视觉档=" + step.Number + (step.Extra is [int s] ? " 槽=" + (s + 1) : "") + " ⇒ " + result);
-        if (result is not (WelvolinService.ModeSwitchResult.Success or WelvolinService.ModeSwitchResult.Applied))
-            return new PerfApplyStepOutcome(step, PerfApplyResult.Failed, RejectedDetail(service, "GCU 拒绝切档（" + result + "）"));
+        PerfApplyResult switched = PerfApplyResult.Confirmed;
+        if (ec)
+        {
+            // EC 直控（无 GCU）：档位直写 EC 并回读；没有固件槽，槽号不用
+            bool ok = GcuEcExperimental.TryApplyMode(step.Number, out string detail);
+            Logger.WriteLine("[perfmode] EC 切档 视觉档=" + step.Number + " ⇒ " + detail);
+            if (!ok)
+                return new PerfApplyStepOutcome(step, PerfApplyResult.Failed, detail);
+        }
+        else
+        {
+            if (step.Extra is [int slot]
+                && !await service!.SetCustomDetail(new Dictionary<string, string> { ["CustomProfileIndex"] = slot.ToString(CultureInfo.InvariantCulture) }).ConfigureAwait(false))
+                return new PerfApplyStepOutcome(step, PerfApplyResult.Failed, RejectedDetail(service, "GCU 未接受自定义槽 " + (slot + 1)));
+            var result = await service!.SwitchMode(step.Number).ConfigureAwait(false);
+            Logger.WriteLine("[perfmode] 切档 视觉档=" + step.Number + (step.Extra is [int s] ? " 槽=" + (s + 1) : "") + " ⇒ " + result);
+            if (result is not (WelvolinService.ModeSwitchResult.Success or WelvolinService.ModeSwitchResult.Applied))
+                return new PerfApplyStepOutcome(step, PerfApplyResult.Failed, RejectedDetail(service, "GCU 拒绝切档（" + result + "）"));
+            if (result != WelvolinService.ModeSwitchResult.Success) switched = PerfApplyResult.Sent;
+        }
         if (step.Number == 1 && (step.On || AppConfig.Get("turbo_submode_silent", 0) == 1))
         {
-            if (!await service.SwitchTurboSubMode(step.On).ConfigureAwait(false))
+            if (!(ec ? GcuEcExperimental.TrySetSilentTurbo(step.On, out _) : await service!.SwitchTurboSubMode(step.On).ConfigureAwait(false)))
                 return new PerfApplyStepOutcome(step, PerfApplyResult.Failed, "静音狂暴子模式未生效");
             AppConfig.Set("turbo_submode_silent", step.On ? 1 : 0);
         }
-        return new PerfApplyStepOutcome(step, result == WelvolinService.ModeSwitchResult.Success ? PerfApplyResult.Confirmed : PerfApplyResult.Sent, "");
+        return new PerfApplyStepOutcome(step, switched, "");
+    }
+
+    /// <summary>EC 直控（无 GCU）：功耗墙写 EC 自定义功耗组并回读（双倍 PL4 倍率按半值）；其余固件槽字段 EC 不下发，如实报失败。</summary>
+    private static IEnumerable<PerfApplyStepOutcome> EcFields(List<PerfApplyStep> batch)
+    {
+        int? Watts(string key) => batch.FirstOrDefault(s => s.WireKey == key)?.Value is { } v ? int.Parse(v, CultureInfo.InvariantCulture) : null;
+        int? pl4 = Watts("PL4");
+        bool ok;
+        string detail;
+        try
+        {
+            if (pl4 is int p4 && EcPl4Unit.TryRead(out bool doubleUnit, out _) && doubleUnit)
+                pl4 = Math.Max(0, p4 / 2);
+            ok = NucPerformanceMode.TryApplyCustom(Watts("PL1"), Watts("PL2"), pl4, null, out detail);
+        }
+        catch (Exception ex)
+        {
+            ok = false;
+            detail = ex.GetType().Name + " " + ex.Message;
+        }
+        Logger.WriteLine("[perfmode] EC 功耗墙 " + string.Join(",", batch.Where(s => s.WireKey is "PL1" or "PL2" or "PL4").Select(s => s.WireKey + "=" + s.Value)) + " ⇒ " + (ok ? "已确认 " : "失败 ") + detail);
+        return batch.Select(s => s.WireKey is "PL1" or "PL2" or "PL4"
+            ? new PerfApplyStepOutcome(s, ok ? PerfApplyResult.Confirmed : PerfApplyResult.Failed, ok ? "" : detail)
+            : new PerfApplyStepOutcome(s, PerfApplyResult.Failed, "EC 直控不下发该项"));
     }
 
     /// <summary>系统项写完当场回读：一致 ⇒ 已确认；不一致 ⇒ 失败；读不到 ⇒ 已下发。</summary>

@@ -100,7 +100,8 @@ internal sealed class PerfModeService
             slot = PerfModeStore.ClaimSlot(modeId, signature, out bool changed);
             rewrite |= changed;
         }
-        var plan = PerfModeRunner.Plan(mode, slot?.Index, rewrite);
+        // EC 直控没有固件槽：每次切档都重写字段
+        var plan = PerfModeRunner.Plan(mode, slot?.Index, rewrite || _service == null);
         if (slot == null && FirmwareProfile(modeId) is { } profile)
             plan.InsertRange(1, PerfModeRunner.FieldSteps(profile));
         var steps = ModeSystemSnapshot.PrepareForSwitch(modeId, plan, out var owned);
