@@ -18,7 +18,7 @@ internal static class ObtazaFanCurveApply
     {
         if (hw == null) return new(FanCurveApplyStatus.SaveFailed, "硬件不可用");
         if (WelvolinHw.FanBoostActive) return new(FanCurveApplyStatus.Blocked, "强冷进行中", true);
-        int fullRpm = hw.FanRpmPercentDisplayMax > 0 ? hw.FanRpmPercentDisplayMax : ObtazaFanCurveSettings.DefaultFullRpm;
+        int fullRpm = FullRpm(hw);
         var settings = new ObtazaFanCurveSettings
         {
             Enabled = loopOn,
@@ -39,13 +39,33 @@ internal static class ObtazaFanCurveApply
             : new(FanCurveApplyStatus.WriteFailed, "宝龙达 WMI 不可用");
     }
 
-    /// <summary>（重）启闭环；闭环关闭时停掉并把两路风扇交还固件。</summary>
-    private static bool Run(WelvolinHw hw, string modeId, ObtazaFanCurveSettings settings)
+    /// <summary>切档后 / 开机：当前档存了开着的曲线就启动软件闭环；强冷中或没有曲线时不动风扇。</summary>
+    internal static void ApplySaved(WelvolinHw? hw, string modeId)
+    {
+        if (hw is not { UsesObtaza: true } || WelvolinHw.FanBoostActive) return;
+        var settings = ObtazaFanCurveStore.LoadForMode(modeId, FullRpm(hw), out bool saved);
+        if (!saved || !settings.Enabled || PerfModeStore.LoadSettings(modeId).FanCurveOn == false) return;
+        Logger.WriteLine($"[obtaza-fan] 档 {modeId} 存有开启的曲线 ⇒ 启动软件闭环：{Run(hw, modeId, settings)}");
+    }
+
+    /// <summary>停掉软件闭环（不再写目标转速）；风扇交还固件由调用方做。</summary>
+    internal static void Stop()
     {
         lock (Gate)
         {
             _loop?.Dispose();
             _loop = null;
+        }
+    }
+
+    private static int FullRpm(WelvolinHw hw) => hw.FanRpmPercentDisplayMax > 0 ? hw.FanRpmPercentDisplayMax : ObtazaFanCurveSettings.DefaultFullRpm;
+
+    /// <summary>（重）启闭环；闭环关闭时停掉并把两路风扇交还固件。</summary>
+    private static bool Run(WelvolinHw hw, string modeId, ObtazaFanCurveSettings settings)
+    {
+        lock (Gate)
+        {
+            Stop();
             var wmi = hw.ObtazaWmi;
             if (wmi == null) return false;
             bool manual = wmi.TrySetFanManualSwitch(ObtazaProfile.FanTypeLarge, settings.Enabled)
@@ -68,7 +88,7 @@ internal static class ObtazaFanCurveApply
         {
             if (!string.Equals(modeId, PerfModeStore.ActiveModeId, StringComparison.Ordinal))
             {
-                lock (Gate) { _loop?.Dispose(); _loop = null; }
+                Stop();
                 Logger.WriteLine($"[obtaza-fan] 档位已离开 {modeId} ⇒ 软件闭环停止");
                 return;
             }

@@ -22,6 +22,7 @@ internal sealed class PerfModeService
             step => Task.FromResult(PerfLazyVerifier.CompareLive(Live(), step)),
             outcome => Applied?.Invoke(outcome),
             () => Logger.WriteLine("[perfmode] GPU 超频参数已由固件确认"));
+        ActiveChanged += () => ObtazaFanCurveApply.ApplySaved(_hw, ActiveModeId);  // 宝龙达：切档后跑新档存的曲线
     }
 
     internal static PerfModeService? Instance { get; private set; }
@@ -34,6 +35,7 @@ internal sealed class PerfModeService
     {
         Instance = new PerfModeService(service, hw);
         Logger.WriteLine("[perfmode] 性能模式服务已创建：GCU=" + (service != null ? "有" : "无") + " · 活动档=" + PerfModeStore.ActiveModeId);
+        ObtazaFanCurveApply.ApplySaved(hw, PerfModeStore.ActiveModeId);  // 宝龙达：开机跑当前档存的曲线
         return Instance;
     }
 
@@ -282,6 +284,7 @@ internal sealed class PerfModeService
     /// <summary>Obtaza：关掉两路最大风扇手动开关，风扇交回固件，回读确认。</summary>
     internal bool ResetObtazaFanToFirmwareDefault()
     {
+        ObtazaFanCurveApply.Stop();
         using ObtazaWmi? wmi = ObtazaWmi.TryCreate();
         if (wmi == null)
         {
