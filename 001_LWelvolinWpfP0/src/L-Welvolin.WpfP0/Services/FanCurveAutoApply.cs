@@ -46,7 +46,9 @@ internal static class FanCurveAutoApply
         {
             try
             {
-                var outcome = apply(modeId, cpu, gpu, FanCurveReader.Read(kind, hw, modeId));
+                // 温度轴：先用保存的，没有才用现读的
+                var load = FanCurveReader.Read(kind, hw, modeId);
+                var outcome = apply(modeId, cpu, gpu, load with { CpuTemps = saved.CpuCurveTemps ?? load.CpuTemps, GpuTemps = saved.GpuCurveTemps ?? load.GpuTemps });
                 Logger.WriteLine($"[fan] 开机曲线重放（{kind}）：档 {modeId} ⇒ {outcome.Status} {outcome.Detail}");
             }
             catch (System.Exception ex)
