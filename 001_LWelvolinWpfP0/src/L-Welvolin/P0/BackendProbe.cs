@@ -294,7 +294,7 @@ internal sealed class BackendProbe : IDisposable
     {
         detail = "";
         var hw = _hw;
-        if (hw == null || WpfBackend.MachineIsObtaza || WpfBackend.MachineIsNucUmiFamily)
+        if (hw == null || WpfBackend.MachineIsObtaza)
             return false;
         try
         {
@@ -302,6 +302,10 @@ internal sealed class BackendProbe : IDisposable
             bool confirmed = false;
             switch (key)
             {
+                case "fanboost" when hw.IsNucUmiFamily:
+                    var boost = FanChannel.ApplyBoost(hw, on);
+                    (ok, confirmed) = (boost.Route == FanChannel.BoostRoute.Handled, boost.Confirmed);
+                    break;
                 case "fanboost":
                     ok = hw.TrySetEcFanBoost(on, out confirmed) || hw.TrySetFanBoostViaBackend(on, out confirmed);
                     break;
