@@ -15,8 +15,10 @@ internal static class DeclarationRuntime
 
     internal static string ManifestFile => Path.Combine(AppContext.BaseDirectory, "model-manifest.json");
 
-    /// <summary>本机命中的声明表条目；没有表或未命中为 null。</summary>
-    internal static MachineManifest? Manifest => Current.Value;
+    private static MachineManifest? _manifest;
+
+    /// <summary>本机命中的声明表条目；没有表或未命中为 null。可换成指定条目（如测试），置 null 回到本机条目。</summary>
+    internal static MachineManifest? Manifest { get => _manifest ?? Current.Value; set => _manifest = value; }
 
     internal static ChannelDecision Decide(string feature, params string[] media)
         => Manifest?.Decide(feature, media) ?? new ChannelDecision(ChannelDecisionKind.NotDeclared, "");

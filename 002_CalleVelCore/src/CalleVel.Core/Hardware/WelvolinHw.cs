@@ -70,7 +70,7 @@ internal sealed partial class WelvolinHw : IDisposable
 
     internal WelvolinDeviceCapabilities Capabilities { get; }
 
-    internal MachineIdentity? Identity { get; private set; }
+    internal MachineIdentity? Identity { get; set; }
 
     internal bool IsGcuConnected => _client?.IsConnected == true;
 
