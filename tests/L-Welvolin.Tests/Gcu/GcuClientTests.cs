@@ -5,7 +5,10 @@ using System.Text.Json;
 using CalleVel;
 using CalleVel.Contracts;
 using CalleVel.Hardware;
+using CalleVel.Mode;
 using GcuBroker;
+using L_Welvolin.WpfP0;
+using L_Welvolin.WpfP0.Services;
 using MQTTnet;
 using Xunit;
 
@@ -79,6 +82,48 @@ public sealed class GcuClientTests : IAsyncLifetime
         Assert.Equal(WelvolinService.ModeSwitchResult.Applied, await service.SwitchMode(2));
         Assert.Equal(2, service.CurrentMode);
         lock (_commands) Assert.Contains(_commands, c => c.Topic == "Performance/Control" && c.Json.Contains("\"OperatingMode\":2"));
+    }
+
+    /// <summary>自定义档固件槽字段（含温度墙、动态加速、风扇灵敏度）由延迟回读按性能状态确认。</summary>
+    [Fact]
+    public async Task CustomProfileFields_AreConfirmedFromPerformanceStatus()
+    {
+        using var hw = await ConnectedHwAsync();
+        string before = ModeSettings.ActiveModeId;
+        var service = PerfModeService.Create(new WelvolinService(hw), hw);
+        string id = service.AddCustom(null)!.Id;
+        ModeSettings.Save(id, new PerfModeSettings
+        {
+            TccOn = true, TccTarget = 88, GpuDynamicBoostOn = true, GpuDynamicBoost = 20, FanSwitchSpeedOn = true, FanSwitchSpeedMs = 300,
+        });
+        var confirmed = new TaskCompletionSource();
+        service.Applied += o =>
+        {
+            if (o.Steps.All(s => s.Step.Kind != PerfApplyStepKind.WriteFirmwareField || s.Result == PerfApplyResult.Confirmed)) confirmed.TrySetResult();
+        };
+        try
+        {
+            Assert.True((await service.ActivateAsync(id, "test", false))!.ModeSwitched);
+            await confirmed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(88, hw.TccTarget);
+        }
+        finally
+        {
+            ModeSettings.RemoveCustom(id);
+            ModeSettings.ActiveModeId = before;
+            ModeSettings.SaveSlots([]);
+        }
+    }
+
+    /// <summary>重启提示选「切换并重启」：目标档与立即重启一起发给 GCU。</summary>
+    [Fact]
+    public async Task GpuRestartPrompt_Yes_SwitchesAndAsksGcuToRestart()
+    {
+        using var hw = await ConnectedHwAsync();
+        var probe = new BackendProbe(hw, new WelvolinService(hw));
+
+        Assert.True((await new DashboardCommands(new AppServices(probe), probe).RequestGpuRestartAsync(2)).Ok);
+        lock (_commands) Assert.Contains(_commands, c => c.Topic == "GPU/Control" && c.Json.Contains("\"GpuMode\":2") && c.Json.Contains("\"Restart\":1"));
     }
 
     [Fact]
