@@ -39,12 +39,13 @@ internal static class ObtazaFanCurveApply
             : new(FanCurveApplyStatus.WriteFailed, "宝龙达 WMI 不可用");
     }
 
-    /// <summary>切档后 / 开机：当前档存了开着的曲线就启动软件闭环；强冷中或没有曲线时不动风扇。</summary>
+    /// <summary>切档后 / 开机：当前档存了开着、随档下发的曲线（恢复默认会清掉档里的曲线）就启动软件闭环；强冷中或没有曲线时不动风扇。</summary>
     internal static void ApplySaved(WelvolinHw? hw, string modeId)
     {
         if (hw is not { UsesObtaza: true } || WelvolinHw.FanBoostActive) return;
         var settings = ObtazaFanCurveStore.LoadForMode(modeId, FullRpm(hw), out bool saved);
-        if (!saved || !settings.Enabled || PerfModeStore.LoadSettings(modeId).FanCurveOn == false) return;
+        var perf = PerfModeStore.LoadSettings(modeId);
+        if (!saved || !settings.Enabled || perf.FanCurveOn != true || perf.CpuFanDuty == null) return;
         Logger.WriteLine($"[obtaza-fan] 档 {modeId} 存有开启的曲线 ⇒ 启动软件闭环：{Run(hw, modeId, settings)}");
     }
 
