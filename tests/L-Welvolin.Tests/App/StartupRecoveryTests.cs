@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using CalleVel;
 using CalleVel.Display;
 using CalleVel.Hardware;
+using CalleVel.Mode;
 using L_Welvolin.WpfP0;
 using L_Welvolin.WpfP0.Services;
 using Xunit;
@@ -10,8 +11,9 @@ using Xunit;
 namespace LWelvolin.Tests.App;
 
 /// <summary>Start-up recovery after an EC-only start: the offline backend carries the machine identity and is Program.hw,
-/// every step runs once, in order, the saved charge threshold is written back and the saved calibration is applied;
-/// the liquid cooler has a route without the GCU service and gets its saved levels once the saved device connects.</summary>
+/// every step runs once, in order, the saved charge threshold is written back, the saved calibration is applied and the EC fan
+/// curve replay keeps the saved temperature axis; the liquid cooler has a route without the GCU service and gets its saved
+/// levels once the saved device connects.</summary>
 [Collection("backend")]
 public class StartupRecoveryTests
 {
@@ -26,6 +28,10 @@ public class StartupRecoveryTests
         File.WriteAllBytes(Path.Combine(IccHelper.CustomIccDir, "startup-panel.icm"), new byte[2048]);
         foreach (var (key, value) in new[] { ("calib_apply_on_startup", "1"), ("calib_enabled", "1"), ("calib_mode", "999"), ("calib_custom_icc", "startup-panel.icm") })
             AppConfig.Set(key, value);
+        string mode = PerfModeStore.ActiveModeId;
+        byte[] savedTemps = Enumerable.Range(0, 16).Select(i => (byte)(33 + i * 4)).ToArray();
+        int[] duties = Enumerable.Range(0, 16).Select(i => 20 + i * 5).ToArray();
+        PerfModeStore.SaveSettings(mode, new PerfModeSettings { FanCurveOn = true, CpuFanDuty = duties, GpuFanDuty = duties, CpuCurveTemps = savedTemps });
         WpfBackend.EcMarkActive();
         var offline = WpfBackend.CreateOfflineHw();
         WpfBackend.AttachOfflineHw(offline);
@@ -35,7 +41,7 @@ public class StartupRecoveryTests
             Assert.NotNull(offline.Identity);
             StartupRecoveryService.Schedule();
             string log = "";
-            for (int i = 0; i < 200 && !log.Contains("[startup-recovery] 启动恢复调度结束"); i++)
+            for (int i = 0; i < 200 && !(log.Contains("[startup-recovery] 启动恢复调度结束") && log.Contains("[fan] 开机曲线重放（Ec）")); i++)
             {
                 await Task.Delay(50);
                 Logger.Flush();
@@ -54,14 +60,16 @@ public class StartupRecoveryTests
             }, steps);
             lock (writes) Assert.Equal(new[] { 75 }, writes);
             Assert.Contains("[calib] 本机校色 档位=999 文件=startup-panel.icm", log);
+            Assert.Equal(savedTemps, PerfModeStore.LoadSettings(mode).CpuCurveTemps);  // EC 曲线重放用保存的温度轴，不被现读的覆盖
         }
         finally
         {
             EcChargeLimit.TrySetOverride = null!;
             WpfBackend.Attach(null, null);
             foreach (var key in new[] { "ec_charge_limit", "charge_threshold_on", "charge_threshold_low", "charge_threshold_high",
-                         "calib_apply_on_startup", "calib_enabled", "calib_mode", "calib_custom_icc" })
+                         "calib_apply_on_startup", "calib_enabled", "calib_mode", "calib_custom_icc", "ec_fan_cputemps_" + mode, "ec_fan_gputemps_" + mode })
                 AppConfig.Remove(key);
+            ModeSettings.Reset(mode);
             File.Delete(Path.Combine(IccHelper.CustomIccDir, "startup-panel.icm"));
         }
     }

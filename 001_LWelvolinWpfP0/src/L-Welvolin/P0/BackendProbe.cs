@@ -295,7 +295,7 @@ internal sealed class BackendProbe : IDisposable
     {
         detail = "";
         var hw = _hw;
-        if (hw == null || WpfBackend.MachineIsObtaza || WpfBackend.MachineIsNucUmiFamily)
+        if (hw == null || WpfBackend.MachineIsObtaza)
             return false;
         try
         {
@@ -303,6 +303,10 @@ internal sealed class BackendProbe : IDisposable
             bool confirmed = false;
             switch (key)
             {
+                case "fanboost" when hw.IsNucUmiFamily:
+                    var boost = FanChannel.ApplyBoost(hw, on);
+                    (ok, confirmed) = (boost.Route == FanChannel.BoostRoute.Handled, boost.Confirmed);
+                    break;
                 case "fanboost":
                     ok = hw.TrySetEcFanBoost(on, out confirmed) || hw.TrySetFanBoostViaBackend(on, out confirmed);
                     break;
@@ -1071,12 +1075,12 @@ internal sealed class BackendProbe : IDisposable
         catch { return false; }
     }
 
-    /// <summary>不立即切换：EC 记忆目标档，下次进系统前兑现</summary>
+    /// <summary>切换并重启：GCU 写入目标档后立即重启兑现</summary>
     internal async Task<bool> RequestGpuModeRestartAsync(int mode)
     {
         try
         {
-            return _service != null && await _service.RequestGpuModeRestartAsync(mode).ConfigureAwait(false);
+            return _service != null && await _service.SwitchGpuMode(mode, true).ConfigureAwait(false);
         }
         catch { return false; }
     }

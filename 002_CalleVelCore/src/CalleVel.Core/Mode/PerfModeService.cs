@@ -22,6 +22,7 @@ internal sealed class PerfModeService
             step => Task.FromResult(PerfLazyVerifier.CompareLive(Live(), step)),
             outcome => Applied?.Invoke(outcome),
             () => Logger.WriteLine("[perfmode] GPU 超频参数已由固件确认"));
+        ActiveChanged += () => ObtazaFanCurveApply.ApplySaved(_hw, ActiveModeId);  // 宝龙达：切档后跑新档存的曲线
     }
 
     internal static PerfModeService? Instance { get; private set; }
@@ -34,6 +35,7 @@ internal sealed class PerfModeService
     {
         Instance = new PerfModeService(service, hw);
         Logger.WriteLine("[perfmode] 性能模式服务已创建：GCU=" + (service != null ? "有" : "无") + " · 活动档=" + PerfModeStore.ActiveModeId);
+        ObtazaFanCurveApply.ApplySaved(hw, PerfModeStore.ActiveModeId);  // 宝龙达：开机跑当前档存的曲线
         return Instance;
     }
 
@@ -100,7 +102,8 @@ internal sealed class PerfModeService
             slot = PerfModeStore.ClaimSlot(modeId, signature, out bool changed);
             rewrite |= changed;
         }
-        var plan = PerfModeRunner.Plan(mode, slot?.Index, rewrite);
+        // EC 直控没有固件槽：每次切档都重写字段
+        var plan = PerfModeRunner.Plan(mode, slot?.Index, rewrite || _service == null);
         if (slot == null && FirmwareProfile(modeId) is { } profile)
             plan.InsertRange(1, PerfModeRunner.FieldSteps(profile));
         var steps = ModeSystemSnapshot.PrepareForSwitch(modeId, plan, out var owned);
@@ -281,6 +284,7 @@ internal sealed class PerfModeService
     /// <summary>Obtaza：关掉两路最大风扇手动开关，风扇交回固件，回读确认。</summary>
     internal bool ResetObtazaFanToFirmwareDefault()
     {
+        ObtazaFanCurveApply.Stop();
         using ObtazaWmi? wmi = ObtazaWmi.TryCreate();
         if (wmi == null)
         {
@@ -302,8 +306,13 @@ internal sealed class PerfModeService
             Pl1 = hw.Pl1 > 0 ? hw.Pl1 : null,
             Pl2 = hw.Pl2 > 0 ? hw.Pl2 : null,
             Pl4 = hw.Pl4 > 0 ? hw.Pl4 : null,
+            TccOn = hw.TccSwitch,
             TccTarget = hw.TccTarget > 0 ? hw.TccTarget : null,
             GpuTgp = hw.GpuTgp > 0 ? hw.GpuTgp : null,
+            GpuDynamicBoostOn = hw.GpuDynamicBoostSwitch,
+            GpuDynamicBoost = hw.GpuDynamicBoost >= 0 ? hw.GpuDynamicBoost : null,
+            FanSwitchSpeedOn = hw.FanSwitchSpeedEnabled,
+            FanSwitchSpeedMs = hw.FanSwitchSpeed > 0 ? hw.FanSwitchSpeed : null,
             GpuOverclockOn = hw.OcSwitch,
             GpuCoreOffset = hw.GpuCoreClockOffset,
             GpuMemoryOffset = hw.GpuMemClockOffset,
