@@ -548,6 +548,9 @@ namespace L_Welvolin.WpfP0
                         else _backendProbe.MarkGpuRestartPending(mode);
                         StatusText.Text = WpfStrings.OriginalStyleWindow_xaml_Text_40;
                         UpdateGpuButtons(mode, pending: true);
+                        // 目标档已记下，下次开机兑现：立即重启（同 UEFI 冷切换）
+                        try { Process.Start(new ProcessStartInfo("shutdown.exe", "/r /f /t 5") { CreateNoWindow = true, UseShellExecute = false }); }
+                        catch (Exception ex) { StatusText.Text = WpfStrings.L("目标显卡模式已记下，但重启失败：", "Target GPU mode saved, but restart failed: ") + ex.Message; }
                     }
                     else
                     {

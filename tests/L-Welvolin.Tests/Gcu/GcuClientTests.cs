@@ -115,17 +115,6 @@ public sealed class GcuClientTests : IAsyncLifetime
         }
     }
 
-    /// <summary>重启提示选「切换并重启」：目标档与立即重启一起发给 GCU。</summary>
-    [Fact]
-    public async Task GpuRestartPrompt_Yes_SwitchesAndAsksGcuToRestart()
-    {
-        using var hw = await ConnectedHwAsync();
-        var probe = new BackendProbe(hw, new WelvolinService(hw));
-
-        Assert.True((await new DashboardCommands(new AppServices(probe), probe).RequestGpuRestartAsync(2)).Ok);
-        lock (_commands) Assert.Contains(_commands, c => c.Topic == "GPU/Control" && c.Json.Contains("\"GpuMode\":2") && c.Json.Contains("\"Restart\":1"));
-    }
-
     [Fact]
     public async Task Command_WithoutStatusReadback_IsNotConfirmed()
     {

@@ -32,7 +32,7 @@ internal sealed class GpuService : IGpuService
 
     public async Task<ServiceResult> RequestRestartAsync(int mode)
         => _backend.Probe is { } probe && await probe.RequestGpuModeRestartAsync(mode).ConfigureAwait(false)
-            ? ServiceResult.Success(WpfStrings.L("显卡模式已设置，正在重启", "GPU mode set; restarting"))
+            ? ServiceResult.Success(WpfStrings.L("已记下目标显卡模式，重启后生效", "Target GPU mode saved; applies after restart"))
             : ServiceResult.Fail(WpfStrings.L("显卡模式重启切换请求失败", "GPU mode restart request failed"));
 
     public Task RefreshAsync() => _backend.Probe?.RefreshGpuModeAsync() ?? Task.CompletedTask;

@@ -1075,12 +1075,12 @@ internal sealed class BackendProbe : IDisposable
         catch { return false; }
     }
 
-    /// <summary>切换并重启：GCU 写入目标档后立即重启兑现</summary>
+    /// <summary>不立即切换：EC 记忆目标档，下次进系统前兑现</summary>
     internal async Task<bool> RequestGpuModeRestartAsync(int mode)
     {
         try
         {
-            return _service != null && await _service.SwitchGpuMode(mode, true).ConfigureAwait(false);
+            return _service != null && await _service.RequestGpuModeRestartAsync(mode).ConfigureAwait(false);
         }
         catch { return false; }
     }
