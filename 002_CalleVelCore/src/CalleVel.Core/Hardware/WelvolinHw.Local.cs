@@ -1,5 +1,6 @@
 using System.Drawing;
 using CalleVel.Gpu;
+using CalleVel.Mode;
 
 namespace CalleVel.Hardware;
 
@@ -106,6 +107,7 @@ internal sealed partial class WelvolinHw
         if (UsesObtaza)
         {
             TrySetFanBoostViaBackend(want, out _);
+            ObtazaFanCurveApply.ApplySaved(this, PerfModeStore.ActiveModeId);  // 清掉强冷后风扇交回当前档存的曲线
             return;
         }
         if (IsGcuConnected && FanBoost != want)
