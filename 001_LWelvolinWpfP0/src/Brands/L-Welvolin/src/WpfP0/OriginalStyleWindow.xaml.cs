@@ -66,7 +66,7 @@ namespace L_Welvolin.WpfP0
                     if (!_hidStartupDeferred)
                     {
                         _hidStartupDeferred = true;
-                        _ = Task.Run(async () =>
+                        _ = Dispatcher.InvokeAsync(async () =>
                         {
                             await Task.Delay((int)(8000 - elapsed));
                             await RestoreSavedLightingStateAsync();
