@@ -103,6 +103,7 @@ public partial class MainWindow : Window
         Closed += (_, _) =>
         {
             _sensorTimer.Stop();
+            _perfTimer.Stop();
             _pageEvictionTimer.Stop();
             if (!_switchingToMini && _owner != null)
             {
