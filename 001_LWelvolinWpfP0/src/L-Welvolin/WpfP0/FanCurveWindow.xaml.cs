@@ -461,6 +461,7 @@ namespace L_Welvolin.WpfP0
                 }
                 else if (outcome.ReloadFromHardware)
                 {
+                    _dirty = false;
                     LoadFromHardware();
                 }
                 _dirty = !outcome.Success && !outcome.ReloadFromHardware;
