@@ -333,7 +333,7 @@ namespace L_Welvolin.WpfP0
 
         private void ApplyEffectParams(int mode)
         {
-            int speed = Math.Clamp((int)Math.Round(SpeedSlider.Value), 1, 10);
+            int speed = Math.Clamp((int)Math.Round(SpeedSlider.Value), (int)SpeedSlider.Minimum, (int)SpeedSlider.Maximum);
             switch (mode)
             {
                 case 0:
