@@ -504,7 +504,12 @@ public partial class OriginalStyleWindow
             var configIndex = ModeSettings.GetProfile(mode);
             if (_customModeWindow is null || !_customModeWindow.IsVisible)
             {
-                _customModeWindow = new CustomModeWindow(null) { Owner = this };
+                var editWindow = new CustomModeWindow(null) { Owner = this };
+                editWindow.Closed += (_, _) =>
+                {
+                    if (ReferenceEquals(_customModeWindow, editWindow)) _customModeWindow = null;
+                };
+                _customModeWindow = editWindow;
             }
             _customModeWindow.SetDark(_dark);
             _customModeWindow.BindFirmwareProfile(mode, configIndex);
