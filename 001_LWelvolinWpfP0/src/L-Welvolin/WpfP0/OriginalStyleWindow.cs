@@ -223,7 +223,7 @@ namespace L_Welvolin.WpfP0
             try
             {
                 if (!on) return _backendProbe != null ? await SetKeyboardPowerServiceAsync(false) : await service.SetKeyboardPower(false);
-                if (_backendProbe != null) await SetKeyboardPowerServiceAsync(true);
+                if (_backendProbe != null) await SetKeyboardPowerServiceAsync(true); else await service.SetKeyboardPower(true);
                 int mode = level >= 2 ? 4 : 2;
                 return await service.SetKeyboardBrightnessPreservingEffect(mode);
             }
