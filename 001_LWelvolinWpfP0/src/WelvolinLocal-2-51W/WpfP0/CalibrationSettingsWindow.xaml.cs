@@ -322,11 +322,19 @@ public partial class CalibrationSettingsWindow : Window
             AppConfig.Set("calib_mode", 0);
             AppConfig.Flush();
 
-            CustomSwitch.IsChecked = false;
-            IccCombo.IsEnabled = false;
-            ImportButton.IsEnabled = false;
+            _syncing = true;
+            try
+            {
+                CustomSwitch.IsChecked = false;
+                IccCombo.IsEnabled = false;
+                ImportButton.IsEnabled = false;
 
-            RefreshIccList();
+                RefreshIccList();
+            }
+            finally
+            {
+                _syncing = false;
+            }
 
             string detail;
             if (r.FromLocal)
