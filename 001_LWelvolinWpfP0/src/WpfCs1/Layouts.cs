@@ -28,14 +28,16 @@ namespace L_Welvolin.WpfP0
             var maxHeight = 0.0;
             if (!UseContentWidths)
             {
-                var slice = double.IsInfinity(availableSize.Width) ? 0 : availableSize.Width / visibleCount;
+                var slice = availableSize.Width / visibleCount;
+                var maxWidth = 0.0;
                 foreach (UIElement child in InternalChildren)
                 {
                     if (child.Visibility == Visibility.Collapsed) continue;
                     child.Measure(new Size(slice, double.PositiveInfinity));
+                    maxWidth = Math.Max(maxWidth, child.DesiredSize.Width);
                     maxHeight = Math.Max(maxHeight, child.DesiredSize.Height);
                 }
-                return new Size(double.IsInfinity(availableSize.Width) ? 0 : availableSize.Width, maxHeight);
+                return new Size(double.IsInfinity(availableSize.Width) ? maxWidth * visibleCount : availableSize.Width, maxHeight);
             }
             // 每个可见子项按自身 DesiredWidth 测量并记录，折叠的子项记 0。
             _contentWidths.Clear();
