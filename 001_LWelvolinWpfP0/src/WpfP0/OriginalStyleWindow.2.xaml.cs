@@ -195,7 +195,7 @@ public partial class OriginalStyleWindow
         SetTextIfChanged(BackendLine, probe.Snapshot());
         using (UiTrace.Phase("mini-tooltip")) { UpdateTraySensorTooltip(probe); }
         using (UiTrace.Phase("mini-hook-hw")) { HookHardwareState(); }
-        if (probe.Hw.IsNucUmiFamily)
+        if (probe.Hw?.IsNucUmiFamily == true)
         {
             WpfBackend.NucSyncQuickSwitches(probe.Hw);
         }
