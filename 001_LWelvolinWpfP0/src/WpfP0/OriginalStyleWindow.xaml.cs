@@ -233,6 +233,7 @@ namespace L_Welvolin.WpfP0
 
             bool enabled = valueToApply == 0 || valueToApply == BackendProbe.IgpuOnlySaveModeAuto;
             bool wasPending = _backendProbe?.HasPendingGpuRestart == true;
+            int previousAuto = CalleVel.AppConfig.Get("acpi_igpu_auto", 0);
             if (enabled)
             {
                 if (!IgpuOnlyModeGuard.TryRequestEnable(out string blockReason))
@@ -269,8 +270,7 @@ namespace L_Welvolin.WpfP0
                 StatusText.Text = enabled ? $"{WpfStrings.IgpuSavingSwitching} 已完成" : WpfStrings.IgpuSavingSwitching;
             if (!ok)
             {
-                CalleVel.AppConfig.Set("acpi_igpu_auto",
-                    enabled && valueToApply == 0 ? 0 : BackendProbe.IgpuOnlySaveModeAuto);
+                CalleVel.AppConfig.Set("acpi_igpu_auto", previousAuto);
                 CalleVel.AppConfig.Flush();
                 if (wasPending) _backendProbe?.MarkGpuRestartPending(BackendProbe.GcuModeIgpu);
                 ApplyIgpuVisual(new IgpuVisualSnapshot(
