@@ -1660,6 +1660,7 @@ namespace L_Welvolin.WpfP0
                     FanSwitchSpeedMs = (int)FanDelaySlider.Value,
                     WindowsPowerMode = ITaggedInt(PowerModeCombo),
                     PowerPlanGuid = string.IsNullOrWhiteSpace(ITaggedId(PowerPlanCombo)) ? null : ITaggedId(PowerPlanCombo),
+                    GpuPowerLimitW = GpuPowerLimitRow.Visibility == Visibility.Visible ? (int)GpuPowerLimitSlider.Value : null,
                     CpuBoost = ITaggedInt(CpuBoostCombo),
                     FanBoost = null,
                     RefreshHz = ITaggedInt(RefreshCombo),
@@ -1812,7 +1813,9 @@ namespace L_Welvolin.WpfP0
                     GpuPowerLimitW = GpuPowerLimitRow.Visibility == Visibility.Visible ? (int)GpuPowerLimitSlider.Value : null,
                     CpuBoost = ITaggedInt(CpuBoostCombo),
                     FanBoost = null,
-                    RefreshHz = ITaggedInt(RefreshCombo)
+                    RefreshHz = ITaggedInt(RefreshCombo),
+                    ProcessorMaxFreqAc = ParseProcFreq(ProcFreqAcBox),
+                    ProcessorMaxFreqDc = ParseProcFreq(ProcFreqDcBox)
                 };
 
                 if (!_firmwareMode)
