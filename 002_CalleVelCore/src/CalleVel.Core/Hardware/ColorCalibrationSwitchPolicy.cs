@@ -19,7 +19,7 @@ internal static class ColorCalibrationSwitchPolicy
     /// </summary>
     internal static int ResolveLevel(int? mqttLevel, int capabilityLevel, bool? srgbDisplay)
     {
-        int level = mqttLevel ?? capabilityLevel;
+        int level = mqttLevel is > 0 ? mqttLevel.Value : capabilityLevel;
         if (level <= 0) level = srgbDisplay == true ? 1 : 2;
         return Math.Clamp(level, 1, MaxLevel);
     }
