@@ -5,6 +5,7 @@ using CalleVel.Hardware.Architecture;
 using CalleVel.Mode;
 using L_Welvolin.WpfP0;
 using L_Welvolin.WpfP0.Services;
+using MQTTnet;
 using Xunit;
 
 namespace LWelvolin.Tests.App;
@@ -78,5 +79,19 @@ public sealed class EcRouteTests : IDisposable
         Assert.True(await probe.SwitchQuickAsync("fanboost", true));
         Assert.Equal((0x10, 0x40), (_ec[0x74E], _ec[0x751] & 0x40));
         AppConfig.Remove("fanboost_quick");
+    }
+
+    [Fact]
+    public async Task GpuPower_DynamicBoostHeadroomUnderFiveWattsIsWritten()
+    {
+        await using var gcu = await FakeGcu.StartAsync((_, _) => Task.CompletedTask, "Performance/Control");
+        using var hw = new WelvolinHw(caps: new WelvolinDeviceCapabilities());
+        Assert.True(await hw.ConnectAsync());
+        WpfBackend.Attach(hw, null);
+        await gcu.Client.PublishStringAsync("Performance/Status", """{"GpuConfigurableTGPMin":80,"GpuConfigurableTGPMax":84}""");
+        for (int i = 0; i < 100 && hw.GpuTgpMaximum == 0; i++) await Task.Delay(50);
+
+        Assert.True(WpfBackend.EcGpuPowerTryApply(80, 25, true, out _));
+        Assert.Equal(4, _ec[1862]);  // DB 附加功耗只剩 4W
     }
 }

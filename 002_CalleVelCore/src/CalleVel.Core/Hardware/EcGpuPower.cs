@@ -138,7 +138,7 @@ namespace CalleVel.Hardware
                 offsetPct = 0;
             else
                 offsetPct = Math.Clamp(reqBase - caps.FloorWatts, 0, 100);
-            var reqDb  = dbOn ? Math.Clamp(dbWatts, 5, caps.DbMaxWatts) : 0;
+            var reqDb  = dbOn ? Math.Clamp(dbWatts, Math.Min(5, caps.DbMaxWatts), caps.DbMaxWatts) : 0;
 
             var ctrl = (dbOn && reqDb > 0) ? (byte)7 : (byte)5;
             if (!AcpiDriverEc.TryWriteByte(AddrDbFlag, 0xFF))
