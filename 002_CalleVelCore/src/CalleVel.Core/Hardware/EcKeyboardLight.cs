@@ -154,7 +154,7 @@ namespace CalleVel.Hardware
                             var stateBits = newLevel <= 0 ? 0 : ((newLevel & 7) << 5) | 0x01;
                             var nv = mi < 0 ? stateBits : ((mi & 0x1F) | (stateBits & 0xE1));
                             wok = Write(handle, ModeIndexRegister, unchecked((byte)nv));
-                            wok &= Write(handle, Register, unchecked((byte)((r & 0x0F) | (newLevel > 0 ? 0x10 : 0x12))));
+                            wok &= Write(handle, Register, unchecked((byte)((r & 0x0F & ~PowerDisableBit) | (newLevel > 0 ? 0x10 : 0x12))));
                         }
                         PulseTrigger(handle);
                         var nvReadWuJie = Read(handle, Register);
@@ -164,7 +164,7 @@ namespace CalleVel.Hardware
                     else if (String.Equals((DeclarationRuntime.Param("keyboardBacklight", "scheme") ?? "").Trim(), "pf", StringComparison.OrdinalIgnoreCase))
                     {
                         var b = newLevel > 0;
-                        var nvPf = ((r | SoftwareTakeoverBit) & 0x1F & ~PowerDisableBit) | ((newLevel & 0x03) << BrightnessShift);
+                        var nvPf = ((r | SoftwareTakeoverBit) & 0x1F & ~PowerDisableBit) | ((newLevel & 0x03) << BrightnessShift) | (b ? 0 : PowerDisableBit);
                         var okPf = Write(handle, Register, unchecked((byte)nvPf));
                         if (LatchEnabled) PulseTrigger(handle);
 
