@@ -583,6 +583,11 @@ internal static class EcLpcIo
             if (!held) { mutex.Dispose(); mutex = null; return false; }
             return true;
         }
+        catch (AbandonedMutexException)
+        {
+            held = true;
+            return true;
+        }
         catch (Exception)
         {
             mutex?.Dispose();
