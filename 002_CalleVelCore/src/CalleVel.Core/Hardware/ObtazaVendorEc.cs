@@ -383,7 +383,7 @@ internal static class ObtazaVendorEc
                 }
                 _dll = nint.Zero;
             }
-            if (_loadedService.Length > 0)
+            if (_loadedService.Length > 0 && _serviceCreated)
             {
                 try
                 {
@@ -532,7 +532,7 @@ internal static class ObtazaVendorEc
             }
             var candidateDll = Path.Combine(dir, DllName);
             var candidateSys = Path.Combine(dir, "JiaoLongDriver64.sys");
-            if (File.Exists(candidateDll) && File.Exists(candidateSys))
+            if (dir != embeddedDir && File.Exists(candidateDll) && File.Exists(candidateSys))
             {
                 dllPath = candidateDll;
                 sysPath = candidateSys;
@@ -567,7 +567,10 @@ internal static class ObtazaVendorEc
         if (_dll == nint.Zero)
         {
             detail = "驱动 DLL 加载失败（错误码 " + Marshal.GetLastWin32Error().ToString() + "）";
-            UnloadService(service);
+            if (created)
+            {
+                UnloadService(service);
+            }
             _loadedService = string.Empty;
             return false;
         }
@@ -581,7 +584,10 @@ internal static class ObtazaVendorEc
             detail = "驱动 DLL 缺少导出函数（InitializeBldring/GetBLDPortVal/SetBLDPortVal）";
             FreeLibrary(_dll);
             _dll = nint.Zero;
-            UnloadService(service);
+            if (created)
+            {
+                UnloadService(service);
+            }
             _loadedService = string.Empty;
             return false;
         }
@@ -634,6 +640,7 @@ internal static class ObtazaVendorEc
                     detail = "创建设备服务失败（错误码 " + Marshal.GetLastWin32Error().ToString() + "）";
                     return false;
                 }
+                created = true;
             }
             try
             {
