@@ -182,7 +182,11 @@ internal sealed partial class WelvolinHw : IDisposable
             }
         }
         catch (OperationCanceledException) { }
-        finally { Interlocked.Exchange(ref _reconnecting, 0); }
+        finally
+        {
+            Interlocked.Exchange(ref _reconnecting, 0);
+            if (!_life.IsCancellationRequested && !_disposed && _client?.IsConnected != true) _ = ReconnectLoopAsync();
+        }
     }
 
     /// <summary>发一条 JSON 命令；未连接或发送失败返回 false。</summary>
