@@ -243,7 +243,10 @@ public static class NvmlHelper
             return false;
 
         lock (_lock)
+        {
             ClearSnapshotLocked();
+            _lastQueryTicks = -1;
+        }
 
         return TryGetPowerLimitBounds(out _, out _, out appliedW) && Math.Abs(appliedW - clamped) <= 1;
     }
@@ -331,10 +334,10 @@ public static class NvmlHelper
         float? coreClock = ParseFloat(parts, 5);
         float? memClock = ParseFloat(parts, 6);
         int? utilization = ParseInt(parts, 7);
-        int? powerLimit = ParseInt(parts, 8);
-        int? pwrMin = ParseInt(parts, 9);
-        int? pwrMax = ParseInt(parts, 10);
-        int? pwrDefault = ParseInt(parts, 11);
+        int? powerLimit = ParseWatts(parts, 8);
+        int? pwrMin = ParseWatts(parts, 9);
+        int? pwrMax = ParseWatts(parts, 10);
+        int? pwrDefault = ParseWatts(parts, 11);
 
         _snapshotTempCelsius = temp.HasValue && temp.Value > 0f && temp.Value <= 150f
             ? (int)Math.Round(temp.Value, MidpointRounding.AwayFromZero)
@@ -525,6 +528,12 @@ public static class NvmlHelper
         return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int v)
             ? v
             : null;
+    }
+
+    private static int? ParseWatts(string[] parts, int index)
+    {
+        float? v = ParseFloat(parts, index);
+        return v.HasValue ? (int)Math.Round(v.Value, MidpointRounding.AwayFromZero) : null;
     }
 
     private static long? ParseLong(string[] parts, int index)
