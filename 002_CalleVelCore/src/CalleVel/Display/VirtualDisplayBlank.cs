@@ -122,7 +122,6 @@ internal static class VirtualDisplayBlank
                 _restoring = false;
                 _restoreStartedUtc = default;
                 _virtualDisplayOn = false;
-                _topologySwitched = false;
                 if (liveDisplay)
                 {
                     try { TeardownVirtualDisplay("stale-reset", restoreTopology: true); }
@@ -132,6 +131,7 @@ internal static class VirtualDisplayBlank
                         return global::CalleVel.Properties.Strings.ScreenBlankStaleFailed;
                     }
                 }
+                _topologySwitched = false;
                 Logger.WriteError("[blank] 残留复位完成 ⇒ 重试 Start()");
                 staleReset = true;
             }
@@ -264,7 +264,7 @@ internal static class VirtualDisplayBlank
             {
                 if (restoreTopology && _topologySwitched)
                 {
-                    lock (Gate) { _topologySwitched = false; }
+                    Volatile.Write(ref _topologySwitched, false);
                     RestoreTopology();
                     Thread.Sleep(PostRestoreDelayMs);
                 }
@@ -284,7 +284,7 @@ internal static class VirtualDisplayBlank
                     exit = disableExit;
                     after = CountVirtualDisplays();
                 }
-                lock (Gate) { _virtualDisplayOn = (after != 0); }
+                Volatile.Write(ref _virtualDisplayOn, after != 0);
                 if (after > 0)
                     Logger.WriteLine($"VirtualDisplayBlank: WARN teardown ({reason}) left {after} virtual display(s) (lastExit={exit}); will retry on the next restore/startup.");
                 else
