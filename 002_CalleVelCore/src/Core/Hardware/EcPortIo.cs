@@ -535,36 +535,44 @@ internal static class EcPortIo
     internal static bool TryWriteByteInpOutAcpi(int address, byte value, out int readBack, bool verifyReadback = true)
     {
         readBack = -1;
-        if (_poisoned) return false;
-        if (!I2ecInpOut.CanUsePortIo(out var portIoFailure))
+        lock (Gate)
         {
-            Logger.WriteLineIfChanged("ec-inpout-unavailable",
-                $"[ec-inpout] 不可用：{portIoFailure}");
-            return false;
+            if (_poisoned) return false;
+            if (!I2ecInpOut.CanUsePortIo(out var portIoFailure))
+            {
+                Logger.WriteLineIfChanged("ec-inpout-unavailable",
+                    $"[ec-inpout] 不可用：{portIoFailure}");
+                return false;
+            }
+
+            if (!TryEnterEcMutex(out var ecMutex, out var held)) return false;
+            try
+            {
+                if (!WaitIbfClearInpOut()
+                    || !I2ecInpOut.TryWritePort(PortStatus, EcCmdWrite)
+                    || !WaitIbfClearInpOut()
+                    || !I2ecInpOut.TryWritePort(PortData, (byte)((address >> 8) & 0xFF))
+                    || !WaitIbfClearInpOut()
+                    || !I2ecInpOut.TryWritePort(PortData, (byte)(address & 0xFF))
+                    || !WaitIbfClearInpOut()
+                    || !I2ecInpOut.TryWritePort(PortData, value))
+                {
+                    Logger.WriteLineIfChanged("ec-inpout-writefail",
+                        $"[ec-inpout] 写 0x{address:X4}=0x{value:X2} 失败");
+                    return false;
+                }
+
+                if (!verifyReadback) return true;
+
+                if (!TryReadByteInpOutAcpi(address, out readBack))
+                    return false;
+
+                var okInpOut = readBack == value;
+                Logger.WriteLine($"[ec-inpout] 写 0x{address:X4}=0x{value:X2} 回读=0x{readBack:X2} ⇒ {okInpOut}");
+                return okInpOut;
+            }
+            finally { ReleaseEcMutex(ecMutex, held); }
         }
-
-        if (!WaitIbfClearInpOut()
-            || !I2ecInpOut.TryWritePort(PortStatus, EcCmdWrite)
-            || !WaitIbfClearInpOut()
-            || !I2ecInpOut.TryWritePort(PortData, (byte)((address >> 8) & 0xFF))
-            || !WaitIbfClearInpOut()
-            || !I2ecInpOut.TryWritePort(PortData, (byte)(address & 0xFF))
-            || !WaitIbfClearInpOut()
-            || !I2ecInpOut.TryWritePort(PortData, value))
-        {
-            Logger.WriteLineIfChanged("ec-inpout-writefail",
-                $"[ec-inpout] 写 0x{address:X4}=0x{value:X2} 失败");
-            return false;
-        }
-
-        if (!verifyReadback) return true;
-
-        if (!TryReadByteInpOutAcpi(address, out readBack))
-            return false;
-
-        var okInpOut = readBack == value;
-        Logger.WriteLine($"[ec-inpout] 写 0x{address:X4}=0x{value:X2} 回读=0x{readBack:X2} ⇒ {okInpOut}");
-        return okInpOut;
     }
 
     internal static bool TryReadByteInpOutAcpi(int address, out int value)
@@ -977,6 +985,7 @@ internal static class EcPortIo
             if (!held) { mutex.Dispose(); mutex = null; return false; }
             return true;
         }
+        catch (AbandonedMutexException) { held = true; return true; }
         catch (Exception) { mutex?.Dispose(); mutex = null; held = false; return true; }
     }
 
