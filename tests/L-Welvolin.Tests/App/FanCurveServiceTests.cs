@@ -79,6 +79,25 @@ public sealed class FanCurveServiceTests : IAsyncLifetime
     }
 
     [Theory]
+    [InlineData("balanced")]
+    [InlineData("custom77")]
+    public async Task HardwareCurve_LoadsWithItsOwnTemperatureAxis(string modeId)
+    {
+        using var hw = await AttachAsync(gcu: true);
+        var axis = new JsonArray(Temps.Select(t => (JsonNode)(int)t).ToArray());
+        var duty = new JsonArray(Duties.Select(d => (JsonNode)d).ToArray());
+        await _gcu.Client.PublishStringAsync("Fan/Status", new JsonObject
+        {
+            ["CpuCurveUpT"] = axis, ["CpuCurveDuty"] = duty,
+            ["GpuCurveUpT"] = axis.DeepClone(), ["GpuCurveDuty"] = duty.DeepClone(),
+        }.ToJsonString());
+        for (int i = 0; i < 100 && hw.GpuCurveDuty.Length < 16; i++) await Task.Delay(50);
+
+        var load = FanCurveLoadService.Load(modeId);
+        Assert.Equal(Temps.Concat(Temps), load.CpuTemps.Concat(load.GpuTemps));
+    }
+
+    [Theory]
     [InlineData(true, "已恢复默认：已写回内置默认风扇曲线", "Restored: built-in default fan curve written")]
     [InlineData(false, "找不到内置默认曲线资源", "Built-in default curve resource not found")]
     public async Task Restore_WritesGcuBuiltInCurve(bool reported, string zh, string en)

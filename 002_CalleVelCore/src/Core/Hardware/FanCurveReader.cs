@@ -87,9 +87,9 @@ internal static class FanCurveReader
             if (FanTableLooksSane(hw.CpuCurveUpT, hw.CpuCurveDuty) && FanTableLooksSane(hw.GpuCurveUpT, hw.GpuCurveDuty))
             {
                 return new FanCurveLoadResult(
-                    FanCurve.FanCurveDefaults.CpuTemperatures,
+                    hw.CpuCurveUpT,
                     hw.CpuCurveDuty,
-                    FanCurve.FanCurveDefaults.GpuTemperatures,
+                    hw.GpuCurveUpT,
                     hw.GpuCurveDuty);
             }
 
@@ -106,9 +106,9 @@ internal static class FanCurveReader
         if (FanTableLooksSane(hw.CpuCurveUpT, hw.CpuCurveDuty) && FanTableLooksSane(hw.GpuCurveUpT, hw.GpuCurveDuty))
         {
             return new FanCurveLoadResult(
-                FanCurve.FanCurveDefaults.CpuTemperatures,
+                hw.CpuCurveUpT,
                 hw.CpuCurveDuty,
-                FanCurve.FanCurveDefaults.GpuTemperatures,
+                hw.GpuCurveUpT,
                 hw.GpuCurveDuty);
         }
 
