@@ -18,7 +18,8 @@ internal static class NucPerfApplier
         bool p = NucPerformanceMode.TryApplyCustom(edited.Pl1, edited.Pl2, edited.Pl4, edited.TccOn == true ? edited.TccTarget : null, out string pd);
         bool fs = NucFanTable.TrySetFanRamp(edited.FanSwitchSpeedOn == true, edited.FanSwitchSpeedMs ?? 300, out string fd);
         bool fi = NucFanTable.TrySetFanIsolated(edited.FanCurveOn != false && (edited.CpuFanDuty != null || edited.GpuFanDuty != null), out string id);
-        bool ok = p && fs && fi && g;
+        bool gpuSet = edited.GpuTgp > 0 || edited.GpuDynamicBoostOn == true || edited.GpuOverclockOn == true;
+        bool ok = p && fs && fi && (g || !gpuSet);
         string detail = $"{pd} {fd} {id} {gd}";
         return (ok, detail);
     }
