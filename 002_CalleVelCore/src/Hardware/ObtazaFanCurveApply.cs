@@ -12,6 +12,7 @@ internal static class ObtazaFanCurveApply
 {
     private static readonly object Gate = new();
     private static Timer? _loop;
+    private static string? _loopModeId;
 
     internal static FanCurveApplyOutcome SaveAndApply(WelvolinHw? hw, string modeId, int[] cpu, int[] gpu,
         int[] cpuTemps, int[] gpuTemps, bool push, bool loopOn, bool syncOn)
@@ -76,6 +77,7 @@ internal static class ObtazaFanCurveApply
             var cpuPoints = FanCurveEngine.BuildPoints(settings.Channel1Temperatures, settings.Channel1Rpms);
             var gpuPoints = FanCurveEngine.BuildPoints(settings.Channel0Temperatures, settings.Channel0Rpms);
             FanCurveDecider cpuDecider = new(), gpuDecider = new();
+            _loopModeId = modeId;
             _loop = new Timer(_ => Tick(wmi, modeId, settings, cpuPoints, gpuPoints, cpuDecider, gpuDecider),
                 null, 0, settings.IntervalMs);
             return manual;
@@ -89,7 +91,10 @@ internal static class ObtazaFanCurveApply
         {
             if (!string.Equals(modeId, PerfModeStore.ActiveModeId, StringComparison.Ordinal))
             {
-                Stop();
+                lock (Gate)
+                {
+                    if (string.Equals(_loopModeId, modeId, StringComparison.Ordinal)) Stop();
+                }
                 Logger.WriteLine($"[obtaza-fan] 档位已离开 {modeId} ⇒ 软件闭环停止");
                 return;
             }
