@@ -66,6 +66,7 @@ internal sealed class WujieFanEcController : IDisposable
     internal const int MinimumOperatingTemperatureC = 0;
 
     private readonly Timer _timer;
+    private int _tickBusy;             // 1 = 上一次 Tick 仍在执行
     private static WujieFanEcController? _active;
     private static string _activeSignature = "";
 
@@ -373,6 +374,8 @@ internal sealed class WujieFanEcController : IDisposable
             if (!_running)
                 return;
         }
+        if (Interlocked.Exchange(ref _tickBusy, 1) != 0)
+            return;
         try
         {
             if (_backend == ControlBackend.Unavailable)
@@ -387,6 +390,10 @@ internal sealed class WujieFanEcController : IDisposable
         {
             Stop($"控制器异常（{ex.GetType().Name}），交还 EC");
             LastDetail = "控制器异常已停止";
+        }
+        finally
+        {
+            Volatile.Write(ref _tickBusy, 0);
         }
     }
 
