@@ -360,7 +360,8 @@ internal static partial class GcuEcExperimental
             {
                 try
                 {
-                    if (AcpiDriverEc.TryReadByte(CustomModeFlagAddress, out byte late) && (late & 0x3F) != 0)
+                    if (Volatile.Read(ref _selfCustomMode) == 0
+                        && AcpiDriverEc.TryReadByte(CustomModeFlagAddress, out byte late) && (late & 0x3F) != 0)
                     {
                         bool w = AcpiDriverEc.TryWriteByte(CustomModeFlagAddress, 0x40);
                         bool r = AcpiDriverEc.TryReadByte(CustomModeFlagAddress, out byte chk);
