@@ -65,9 +65,9 @@ internal static class IntelLevelZeroTelemetry
                     var rc = _powerGetEnergy(_power, buf);
                     if (rc == 0)
                     {
-                        // 常见布局：energy(ulong, uJ) → offset 16；timeStamp(ulong, us) → offset 24
-                        var energy = unchecked((ulong)Marshal.ReadInt64(buf, 16));
-                        var timestamp = unchecked((ulong)Marshal.ReadInt64(buf, 24));
+                        // 常见布局：energy(ulong, uJ) → offset 0；timeStamp(ulong, us) → offset 8
+                        var energy = unchecked((ulong)Marshal.ReadInt64(buf, 0));
+                        var timestamp = unchecked((ulong)Marshal.ReadInt64(buf, 8));
                         var now = Environment.TickCount64;
 
                         if (_lastEnergyTimestamp > 0 && timestamp > _lastEnergyTimestamp && energy >= _lastEnergy)
