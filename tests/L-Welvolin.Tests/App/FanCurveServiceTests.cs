@@ -48,6 +48,18 @@ public sealed class FanCurveServiceTests : IAsyncLifetime
         return hw;
     }
 
+    /// <summary>假 GCU 推一条 Fan/Status：两路都是 Temps/Duties（kind = "" 为当前曲线，"Default" 为内置默认曲线）。</summary>
+    private Task PublishCurveAsync(string kind)
+    {
+        var axis = new JsonArray(Temps.Select(t => (JsonNode)(int)t).ToArray());
+        var duty = new JsonArray(Duties.Select(d => (JsonNode)d).ToArray());
+        return _gcu.Client.PublishStringAsync("Fan/Status", new JsonObject
+        {
+            [$"Cpu{kind}CurveUpT"] = axis, [$"Cpu{kind}CurveDuty"] = duty,
+            [$"Gpu{kind}CurveUpT"] = axis.DeepClone(), [$"Gpu{kind}CurveDuty"] = duty.DeepClone(),
+        }.ToJsonString());
+    }
+
     [Fact]
     public async Task EcCurve_SavedWithoutApplying_LoadsBack()
     {
@@ -84,13 +96,7 @@ public sealed class FanCurveServiceTests : IAsyncLifetime
     public async Task HardwareCurve_LoadsWithItsOwnTemperatureAxis(string modeId)
     {
         using var hw = await AttachAsync(gcu: true);
-        var axis = new JsonArray(Temps.Select(t => (JsonNode)(int)t).ToArray());
-        var duty = new JsonArray(Duties.Select(d => (JsonNode)d).ToArray());
-        await _gcu.Client.PublishStringAsync("Fan/Status", new JsonObject
-        {
-            ["CpuCurveUpT"] = axis, ["CpuCurveDuty"] = duty,
-            ["GpuCurveUpT"] = axis.DeepClone(), ["GpuCurveDuty"] = duty.DeepClone(),
-        }.ToJsonString());
+        await PublishCurveAsync("");
         for (int i = 0; i < 100 && hw.GpuCurveDuty.Length < 16; i++) await Task.Delay(50);
 
         var load = FanCurveLoadService.Load(modeId);
@@ -105,13 +111,7 @@ public sealed class FanCurveServiceTests : IAsyncLifetime
         using var hw = await AttachAsync(gcu: true);
         if (reported)
         {
-            var axis = new JsonArray(Temps.Select(t => (JsonNode)(int)t).ToArray());
-            var duty = new JsonArray(Duties.Select(d => (JsonNode)d).ToArray());
-            await _gcu.Client.PublishStringAsync("Fan/Status", new JsonObject
-            {
-                ["CpuDefaultCurveUpT"] = axis, ["CpuDefaultCurveDuty"] = duty,
-                ["GpuDefaultCurveUpT"] = axis.DeepClone(), ["GpuDefaultCurveDuty"] = duty.DeepClone(),
-            }.ToJsonString());
+            await PublishCurveAsync("Default");
             for (int i = 0; i < 100 && !hw.TryGetBuiltInDefaultFanCurve(out _, out _, out _, out _); i++) await Task.Delay(50);
         }
 
