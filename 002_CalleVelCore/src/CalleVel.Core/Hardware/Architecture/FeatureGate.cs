@@ -1,230 +1,89 @@
-using System;
-using System.Collections.Generic;
+using CalleVel.Cli;
 
 namespace CalleVel.Hardware.Architecture;
 
+/// <summary>功能门（单轨）：后端显式声明 ± 证据矛盾提示。零隐式能力分类。</summary>
 internal static partial class FeatureGate
 {
-    internal static string RunSelfTest()
-    {
-        var lines = new List<string>();
+    /// <summary>本地 Native probe 证据钩子（默认 null；自动化测试可注入）。非 true 即 false（不反向降级）。</summary>
+    internal static Func<FeatureId, bool?>? LocalChannelEvidenceProvider { get; set; }
 
-        CheckBackend(lines, "ec-wins-over-mifs", MachineFacts.ResolveActualBackend(false, false, false, false, true, true), BackendKind.TongfangEc);
-        CheckBackend(lines, "nuc-wins-over-ec", MachineFacts.ResolveActualBackend(false, false, true, false, true, true), BackendKind.NucUmiLocal);
-        CheckBackend(lines, "mifs-only", MachineFacts.ResolveActualBackend(false, false, false, false, false, true), BackendKind.TongfangMifs);
-        CheckBackend(lines, "gcu-wins-over-ec", MachineFacts.ResolveActualBackend(true, false, false, false, true, true), BackendKind.TongfangGcu);
-
-        Check(lines, "gcu-lightbar-supported", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, true, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Gcu, FeatureId.Lightbar);
-        Check(lines, "gcu-lightbar-no-evidence", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.Lightbar);
-        Check(lines, "obtaza-local-display-effect", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Local, FeatureId.DisplayEffect);
-        Check(lines, "nuc-local-display-effect", Facts(BackendKind.NucUmiLocal, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Local, FeatureId.DisplayEffect);
-        Check(lines, "ec-lightbar-usb", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, null, false, false, true, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.Lightbar);
-        Check(lines, "nuc-lightbar-evidence", Facts(BackendKind.NucUmiLocal, ""), new FeatureProbe(false, false, false, null, false, true, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.Lightbar);
-        Check(lines, "ec-logo-none-evidence", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.LogoLight);
-        Check(lines, "ec-logo-usb-evidence", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, true, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, new IteLightingCapability(0x04, false), "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.LogoLight);
-        Check(lines, "ec-logo-lightbar-only", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, true, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.LogoLight);
-        Check(lines, "gcu-logo-lightbar-only", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(false, false, false, null, true, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.LogoLight);
-        Check(lines, "ec-lightbar-usb-evidence", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, true, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.Lightbar);
-        Check(lines, "ec-lightbar-none-evidence", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, false, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.Lightbar);
-        Check(lines, "ec-perf-tuning-unknown", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.PerfTuning);
-        Check(lines, "ec-silent-turbo-unknown", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.SilentTurbo);
-
-        Check(lines, "gcu-gpu-mode-supported", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", true, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Gcu, FeatureId.GpuModeSwitch);
-        Check(lines, "gcu-gpu-mode-no-evidence", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.GpuModeSwitch);
-        Check(lines, "gcu-perf-tuning-supported", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, true, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Gcu, FeatureId.PerfTuning);
-        Check(lines, "gcu-perf-tuning-no-evidence", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.PerfTuning);
-        Check(lines, "gcu-turbo-mode-supported", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, true, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Gcu, FeatureId.TurboMode);
-        Check(lines, "gcu-silent-turbo-unsupported", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unsupported, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.SilentTurbo);
-
-        Check(lines, "obtaza-gpu-mode-supported", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", true, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.WmiMailbox, FeatureId.GpuModeSwitch);
-        Check(lines, "obtaza-gpu-mode-no-evidence", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.GpuModeSwitch);
-        Check(lines, "obtaza-perf-tuning-supported", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, true, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.WmiMailbox, FeatureId.PerfTuning);
-
-        Check(lines, "nuc-gpu-mode-supported", Facts(BackendKind.NucUmiLocal, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", true, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.GpuModeSwitch);
-        Check(lines, "nuc-perf-tuning-supported", Facts(BackendKind.NucUmiLocal, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, true, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.PerfTuning);
-
-        Check(lines, "xingyao-perf-tuning-supported", Facts(BackendKind.XingyaoPmc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, true, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.AcpiWmi, FeatureId.PerfTuning);
-
-        Check(lines, "mifs-perf-tuning-supported", Facts(BackendKind.TongfangMifs, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, true, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.AcpiWmi, FeatureId.PerfTuning);
-        Check(lines, "mifs-perf-tuning-no-evidence", Facts(BackendKind.TongfangMifs, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.PerfTuning);
-
-        Check(lines, "gcu-keyboard-local-evidence", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, true, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.KeyboardLight);
-        Check(lines, "obtaza-keyboard-local-evidence", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, true, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.KeyboardLight);
-        Check(lines, "mifs-keyboard-no-evidence", Facts(BackendKind.TongfangMifs, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.KeyboardLight);
-        Check(lines, "obtaza-lightbar-local-evidence", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, false, false, null, false, false, false, true, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.Lightbar);
-        Check(lines, "obtaza-lightbar-no-evidence", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.Lightbar);
-
-        Check(lines, "nuc-lightbar-capability", Facts(BackendKind.NucUmiLocal, ""), new FeatureProbe(true, false, false, null, false, true, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.Lightbar);
-        Check(lines, "xingyao-logo-capability", Facts(BackendKind.XingyaoPmc, ""), new FeatureProbe(false, false, true, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.AcpiWmi, FeatureId.LogoLight);
-        Check(lines, "mifs-lightbar-capability", Facts(BackendKind.TongfangMifs, ""), new FeatureProbe(false, false, false, null, false, true, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.AcpiWmi, FeatureId.Lightbar);
-        CheckReason(lines, "obtaza-logo-mb-lightbar", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, true, false, true, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, FeatureId.LogoLight, "与灯带");
-        CheckReason(lines, "gcu-logo-standalone", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, true, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, FeatureId.LogoLight, "独立 Logo");
-        CheckReason(lines, "tongfang-logo-usb-lettering", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, new IteLightingCapability(0x08, false), "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, FeatureId.LogoLight, "独立 USB Logo（字母形");
-        CheckReason(lines, "tongfang-logo-ec-mba", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, true), FeatureAvailability.Supported, FeatureId.LogoLight, "A 面 EC Logo");
-
-        Check(lines, "ec-gpu-mode-unknown", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.GpuModeSwitch);
-        Check(lines, "nuc-lightbar-unprobed", Facts(BackendKind.NucUmiLocal, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.Lightbar);
-        Check(lines, "umi-lightbar-local", Facts(BackendKind.NucUmiLocal, "Umi 30"), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.Lightbar);
-        Check(lines, "gcu-hinge-supported", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, true, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Gcu, FeatureId.HingeLight);
-        Check(lines, "gcu-hinge-no-evidence", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.HingeLight);
-        Check(lines, "gcu-sync-supported", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, true, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Gcu, FeatureId.SyncLight);
-        Check(lines, "gcu-keyboard-supported", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, true, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Gcu, FeatureId.KeyboardLight);
-        Check(lines, "gcu-keyboard-no-evidence", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.KeyboardLight);
-        Check(lines, "ec-keyboard-supported", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, true, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.KeyboardLight);
-        Check(lines, "gcu-localdimming-supported", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, true, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Gcu, FeatureId.LocalDimming);
-        Check(lines, "ec-localdimming-supported", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, true, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.AcpiWmi, FeatureId.LocalDimming);
-        Check(lines, "ec-localdimming-disabled", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, false, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.LocalDimming);
-        Check(lines, "gcu-lcd-overdrive-disabled", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, true, false, false, false, false, null, false, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.LcdOverdrive);
-        Check(lines, "gcu-lcd-overdrive-supported", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, true, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Gcu, FeatureId.LcdOverdrive);
-        Check(lines, "gcu-display-effect-supported", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, false, false, true, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Gcu, FeatureId.DisplayEffect);
-        Check(lines, "gcu-color-calibration-supported", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, true, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Gcu, FeatureId.ColorCalibration);
-        Check(lines, "obtaza-tail-lightbar-same-as-logo", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.Lightbar);
-        Check(lines, "obtaza-no-localdimming", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.LocalDimming);
-        Check(lines, "obtaza-none-calibration", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.ColorCalibration);
-        Check(lines, "obtaza-no-calibration", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.ColorCalibration);
-        Check(lines, "nuc-calibration-local", Facts(BackendKind.NucUmiLocal, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Local, FeatureId.ColorCalibration);
-        Check(lines, "xingyao-calibration-local", Facts(BackendKind.XingyaoPmc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Local, FeatureId.ColorCalibration);
-        Check(lines, "ec-local-icc-calibration", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Local, FeatureId.ColorCalibration);
-        Check(lines, "ec-local-display-effect", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Local, FeatureId.DisplayEffect);
-
-        Check(lines, "gcu-supported", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Gcu, FeatureId.LogoLight);
-        Check(lines, "gcu-no-evidence", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.LogoLight);
-        Check(lines, "gcu-disconnected", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.LogoLight);
-        Check(lines, "ec-supported", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, true, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, new IteLightingCapability(0x04, false), "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.LogoLight);
-        Check(lines, "ec-registry-only", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.LogoLight);
-        Check(lines, "nuc-unknown", Facts(BackendKind.NucUmiLocal, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.LogoLight);
-        Check(lines, "xingyao-unknown", Facts(BackendKind.XingyaoPmc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.LogoLight);
-        Check(lines, "obtaza-supported", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.WmiMailbox, FeatureId.LogoLight);
-        Check(lines, "no-backend", Facts(BackendKind.None, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.LogoLight);
-        Check(lines, "mifs-unsupported", Facts(BackendKind.TongfangMifs, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.LogoLight);
-        Check(lines, "ec-gcu-connected", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(true, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.LogoLight);
-        Check(lines, "ec-unprobed", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, null, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.LogoLight);
-
-        Check(lines, "ec-fancurve", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Local, FeatureId.FanCurve);
-        Check(lines, "nuc-fancurve", Facts(BackendKind.NucUmiLocal, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Local, FeatureId.FanCurve);
-        Check(lines, "obtaza-fancurve", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.WmiMailbox, FeatureId.FanCurve);
-        Check(lines, "mifs-fancurve", Facts(BackendKind.TongfangMifs, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.FanCurve);
-        Check(lines, "ec-charge", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Local, FeatureId.ChargeLimit);
-        Check(lines, "obtaza-charge", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.WmiMailbox, FeatureId.ChargeLimit);
-        Check(lines, "nuc-charge", Facts(BackendKind.NucUmiLocal, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Local, FeatureId.ChargeLimit);
-        Check(lines, "obtaza-fanboost", Facts(BackendKind.ObtazaWmi, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Ec, FeatureId.FanBoost);
-        Check(lines, "ec-fanboost", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Local, FeatureId.FanBoost);
-
-        Check(lines, "ec-keyboard-single-zone", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, null, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, true, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Ec, FeatureId.KeyboardLight);
-        Check(lines, "ec-keyboard-none", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, null, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, false, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.KeyboardLight);
-        Check(lines, "ec-keyboard-hid", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, null, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, true, null, "HidPerKey", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.KeyboardLight);
-        Check(lines, "ec-logo-none", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.LogoLight);
-        Check(lines, "ec-lightbar-none", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, null, false, false, false, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.Lightbar);
-        Check(lines, "ec-hinge-none", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, null, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.HingeLight);
-        Check(lines, "ec-sync-none", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, null, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.SyncLight);
-
-        Check(lines, "ite-cap-0b-lightbar", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, new IteLightingCapability(0x0B, false), "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.Lightbar);
-        Check(lines, "ite-cap-0b-hinge", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, new IteLightingCapability(0x0B, false), "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.HingeLight);
-        Check(lines, "ite-cap-0b-logo", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, new IteLightingCapability(0x0B, false), "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.LogoLight);
-        Check(lines, "ite-cap-00-lightbar", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, new IteLightingCapability(0x00, false), "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.Lightbar);
-        Check(lines, "ite-cap-01-idx-logo", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, new IteLightingCapability(0x01, true), "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.LogoLight);
-        Check(lines, "ite-cap-01-idx-lightbar", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, new IteLightingCapability(0x01, true), "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.Lightbar);
-        Check(lines, "ite-cap-08-idx-logo", Facts(BackendKind.TongfangEc, ""), new FeatureProbe(false, false, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, new IteLightingCapability(0x08, true), "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.LogoLight);
-        Check(lines, "mifs-fanboost", Facts(BackendKind.TongfangMifs, ""), new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.FanBoost);
-        Check(lines, "gcu-refresh", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.Local, FeatureId.RefreshRate);
-        Check(lines, "undeclared-feature", Facts(BackendKind.TongfangGcu, ""), new FeatureProbe(true, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.KeyboardLight);
-        foreach (var feature in Enum.GetValues<FeatureId>())
-        {
-            CheckResolve(lines, feature);
-        }
-
-        LocalChannelEvidenceProvider = f => f == FeatureId.Lightbar ? true : null;
-        Check(lines, "local-evidence-fills-unknown", Facts(BackendKind.ObtazaWmi, ""),
-            new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Supported, BackendChannel.LocalHid, FeatureId.Lightbar);
-        Check(lines, "local-evidence-not-for-unsupported", Facts(BackendKind.ObtazaWmi, ""),
-            new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unsupported, BackendChannel.None, FeatureId.LocalDimming);
-        LocalChannelEvidenceProvider = null;
-        Check(lines, "no-local-evidence-stays-unknown", Facts(BackendKind.ObtazaWmi, ""),
-            new FeatureProbe(false, true, false, null, false, false, false, null, false, false, false, false, false, false, false, false, false, false, null, null, null, null, null, null, "", false, false, false, false, false, false, FeatureAvailability.Unknown, null), FeatureAvailability.Unknown, BackendChannel.None, FeatureId.Lightbar);
-
-        return string.Join(Environment.NewLine, lines);
-    }
-    private static MachineFacts Facts(BackendKind backend, string model)
-        => new(model.Length == 0 ? null : MachineIdentity.ForTest(model: model), backend, BackendKind.None);
-
-    private static void Check(List<string> lines, string scenario, MachineFacts facts, FeatureProbe probe,
-        FeatureAvailability state, BackendChannel channel, FeatureId feature)
-    {
-        var d = Get(feature, facts, probe);
-        Report(lines, scenario, d.State == state && d.Channel == channel, d.State + "/" + d.Channel, state + "/" + channel);
-    }
-
-    private static void CheckReason(List<string> lines, string scenario, MachineFacts facts, FeatureProbe probe,
-        FeatureAvailability state, FeatureId feature, string reasonFragment)
-    {
-        var d = Get(feature, facts, probe);
-        Report(lines, scenario, d.State == state && d.Reason.Contains(reasonFragment, StringComparison.Ordinal),
-            d.State + "「" + d.Reason + "」", state + "「…" + reasonFragment + "…」");
-    }
-
-    private static void CheckBackend(List<string> lines, string scenario, BackendKind actual, BackendKind expected)
-        => Report(lines, scenario, actual == expected, actual.ToString(), expected.ToString());
-
-    /// <summary>消费规则：Supported+通道 ⇒ 真；Unsupported ⇒ 假；未覆盖 ⇒ legacy；仅厂商自报 ⇒ 假；有本地证据的 Unknown ⇒ legacy。</summary>
-    private static void CheckResolve(List<string> lines, FeatureId feature)
-    {
-        FeatureDecision D(FeatureAvailability state, BackendChannel channel, params string[] sources)
-            => new(feature, state, BackendKind.TongfangEc, channel, "", sources);
-        bool ok = Resolve(D(FeatureAvailability.Supported, BackendChannel.Local, "ec:probe"), false)
-            && !Resolve(D(FeatureAvailability.Unsupported, BackendChannel.None), true)
-            && Resolve(D(FeatureAvailability.Unknown, BackendChannel.None), true)
-            && !Resolve(D(FeatureAvailability.Unknown, BackendChannel.None), false)
-            && !Resolve(D(FeatureAvailability.Unknown, BackendChannel.None, "registry:Capabilities", "gcu:Seen", "bios:ProjectId"), true)
-            && Resolve(D(FeatureAvailability.Unknown, BackendChannel.None, "registry:Capabilities", "usb:Ite"), true);
-        Report(lines, "resolve-" + feature, ok, ok ? "规则一致" : "规则不一致", "规则一致");
-    }
-
-    private static void Report(List<string> lines, string scenario, bool ok, string actual, string expected)
-        => lines.Add((ok ? "  ✓ " : "  ✗ ") + scenario + " ⇒ " + actual + "（期望 " + expected + "）");
+    internal static FeatureDecision Get(FeatureId feature, WelvolinHw hw)
+        => Get(feature, MachineFacts.From(hw), FeatureProbe.From(hw));
 
     /// <summary>
-    /// 后端声明一致性：每个后端种类恰有一个模块；声明的 Kind 与模块一致；
-    /// Supported 必须带通道与证据，非 Supported 不得带通道。空探针与满探针各跑一遍。
+    /// 消费闭合入口（2026-07-18）：返回功能门在消费面真正**用于判定**的 bool。
+    ///   - 新后端 Supported → true（已受证据核查）
+    ///   - 新后端 Unsupported → false
+    ///   - Unknown 且无 sources（后端未覆盖该功能）→ 回落 legacy（wire 事实）
+    ///   - Unknown 且 sources 仅 registry:/gcu:/bios:（厂商自报未经验证）→ false
+    /// 任何异常 → legacy（fail-safe 保守）。
+    /// 2026-07-19 保守化：厂商自报（OmenCmd / TccBiosReader）只证明"曾报告过"，不再作为功能存在的充分条件。
+    /// 纯读、无副作用。
     /// </summary>
-    internal static string RunDeclarationAudit()
+    internal static bool ResolveSupportOrLegacy(FeatureId feature, WelvolinHw hw, bool legacySupport)
     {
-        var lines = new List<string>();
-        var empty = new FeatureProbe(false, false, false, null, null);
-        var full = new FeatureProbe(true, true, true, true, true, true, true, true, true, true, true, true, true, true, true,
-            true, true, true, true, true, true, true, true, new IteLightingCapability(0x0B, false), "HidPerKey",
-            true, true, true, true, true, true, FeatureAvailability.Supported, true);
-        foreach (var kind in Enum.GetValues<BackendKind>())
+        try { return Resolve(Get(feature, hw), legacySupport); }
+        catch (Exception ex) { Logger.WriteLine("[gate] ResolveSupportOrLegacy failed: " + ex.Message); return legacySupport; }
+    }
+
+    /// <summary>纯函数，供单测与外部审计。</summary>
+    internal static bool Resolve(FeatureDecision decision, bool legacySupport)
+    {
+        if (decision.State == FeatureAvailability.Supported && decision.Channel != BackendChannel.None) return true;
+        if (decision.State == FeatureAvailability.Unsupported) return false;
+        if (decision.State == FeatureAvailability.Unknown && decision.Channel == BackendChannel.None
+            && decision.Sources.Length > 0 && IsReportedOnly(decision.Sources))
         {
-            if (kind == BackendKind.None) continue;
-            int count = 0;
-            foreach (var m in BackendModuleRegistry.All) if (m.Kind == kind) count++;
-            Report(lines, "registry-" + kind, count == 1, count + " 个模块", "1 个模块");
+            return false;
         }
-        foreach (var module in BackendModuleRegistry.All)
+        return legacySupport;
+    }
+
+    private static bool IsReportedOnly(string[] sources)
+    {
+        foreach (var s in sources)
         {
-            foreach (var (probe, label) in new[] { (empty, "空探针"), (full, "满探针") })
+            if (!s.StartsWith("registry:", StringComparison.Ordinal)
+                && !s.StartsWith("gcu:", StringComparison.Ordinal)
+                && !s.StartsWith("bios:", StringComparison.Ordinal))
             {
-                var problems = new List<string>();
-                try
-                {
-                    var declaration = module.Declare(Facts(module.Kind, ""), probe);
-                    if (declaration.Kind != module.Kind) problems.Add("Kind=" + declaration.Kind);
-                    foreach (var (feature, claim) in declaration.Features)
-                    {
-                        bool supported = claim.State == FeatureAvailability.Supported;
-                        if (supported && (claim.Channel == BackendChannel.None || claim.Sources.Length == 0))
-                            problems.Add(feature + " 支持却无通道/证据");
-                        if (!supported && claim.Channel != BackendChannel.None)
-                            problems.Add(feature + " " + claim.State + " 却带通道 " + claim.Channel);
-                    }
-                }
-                catch (Exception ex) { problems.Add("声明异常：" + ex.Message); }
-                Report(lines, module.DisplayName + "·" + label, problems.Count == 0,
-                    problems.Count == 0 ? "一致" : string.Join("；", problems), "一致");
+                return false;
             }
         }
-        int fail = lines.Count(l => l.StartsWith("  ✗", StringComparison.Ordinal));
-        lines.Insert(0, "[后端声明一致性] PASS=" + (lines.Count - fail) + " FAIL=" + fail);
-        return string.Join(Environment.NewLine, lines);
+        return true;
+    }
+
+    internal static FeatureDecision Get(FeatureId feature, MachineFacts facts, FeatureProbe probe)
+    {
+        var backend = facts.Backend == BackendKind.None && facts.DeclaredBackend != BackendKind.None
+            ? facts.DeclaredBackend : facts.Backend;
+        if (backend == BackendKind.None)
+            return new FeatureDecision(feature, FeatureAvailability.Unknown, BackendKind.None, BackendChannel.None,
+                "尚未选定实际后端", System.Array.Empty<string>());
+        var module = BackendModuleRegistry.Resolve(backend);
+        if (module is null)
+            return new FeatureDecision(feature, FeatureAvailability.Unknown, backend, BackendChannel.None,
+                "后端模块未登记", System.Array.Empty<string>());
+        try
+        {
+            var declaration = module.Declare(facts, probe);
+            if (!declaration.Features.TryGetValue(feature, out var claim))
+                return new FeatureDecision(feature, FeatureAvailability.Unknown, backend, BackendChannel.None,
+                    "该功能尚未纳入后端声明", System.Array.Empty<string>());
+            var decision = new FeatureDecision(feature, claim.State, backend, claim.Channel, claim.Reason, claim.Sources);
+            // 2026-07-19 保守化：Local probe 已改为真实 Native 协议探测，不再使用 LocalHid inference
+            // （旧 inference 会使诊断按钮和终端 native 降级不一致）。仅保留 LocalChannelEvidenceProvider 钩子
+            // 供测试证明 product 侧已读取真实 probe；非 true 即 false（不反向降级）。
+            if (decision.State == FeatureAvailability.Unknown && (LocalChannelEvidenceProvider?.Invoke(feature) == true))
+                return new FeatureDecision(feature, FeatureAvailability.Supported, backend, BackendChannel.LocalHid,
+                    "本地通道探测可用", new[] { "local:probe" });
+            return decision;
+        }
+        catch (Exception ex)
+        {
+            return new FeatureDecision(feature, FeatureAvailability.Unknown, backend, BackendChannel.None,
+                "后端声明异常: " + ex.Message, System.Array.Empty<string>());
+        }
     }
 }
