@@ -36,7 +36,7 @@ public partial class CpuTuningWindow : Window
         catch { return key; }
     }
 
-    /// <summary>状态 key 的缩写，详细原因挂到控件 ToolTip（#11）。</summary>
+    /// <summary>状态 key 的缩写，详细原因挂到控件 ToolTip。</summary>
     private static string ShortStatus(string key) => key switch
     {
         "CpuTuneSmuReady" => "可调",
@@ -52,7 +52,7 @@ public partial class CpuTuningWindow : Window
         try
         {
             var probe = CpuTuningService.Probe();
-            // UI/UX #2：状态缩写进文字，能力状态 key 加 ToolTip 保留诊断信息
+            // 状态缩写进文字，能力状态 key 加 ToolTip 保留诊断信息
             CpuText.Text = $"{probe.Cpu} · {ShortStatus(probe.StatusKey)}";
             CpuText.ToolTip = string.IsNullOrWhiteSpace(probe.Detail) ? null : probe.Detail;
             StatusText.Text = "";
@@ -74,7 +74,7 @@ public partial class CpuTuningWindow : Window
             foreach (var option in probe.Options)
             {
                 // AMD Curve Optimizer 由下方统一的 8 核心列表呈现（含回读 + 编辑 + 应用），
-                // 单核行没有 _perCoreInputs 实例，再画一遍只会是只读的重复信息（#3）
+                // 单核行没有 _perCoreInputs 实例，再画一遍只会是只读的重复信息
                 if (string.Equals(option.Id, "amd-clock", StringComparison.OrdinalIgnoreCase))
                     continue;
                 AddOptionRow(option);
@@ -94,7 +94,7 @@ public partial class CpuTuningWindow : Window
         }
     }
 
-    /// <summary>紧凑行布局：标签/滑块/当前值/操作（UI/UX #2）。</summary>
+    /// <summary>紧凑行布局：标签/滑块/当前值/操作。</summary>
     private void AddOptionRow(CpuTuningOption option)
     {
         var grid = new Grid { Margin = new Thickness(0, 0, 0, 8) };
@@ -121,7 +121,7 @@ public partial class CpuTuningWindow : Window
         };
         Grid.SetColumn(slider, 1);
         grid.Children.Add(slider);
-        // 8 核心列表由所有核同步驱动它（#3），记下这一个 CO 滑块以便同步
+        // 8 核心列表由所有核同步驱动它，记下这一个 CO 滑块以便同步
         if (string.Equals(option.Id, "amd-co", StringComparison.OrdinalIgnoreCase))
             _allCoreCoSlider = slider;
 
@@ -160,7 +160,7 @@ public partial class CpuTuningWindow : Window
         _rows.Add((option, slider, valueText));
     }
 
-    /// <summary>AMD 每核心 CO（#1，性能探索 方案 D）：8 个可编辑值一次应用，回读多行，统一保存。</summary>
+    /// <summary>AMD 每核心 CO：8 个可编辑值一次应用，回读多行，统一保存。</summary>
     private void AddPerCoreSection(CpuTuningProbe probe)
     {
         var owner = probe.Options.FirstOrDefault(o => o.Id == "amd-co")
@@ -188,10 +188,10 @@ public partial class CpuTuningWindow : Window
             Margin = new Thickness(0, 0, 0, 6)
         });
 
-        // 保存的设置优先（重放语义，#4）：用户上次保存的值不被回读覆盖
+        // 保存的设置优先（重放语义）：用户上次保存的值不被回读覆盖
         var saved = CpuTuningService.LoadSavedPerCore(cap);
 
-        // 双列逐核布局（#6）：每行左 C0.. 右 C{n/2}..
+        // 双列逐核布局：每行左 C0.. 右 C{n/2}..
         var boxes = _perCoreInputs;
         var grid = new Grid();
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(110) });
@@ -217,7 +217,7 @@ public partial class CpuTuningWindow : Window
                     Margin = new Thickness(slot == 0 ? 0 : 12, 2, 6, 2)
                 };
                 var box = CreateValueBox(readbackValue.ToString("0"), writable);
-                // #3：总 CO 联动演示值（不写硬件）——8 核心与总滑块双向联动，
+                // 总 CO 联动演示值（不写硬件）——8 核心与总滑块双向联动，
                 // 全部核心一致时把总滑块拨过去，Apply 总 CO 行即可一键全核应用
                 box.TextChanged += (_, _) =>
                 {
@@ -244,7 +244,7 @@ public partial class CpuTuningWindow : Window
         }
         OptionsPanel.Children.Add(grid);
 
-        // #3：总滑块驱动所有核心（双向联动）——拨总 CO 即同步全部 8 核的输入值
+        // 总滑块驱动所有核心（双向联动）——拨总 CO 即同步全部 8 核的输入值
         if (_allCoreCoSlider != null)
         {
             _allCoreCoSlider.ValueChanged += (_, e) =>
@@ -297,7 +297,7 @@ public partial class CpuTuningWindow : Window
         OptionsPanel.Children.Add(apply);
     }
 
-    /// <summary>数值输入框：Card 背景 + 描边，不用系统白底（UI/UX #5）。</summary>
+    /// <summary>数值输入框：Card 背景 + 描边，不用系统白底。</summary>
     private TextBox CreateValueBox(string text, bool enabled)
     {
         var box = new TextBox
@@ -455,7 +455,7 @@ public partial class CpuTuningWindow : Window
         }
     }
 
-    /// <summary>开机/唤醒后重新应用自动开关（#10）：开启前显示风险告知。</summary>
+    /// <summary>开机/唤醒后重新应用自动开关：开启前显示风险告知。</summary>
     private void AutoApply_Click(object sender, RoutedEventArgs e)
     {
         var on = AutoApplyCheck.IsChecked == true;

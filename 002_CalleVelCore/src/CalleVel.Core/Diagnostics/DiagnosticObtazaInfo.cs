@@ -764,7 +764,7 @@ namespace CalleVel.Diagnostics
             AppendOne(sb, wmi, CalleVel.Hardware.ObtazaWmi.Function.CpuThermometer, "22", "CPU 温度");
             AppendOne(sb, wmi, CalleVel.Hardware.ObtazaWmi.Function.CpuPower, "23", "功耗墙自定义开关");
 
-            // ⭐ #8 结论清单 —— 直接改写 JiaolongControl 的 support_Information.csv 所需的就是这些
+            // ⭐ 结论清单 —— 直接改写 JiaolongControl 的 support_Information.csv 所需的就是这些
             sb.AppendLine();
             sb.AppendLine("── ③b 结论清单（⭐ 哪些功能号通 ✅）──");
             try
