@@ -61,14 +61,14 @@ internal sealed record FeatureProbe(
 
         bool ldPresent = caps != null && caps.LocalDimming;
         bool ldSeen = hw.LocalDimmingSeen;
-        bool oldPresent = caps != null && caps.LcdOverdrive;
-        bool oldSeen = hw.LcdOverdriveSeen;
+        bool overdrivePresent = caps != null && caps.LcdOverdrive;
+        bool overdriveSeen = hw.LcdOverdriveSeen;
         bool displayEffectProfile = hw.DisplayEffectProfiles.Count > 0;
         bool colorPresent = caps != null && caps.ColorCalibration;
         bool colorSeen = hw.ColorCalibrationSeen;
         bool? ldSupportCached = hw.LocalDimmingSupport;
-        bool? oldSupportCached = hw.LcdOverdriveSupport;
-        bool? ecDetailCached = AcpiDisplaySwitch.LocalDimmingSupportCached;
+        bool? overdriveSupportCached = hw.LcdOverdriveSupport;
+        bool? localDimmingCached = AcpiDisplaySwitch.LocalDimmingSupportCached;
         bool? ecOverdriveCached = AcpiDisplaySwitch.LcdOverdriveSupportCached;
         bool? ecKbdCached = GcuEcKeyboard.KindProbed
             ? GcuEcKeyboard.ControllableProbed
@@ -88,14 +88,14 @@ internal sealed record FeatureProbe(
             keyboardPresent,
             ldPresent,
             ldSeen,
-            oldPresent,
-            oldSeen,
+            overdrivePresent,
+            overdriveSeen,
             displayEffectProfile,
             colorPresent,
             colorSeen,
             ldSupportCached,
-            oldSupportCached,
-            ecDetailCached,
+            overdriveSupportCached,
+            localDimmingCached,
             ecOverdriveCached,
             ecKbdCached,
             hw.IteCapability,

@@ -294,8 +294,8 @@ internal static class DiagnosticConfigInfo
         Add("boost", s.CpuBoost);
         Add("hz", s.RefreshHz);
         sb.Append("plan=").Append(string.IsNullOrWhiteSpace(s.PowerPlanGuid) ? "-" : s.PowerPlanGuid).Append(' ');
-        sb.Append("fancpu=").Append(atf(s.CpuFanDuty)).Append(' ');
-        sb.Append("fangpu=").Append(atf(s.GpuFanDuty)).Append(' ');
+        sb.Append("fancpu=").Append(FormatInts(s.CpuFanDuty)).Append(' ');
+        sb.Append("fangpu=").Append(FormatInts(s.GpuFanDuty)).Append(' ');
         if (s.GpuOverclockOn == true && s.GpuCoreOffset.GetValueOrDefault() == 0 && s.GpuMemoryOffset.GetValueOrDefault() == 0)
         {
             sb.Append("⚠️ ocon=1 且 occore=ocmem=0：已保存「开超频」但两偏移皆为 0（结构性假阴性的典型形态，GPU 超频会表现为假失败）");
@@ -304,7 +304,7 @@ internal static class DiagnosticConfigInfo
     }
 
     // 把整数数组摊成 [a,b,c]，空值返回 "-"。
-    internal static string atf(int[]? values)
+    internal static string FormatInts(int[]? values)
     {
         return values == null || values.Length == 0 ? "-" : "[" + string.Join(",", values) + "]";
     }

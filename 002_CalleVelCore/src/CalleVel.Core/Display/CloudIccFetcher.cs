@@ -99,9 +99,9 @@ public static class CloudIccFetcher
             // Gen50：先序列号链，再 MAC 链；其他显卡：先 MAC 链，再序列号链；最后都走兜底候选。
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // 本机已有可用 ICC 时只给联网 15 秒。
-            bool preEmpgcuOk = CollectGcuIccFiles(monitors, macs).Count > 0
+            bool hasLocalIcc = CollectGcuIccFiles(monitors, macs).Count > 0
                                || CollectSpoolPanelIccFiles(monitors, macs).Count > 0;
-            deadline.CancelAfter(TimeSpan.FromSeconds(preEmpgcuOk ? 15 : 90));
+            deadline.CancelAfter(TimeSpan.FromSeconds(hasLocalIcc ? 15 : 90));
             var link = deadline.Token;
 
             Hit? hit;
@@ -240,9 +240,9 @@ public static class CloudIccFetcher
         var timedOut = false;
         try
         {
-            using var rmsg = await Http.GetAsync(url, ct).ConfigureAwait(false);
-            return rmsg.IsSuccessStatusCode
-                ? await rmsg.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false) : null;
+            using var response = await Http.GetAsync(url, ct).ConfigureAwait(false);
+            return response.IsSuccessStatusCode
+                ? await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false) : null;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -271,9 +271,9 @@ public static class CloudIccFetcher
             using var req = new HttpRequestMessage(HttpMethod.Get, ub.Uri);
             // 必须用原始主机名作 Host 头，否则服务器站点路由会失败。
             req.Headers.Host = uri.IsDefaultPort ? uri.Host : $"{uri.Host}:{uri.Port}";
-            using var rmsg = await Http.SendAsync(req, ct).ConfigureAwait(false);
-            return rmsg.IsSuccessStatusCode
-                ? await rmsg.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false) : null;
+            using var response = await Http.SendAsync(req, ct).ConfigureAwait(false);
+            return response.IsSuccessStatusCode
+                ? await response.Content.ReadAsByteArrayAsync(ct).ConfigureAwait(false) : null;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {

@@ -176,9 +176,9 @@ namespace CalleVel.Hardware
                 var outStr = p.StandardOutput.ReadToEnd();
                 if (!p.WaitForExit(2500) || p.ExitCode != 0) { try { p.Kill(); } catch { } return false; }
                 var parts = outStr.Split(',');
-                if (parts.Length < 2 || !double.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var dc)
-                    || !double.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var mx)) return false;
-                defaultW = (int)Math.Round(dc); maxW = (int)Math.Round(mx);
+                if (parts.Length < 2 || !double.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var defaultLimit)
+                    || !double.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var maxLimit)) return false;
+                defaultW = (int)Math.Round(defaultLimit); maxW = (int)Math.Round(maxLimit);
                 return defaultW > 0 && maxW > 0;
             }
             catch { return false; }

@@ -228,11 +228,11 @@ internal static class EcLpcIo
                 _ioTrace.Append("0x66 IBF 预检：").Append(pre ? "已清" : "⚠️ 未清/不可读（继续）").Append(" · ").Append(preWhy).Append('\n');
                 bool wrote = WriteByteCore(SlotOne, address, value);
                 int rb = -1;
-                bool rok = wrote && ReadByteCore(SlotOne, address, out rb);
+                bool readOk = wrote && ReadByteCore(SlotOne, address, out rb);
                 readBack = rb;
-                bool ok = wrote && (verifyReadback ? (rok && rb == value) : true);
+                bool ok = wrote && (verifyReadback ? (readOk && rb == value) : true);
                 if (!ok)
-                    ReportSoftFailure($"EC 写 0x{address:X4}={value} 回读={(rok ? rb.ToString() : "读不到")}（比对不一致）");
+                    ReportSoftFailure($"EC 写 0x{address:X4}={value} 回读={(readOk ? rb.ToString() : "读不到")}（比对不一致）");
                 NoteReadOutcome(ok);
                 return ok;
             }

@@ -33,9 +33,9 @@ internal static class EcPlCustom
     /// <summary>写三组，回读确认。值各自夹到 [min, maxPlx]。</summary>
     internal static bool TrySet(int pl1, int pl2, int pl4, out string detail)
     {
-        var a = Clamp(pl1, Minimum, MaxPl1);
-        var b = Clamp(pl2, Minimum, MaxPl2);
-        var c = Clamp(pl4, Minimum, MaxPl4);
+        var targetPl1 = Clamp(pl1, Minimum, MaxPl1);
+        var targetPl2 = Clamp(pl2, Minimum, MaxPl2);
+        var targetPl4 = Clamp(pl4, Minimum, MaxPl4);
 
         if (!TryRead(out var oldPl1, out var oldPl2, out var oldPl4))
         {
@@ -43,27 +43,27 @@ internal static class EcPlCustom
             return false;
         }
 
-        if (!EcChargeLimit.TryWriteByteAt(RegisterPl1, a)
-            || !EcChargeLimit.TryWriteByteAt(RegisterPl2, b)
-            || !EcChargeLimit.TryWriteByteAt(RegisterPl4, c))
+        if (!EcChargeLimit.TryWriteByteAt(RegisterPl1, targetPl1)
+            || !EcChargeLimit.TryWriteByteAt(RegisterPl2, targetPl2)
+            || !EcChargeLimit.TryWriteByteAt(RegisterPl4, targetPl4))
         {
-            detail = $"写入失败（目标 {a}/{b}/{c} W）";
+            detail = $"写入失败（目标 {targetPl1}/{targetPl2}/{targetPl4} W）";
             return false;
         }
 
-        if (!TryRead(out var p1, out var p2, out var p4))
+        if (!TryRead(out var readPl1, out var readPl2, out var readPl4))
         {
             detail = "写后回读失败，无法确认";
             return false;
         }
-        if (p1 != a || p2 != b || p4 != c)
+        if (readPl1 != targetPl1 || readPl2 != targetPl2 || readPl4 != targetPl4)
         {
-            detail = $"回读不一致（写 {a}/{b}/{c}，读回 {p1}/{p2}/{p4}）";
+            detail = $"回读不一致（写 {targetPl1}/{targetPl2}/{targetPl4}，读回 {readPl1}/{readPl2}/{readPl4}）";
             Logger.WriteErrorIfChanged("pl-custom-set", "[pl-custom] " + detail);
             return false;
         }
 
-        detail = $"PL1 {oldPl1}→{p1} W，PL2 {oldPl2}→{p2} W，PL4 {oldPl4}→{p4} W";
+        detail = $"PL1 {oldPl1}→{readPl1} W，PL2 {oldPl2}→{readPl2} W，PL4 {oldPl4}→{readPl4} W";
         Logger.WriteErrorIfChanged("pl-custom-set", "[pl-custom] 已写入：" + detail);
         return true;
     }

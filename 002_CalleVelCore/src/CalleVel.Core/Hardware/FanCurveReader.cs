@@ -112,9 +112,9 @@ internal static class FanCurveReader
                 hw.GpuCurveDuty);
         }
 
-        if (hw.TryGetBuiltInDefaultFanCurve(out var t0, out var d0, out var t1, out var d1))
+        if (hw.TryGetBuiltInDefaultFanCurve(out var builtInCpuTemps, out var builtInCpuDuties, out var builtInGpuTemps, out var builtInGpuDuties))
         {
-            return new FanCurveLoadResult(t0, d0, t1, d1);
+            return new FanCurveLoadResult(builtInCpuTemps, builtInCpuDuties, builtInGpuTemps, builtInGpuDuties);
         }
 
         return Defaults();

@@ -10,11 +10,11 @@ internal static partial class GcuEcExperimental
     {
         if (!Enabled || Interlocked.Exchange(ref _probeLogged, 1) != 0) return;
         if (AcpiDriverEc.TryReadByte(ModeIndexAddress, out byte mode)
-            && AcpiDriverEc.TryReadByte(TriggerAddress, out byte clamp)
-            && AcpiDriverEc.TryReadByte(TurboTriggerAddress, out byte custom))
+            && AcpiDriverEc.TryReadByte(TriggerAddress, out byte trigger)
+            && AcpiDriverEc.TryReadByte(TurboTriggerAddress, out byte turbo))
         {
             TryReadVisualMode(out int visual);
-            Logger.WriteError($"[gcu-ec] 探针（{reason}）：1963=0x{mode:X2} 1895=0x{clamp:X2} 1115=0x{custom:X2} 直读模式={visual}");
+            Logger.WriteError($"[gcu-ec] 探针（{reason}）：1963=0x{mode:X2} 1895=0x{trigger:X2} 1115=0x{turbo:X2} 直读模式={visual}");
         }
         else Logger.WriteError("[gcu-ec] 探针失败：ACPIDriver EC 读取不可用");
     }
@@ -329,13 +329,13 @@ internal static partial class GcuEcExperimental
             }
             bool idxRead = AcpiDriverEc.TryReadByte(ModeIndexAddress, out byte idxAfter);
             bool trigRead = AcpiDriverEc.TryReadByte(TriggerAddress, out byte trigAfter);
-            bool clampRead = AcpiDriverEc.TryReadByte(FanBoostClampAddress, out byte cmodeAfter);
+            bool clampRead = AcpiDriverEc.TryReadByte(FanBoostClampAddress, out byte clampAfter);
             bool idxVerified = !idxOn || (idxRead && (idxAfter & 0x1E) == (mode & 0x1E));
             bool trigVerified = !trigOn || (trigRead && trigAfter == trigger);
-            bool clampVerified = skipClamp || (clampRead && cmodeAfter == clampValue);
+            bool clampVerified = skipClamp || (clampRead && clampAfter == clampValue);
             string what = $"mode 0x{idx:X2}->0x{mode:X2}/0x{idxAfter:X2} " +
                 $"trigger 0x{clamp:X2}->0x{trigger:X2}/0x{trigAfter:X2} " +
-                $"clamp->0x{clampValue:X2}/0x{cmodeAfter:X2} turbo={visualMode == 2} custom={visualMode == 3} quiet={quietWrite} " +
+                $"clamp->0x{clampValue:X2}/0x{clampAfter:X2} turbo={visualMode == 2} custom={visualMode == 3} quiet={quietWrite} " +
                 $"write={idxOk}/{trigOk}/{turboOk}/{clampOk}/{customFlagOk}/{rampOk}";
             bool stagesWritten = idxOk && trigOk && turboOk && clampOk && customFlagOk && builtInPlOk;
             detail = idxVerified && trigVerified && clampVerified ? "档位已切换" : stagesWritten ? "档位已切换（未验证）" : "档位未切换";

@@ -117,7 +117,7 @@ internal sealed record MachineIdentity(
     {
         string board = string.Empty;
         string boardSource = "unknown";
-        bool wl = false;
+        bool whitelisted = false;
         string model = string.Empty;
         string modelSource = "unknown";
 
@@ -126,7 +126,7 @@ internal sealed record MachineIdentity(
             var evidence = BoardWhitelist.GetBoardProductEvidence();
             board = evidence.Product ?? string.Empty;
             boardSource = string.IsNullOrEmpty(evidence.Source) ? "unknown" : evidence.Source;
-            wl = BoardWhitelist.Matches(board);
+            whitelisted = BoardWhitelist.Matches(board);
 
             // Model：优先 WMI Win32_ComputerSystem.Model，否则退到注册表 SystemProductName。
             model = evidence.WmiModel ?? string.Empty;
@@ -180,10 +180,10 @@ internal sealed record MachineIdentity(
 
         bool savedMuxVar = false;
         try { savedMuxVar = UefiGpuMux.HasMuxVariable; } catch { }
-        bool egpu = false;
+        bool hasNvidiaDgpu = false;
         try {
             var preAR = Gpu.GpuRouteProbe.ReadPresence();
-            egpu = preAR == Gpu.DgpuPresence.Present || preAR == Gpu.DgpuPresence.Disabled;
+            hasNvidiaDgpu = preAR == Gpu.DgpuPresence.Present || preAR == Gpu.DgpuPresence.Disabled;
         }
         catch { }
 
@@ -203,9 +203,9 @@ internal sealed record MachineIdentity(
         bool hasPowerCloud = (modelXingyao.Contains("星耀", StringComparison.OrdinalIgnoreCase)
                            || modelXingyao.Contains("XINGYAO", StringComparison.OrdinalIgnoreCase))
                            && !hasXingyaoPmc;
-        bool tongfangFamily = ProbeTongfangFamily(board, model, gen, gcuSvc, wl, savedMuxVar, egpu, hasUwacpiService, hasTurboSubMode, hasTongfangEc, out string tongfangFamilySrc);
+        bool tongfangFamily = ProbeTongfangFamily(board, model, gen, gcuSvc, whitelisted, savedMuxVar, hasNvidiaDgpu, hasUwacpiService, hasTurboSubMode, hasTongfangEc, out string tongfangFamilySrc);
 
-        var id = new MachineIdentity(board, boardSource, wl, gen, gcuSvc, model, modelSource,
+        var id = new MachineIdentity(board, boardSource, whitelisted, gen, gcuSvc, model, modelSource,
                                      mifsClassText, hasMifs, mifsLegacyCompatible, projectId, projectIdSource,
                                      variant, variantFamily, wujie, wujieSource, string.Empty)
         {
@@ -220,7 +220,7 @@ internal sealed record MachineIdentity(
             GcuPayloadPresent = gcuPayloadPresent,
             GcuPayloadSource = gcuPayloadSource,
             TongfangFamilySource = tongfangFamilySrc,
-            Summary = BuildSummary(board, boardSource, wl, gen, gcuSvc, model, modelSource, mifsClassText, projectId, projectIdSource, variant, variantFamily, wujie, wujieSource, gcuPayloadPresent, gcuPayloadSource) + " · tongfang=" + tongfangFamily + "(" + tongfangFamilySrc + ") · 无界板=" + WujieBoardProbe.Classify(board, model) + " · 星耀14=" + (hasXingyaoPmc && !hasPowerCloud) + " 星耀15=" + hasPowerCloud + " 无界LNL=" + ((( model ?? "").Contains("无界", StringComparison.OrdinalIgnoreCase) || (model ?? "").Contains("WUJIE", StringComparison.OrdinalIgnoreCase)) && !wujie && CpuVendor.IsIntel),
+            Summary = BuildSummary(board, boardSource, whitelisted, gen, gcuSvc, model, modelSource, mifsClassText, projectId, projectIdSource, variant, variantFamily, wujie, wujieSource, gcuPayloadPresent, gcuPayloadSource) + " · tongfang=" + tongfangFamily + "(" + tongfangFamilySrc + ") · 无界板=" + WujieBoardProbe.Classify(board, model) + " · 星耀14=" + (hasXingyaoPmc && !hasPowerCloud) + " 星耀15=" + hasPowerCloud + " 无界LNL=" + ((( model ?? "").Contains("无界", StringComparison.OrdinalIgnoreCase) || (model ?? "").Contains("WUJIE", StringComparison.OrdinalIgnoreCase)) && !wujie && CpuVendor.IsIntel),
         };
 
         return id;

@@ -275,8 +275,8 @@ internal static class NucFanTable
         }
 
         // 置 APOEM bit7|bit0，清锁存后写表，最后置锁存让固件重载。
-        if (TryRead(ApOemByte, out var epVal))
-            TryWrite(ApOemByte, epVal | 0x80 | 0x01);
+        if (TryRead(ApOemByte, out var apOemValue))
+            TryWrite(ApOemByte, apOemValue | 0x80 | 0x01);
         TryWrite(TableLatch, 0);
         for (var i = 0; i < 16; i++)
             if (!TryWrite(CpuUptBase + i, cpuTemps[i])) { detail = $"CPU UpT 写入失败@{i}"; return false; }
@@ -383,8 +383,8 @@ internal static class NucFanTable
         var prev = 0;
         for (var i = 0; i < 16; i++)
         {
-            var half = Math.Clamp(percents[i], 0, 100) * 2;
-            prev = Math.Max(prev, half);
+            var dutyByte = Math.Clamp(percents[i], 0, 100) * 2;
+            prev = Math.Max(prev, dutyByte);
             bytes[i] = (byte)prev;
         }
         return bytes;

@@ -126,8 +126,8 @@ internal static class NucGpuPower
         var nvml = "NVML不可用";
         try
         {
-            if (NvmlHelper.TryGetPowerLimitBounds(out var dBase, out var dMax, out var dCur))
-                nvml = $"NVML min={dBase} max={dMax} current={dCur}";
+            if (NvmlHelper.TryGetPowerLimitBounds(out var nvmlMin, out var nvmlMax, out var nvmlCurrent))
+                nvml = $"NVML min={nvmlMin} max={nvmlMax} current={nvmlCurrent}";
         }
         catch { }
         return "cTGP/DB " + string.Join(" ",

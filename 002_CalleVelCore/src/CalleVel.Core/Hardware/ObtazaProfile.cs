@@ -86,7 +86,7 @@ internal static class ObtazaProfile
         Acpi
     }
 
-    internal static string aff(TempSource[] sources)
+    internal static string DescribeTempSources(TempSource[] sources)
     {
         var parts = new string[sources.Length];
         for (int i = 0; i < sources.Length; i++)
@@ -105,6 +105,6 @@ internal static class ObtazaProfile
 
     internal static string DescribeTemperatureSources()
     {
-        return "CPU=[" + aff(CpuTempSources) + "] · GPU=[" + aff(GpuTempSources) + "]";
+        return "CPU=[" + DescribeTempSources(CpuTempSources) + "] · GPU=[" + DescribeTempSources(GpuTempSources) + "]";
     }
 }

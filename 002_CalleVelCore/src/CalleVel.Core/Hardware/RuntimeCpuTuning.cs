@@ -919,8 +919,8 @@ internal sealed class RuntimeCpuTuning : IDisposable
                     }
                 }
             }
-            var cpu = _fmax;
-            if (cpu is not null && IsFMaxWritable(cpu.Capability))
+            var fmax = _fmax;
+            if (fmax is not null && IsFMaxWritable(fmax.Capability))
             {
                 var baseline = FMaxBaselineValue;
                 if (baseline is null)
@@ -930,7 +930,7 @@ internal sealed class RuntimeCpuTuning : IDisposable
                     details.Add("FMax left unchanged: no baseline recorded (cpu_fmax_baseline is absent); " +
                                 "no value guessed and no command sent (the FMax row shows the baseline as unknown)");
                 }
-                else if (cpu.Current is { } current && (int)current == baseline.Value)
+                else if (fmax.Current is { } current && (int)current == baseline.Value)
                 {
                     _fmaxApplied = false;
                     details.Add($"FMax already at the recorded baseline {baseline.Value} MHz; no command sent");
@@ -1215,20 +1215,20 @@ internal sealed class RuntimeCpuTuning : IDisposable
         out string summary, out bool fmaxAttempted, string phase = "startup auto-apply")
     {
         fmaxAttempted = false;
-        var cpu = _fmax;
-        if (cpu is null)
+        var fmax = _fmax;
+        if (fmax is null)
         {
             summary = "FMax skipped: no FMax capability result (probe did not reach the SMU)";
             Logger.WriteLine($"[cpu-fmax] {phase} skipped: no FMax capability result; no command sent");
             return new CpuTuningResult(false, false, "FMax auto-apply skipped: no capability result.");
         }
-        if (!IsFMaxWritable(cpu.Capability))
+        if (!IsFMaxWritable(fmax.Capability))
         {
-            summary = $"FMax skipped: capability {cpu.Capability} has no write path (read-only or unsupported)";
-            Logger.WriteLine($"[cpu-fmax] {phase} skipped: capability {cpu.Capability} on this codename; no write command sent");
-            return new CpuTuningResult(false, false, $"FMax auto-apply skipped: capability {cpu.Capability}.");
+            summary = $"FMax skipped: capability {fmax.Capability} has no write path (read-only or unsupported)";
+            Logger.WriteLine($"[cpu-fmax] {phase} skipped: capability {fmax.Capability} on this codename; no write command sent");
+            return new CpuTuningResult(false, false, $"FMax auto-apply skipped: capability {fmax.Capability}.");
         }
-        if (cpu.Current is { } current && (int)current == savedFMax)
+        if (fmax.Current is { } current && (int)current == savedFMax)
         {
             // 硬件已是保存值，不下发命令
             Logger.WriteLine($"[cpu-fmax] {phase}: saved FMax {savedFMax} MHz already matches the read-back; no command sent");
@@ -1239,8 +1239,8 @@ internal sealed class RuntimeCpuTuning : IDisposable
         if (simulate)
         {
             // 模拟：只报告能力结论，不发送写入命令
-            summary = $"simulate: FMax capability {cpu.Capability} OK; would write FMax {savedFMax} MHz; nothing written";
-            Logger.WriteLine($"[cpu-fmax] auto-apply SIMULATE: capability {cpu.Capability} OK; would write FMax {savedFMax} MHz; nothing written ({stopwatch.ElapsedMilliseconds} ms)");
+            summary = $"simulate: FMax capability {fmax.Capability} OK; would write FMax {savedFMax} MHz; nothing written";
+            Logger.WriteLine($"[cpu-fmax] auto-apply SIMULATE: capability {fmax.Capability} OK; would write FMax {savedFMax} MHz; nothing written ({stopwatch.ElapsedMilliseconds} ms)");
             return new CpuTuningResult(false, false, summary);
         }
 

@@ -532,8 +532,8 @@ internal static class CameraPnpControl
     {
         error = string.Empty;
         accessDenied = false;
-        uint baselineScope = enable ? DicsEnable : DicsDisable;
-        if (!ApplyPropertyChange(deviceInfoSet, ref deviceInfo, baselineScope, DicsFlagGlobal, out var firstWin32))
+        uint stateChange = enable ? DicsEnable : DicsDisable;
+        if (!ApplyPropertyChange(deviceInfoSet, ref deviceInfo, stateChange, DicsFlagGlobal, out var firstWin32))
         {
             accessDenied = firstWin32 == ErrorAccessDenied;
             error = $"SetupAPI 调用失败 err={firstWin32}{(accessDenied ? "（需要管理员/提权）" : string.Empty)}";
@@ -546,7 +546,7 @@ internal static class CameraPnpControl
         }
 
         var revertScope = enable ? DicsDisable : DicsEnable;
-        if (!ApplyPropertyChange(deviceInfoSet, ref deviceInfo, baselineScope, revertScope, out var secondWin32))
+        if (!ApplyPropertyChange(deviceInfoSet, ref deviceInfo, stateChange, revertScope, out var secondWin32))
         {
             accessDenied = secondWin32 == ErrorAccessDenied;
             error = $"SetupAPI 补调失败 err={secondWin32}{(accessDenied ? "（需要管理员/提权）" : string.Empty)}";

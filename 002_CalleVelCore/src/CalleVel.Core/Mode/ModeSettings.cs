@@ -382,27 +382,27 @@ public static class ModeSystemSnapshot
                 step = new PerfApplyStep(PerfApplyStepKind.ApplyPowerPlan, null, v, 0, false, null, PerfApplyVerify.PowerPlan, null);
                 return true;
             case Field.PowerOverlay:
-                if (!int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int oi) || oi < 0 || oi > 2)
+                if (!int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int overlayIndex) || overlayIndex < 0 || overlayIndex > 2)
                     return false;
-                step = new PerfApplyStep(PerfApplyStepKind.ApplyPowerOverlay, null, null, oi, false, null, PerfApplyVerify.PowerOverlay, null);
+                step = new PerfApplyStep(PerfApplyStepKind.ApplyPowerOverlay, null, null, overlayIndex, false, null, PerfApplyVerify.PowerOverlay, null);
                 return true;
             case Field.CpuBoost:
-                if (!int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int bv))
+                if (!int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int boost))
                     return false;
-                step = new PerfApplyStep(PerfApplyStepKind.ApplyCpuBoost, null, null, bv, false, null, PerfApplyVerify.CpuBoost, null);
+                step = new PerfApplyStep(PerfApplyStepKind.ApplyCpuBoost, null, null, boost, false, null, PerfApplyVerify.CpuBoost, null);
                 return true;
             case Field.ProcessorMaxFreq:
                 string[] parts = v.Split(',', StringSplitOptions.TrimEntries);
                 if (parts.Length != 2
-                    || !int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int mv)
-                    || !int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int xv))
+                    || !int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out int acFreq)
+                    || !int.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int dcFreq))
                     return false;
-                step = new PerfApplyStep(PerfApplyStepKind.ApplyProcessorMaxFreq, null, null, mv, false, new[] { xv }, PerfApplyVerify.ProcessorMaxFreq, null);
+                step = new PerfApplyStep(PerfApplyStepKind.ApplyProcessorMaxFreq, null, null, acFreq, false, new[] { dcFreq }, PerfApplyVerify.ProcessorMaxFreq, null);
                 return true;
             default:
-                if (!int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int rv) || rv <= 0)
+                if (!int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int refreshHz) || refreshHz <= 0)
                     return false;
-                step = new PerfApplyStep(PerfApplyStepKind.ApplyRefreshRate, null, null, rv, false, null, PerfApplyVerify.RefreshRate, null);
+                step = new PerfApplyStep(PerfApplyStepKind.ApplyRefreshRate, null, null, refreshHz, false, null, PerfApplyVerify.RefreshRate, null);
                 return true;
         }
     }
