@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using CalleVel.Properties;
-using IOPath = System.IO.Path;
 
 namespace CalleVel;
 
@@ -33,8 +32,8 @@ internal static class GcuPackageImport
     internal static async Task OfferAsync(IWin32Window owner, bool askConfirm = true)
     {
         var baseDir = AppContext.BaseDirectory;
-        var localArchive = IOPath.Combine(baseDir, "GCU.7z");
-        var localFolder = IOPath.Combine(baseDir, "GCU");
+        var localArchive = Path.Combine(baseDir, "GCU.7z");
+        var localFolder = Path.Combine(baseDir, "GCU");
 
         string? source = null;
         if (File.Exists(localArchive))
@@ -122,9 +121,9 @@ internal static class GcuPackageImport
                 }
 
                 // 只认名为 GCU 的选中项本身，或选中项下的 GCU 子目录。
-                var pick = folderDialog.SelectedPath.TrimEnd(IOPath.DirectorySeparatorChar, IOPath.AltDirectorySeparatorChar);
-                var nested = IOPath.Combine(pick, "GCU");
-                if (string.Equals(IOPath.GetFileName(pick), "GCU", StringComparison.OrdinalIgnoreCase))
+                var pick = folderDialog.SelectedPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                var nested = Path.Combine(pick, "GCU");
+                if (string.Equals(Path.GetFileName(pick), "GCU", StringComparison.OrdinalIgnoreCase))
                 {
                     source = pick;
                 }
@@ -164,10 +163,10 @@ internal static class GcuPackageImport
             return;
         }
 
-        var staging = IOPath.Combine(IOPath.GetTempPath(), "lm-gcu-import-" + Guid.NewGuid().ToString("N"));
+        var staging = Path.Combine(Path.GetTempPath(), "lm-gcu-import-" + Guid.NewGuid().ToString("N"));
         try
         {
-            Directory.CreateDirectory(IOPath.Combine(staging, "payload"));
+            Directory.CreateDirectory(Path.Combine(staging, "payload"));
             var sevenZip = ResolveSevenZip();
 
             int found = Directory.Exists(source)
@@ -182,15 +181,15 @@ internal static class GcuPackageImport
 
             try
             {
-                var names = string.Join(", ", Directory.EnumerateFiles(IOPath.Combine(staging, "payload")).Select(Path.GetFileName));
+                var names = string.Join(", ", Directory.EnumerateFiles(Path.Combine(staging, "payload")).Select(Path.GetFileName));
                 Logger.WriteError($"[gcu-import] source={source} found={found} payload=[{names}]");
             }
             catch { }
 
-            File.Copy(sevenZip, IOPath.Combine(staging, "7za.exe"), true);
+            File.Copy(sevenZip, Path.Combine(staging, "7za.exe"), true);
 
             // 多变体包交给安装脚本按机型（Auto）选择；单变体包直接安装该变体。
-            var staged = Directory.EnumerateFiles(IOPath.Combine(staging, "payload"))
+            var staged = Directory.EnumerateFiles(Path.Combine(staging, "payload"))
                 .Select(Path.GetFileNameWithoutExtension)
                 .Where(v => VariantArchives.Contains(v + ".7z", StringComparer.OrdinalIgnoreCase))
                 .ToArray();
@@ -224,9 +223,9 @@ internal static class GcuPackageImport
             else
             {
                 var expected = ExpectedVariant();
-                if (expected != null && !File.Exists(IOPath.Combine(staging, "payload", expected + ".7z")))
+                if (expected != null && !File.Exists(Path.Combine(staging, "payload", expected + ".7z")))
                 {
-                    if (string.Equals(expected, "40", StringComparison.OrdinalIgnoreCase) && File.Exists(IOPath.Combine(staging, "payload", "50.7z")))
+                    if (string.Equals(expected, "40", StringComparison.OrdinalIgnoreCase) && File.Exists(Path.Combine(staging, "payload", "50.7z")))
                     {
                         installVariant = "50";
                         Logger.WriteError("[gcu-import] 40 系未提供 40 包 ⇒ 自动退回 50 包（DB 由 GpuDbControl 补）");
@@ -249,7 +248,7 @@ internal static class GcuPackageImport
                 }
             }
 
-            var script = IOPath.Combine(baseDir, "GCU", "Install-Gcu.ps1");
+            var script = Path.Combine(baseDir, "GCU", "Install-Gcu.ps1");
             if (!File.Exists(script))
             {
                 MessageBox.Show(
@@ -262,7 +261,7 @@ internal static class GcuPackageImport
                 return;
             }
 
-            int exit = await Task.Run(() => RunInstallScript(script, staging, IOPath.Combine(baseDir, "GCU"), installVariant));
+            int exit = await Task.Run(() => RunInstallScript(script, staging, Path.Combine(baseDir, "GCU"), installVariant));
             Logger.WriteError($"[gcu-import] source={source} variants={found} exit={exit}");
 
             if (exit == 0)
@@ -292,7 +291,7 @@ internal static class GcuPackageImport
         {
             foreach (var file in Directory.EnumerateFiles(root, name, SearchOption.AllDirectories))
             {
-                var target = IOPath.Combine(staging, "payload", name);
+                var target = Path.Combine(staging, "payload", name);
                 if (!File.Exists(target))
                 {
                     File.Copy(file, target, false);
@@ -324,13 +323,13 @@ internal static class GcuPackageImport
 
         try
         {
-            var selector = IOPath.Combine(AppContext.BaseDirectory, "GCU", "Select-GcuPayload.ps1");
+            var selector = Path.Combine(AppContext.BaseDirectory, "GCU", "Select-GcuPayload.ps1");
             if (File.Exists(selector))
             {
-                var tempOut = IOPath.Combine(IOPath.GetTempPath(), "lm-gcu-variant-" + Guid.NewGuid().ToString("N") + ".txt");
+                var tempOut = Path.Combine(Path.GetTempPath(), "lm-gcu-variant-" + Guid.NewGuid().ToString("N") + ".txt");
                 try
                 {
-                    var powershell = IOPath.Combine(
+                    var powershell = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.System),
                         "WindowsPowerShell", "v1.0", "powershell.exe");
                     var args = $"-NoProfile -ExecutionPolicy Bypass -File \"{selector}\" -Variant Auto -OutputFile \"{tempOut}\"";
@@ -364,7 +363,7 @@ internal static class GcuPackageImport
         try
         {
             var commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            var logsDir = IOPath.Combine(commonAppData, "L-Welvolin", "logs");
+            var logsDir = Path.Combine(commonAppData, "L-Welvolin", "logs");
             FileInfo? newest = null;
             foreach (var file in Directory.EnumerateFiles(logsDir, "gcu-install-*.log"))
             {
@@ -397,27 +396,27 @@ internal static class GcuPackageImport
     // 用已安装的 GCU 服务目录重打包，再走同一个安装脚本重新注册。
     private static async Task RepairFromInstalledAsync(IWin32Window owner, string baseDir, string serviceDir)
     {
-        var staging = IOPath.Combine(IOPath.GetTempPath(), "lm-gcu-repair-" + Guid.NewGuid().ToString("N"));
+        var staging = Path.Combine(Path.GetTempPath(), "lm-gcu-repair-" + Guid.NewGuid().ToString("N"));
         try
         {
-            Directory.CreateDirectory(IOPath.Combine(staging, "payload"));
+            Directory.CreateDirectory(Path.Combine(staging, "payload"));
             var sevenZip = ResolveSevenZip();
             if (RepackTree(sevenZip, serviceDir, staging) == 0)
             {
                 MessageBox.Show(owner, "用现有 GCU 文件重打包失败，无法重新注册。", Strings.GcuImportTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            var variant = Directory.EnumerateFiles(IOPath.Combine(staging, "payload"))
+            var variant = Directory.EnumerateFiles(Path.Combine(staging, "payload"))
                 .Select(Path.GetFileNameWithoutExtension)
                 .FirstOrDefault() ?? "Auto";
-            File.Copy(sevenZip, IOPath.Combine(staging, "7za.exe"), true);
-            var script = IOPath.Combine(baseDir, "GCU", "Install-Gcu.ps1");
+            File.Copy(sevenZip, Path.Combine(staging, "7za.exe"), true);
+            var script = Path.Combine(baseDir, "GCU", "Install-Gcu.ps1");
             if (!File.Exists(script))
             {
                 MessageBox.Show(owner, "找不到 GCU 安装脚本（{app}\\GCU\\Install-Gcu.ps1）。", Strings.GcuImportTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            int exit = await Task.Run(() => RunInstallScript(script, staging, IOPath.Combine(baseDir, "GCU"), variant));
+            int exit = await Task.Run(() => RunInstallScript(script, staging, Path.Combine(baseDir, "GCU"), variant));
             Logger.WriteError($"[gcu-import] 用现有文件重新注册：variant={variant} exit={exit}");
             if (exit == 0)
             {
@@ -450,19 +449,19 @@ internal static class GcuPackageImport
         var tried = new List<string>();
         var candidates = new List<string>
         {
-            IOPath.Combine(baseDir, "7za.exe"),
-            IOPath.Combine(baseDir, "GCU", "7za.exe"),
-            IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "L-Welvolin", "7za.exe"),
-            IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "7-Zip", "7z.exe"),
-            IOPath.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "7-Zip", "7z.exe"),
+            Path.Combine(baseDir, "7za.exe"),
+            Path.Combine(baseDir, "GCU", "7za.exe"),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "L-Welvolin", "7za.exe"),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "7-Zip", "7z.exe"),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "7-Zip", "7z.exe"),
         };
 
-        foreach (var path in (Environment.GetEnvironmentVariable("PATH") ?? string.Empty).Split(IOPath.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
+        foreach (var path in (Environment.GetEnvironmentVariable("PATH") ?? string.Empty).Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
         {
             try
             {
-                candidates.Add(IOPath.Combine(path.Trim(), "7za.exe"));
-                candidates.Add(IOPath.Combine(path.Trim(), "7z.exe"));
+                candidates.Add(Path.Combine(path.Trim(), "7za.exe"));
+                candidates.Add(Path.Combine(path.Trim(), "7z.exe"));
             }
             catch
             {
@@ -497,11 +496,11 @@ internal static class GcuPackageImport
 
     private static bool HasUsablePayload(string directory)
     {
-        foreach (var candidate in new[] { directory, IOPath.Combine(directory, "payload"), IOPath.Combine(directory, "GCU") })
+        foreach (var candidate in new[] { directory, Path.Combine(directory, "payload"), Path.Combine(directory, "GCU") })
         {
             foreach (var name in VariantArchives)
             {
-                if (File.Exists(IOPath.Combine(candidate, name)))
+                if (File.Exists(Path.Combine(candidate, name)))
                 {
                     return true;
                 }
@@ -528,7 +527,7 @@ internal static class GcuPackageImport
 
     private static int StageFromFolder(string sourceDir, string sevenZip, string staging)
     {
-        int found = StageKnownNames(new[] { sourceDir, IOPath.Combine(sourceDir, "payload"), IOPath.Combine(sourceDir, "GCU") }, staging);
+        int found = StageKnownNames(new[] { sourceDir, Path.Combine(sourceDir, "payload"), Path.Combine(sourceDir, "GCU") }, staging);
         if (found > 0)
         {
             return found;
@@ -564,11 +563,11 @@ internal static class GcuPackageImport
         var name = Path.GetFileName(file);
         if (VariantArchives.Contains(name, StringComparer.OrdinalIgnoreCase))
         {
-            File.Copy(file, IOPath.Combine(staging, "payload", name), true);
+            File.Copy(file, Path.Combine(staging, "payload", name), true);
             return 1;
         }
 
-        var extractDir = IOPath.Combine(staging, "_extract_" + Guid.NewGuid().ToString("N"));
+        var extractDir = Path.Combine(staging, "_extract_" + Guid.NewGuid().ToString("N"));
         try
         {
             Directory.CreateDirectory(extractDir);
@@ -613,8 +612,8 @@ internal static class GcuPackageImport
             }
             foreach (var name in VariantArchives)
             {
-                var src = IOPath.Combine(directory, name);
-                var dst = IOPath.Combine(staging, "payload", name);
+                var src = Path.Combine(directory, name);
+                var dst = Path.Combine(staging, "payload", name);
                 if (File.Exists(src) && !File.Exists(dst))
                 {
                     File.Copy(src, dst, false);
@@ -659,7 +658,7 @@ internal static class GcuPackageImport
 
     private static int RepackTree(string sevenZip, string serviceDir, string staging)
     {
-        var exePath = IOPath.Combine(serviceDir, "MyControlCenter", "GCUService.exe");
+        var exePath = Path.Combine(serviceDir, "MyControlCenter", "GCUService.exe");
         if (!File.Exists(exePath))
         {
             return 0;
@@ -683,14 +682,14 @@ internal static class GcuPackageImport
         var bundleName = payloadName;
         var treeName = treeFamily;
 
-        var stagingTree = IOPath.Combine(staging, "_pkg_" + Guid.NewGuid().ToString("N"));
-        var treeHost = IOPath.Combine(stagingTree, bundleName, treeName);
+        var stagingTree = Path.Combine(staging, "_pkg_" + Guid.NewGuid().ToString("N"));
+        var treeHost = Path.Combine(stagingTree, bundleName, treeName);
         try
         {
-            Directory.CreateDirectory(IOPath.Combine(stagingTree, bundleName));
+            Directory.CreateDirectory(Path.Combine(stagingTree, bundleName));
             CopyDirectory(serviceDir, treeHost);
 
-            var outArchive = IOPath.Combine(staging, "payload", detected + ".7z");
+            var outArchive = Path.Combine(staging, "payload", detected + ".7z");
             var args = $"a -t7z -mx=5 \"{outArchive}\" \".\\{bundleName}\"";
             int code = RunProcess(sevenZip, args, stagingTree);
             if (code != 0)
@@ -713,11 +712,11 @@ internal static class GcuPackageImport
         Directory.CreateDirectory(destination);
         foreach (var file in Directory.EnumerateFiles(source))
         {
-            File.Copy(file, IOPath.Combine(destination, Path.GetFileName(file)), true);
+            File.Copy(file, Path.Combine(destination, Path.GetFileName(file)), true);
         }
         foreach (var dir in Directory.EnumerateDirectories(source))
         {
-            CopyDirectory(dir, IOPath.Combine(destination, Path.GetFileName(dir)));
+            CopyDirectory(dir, Path.Combine(destination, Path.GetFileName(dir)));
         }
     }
 
@@ -751,7 +750,7 @@ internal static class GcuPackageImport
             ? string.Empty
             : " -Variant " + variant;
         var args = $"-NoProfile -ExecutionPolicy Bypass -File \"{script}\" -StagingRoot \"{staging}\" -TargetDir \"{targetDir}\"{variantArg}";
-        var powershell = IOPath.Combine(
+        var powershell = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.System),
             "WindowsPowerShell", "v1.0", "powershell.exe");
         return RunProcess(powershell, args, null);

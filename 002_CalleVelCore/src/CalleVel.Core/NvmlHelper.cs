@@ -5,7 +5,7 @@ using System.Globalization;
 
 public static class NvmlHelper
 {
-    internal const string NvmlModuleName = "nvidia-smi.exe";
+    internal const string SmiExeName = "nvidia-smi.exe";
     internal const int SnapshotTtlMs = 1500;
     internal const int FailureThreshold = 4;
 
@@ -444,7 +444,7 @@ public static class NvmlHelper
             {
                 try
                 {
-                    string candidate = Path.Combine(dir.Trim(), NvmlModuleName);
+                    string candidate = Path.Combine(dir.Trim(), SmiExeName);
                     if (File.Exists(candidate))
                     {
                         _smiPath = candidate;
