@@ -399,8 +399,7 @@ internal sealed class RuntimeCpuTuning : IDisposable
 
             var readStatus = _smu.GetBoostLimitFrequency(out var response);
             timer.Stop();
-            var raw = response[0];
-            var readback = raw;
+            var readback = response[0];
             var encodedReadback = RyzenSmuService.EncodeFMaxArg(readback);
             var readOk = readStatus == SmuStatus.OK;
             // 读回编码后的值必须与写入值一致才算验证通过
@@ -683,12 +682,12 @@ internal sealed class RuntimeCpuTuning : IDisposable
             var rejected = new List<int>();
             for (var i = 0; i < count; i++)
             {
-                var status = smu.SetCoPerCore(i, (int)margins[i]);
-                Logger.WriteLine($"[cpu-co] per-core write core{i} = {margins[i]} CO -> {status} (0x{(uint)status:X2}) arg0=0x{RyzenSmuService.EncodePerCoreCurveArg(i, (int)margins[i]):X8}");
+                var status = smu.SetCoPerCore(i, margins[i]);
+                Logger.WriteLine($"[cpu-co] per-core write core{i} = {margins[i]} CO -> {status} (0x{(uint)status:X2}) arg0=0x{RyzenSmuService.EncodePerCoreCurveArg(i, margins[i]):X8}");
                 if (status != SmuStatus.OK)
                 {
                     // SMU 偶发返回非 OK 时，对同一核立即重写一次
-                    var retry = smu.SetCoPerCore(i, (int)margins[i]);
+                    var retry = smu.SetCoPerCore(i, margins[i]);
                     Logger.WriteLine($"[cpu-co] per-core write core{i} retry (once) -> {retry} (0x{(uint)retry:X2})");
                     status = retry;
                 }
@@ -712,9 +711,8 @@ internal sealed class RuntimeCpuTuning : IDisposable
             var readable = supportsReadback && after.All(v => v is not null);
             if (readable && baselineComplete && rejected.Count == 0)
             {
-                IReadOnlyList<int> requested = margins;
                 // 读回高于请求值时记下 SMU 实际生效的下限，后续 CoRange 据此收窄
-                if (CpuCoRange.DetectClampedMinimum(requested, after.Select(v => v!.Value).ToList(), MinimumPerCoreMargin) is { } learned)
+                if (CpuCoRange.DetectClampedMinimum(margins, after.Select(v => v!.Value).ToList(), MinimumPerCoreMargin) is { } learned)
                 {
                     AppConfig.Set(LearnedMinimumKey, learned);
                     AppConfig.Flush();
@@ -1268,11 +1266,10 @@ internal sealed class RuntimeCpuTuning : IDisposable
         if (!X86Base.IsSupported) return false;
         var (_, ebx, ecx, edx) = X86Base.CpuId(0, 0);
         Span<byte> vendor = stackalloc byte[12];
-        var span = vendor;
         {
-            MemoryMarshal.Write(span[..4], ebx);
-            MemoryMarshal.Write(span.Slice(4, 4), edx);
-            MemoryMarshal.Write(span.Slice(8, 4), ecx);
+            MemoryMarshal.Write(vendor[..4], ebx);
+            MemoryMarshal.Write(vendor.Slice(4, 4), edx);
+            MemoryMarshal.Write(vendor.Slice(8, 4), ecx);
         }
         return "GenuineIntel"u8.SequenceEqual(vendor);
     }
