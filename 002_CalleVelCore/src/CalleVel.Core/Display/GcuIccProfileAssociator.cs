@@ -146,11 +146,11 @@ internal static class GcuIccProfileAssociator
 		Dictionary<string, FileStamp> dictionary = new Dictionary<string, FileStamp>(StringComparer.OrdinalIgnoreCase);
 		try
 		{
-			if (!Directory.Exists("C:\\Windows\\System32\\spool\\drivers\\color"))
+			if (!Directory.Exists(SpoolColorDir))
 			{
 				return dictionary;
 			}
-			foreach (string item in Directory.EnumerateFiles("C:\\Windows\\System32\\spool\\drivers\\color"))
+			foreach (string item in Directory.EnumerateFiles(SpoolColorDir))
 			{
 				string extension = Path.GetExtension(item);
 				if (!extension.Equals(".icm", StringComparison.OrdinalIgnoreCase) && !extension.Equals(".icc", StringComparison.OrdinalIgnoreCase))
@@ -173,7 +173,7 @@ internal static class GcuIccProfileAssociator
 		}
 		catch (Exception ex)
 		{
-			Logger.WriteLine("[icc-assoc] spool 快照未完成 dir=" + "C:\\Windows\\System32\\spool\\drivers\\color" + " : " + ex.Message);
+			Logger.WriteLine("[icc-assoc] spool 快照未完成 dir=" + SpoolColorDir + " : " + ex.Message);
 		}
 		return dictionary;
 	}
@@ -310,7 +310,7 @@ internal static class GcuIccProfileAssociator
 		AssociationBackup associationBackup = new AssociationBackup();
 		try
 		{
-			using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ICM\\ProfileAssociations\\Display\\{4d36e96e-e325-11ce-bfc1-08002be10318}"))
+			using (RegistryKey registryKey = Registry.CurrentUser.OpenSubKey(AssociationsClassKey))
 			{
 				for (int i = 0; i < 9; i++)
 				{
@@ -327,7 +327,7 @@ internal static class GcuIccProfileAssociator
 					associationBackup.Slots[key] = value;
 				}
 			}
-			using (RegistryKey registryKey3 = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ICM\\ProfileAssociations\\Display\\DISPLAY"))
+			using (RegistryKey registryKey3 = Registry.CurrentUser.OpenSubKey(AssociationsDisplayKey))
 			{
 				if (registryKey3 != null)
 				{
@@ -336,7 +336,7 @@ internal static class GcuIccProfileAssociator
 					associationBackup.DisplayProfile = FirstOf(value2);
 				}
 			}
-			using (RegistryKey registryKey5 = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ICM\\RegisteredProfiles"))
+			using (RegistryKey registryKey5 = Registry.CurrentUser.OpenSubKey(RegisteredProfilesKey))
 			{
 				if (registryKey5 != null)
 				{
@@ -425,7 +425,7 @@ internal static class GcuIccProfileAssociator
 			snapshot.Spool = SnapSpool();
 			snapshot.Ready = true;
 			snapshot.Reason = reason2;
-			Logger.WriteLine("[icc-assoc] 前置快照 taken=" + snapshot.Spool.Count.ToString(CultureInfo.InvariantCulture) + " dir=" + "C:\\Windows\\System32\\spool\\drivers\\color" + " 槽=" + slotRegistryPath + " 槽内ICMProfile=" + (snapshot.SlotProfileBefore ?? "(无)"));
+			Logger.WriteLine("[icc-assoc] 前置快照 taken=" + snapshot.Spool.Count.ToString(CultureInfo.InvariantCulture) + " dir=" + SpoolColorDir + " 槽=" + slotRegistryPath + " 槽内ICMProfile=" + (snapshot.SlotProfileBefore ?? "(无)"));
 			return snapshot;
 		});
 	}
@@ -536,7 +536,7 @@ internal static class GcuIccProfileAssociator
 		Dictionary<string, FileStamp> changed = new Dictionary<string, FileStamp>(StringComparer.OrdinalIgnoreCase);
 		Dictionary<string, long> lastSize = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
 		int polls = 0;
-		long deadline = Environment.TickCount64 + 6000;
+		long deadline = Environment.TickCount64 + PollTimeoutMs;
 		while (Environment.TickCount64 < deadline)
 		{
 			polls++;
@@ -568,7 +568,7 @@ internal static class GcuIccProfileAssociator
 			{
 				break;
 			}
-			await Task.Delay(250).ConfigureAwait(continueOnCapturedContext: false);
+			await Task.Delay(PollIntervalMs).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		bool flag = false;
 		List<string> list;
@@ -594,7 +594,7 @@ internal static class GcuIccProfileAssociator
 		if (list.Count == 0)
 		{
 			Outcome outcome2 = outcome;
-			outcome2.Reason = "轮询 " + polls.ToString(CultureInfo.InvariantCulture) + " 次（上限 " + 6000.ToString(CultureInfo.InvariantCulture) + "ms）内 spool 既无新增文件名、也无已有档 mtime 变化 ⇒ 本次不关联";
+			outcome2.Reason = "轮询 " + polls.ToString(CultureInfo.InvariantCulture) + " 次（上限 " + PollTimeoutMs.ToString(CultureInfo.InvariantCulture) + "ms）内 spool 既无新增文件名、也无已有档 mtime 变化 ⇒ 本次不关联";
 			Logger.WriteLine("[icc-assoc] 轮询结束 polls=" + polls.ToString(CultureInfo.InvariantCulture) + " new=[] changed=[] picked=(无) reason=" + outcome.Reason);
 			Logger.WriteLine("[icc-assoc] 放弃 —— " + outcome.Reason);
 			return outcome;
@@ -610,7 +610,7 @@ internal static class GcuIccProfileAssociator
 		{
 			try
 			{
-				DateTime lastWriteTime = new FileInfo(Path.Combine("C:\\Windows\\System32\\spool\\drivers\\color", item3)).LastWriteTime;
+				DateTime lastWriteTime = new FileInfo(Path.Combine(SpoolColorDir, item3)).LastWriteTime;
 				if (text == null || lastWriteTime > dateTime)
 				{
 					text = item3;
@@ -628,7 +628,7 @@ internal static class GcuIccProfileAssociator
 			return outcome;
 		}
 		outcome.Chosen = text;
-		string path = Path.Combine("C:\\Windows\\System32\\spool\\drivers\\color", text);
+		string path = Path.Combine(SpoolColorDir, text);
 		if (!TryResolveTarget(out var gdiDevice, out var slotRegistryPath, out var _, out var reason))
 		{
 			outcome.Reason = "后置解析目标未成立: " + reason;
@@ -671,7 +671,7 @@ internal static class GcuIccProfileAssociator
 	{
 		try
 		{
-			FileInfo fileInfo = new FileInfo(Path.Combine("C:\\Windows\\System32\\spool\\drivers\\color", name));
+			FileInfo fileInfo = new FileInfo(Path.Combine(SpoolColorDir, name));
 			return fileInfo.Length.ToString(CultureInfo.InvariantCulture) + "B " + fileInfo.LastWriteTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture) + " ICC结构=" + (IsValidIccHeader(fileInfo.FullName) ? "yes" : "no");
 		}
 		catch (Exception ex)
@@ -683,7 +683,7 @@ internal static class GcuIccProfileAssociator
 	private static bool WriteAssociation(string fileName, out string error)
 	{
 		error = "";
-		string text = Path.Combine("C:\\Windows\\System32\\spool\\drivers\\color", fileName);
+		string text = Path.Combine(SpoolColorDir, fileName);
 		if (!File.Exists(text))
 		{
 			error = "spool 里没有该档: " + text;
@@ -707,7 +707,7 @@ internal static class GcuIccProfileAssociator
 		}
 		try
 		{
-			using (RegistryKey registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ICM\\ProfileAssociations\\Display\\{4d36e96e-e325-11ce-bfc1-08002be10318}"))
+			using (RegistryKey registryKey = Registry.CurrentUser.CreateSubKey(AssociationsClassKey))
 			{
 				for (int i = 0; i < 9; i++)
 				{
@@ -728,7 +728,7 @@ internal static class GcuIccProfileAssociator
 					}
 				}
 			}
-			using (RegistryKey registryKey3 = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ICM\\ProfileAssociations\\Display\\DISPLAY"))
+			using (RegistryKey registryKey3 = Registry.CurrentUser.CreateSubKey(AssociationsDisplayKey))
 			{
 				if (registryKey3 != null)
 				{
@@ -742,7 +742,7 @@ internal static class GcuIccProfileAssociator
 					}
 				}
 			}
-			using (RegistryKey registryKey5 = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\ICM\\RegisteredProfiles", writable: true))
+			using (RegistryKey registryKey5 = Registry.CurrentUser.OpenSubKey(RegisteredProfilesKey, writable: true))
 			{
 				if (registryKey5 != null)
 				{
@@ -797,7 +797,7 @@ internal static class GcuIccProfileAssociator
 			list.Add("槽内ICMProfile=" + (ReadSlotRegistry(slotRegistryPath) ?? "(无)"));
 		}
 		list.Add("启用=" + (Enabled() ? "是" : "否(calib_assoc_gcu_icc=0)"));
-		list.Add("监视目录=" + "C:\\Windows\\System32\\spool\\drivers\\color" + " 存在=" + Directory.Exists("C:\\Windows\\System32\\spool\\drivers\\color").ToString() + " 文件数=" + SnapSpool().Count.ToString(CultureInfo.InvariantCulture));
+		list.Add("监视目录=" + SpoolColorDir + " 存在=" + Directory.Exists(SpoolColorDir).ToString() + " 文件数=" + SnapSpool().Count.ToString(CultureInfo.InvariantCulture));
 		StringBuilder stringBuilder = new StringBuilder();
 		foreach (string item in list)
 		{

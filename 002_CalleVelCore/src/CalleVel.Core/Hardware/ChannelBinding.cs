@@ -25,7 +25,7 @@ public sealed class ChannelBinding
     }
 
     public static ChannelBinding Disabled { get; } =
-        new ChannelBinding("none");
+        new ChannelBinding(NoneChannel);
 
     /// <summary>
     ///   来自 model-manifest 的声明是否写成了字符串形式（"ec:0x41"／"none"），

@@ -69,9 +69,9 @@ internal static class ChargeGateKeepAlive
             // 门控：≠0x04 就改回；钉住档一直应保持 0x04
             if (!AcpiDriverEc.TryReadByte(EcChargeLimit.GateRegister, out byte gateRaw))
             { NoteReadFailure(); return; }
-            if (gateRaw != 0x04)
+            if (gateRaw != EcChargeLimit.GateOpenValue)
             {
-                if (AcpiDriverEc.TryWriteByte(EcChargeLimit.GateRegister, 0x04))
+                if (AcpiDriverEc.TryWriteByte(EcChargeLimit.GateRegister, EcChargeLimit.GateOpenValue))
                     Logger.WriteLine($"[charge-gate] 心跳自愈：门控 0x{EcChargeLimit.GateRegister:X3} 被改回 0x{gateRaw:X2} ⇒ 重新钉住 4");
                 else
                     Logger.WriteErrorIfChanged("charge-gate-readd-fail", $"[charge-gate] 心跳自愈失败：门控 0x{EcChargeLimit.GateRegister:X3} 写不回 4");
@@ -80,8 +80,8 @@ internal static class ChargeGateKeepAlive
             // 上限寄存器（低 7 位为百分比）：偏离 target 且 bit7 未置位时重申
             if (!AcpiDriverEc.TryReadByte(EcChargeLimit.UpperRegister, out byte upperRaw))
             { NoteReadFailure(); return; }
-            int currentPercent = upperRaw & 0x7F;
-            if (currentPercent != target && (upperRaw & 0x80) == 0)
+            int currentPercent = upperRaw & EcChargeLimit.PercentMask;
+            if (currentPercent != target && (upperRaw & EcChargeLimit.EnabledFlagMask) == 0)
             {
                 if (AcpiDriverEc.TryWriteByte(EcChargeLimit.UpperRegister, (byte)target))
                     Logger.WriteLine($"[charge-gate] 心跳自愈：上限 0x{EcChargeLimit.UpperRegister:X3} 现 {currentPercent}% ⇒ 重申 {target}%");

@@ -33,7 +33,7 @@ internal readonly struct ChargeLimitEcProbe
     internal string ChannelNote {get; }
 
     /// <summary>一屏判定：0x0742 bit2 置位（true=限充生效 / false=未生效 / null=0x0742 读不到）。</summary>
-    internal bool? EffectBitSet => Effect < 0 ? null : (Effect & 4) != 0;
+    internal bool? EffectBitSet => Effect < 0 ? null : (Effect & EcChargeLimit.EffectBitMask) != 0;
 
     internal static string FormatRaw(int raw) => raw < 0 ? "不可读" : "0x" + raw.ToString("X2");
 
@@ -41,18 +41,18 @@ internal readonly struct ChargeLimitEcProbe
     internal string DescribeEffect()
     {
         if (Effect < 0) return "无法判定（0x0742 读不到）";
-        bool on = (Effect & 4) != 0;
+        bool on = (Effect & EcChargeLimit.EffectBitMask) != 0;
         return on ? $"生效（0x0742=0x{Effect:X2}，bit2=1）" : $"未生效（0x0742=0x{Effect:X2}，bit2=0）";
     }
 
     internal string DescribeAll()
     {
         string upperExtra = Upper >= 0
-            ? $"（bit7={(((Upper & 0x80)) != 0 ? "1=已启用限充" : "0")}，低 7 位=0x{(Upper & 0x7F):X2}={EcChargeLimit.PercentFor(Upper)}%）"
+            ? $"（bit7={(((Upper & EcChargeLimit.EnabledFlagMask)) != 0 ? "1=已启用限充" : "0")}，低 7 位=0x{(Upper & EcChargeLimit.PercentMask):X2}={EcChargeLimit.PercentFor(Upper)}%）"
             : string.Empty;
         return $"0x{EcChargeLimit.UpperRegister:X3}={FormatRaw(Upper)}{upperExtra}、0x{EcChargeLimit.LowerRegister:X3}={FormatRaw(Lower)}、"
                + $"0x{EcChargeLimit.GateRegister:X3}={FormatRaw(Gate)}、0x{EcChargeLimit.EffectRegister:X3}={FormatRaw(Effect)}、"
-               + $"0x{EcChargeLimit.RomIdRegister:X3}={FormatRaw(RomId)}、0x{0x87F:X3}={FormatRaw(StoredLimit)}";
+               + $"0x{EcChargeLimit.RomIdRegister:X3}={FormatRaw(RomId)}、0x{EcChargeLimit.StoredLimitRegister:X3}={FormatRaw(StoredLimit)}";
     }
 
     internal static readonly ChargeLimitEcProbe Empty = new (Unreadable, Unreadable, Unreadable, Unreadable, Unreadable, Unreadable, false, "未探测");

@@ -220,8 +220,8 @@ namespace CalleVel.Hardware
             var ok = Write(handle, TriggerRegister, unchecked((byte)nv));
             System.Threading.Thread.Sleep(10);
             var rb = Read(handle, TriggerRegister);
-            if (rb >= 0 && (rb & 0x20) != 0) { System.Threading.Thread.Sleep(300); rb = Read(handle, TriggerRegister); }
-            Logger.WriteError($"[kbd-ec] 0x767 脉冲 0x{rd:X2} -> 0x{nv:X2} 写入={ok} · 回读={(rb < 0 ? "读不到" : $"0x{rb:X2}")}{(rb >= 0 && (rb & 0x20) == 0 ? "（固件已清 · 已接收）" : "（bit5 未清 · 未被吃掉）")}");
+            if (rb >= 0 && (rb & TriggerPulse) != 0) { System.Threading.Thread.Sleep(300); rb = Read(handle, TriggerRegister); }
+            Logger.WriteError($"[kbd-ec] 0x767 脉冲 0x{rd:X2} -> 0x{nv:X2} 写入={ok} · 回读={(rb < 0 ? "读不到" : $"0x{rb:X2}")}{(rb >= 0 && (rb & TriggerPulse) == 0 ? "（固件已清 · 已接收）" : "（bit5 未清 · 未被吃掉）")}");
         }
 
         private static string DescribeLevel(int level) => level switch { 0 => "关", 1 => "暗", 2 => "亮", _ => level.ToString() };

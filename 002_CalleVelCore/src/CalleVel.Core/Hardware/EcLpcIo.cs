@@ -131,12 +131,12 @@ internal static class EcLpcIo
     }
 
     internal static bool IsFanWriteAddress(int address) =>
-        address == 0xC83C || address == 0xC83D || address == 0x0B20;
+        address == Fan1TargetAddress || address == Fan2TargetAddress || address == FanManualMaskAddress;
 
     internal static bool IsBatteryWriteAddress(int address) =>
         address == 0x8150 || address == 0x8151 || address == 0x8153 || address == 0x8154;
 
-    internal static bool IsKeyboardBrightnessWriteAddress(int address) => address == 0x1807;
+    internal static bool IsKeyboardBrightnessWriteAddress(int address) => address == KeyboardBrightnessAddress;
 
     private static readonly byte[] KeyboardBrightnessValues = { 0x00, 0x66, 0xB3, 0xFF };
     internal static bool IsKeyboardBrightnessValue(byte value) =>
@@ -296,7 +296,7 @@ internal static class EcLpcIo
         int proposed = (current & ~(ManualMaskBitFan1 | ManualMaskBitFan2))
                        | (fan1Manual ? ManualMaskBitFan1 : 0)
                        | (fan2Manual ? ManualMaskBitFan2 : 0);
-        if ((proposed & ManualMaskBits) is not (0 or 2 or 8 or 10)) return false;
+        if ((proposed & ManualMaskBits) is not (0 or ManualMaskBitFan1 or ManualMaskBitFan2 or ManualMaskBits)) return false;
         if (current == proposed)
         {
             readBack = current;

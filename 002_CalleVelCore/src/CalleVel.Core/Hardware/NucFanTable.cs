@@ -150,7 +150,7 @@ internal static class NucFanTable
         ok &= TryWrite(GpuMax2, maxDuty);
         ok &= TryWrite(TableCtrl, ctrl);
         TryWrite(TableLatch, LatchBit);
-        EcTriggerByte.TryApply(32, 0, false, false);
+        EcTriggerByte.TryApply(EcTriggerByte.Latch, 0, false, false);
         var okMax1 = TryRead(GpuMax1, out var rb1);
         var okCtrl = TryRead(TableCtrl, out var rbC);
         detail = $"{table.Name} 默认表已应用 · maxDuty={maxDuty} ctrl={ctrl}（回读 {rbC}）";

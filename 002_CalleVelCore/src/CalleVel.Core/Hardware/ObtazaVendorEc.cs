@@ -51,8 +51,8 @@ internal static class ObtazaVendorEc
 
     private static readonly int[] AllowedReadOnlyAddresses =
     {
-        0x2000,    // 8192：EC 身份识别
-        0x1060     // 4192：EC RAM 写保护解锁窗口（写路径由 TryUnlockEcRam 专用）
+        EcChipIdAddress,    // 8192：EC 身份识别
+        EcUnlockAddress     // 4192：EC RAM 写保护解锁窗口（写路径由 TryUnlockEcRam 专用）
     };
 
     private static nint _dll;

@@ -154,7 +154,7 @@ internal sealed class WujieFanEcController : IDisposable
         }
 
         // CPU 温度读数：启动时必须读到有效值
-        if (!EcIo.TryReadByte(0x043E, out int startTempC, out var tempDetail) ||
+        if (!EcIo.TryReadByte(WujieFanEc.RegisterCpuTemp, out int startTempC, out var tempDetail) ||
             startTempC < 0 || startTempC > 120)
         {
             detail = $"读取 CPU 温度失败（0x043E，{EcIo.Detail}）：{tempDetail}";
@@ -309,13 +309,13 @@ internal sealed class WujieFanEcController : IDisposable
         {
             Logger.WriteError($"[fan] 无界 EC：未知 wujie_fan_backend={configured} ⇒ 按默认策略尝试 table");
         }
-        if (!EcIo.TryReadByte(0x07C6, out int latchRaw, out var latchError))
+        if (!EcIo.TryReadByte(WujieFanEc.RegisterFanTableLatch, out int latchRaw, out var latchError))
         {
             backendDetail = $"曲线未启用（table 初始化失败：读 0x07C6 失败 {latchError}；⛔ 不回退 direct 直写）";
             Logger.WriteError($"[fan] 无界 EC：table 初始化失败 ⇒ {latchError}，风扇交还 EC 原生曲线");
             return;
         }
-        if (!EcIo.TryReadByte(0x07C5, out int isolateRaw, out var isolateError))
+        if (!EcIo.TryReadByte(WujieFanEc.RegisterFanIsolate, out int isolateRaw, out var isolateError))
         {
             backendDetail = $"曲线未启用（table 初始化失败：读 0x07C5 失败 {isolateError}；⛔ 不回退 direct 直写）";
             Logger.WriteError($"[fan] 无界 EC：table 初始化失败 ⇒ {isolateError}，风扇交还 EC 原生曲线");
@@ -333,7 +333,7 @@ internal sealed class WujieFanEcController : IDisposable
     {
         if (_customModeSet)
         {
-            EcIo.TryWriteByte(0x0706, 0x40, out _);
+            EcIo.TryWriteByte(WujieFanEc.RegisterCustomMode, 0x40, out _);
             _customModeSet = false;
         }
         bool wasRunning, releaseTable;
@@ -405,7 +405,7 @@ internal sealed class WujieFanEcController : IDisposable
             return false;
         for (var i = 0; i < 16; i++)
         {
-            if (ReadEc(0x0F20 + i, out var value) && value != _tableCpuDuty[i])
+            if (ReadEc(WujieFanEc.RegisterFanTableFan1 + i, out var value) && value != _tableCpuDuty[i])
             {
                 detail = $"表1[{i}]=0x{value:X2}≠0x{_tableCpuDuty[i]:X2}";
                 return true;
@@ -413,7 +413,7 @@ internal sealed class WujieFanEcController : IDisposable
         }
         for (var i = 0; i < 13; i++)
         {
-            if (ReadEc(0x0F50 + i, out var value) && value != _tableGpuDuty[i])
+            if (ReadEc(WujieFanEc.RegisterFanTableFan2 + i, out var value) && value != _tableGpuDuty[i])
             {
                 detail = $"表2[{i}]=0x{value:X2}≠0x{_tableGpuDuty[i]:X2}";
                 return true;
@@ -429,7 +429,7 @@ internal sealed class WujieFanEcController : IDisposable
         if (now - _tableTempSampleTick >= TableTempSampleMs)
         {
             _tableTempSampleTick = now;
-            if (!ReadEc(0x043E, out var sample) || sample < 0 || sample > 120)
+            if (!ReadEc(WujieFanEc.RegisterCpuTemp, out var sample) || sample < 0 || sample > 120)
             {
                 _tempFailTicks++;
                 if (_tempFailTicks >= TableTempFailSamples)
@@ -589,21 +589,21 @@ internal sealed class WujieFanEcController : IDisposable
         {
             var duty = Math.Clamp((int)cpuDuty[i], 0, 200);
             maxDuty = Math.Max(maxDuty, duty);
-            steps.Add(new EcWriteStep(0x0F20 + i, duty, 0));
+            steps.Add(new EcWriteStep(WujieFanEc.RegisterFanTableFan1 + i, duty, 0));
         }
         for (var i = 0; i < 13; i++)
         {
             var duty = Math.Clamp((int)gpuDuty[i], 0, 200);
             maxDuty = Math.Max(maxDuty, duty);
-            steps.Add(new EcWriteStep(0x0F50 + i, duty, 0));
+            steps.Add(new EcWriteStep(WujieFanEc.RegisterFanTableFan2 + i, duty, 0));
         }
         steps.Add(new EcWriteStep(0x0F5D, maxDuty, 0));
         steps.Add(new EcWriteStep(0x0F5E, maxDuty, 0));
         steps.Add(new EcWriteStep(0x0F5F, maxDuty, 0));
-        steps.Add(new EcWriteStep(0x07C5, isolate, 20));
-        steps.Add(new EcWriteStep(0x07C6, 0, 0));
-        steps.Add(new EcWriteStep(0x07C6, 0x04, 50));
-        verify = new List<EcVerifyStep> { new EcVerifyStep(0x07C5, isolate), new EcVerifyStep(0x07C6, 0x04) };
+        steps.Add(new EcWriteStep(WujieFanEc.RegisterFanIsolate, isolate, 20));
+        steps.Add(new EcWriteStep(WujieFanEc.RegisterFanTableLatch, 0, 0));
+        steps.Add(new EcWriteStep(WujieFanEc.RegisterFanTableLatch, 0x04, 50));
+        verify = new List<EcVerifyStep> { new EcVerifyStep(WujieFanEc.RegisterFanIsolate, isolate), new EcVerifyStep(WujieFanEc.RegisterFanTableLatch, 0x04) };
     }
 
     /// <summary>不碰 EC，只校验写表计划的形状与关键字节</summary>
@@ -633,7 +633,7 @@ internal sealed class WujieFanEcController : IDisposable
             }
 
             var maxDuty = Math.Max(Math.Max((int)cpu[cpu.Length - 1], gpu[gpu.Length - 1]), 160);
-            if (steps[0].Address != 0x0F20 || steps[0].Value != cpu[0] ||
+            if (steps[0].Address != WujieFanEc.RegisterFanTableFan1 || steps[0].Value != cpu[0] ||
                 steps[15].Address != 0x0F2F || steps[7].Value != cpu[7])
             {
                 detail = "主扇占空比表计划不对";
@@ -641,7 +641,7 @@ internal sealed class WujieFanEcController : IDisposable
             }
 
             const int gpuLast = 28;
-            if (steps[16].Address != 0x0F50 || steps[16].Value != gpu[0] ||
+            if (steps[16].Address != WujieFanEc.RegisterFanTableFan2 || steps[16].Value != gpu[0] ||
                 steps[gpuLast].Address != 0x0F5C || steps[gpuLast].Value != gpu[gpu.Length - 1])
             {
                 detail = "副扇占空比表计划不对（应为 13 槽）";
@@ -657,14 +657,14 @@ internal sealed class WujieFanEcController : IDisposable
                 return false;
             }
 
-            if (steps[32].Address != 0x07C5 || steps[32].Value != 0x80)
+            if (steps[32].Address != WujieFanEc.RegisterFanIsolate || steps[32].Value != 0x80)
             {
                 detail = "副扇隔离位置位计划不对";
                 return false;
             }
 
-            if (steps[33].Address != 0x07C6 || steps[33].Value != 0 ||
-                steps[34].Address != 0x07C6 || steps[34].Value != 0x04 || steps[34].DelayAfterMs != 50)
+            if (steps[33].Address != WujieFanEc.RegisterFanTableLatch || steps[33].Value != 0 ||
+                steps[34].Address != WujieFanEc.RegisterFanTableLatch || steps[34].Value != 0x04 || steps[34].DelayAfterMs != 50)
             {
                 detail = "锁存脉冲计划不对（应先 &~0x40 → 50ms → |0x40）";
                 return false;
@@ -780,7 +780,7 @@ internal sealed class WujieFanEcController : IDisposable
 
             if (!_customModeSet)
             {
-                _customModeSet = EcIo.TryWriteByte(0x0706, 0x41, out var modeError);
+                _customModeSet = EcIo.TryWriteByte(WujieFanEc.RegisterCustomMode, 0x41, out var modeError);
                 Logger.WriteLine("[fan] 无界 EC 自定义模式：" + (_customModeSet ? "已置位（0x41）" : "置位失败：" + modeError));
             }
 
@@ -813,8 +813,8 @@ internal sealed class WujieFanEcController : IDisposable
             return true;
         var latch = _tableLatchBase & ~0x04;
         var isolate = _tableIsolateBase & ~0x80;
-        var steps = new List<EcWriteStep> { new EcWriteStep(0x07C6, latch, 0), new EcWriteStep(0x07C5, isolate, 0) };
-        var verify = new List<EcVerifyStep> { new EcVerifyStep(0x07C6, latch), new EcVerifyStep(0x07C5, isolate) };
+        var steps = new List<EcWriteStep> { new EcWriteStep(WujieFanEc.RegisterFanTableLatch, latch, 0), new EcWriteStep(WujieFanEc.RegisterFanIsolate, isolate, 0) };
+        var verify = new List<EcVerifyStep> { new EcVerifyStep(WujieFanEc.RegisterFanTableLatch, latch), new EcVerifyStep(WujieFanEc.RegisterFanIsolate, isolate) };
         var ok = EcIo.TryWriteSequence(steps, verify, out var error);
         if (!ok)
         {

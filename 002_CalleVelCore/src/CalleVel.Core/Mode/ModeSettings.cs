@@ -27,7 +27,7 @@ internal static class ModeSettings
         {
             if (AppConfig.Get("perf_builtin_strip_v1", 0) == 1)
                 return;
-            foreach (string id in new[] { "silent", "balanced", "turbo", "silentturbo" })
+            foreach (string id in PerfModeDefinition.BuiltInIds)
             {
                 if (!BuiltInSlotFields.MustStrip(id))
                     continue;
