@@ -8,7 +8,7 @@ namespace CalleVel.Diagnostics
     /// <summary>诊断报告用的只读分流块：机型事实 / 后端声明 / 实际后端 / 声明 vs 实际。</summary>
     internal static class DiagnosticBackendRouteInfo
     {
-        // ── Phase 4：EC Logo 外围地址（只读）──
+        // ── EC Logo 外围地址（只读）──
         // EC 外围地址与 ITE/EC 寄存器并非同一坐标系，不可混用。
         private const int ProjectIdAddress = 0x0740;        // ECProject：估算型号（25/26 = NUC/UMI 型）
         private const int KeyboardSupportAddress = 0x0766;  // bit2=1 单区键盘（无独立 A 面 Logo）
@@ -125,14 +125,14 @@ namespace CalleVel.Diagnostics
                 sb.AppendLine("  规则命中解释（当前机型事实，只读）：");
                 sb.AppendLine(BackendRouter.Explain(freshIdentity, null));
 
-                // ── Phase 2：功能门控（只读）──
+                // ── 功能门控（只读）──
                 var hw = Program.hw;
                 sb.AppendLine("  功能通道： 限充=" + FeatureGate.Get(FeatureId.ChargeLimit, hw).Channel
                                   + " · 强冷=" + FeatureGate.Get(FeatureId.FanBoost, hw).Channel
                                   + " · 风扇曲线=" + FeatureGate.Get(FeatureId.FanCurve, hw).Channel
                                   + " · Logo=" + FeatureGate.Get(FeatureId.LogoLight, hw).Channel);
 
-                // ── Phase 4：Logo 灯判定 + ITE 能力字节 + EC 外围只读探测 ──
+                // ── Logo 灯判定 + ITE 能力字节 + EC 外围只读探测 ──
                 var logoDecision = FeatureGate.Get(FeatureId.LogoLight, hw);
                 sb.AppendLine($"  Logo 灯判定：{logoDecision.State} / {logoDecision.Channel} · {logoDecision.Reason}" +
                               (logoDecision.Sources != null && logoDecision.Sources.Length > 0 ? " · 证据=" + string.Join(",", logoDecision.Sources) : ""));
@@ -147,7 +147,7 @@ namespace CalleVel.Diagnostics
 
                 sb.AppendLine("  EC Logo 探测（只读）：" + DescribeEcLogoProbe());
 
-                // ── Phase 3e：GCU 预热窗口 + LightingSettings 快照 + 门控影子 ──
+                // ── GCU 预热窗口 + LightingSettings 快照 + 门控影子 ──
                 sb.AppendLine("  GCU 预热窗口：" + (GcuWarmup.IsActive
                     ? $"进行中 · {GcuWarmup.Reason} · 剩余 {GcuWarmup.RemainingSeconds} 秒（期间不把 GCU 未就绪当故障）"
                     : "未激活"));

@@ -1,7 +1,7 @@
 namespace CalleVel.Hardware;
 
 /// <summary>
-/// 某项能力的执行决策（构建清单 §3，契约 §3 的 TPFanCtrl 集成形）：
+/// 某项能力的执行决策（TPFanCtrl 集成形）：
 /// </summary>
 public readonly record struct ChannelDecision(ChannelDecisionKind Kind, string Detail)
 {

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 namespace CalleVel.Hardware;
 
 /// <summary>
-/// 单机 hardware manifest（构建清单 §3）：匹配条件 + profile 继承
+/// 单机 hardware manifest：匹配条件 + profile 继承
 /// + 对 profile 基线的覆盖 <see cref="Overrides"/> + 实际款式键 <see cref="Channels"/>。
 /// </summary>
 public sealed class MachineManifest

@@ -1,7 +1,7 @@
 namespace CalleVel.Hardware;
 
 /// <summary>
-/// 一台机器的"证据摘要"（构建清单 §4 判定阶梯的输入）。
+/// 一台机器的"证据摘要"（判定阶梯的输入）。
 /// 只用事实字段（WMI 板型/整机型号/平台码）+ 存在性哨兵，不依赖厂商/品牌文案。
 ///
 /// 四个哨兵由 <c>HardwareChannelResolver.BuildQuery</c> 预探测：
@@ -13,7 +13,7 @@ namespace CalleVel.Hardware;
 ///   这类机不兼容本 EC，故对 EcRegister 链判 <see cref="ChannelDecisionKind.UnsupportedMachine"/>。
 ///   **只有事实才能入这一行**：不含本机则为假，保持 <see cref="TongfangFamily"/>，绝不因"没找到"就排除同方族
 ///
-/// 显示器 dXCode 不参与分流（SCOPE §7），因此不入其中。
+/// 显示器 dXCode 不参与分流，因此不入其中。
 /// </summary>
 public readonly record struct ManifestQuery(
     string? Board,                 // WMI baseBoardProduct  = 机型承载板型（分流主键）
