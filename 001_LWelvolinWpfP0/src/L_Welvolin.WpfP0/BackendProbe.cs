@@ -1126,8 +1126,8 @@ internal sealed class BackendProbe : IDisposable
         if (string.Equals(key, "touchpad", StringComparison.OrdinalIgnoreCase))
             try
             {
-                var tpv = Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\PrecisionTouchPad\Status", "Enabled", null);
-                if (tpv != null) return Convert.ToInt32(tpv) != 0;
+                var touchpadEnabled = Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\PrecisionTouchPad\Status", "Enabled", null);
+                if (touchpadEnabled != null) return Convert.ToInt32(touchpadEnabled) != 0;
             }
             catch { /* 注册表读无权限降级 cache */ }
         // 摄像头：以 PnP 回写的真实状态为准
@@ -1137,17 +1137,17 @@ internal sealed class BackendProbe : IDisposable
             if (cached >= 0) return cached == 1;
         }
         if (string.Equals(key, "wifi", StringComparison.OrdinalIgnoreCase)
-            && RadioSwitch.Available(RadioSwitchKind.WiFi) && RadioSwitch.TryGet(RadioSwitchKind.WiFi, out var walive, out _))
-            return walive;
+            && RadioSwitch.Available(RadioSwitchKind.WiFi) && RadioSwitch.TryGet(RadioSwitchKind.WiFi, out var wifiOn, out _))
+            return wifiOn;
         if (string.Equals(key, "bt", StringComparison.OrdinalIgnoreCase)
-            && RadioSwitch.Available(RadioSwitchKind.Bluetooth) && RadioSwitch.TryGet(RadioSwitchKind.Bluetooth, out var btalive, out _))
-            return btalive;
+            && RadioSwitch.Available(RadioSwitchKind.Bluetooth) && RadioSwitch.TryGet(RadioSwitchKind.Bluetooth, out var bluetoothOn, out _))
+            return bluetoothOn;
 
         // 系统级语义源优先于 GCU-MQTT 缓存
         var sys = ReadSystemQuick(key);
         if (sys != null) return sys.Value;
-        if (XingyaoQuickSwitch.IsApplicable(_hw) && XingyaoQuickSwitch.TryGet(key, out var xing, out _))
-            return xing;
+        if (XingyaoQuickSwitch.IsApplicable(_hw) && XingyaoQuickSwitch.TryGet(key, out var xingyaoOn, out _))
+            return xingyaoOn;
 
         if (string.Equals(key, "logolight", StringComparison.OrdinalIgnoreCase) && _hw.UsesObtaza)
         {

@@ -155,7 +155,6 @@ namespace L_Welvolin.WpfP0
 
         private void ApplyCpuPowerLabels()
         {
-            var hw = WpfBackend.HwOrProgram;
             if (WpfBackend.IsAmdCpu() || WpfBackend.UsesAmdPowerFields())
             {
                 Pl1Label.Text = "SPL";
@@ -343,12 +342,12 @@ namespace L_Welvolin.WpfP0
             const string sep = "|";
             return string.Join(sep, new object[]
             {
-                ITag(Pl1Slider), ITag(Pl2Slider), ITag(Pl4Slider), ITag(TccSlider),
-                ITag(DbSlider), ITag(GpuTgpSlider), ITag(FanDelaySlider), ITag(CoreOffsetSlider), ITag(MemoryOffsetSlider),
-                ITag(StapmTimeSlider), ITag(SmuSlowLimitSlider), ITag(SmuSlowTimeSlider), ITag(SmuFastTimeSlider),
-                ITag(GpuPowerLimitSlider),
+                SliderValue(Pl1Slider), SliderValue(Pl2Slider), SliderValue(Pl4Slider), SliderValue(TccSlider),
+                SliderValue(DbSlider), SliderValue(GpuTgpSlider), SliderValue(FanDelaySlider), SliderValue(CoreOffsetSlider), SliderValue(MemoryOffsetSlider),
+                SliderValue(StapmTimeSlider), SliderValue(SmuSlowLimitSlider), SliderValue(SmuSlowTimeSlider), SliderValue(SmuFastTimeSlider),
+                SliderValue(GpuPowerLimitSlider),
                 TccSwitch.IsChecked == true, DbSwitch.IsChecked == true, FanSensitivitySwitch.IsChecked == true, GpuOcSwitch.IsChecked == true,
-                ITaggedId(PowerModeCombo), ITaggedId(PowerPlanCombo), ITaggedId(CpuBoostCombo), ITaggedId(RefreshCombo),
+                SelectedTag(PowerModeCombo), SelectedTag(PowerPlanCombo), SelectedTag(CpuBoostCombo), SelectedTag(RefreshCombo),
                 ProcFreqAcBox?.Text.Trim() ?? "", ProcFreqDcBox?.Text.Trim() ?? ""
             });
         }
@@ -1264,10 +1263,10 @@ namespace L_Welvolin.WpfP0
                 { combo.SelectedIndex = i; return; }
         }
 
-        internal static int ITag(Slider slider) => (int)Math.Round(slider.Value);
-        internal static string ITaggedId(ComboBox combo) =>
+        internal static int SliderValue(Slider slider) => (int)Math.Round(slider.Value);
+        internal static string SelectedTag(ComboBox combo) =>
             combo.SelectedItem is ComboBoxItem item ? item.Tag as string ?? "" : "";
-        internal static int? ITaggedInt(ComboBox combo)
+        internal static int? SelectedTagInt(ComboBox combo)
         {
             if (combo.SelectedItem is ComboBoxItem item && item.Tag is string id && int.TryParse(id, out var v)) return v;
             return null;
@@ -1658,12 +1657,12 @@ namespace L_Welvolin.WpfP0
                     SmuFastTimeSeconds = SmuFastTimeRow.Visibility == Visibility.Visible ? (int)SmuFastTimeSlider.Value : null,
                     FanSwitchSpeedOn = FanSensitivitySwitch.IsChecked == true,
                     FanSwitchSpeedMs = (int)FanDelaySlider.Value,
-                    WindowsPowerMode = ITaggedInt(PowerModeCombo),
-                    PowerPlanGuid = string.IsNullOrWhiteSpace(ITaggedId(PowerPlanCombo)) ? null : ITaggedId(PowerPlanCombo),
+                    WindowsPowerMode = SelectedTagInt(PowerModeCombo),
+                    PowerPlanGuid = string.IsNullOrWhiteSpace(SelectedTag(PowerPlanCombo)) ? null : SelectedTag(PowerPlanCombo),
                     GpuPowerLimitW = GpuPowerLimitRow.Visibility == Visibility.Visible ? (int)GpuPowerLimitSlider.Value : null,
-                    CpuBoost = ITaggedInt(CpuBoostCombo),
+                    CpuBoost = SelectedTagInt(CpuBoostCombo),
                     FanBoost = null,
-                    RefreshHz = ITaggedInt(RefreshCombo),
+                    RefreshHz = SelectedTagInt(RefreshCombo),
                     ProcessorMaxFreqAc = ParseProcFreq(ProcFreqAcBox),
                     ProcessorMaxFreqDc = ParseProcFreq(ProcFreqDcBox)
                 };
@@ -1808,12 +1807,12 @@ namespace L_Welvolin.WpfP0
                     SmuFastTimeSeconds = SmuFastTimeRow.Visibility == Visibility.Visible ? (int)SmuFastTimeSlider.Value : null,
                     FanSwitchSpeedOn = FanSensitivitySwitch.IsChecked == true,
                     FanSwitchSpeedMs = (int)FanDelaySlider.Value,
-                    WindowsPowerMode = ITaggedInt(PowerModeCombo),
-                    PowerPlanGuid = string.IsNullOrWhiteSpace(ITaggedId(PowerPlanCombo)) ? null : ITaggedId(PowerPlanCombo),
+                    WindowsPowerMode = SelectedTagInt(PowerModeCombo),
+                    PowerPlanGuid = string.IsNullOrWhiteSpace(SelectedTag(PowerPlanCombo)) ? null : SelectedTag(PowerPlanCombo),
                     GpuPowerLimitW = GpuPowerLimitRow.Visibility == Visibility.Visible ? (int)GpuPowerLimitSlider.Value : null,
-                    CpuBoost = ITaggedInt(CpuBoostCombo),
+                    CpuBoost = SelectedTagInt(CpuBoostCombo),
                     FanBoost = null,
-                    RefreshHz = ITaggedInt(RefreshCombo),
+                    RefreshHz = SelectedTagInt(RefreshCombo),
                     ProcessorMaxFreqAc = ParseProcFreq(ProcFreqAcBox),
                     ProcessorMaxFreqDc = ParseProcFreq(ProcFreqDcBox)
                 };

@@ -58,10 +58,10 @@ namespace L_Welvolin.WpfP0
             var mode = HidStreamerEffects.ToLocalModeFromSelection(SelectedMode);
             ColorRow.Visibility = HidStreamerEffects.HasColor(mode) ? Visibility.Visible : Visibility.Collapsed;
             SpeedRow.Visibility = HidStreamerEffects.HasSpeed(mode) ? Visibility.Visible : Visibility.Collapsed;
-            bool isW = mode == 1;
-            DirectionRow.Visibility = isW ? Visibility.Visible : Visibility.Collapsed;
-            AngleRow.Visibility = isW ? Visibility.Visible : Visibility.Collapsed;
-            if (isW)
+            bool isWave = mode == 1;
+            DirectionRow.Visibility = isWave ? Visibility.Visible : Visibility.Collapsed;
+            AngleRow.Visibility = isWave ? Visibility.Visible : Visibility.Collapsed;
+            if (isWave)
             {
                 var a = Math.Abs(_rgb.WaveAngle - 180) < 45 ? 1
                       : Math.Abs(_rgb.WaveAngle - 90) < 45 ? 2

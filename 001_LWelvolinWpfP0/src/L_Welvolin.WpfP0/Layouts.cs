@@ -79,10 +79,10 @@ namespace L_Welvolin.WpfP0
             foreach (UIElement child in InternalChildren)
             {
                 if (child.Visibility == Visibility.Collapsed) { i++; continue; }
-                var count0 = (i < _contentWidths.Count ? _contentWidths[i] : 1.0) * scale;
-                if (count0 < 1) count0 = 1;
-                child.Arrange(new Rect(cursor, 0, count0, finalSize.Height));
-                cursor += count0;
+                var width = (i < _contentWidths.Count ? _contentWidths[i] : 1.0) * scale;
+                if (width < 1) width = 1;
+                child.Arrange(new Rect(cursor, 0, width, finalSize.Height));
+                cursor += width;
                 i++;
             }
             return finalSize;

@@ -58,7 +58,7 @@ public partial class MainWindow
         _inlineLightEditors.Clear();
         LightingCardsGrid.Children.Clear();
         BuildLightingGlobalControls();
-        var info = WpfBackend.HwOrProgram;
+        var hw = WpfBackend.HwOrProgram;
         bool keyboardHid=false,keyboardWhite=false;try{keyboardHid=WideIsHidKeyboard();keyboardWhite=WideIsWhiteBacklightKeyboard();}catch(Exception ex){Logger.WriteError("[wide-light] 键盘能力判定异常（按不支持处理，⛔ 不伪造能力）："+ex);}LogKeyboardCapabilityDecision(keyboardHid,keyboardWhite);(string Effect,string Title)[] keyboardEffects;try{keyboardEffects=_owner?.WideKeyboardEffects()??Array.Empty<(string,string)>();}catch(Exception ex){Logger.WriteError("[wide-light] 读取键盘效果表失败（本次不建键盘卡，⛔ 不伪造能力）："+ex);keyboardEffects=Array.Empty<(string,string)>();}
         if(WpfBackend.MachineIsObtaza&&keyboardEffects.Length>0){
         keyboardEffects=new[]{("Single",CalleVel.Properties.Strings.EffectSingle),("Rainbow",CalleVel.Properties.Strings.EffectRainbow)};
@@ -75,17 +75,17 @@ public partial class MainWindow
             ("HidLightbar_Sync/Ctrl", WpfP0.Resources.WpfStrings.LightingSync, LightingCatalog.SyncEffects)
         };
         bool keyboard = WpfBackend.FeatureState("KeyboardLight") == 1;
-        if (WpfBackend.MachineIsNucUmiFamily) keyboard=keyboard||WpfBackend.rgb?.IsConnected==true||(info?.IsNucOnly==true&&WpfBackend.IsNucSingleZoneKeyboard());
+        if (WpfBackend.MachineIsNucUmiFamily) keyboard=keyboard||WpfBackend.rgb?.IsConnected==true||(hw?.IsNucOnly==true&&WpfBackend.IsNucSingleZoneKeyboard());
         // EC 键盘启用时以其可控状态为准。
         if (WpfBackend.EcKeyboardActiveNow) keyboard = WpfBackend.EcKeyboardControllableNow;
         keyboard = _owner?.ResolveLightChannelForMini("Keyboard/Ctrl", keyboard) ?? keyboard;
-        bool hasStrip = info?.SupportsLightbar == true || WpfBackend.LocalLightbarSupported;
+        bool hasStrip = hw?.SupportsLightbar == true || WpfBackend.LocalLightbarSupported;
         bool strip = _owner?.ResolveLightChannelForMini("HidLightbar/Ctrl", hasStrip) ?? hasStrip;
-        bool hasLogo = info?.SupportsLogoLight == true || WpfBackend.LocalLogoSupported;
+        bool hasLogo = hw?.SupportsLogoLight == true || WpfBackend.LocalLogoSupported;
         bool logo = _owner?.ResolveLightChannelForMini("HidLightbar_Logo/Ctrl", hasLogo) ?? hasLogo;
         bool logoUi = ResolveWideLightVisible("light_logo_ui", logo);
-        bool hasHinge = info?.SupportsHingeLight == true || WpfBackend.LocalHingeSupported;
-        bool hasSync = info?.SupportsSyncLight == true;
+        bool hasHinge = hw?.SupportsHingeLight == true || WpfBackend.LocalHingeSupported;
+        bool hasSync = hw?.SupportsSyncLight == true;
         bool hinge = hasHinge, sync = hasSync;
         hinge = _owner?.ResolveLightChannelForMini("HidLightbar_Hinge/Ctrl", hinge) ?? hinge;
         sync = _owner?.ResolveLightChannelForMini("HidLightbar_Sync/Ctrl", sync) ?? sync;

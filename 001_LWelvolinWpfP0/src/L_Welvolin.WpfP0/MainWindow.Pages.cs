@@ -38,8 +38,8 @@ public partial class MainWindow
                 return;
             }
 
-            var currentUser = _owner.WideQuickTiles().FirstOrDefault(item => item.Item1 == key).Item4;
-            _quickTilePending[key] = !currentUser;
+            var wasOn = _owner.WideQuickTiles().FirstOrDefault(item => item.Item1 == key).Item4;
+            _quickTilePending[key] = !wasOn;
             _quickTilePendingTick[key] = Environment.TickCount64;
             RefreshQuickTiles();
             var applied = await _owner.WideToggleQuickAsync(key);

@@ -137,7 +137,7 @@ public partial class MainWindow : Window
             return;
         var backend = _probe ?? _owner?.CurrentBackend;
         bool gcu = backend?.IsGcuConnected ?? false;
-        bool onc = backend?.Connected ?? false;
+        bool connected = backend?.Connected ?? false;
         bool reconnecting = backend?.IsReconnecting ?? false;
         bool nonGcu = backend?.IsNonGcuBackend ?? false;
         string text;
@@ -155,7 +155,7 @@ public partial class MainWindow : Window
             color = "#F59E0B";
             tip = WpfStrings.BackendGcuConnectingTip;
         }
-        else if (onc || nonGcu)
+        else if (connected || nonGcu)
         {
             if (!WpfBackend.AcpiDriverAvailable)
             {

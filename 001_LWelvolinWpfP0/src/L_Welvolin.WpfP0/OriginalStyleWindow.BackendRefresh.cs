@@ -15,32 +15,11 @@ using CalleVel;
 using CalleVel.Gpu;
 using CalleVel.Hardware;
 using Microsoft.Win32;
-using WpfBalloonIcon = System.Windows.Forms.ToolTipIcon;
 using WpfColor = System.Windows.Media.Color;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
-using WpfCursors = System.Windows.Input.Cursors;
 using WpfFontFamily = System.Windows.Media.FontFamily;
-using WpfFontStyles = System.Windows.FontStyles;
 using WpfFontWeights = System.Windows.FontWeights;
-using WpfHorizontalAlignment = System.Windows.HorizontalAlignment;
-using WpfMessageBox = System.Windows.MessageBox;
-using WpfMessageBoxImage = System.Windows.MessageBoxImage;
-using WpfMessageBoxResult = System.Windows.MessageBoxResult;
-using WpfOrientation = System.Windows.Controls.Orientation;
-using WpfPoint = System.Windows.Point;
-using WpfRunTime = System.Environment;
-using WpfSelectionChangedEventHandler = System.Windows.Controls.SelectionChangedEventHandler;
-using WpfSetter = System.Windows.Setter;
-using WpfSize = System.Windows.Size;
-using WpfSlider = System.Windows.Controls.Slider;
-using WpfStyle = System.Windows.Style;
-using WpfTextAlignment = System.Windows.TextAlignment;
-using WpfToolTipService = System.Windows.Controls.ToolTipService;
-using WpfTrigger = System.Windows.Trigger;
-using WpfVerticalAlignment = System.Windows.VerticalAlignment;
 using WpfVisibility = System.Windows.Visibility;
-using WpfWindowStartupLocation = System.Windows.WindowStartupLocation;
-using WpfWindowStyle = System.Windows.WindowStyle;
 using WpfWindowState = System.Windows.WindowState;
 
 namespace L_Welvolin.WpfP0;
@@ -206,14 +185,14 @@ public partial class OriginalStyleWindow
         EnsurePerformanceKeyService();
         try
         {
-            var _rhw = probe.Hw;
-            var _gen = _rhw?.ConnectionGeneration ?? 0;
-            if (probe.Connected && _rhw != null && _rhw.IsConnected)
+            var connectedHw = probe.Hw;
+            var connectionGeneration = connectedHw?.ConnectionGeneration ?? 0;
+            if (probe.Connected && connectedHw != null && connectedHw.IsConnected)
             {
                 // 连接代数变化（或首次连接）时恢复灯效并安排重新下发。
-                if (_gen != _lastLightingConnectionGeneration || _lastLightingConnectionGeneration == 0)
+                if (connectionGeneration != _lastLightingConnectionGeneration || _lastLightingConnectionGeneration == 0)
                 {
-                    _lastLightingConnectionGeneration = _gen;
+                    _lastLightingConnectionGeneration = connectionGeneration;
                     RestoreLightingOnStartupAsync();
                     ScheduleLightingReassert();
                     _ = MaybeAutoWelcomeAsync(false);   // 开机自动迎宾灯效（本进程只放一次）
@@ -224,9 +203,9 @@ public partial class OriginalStyleWindow
         try { using (UiTrace.Phase("mini-power")) { PowerStatusService.Read(); } } catch { }
         hw = probe.Hw;
         if (hw == null) return;
-        var dgenKind = WpfBackend.DgpuGeneration;
-        bool discrete = dgenKind == DgpuGenerationKind.Unknown;
-        bool hideGpuStat = discrete && !hw.DgpuEverPresent && !(WpfBackend.MachineIsWujieSmuApu || WpfBackend.MachineIsSmuCustomApu);
+        var dgpuGeneration = WpfBackend.DgpuGeneration;
+        bool dgpuUnknown = dgpuGeneration == DgpuGenerationKind.Unknown;
+        bool hideGpuStat = dgpuUnknown && !hw.DgpuEverPresent && !(WpfBackend.MachineIsWujieSmuApu || WpfBackend.MachineIsSmuCustomApu);
         GpuStat.Visibility = hideGpuStat ? WpfVisibility.Collapsed : WpfVisibility.Visible;
         RefreshMiniSensorLines();
         using (UiTrace.Phase("mini-igpu"))

@@ -447,8 +447,8 @@ namespace L_Welvolin.WpfP0
             if (primed)
             {
                 // 首次拿到 EC 模式：不改活动档，只按 EC 模式挂上对应的电源 overlay。
-                int esi = ecMode switch { 2 => 2, 1 => 1, _ => 0 };
-                PerfModeService.Instance?.ApplyWindowsPowerOverlayForUiMode(esi, normalizeSelector: false);
+                int overlayMode = ecMode switch { 2 => 2, 1 => 1, _ => 0 };
+                PerfModeService.Instance?.ApplyWindowsPowerOverlayForUiMode(overlayMode, normalizeSelector: false);
                 return;
             }
             if (!changed) return;

@@ -14,13 +14,7 @@ using L_Welvolin.WpfP0.Infrastructure;
 using Microsoft.Win32;
 using System.Text.Json;
 using CalleVel;
-using D2D = System.Drawing.Drawing2D;
-using F = CalleVel.Features;
-using HookMod = System.Windows.Forms.Keys;
 using L_Welvolin.WpfP0.Resources;
-using MH = CalleVel.Hardware;
-using WF = System.Windows.Forms;
-using L = L_Welvolin;
 using Forms = System.Windows.Forms;
 using Button = System.Windows.Controls.Button;
 using TextBox = System.Windows.Controls.TextBox;
@@ -56,9 +50,9 @@ public partial class OriginalStyleWindow : Window
         int generation = ++_lightingReassertGeneration;
         _ = Task.Run(async () =>
         {
-            foreach (int delayTicking in new[] { 20, 45 })
+            foreach (int delaySeconds in new[] { 20, 45 })
             {
-                await Task.Delay(TimeSpan.FromSeconds(delayTicking));
+                await Task.Delay(TimeSpan.FromSeconds(delaySeconds));
 
                 Dispatcher.BeginInvoke(new Action(async () =>
                 {
@@ -80,9 +74,9 @@ public partial class OriginalStyleWindow : Window
     private async void OnSystemResumed(object? sender, EventArgs e)
     {
         int generation = ++_lightingReassertGeneration;
-        foreach (int delayTicking in new[] { 6, 15, 30 })
+        foreach (int delaySeconds in new[] { 6, 15, 30 })
         {
-            await Task.Delay(TimeSpan.FromSeconds(delayTicking));
+            await Task.Delay(TimeSpan.FromSeconds(delaySeconds));
             if (generation != _lightingReassertGeneration)
             {
                 return;
@@ -218,8 +212,8 @@ public partial class OriginalStyleWindow : Window
                     ServiceResult r = await _services.Lighting.SetLightPowerAsync("HidLightbar_Hinge", on);
                     if (r.Ok && on)
                     {
-                        string effectService = (LightHingeEffectCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "Single";
-                        await _services.Lighting.PlayLightEffectAsync(effectService);
+                        string effect = (LightHingeEffectCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "Single";
+                        await _services.Lighting.PlayLightEffectAsync(effect);
                     }
                     break;
                 }
@@ -233,8 +227,8 @@ public partial class OriginalStyleWindow : Window
                     ServiceResult r = await _services.Lighting.SetLightPowerAsync("HidLightbar", on);
                     if (r.Ok && on)
                     {
-                        string effectService = (LightStripEffectCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "Single";
-                        await _services.Lighting.PlayLightEffectAsync(effectService);
+                        string effect = (LightStripEffectCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "Single";
+                        await _services.Lighting.PlayLightEffectAsync(effect);
                     }
                     break;
                 }
@@ -248,8 +242,8 @@ public partial class OriginalStyleWindow : Window
                     ServiceResult r = await _services.Lighting.SetLightPowerAsync("HidLightbar_Sync", on);
                     if (r.Ok && on)
                     {
-                        string effectService = (LightSyncEffectCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "Single";
-                        await _services.Lighting.PlayLightEffectAsync(effectService);
+                        string effect = (LightSyncEffectCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "Single";
+                        await _services.Lighting.PlayLightEffectAsync(effect);
                     }
                     break;
                 }

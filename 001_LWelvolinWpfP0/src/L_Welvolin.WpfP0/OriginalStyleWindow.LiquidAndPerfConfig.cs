@@ -378,8 +378,8 @@ public partial class OriginalStyleWindow
 
     private void LiquidCurve_Click(object sender, System.Windows.RoutedEventArgs e)
     {
-        var wcw = new WaterCoolerCurveWindow(EnsureWaterCoolerRouting()) { Owner = this };
-        wcw.ShowDialog();
+        var curveWindow = new WaterCoolerCurveWindow(EnsureWaterCoolerRouting()) { Owner = this };
+        curveWindow.ShowDialog();
         RefreshLiquidCoolingUi();
     }
 

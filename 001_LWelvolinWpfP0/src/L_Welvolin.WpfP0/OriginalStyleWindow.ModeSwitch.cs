@@ -13,7 +13,7 @@ using CalleVel.Mode;
 
 namespace L_Welvolin.WpfP0;
 
-/// <summary>阶段 0：还原原版皮肤的窗口壳 + 状态演示条。</summary>
+/// <summary>还原原版皮肤的窗口壳 + 状态演示条。</summary>
 public partial class OriginalStyleWindow : Window, IComponentConnector
 {
     // ================================================================== //
@@ -299,8 +299,8 @@ public partial class OriginalStyleWindow : Window, IComponentConnector
                     SyncGpuDbForMode(mode, "WPF 切档");
                 if (okPerf)
                 {
-                    bool egpuLine = IsEcModeActive || WpfBackend.MachineGcuConnected;
-                    if (egpuLine && WpfBackend.GpuOverclockIntentOn)
+                    bool ecOrGcuRoute = IsEcModeActive || WpfBackend.MachineGcuConnected;
+                    if (ecOrGcuRoute && WpfBackend.GpuOverclockIntentOn)
                     {
                         if (mode == PerfMode.Turbo)
                             await ApplyGpuOverclockSettingAsync(true);

@@ -74,8 +74,8 @@ public partial class OriginalStyleWindow : Window
     {
           try
           {
-            var hw1030 = _backendProbe?.Hw;
-            if (hw1030 is null || !WpfBackend.MachineIsIntelNuc || WpfBackend.DgpuGeneration != DgpuGenerationKind.Gen30) return;
+            var hw = _backendProbe?.Hw;
+            if (hw is null || !WpfBackend.MachineIsIntelNuc || WpfBackend.DgpuGeneration != DgpuGenerationKind.Gen30) return;
             if (CalleVel.AppConfig.Get("perf_30_builtin_reset_v1", 0) == 1) return;
             foreach (var id in new[]{ "silent", "balanced", "turbo" })
                 if (ModeSettings.Load(id).NeedsFirmwareSlot)

@@ -385,10 +385,10 @@ namespace L_Welvolin.WpfP0
                     }
                     if (!exists)
                     {
-                        var tier = new ComboBoxItem();
-                        tier.Content = f;
-                        tier.Tag = 999;
-                        CalibrationCombo.Items.Add(tier);
+                        var iccItem = new ComboBoxItem();
+                        iccItem.Content = f;
+                        iccItem.Tag = 999;
+                        CalibrationCombo.Items.Add(iccItem);
                     }
                 }
             }

@@ -110,16 +110,16 @@ public partial class OverlayWindow : Window
         }
         string power = s.AcOnline ? WpfStrings.OverlayExternalPower : WpfStrings.OverlayBatteryPower;
         SensorText.Text = _mode == 1
-            ? $"CPU {V(s.CpuTemp, "℃")}  GPU {V(s.GpuTemp, "℃")}  {V(s.BatteryPercent, "%")}"
+            ? $"CPU {FormatValue(s.CpuTemp, "℃")}  GPU {FormatValue(s.GpuTemp, "℃")}  {FormatValue(s.BatteryPercent, "%")}"
             : string.Join("\n",
-                $"CPU  {V(s.CpuTemp, "℃")}  {V(s.CpuUsage, "%")}  {s.CpuPower:0.0}W  {V(s.CpuFrequency, "MHz")}",
-                $"GPU  {V(s.GpuTemp, "℃")}  {V(s.GpuUsage, "%")}  {s.GpuPower:0.0}W  {V(s.GpuCoreFreq, "MHz")}  显存 {V(s.GpuVramUsedMb, "MB")}",
-                $"风扇 {V(s.CpuFanRpm, "")} / {V(s.GpuFanRpm, " rpm")}",
-                $"内存 {V(s.RamUsage, "%")}  {s.RamUsedGb:0.0}GB",
-                $"电池 {V(s.BatteryPercent, "%")}  {power}" + (s.BatteryRateWatts is { } w ? $"  {w:0.0}W" : ""));
+                $"CPU  {FormatValue(s.CpuTemp, "℃")}  {FormatValue(s.CpuUsage, "%")}  {s.CpuPower:0.0}W  {FormatValue(s.CpuFrequency, "MHz")}",
+                $"GPU  {FormatValue(s.GpuTemp, "℃")}  {FormatValue(s.GpuUsage, "%")}  {s.GpuPower:0.0}W  {FormatValue(s.GpuCoreFreq, "MHz")}  显存 {FormatValue(s.GpuVramUsedMb, "MB")}",
+                $"风扇 {FormatValue(s.CpuFanRpm, "")} / {FormatValue(s.GpuFanRpm, " rpm")}",
+                $"内存 {FormatValue(s.RamUsage, "%")}  {s.RamUsedGb:0.0}GB",
+                $"电池 {FormatValue(s.BatteryPercent, "%")}  {power}" + (s.BatteryRateWatts is { } w ? $"  {w:0.0}W" : ""));
     }
 
-    private static string V(int value, string unit) => value < 0 ? "--" : value + unit;
+    private static string FormatValue(int value, string unit) => value < 0 ? "--" : value + unit;
 
     [DllImport("user32.dll")]
     private static extern int GetWindowLong(IntPtr hWnd, int nIndex);
