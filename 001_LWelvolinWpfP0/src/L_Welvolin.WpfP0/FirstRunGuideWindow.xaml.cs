@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using System.Windows.Media;
-using ObtazaPlatform = L_Welvolin.WpfP0.Services.WpfBackend;
 using L_Welvolin.WpfP0.Services;
 using UiStrings = CalleVel.Properties.Strings;
 using UiConfig = CalleVel.AppConfig;
@@ -49,8 +48,8 @@ namespace L_Welvolin.WpfP0
             InitializeComponent();
 
             _igpuOnlyStepOnly = igpuOnlyStepOnly;
-            var needsIgpuOnlyProbe = ObtazaPlatform.Hw?.UsesObtaza == true;
-            _skipIgpuOnlyStep = !igpuOnlyStepOnly && (needsIgpuOnlyProbe || ObtazaPlatform.Hw == null);
+            var needsIgpuOnlyProbe = WpfBackend.Hw?.UsesObtaza == true;
+            _skipIgpuOnlyStep = !igpuOnlyStepOnly && (needsIgpuOnlyProbe || WpfBackend.Hw == null);
 
             Title = igpuOnlyStepOnly ? UiStrings.IgpuOnlyGuideTitle : UiStrings.FirstRun;
 
@@ -239,7 +238,7 @@ namespace L_Welvolin.WpfP0
         private void PersistIgpuOnlyChoice()
         {
             if (_skipIgpuOnlyStep) return;
-            if (ObtazaPlatform.UiAuditMode) return;
+            if (WpfBackend.UiAuditMode) return;
 
             var mode = string.Equals(_igpuOnlyChoice, ChoiceNo, StringComparison.Ordinal)
                 ? "hide"
@@ -261,7 +260,7 @@ namespace L_Welvolin.WpfP0
 
         private void PersistTelemetryChoice()
         {
-            if (ObtazaPlatform.UiAuditMode || _telemetryCheck == null) return;
+            if (WpfBackend.UiAuditMode || _telemetryCheck == null) return;
             if (_telemetryCheck.IsChecked == _telemetryInitial) return;
 
             UiUsageTelemetry.SetEnabled(_telemetryCheck.IsChecked == true);

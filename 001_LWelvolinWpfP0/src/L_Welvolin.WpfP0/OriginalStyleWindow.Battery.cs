@@ -23,7 +23,6 @@ using CalleVel.Voice;
 using CalleVel.Gpu;
 using CalleVel.Ucc;
 using CalleVel.Win64;
-using ModeSegBtn = System.Windows.Controls.Primitives.ToggleButton;
 
 namespace L_Welvolin.WpfP0;
 
@@ -473,7 +472,7 @@ public partial class OriginalStyleWindow : Window, System.Windows.Markup.ICompon
         var normal = (FontFamily)Application.Current.Resources["AppFontFamily"];
         foreach (var child in panel.Children)
         {
-            if (child is ModeSegBtn b)
+            if (child is ToggleButton b)
             {
                 b.BorderBrush = border;
                 b.BorderThickness = new Thickness(1);
@@ -484,12 +483,11 @@ public partial class OriginalStyleWindow : Window, System.Windows.Markup.ICompon
         }
     }
 
-    private static void HighlightSegment(ModeSegBtn selected, Color? overrideColor = null)
+    private static void HighlightSegment(ToggleButton selected, Color? overrideColor = null)
     {
         if (selected.Parent is not Panel panel)
             return;
         ClearSegmentBorders(panel);
-        var border = (Brush)Application.Current.Resources["CardBorderBrush"];
         var control = (Brush)Application.Current.Resources["ControlBrush"];
         var bold = (FontFamily)Application.Current.Resources["AppFontBoldFamily"];
         var accent = overrideColor ?? ((SolidColorBrush)Application.Current.Resources["AccentBrush"]).Color;
@@ -589,10 +587,10 @@ public partial class OriginalStyleWindow : Window, System.Windows.Markup.ICompon
             var displayed = PerfModeService.Instance?.DisplayedModeId;
             if (displayed == null || !displayed.StartsWith("custom", StringComparison.OrdinalIgnoreCase))
                 return;
-            var now = probe.CurrentMode;
-            if (_customEnterRawMode >= 0 && now == _customEnterRawMode)
+            var currentMode = probe.CurrentMode;
+            if (_customEnterRawMode >= 0 && currentMode == _customEnterRawMode)
                 return;
-            var realId = now switch
+            var realId = currentMode switch
             {
                 0 => "balanced",
                 1 => "turbo",

@@ -29,7 +29,7 @@ using CalleVel.Welcome;
 using L_Welvolin.WpfP0.Effects;
 using L_Welvolin.WpfP0.Resources;
 using L_Welvolin.WpfP0.Services;
-using SwFrm = System.Windows.Forms;
+using Forms = System.Windows.Forms;
 
 namespace L_Welvolin.WpfP0;
 
@@ -177,7 +177,7 @@ public partial class OriginalStyleWindow : Window
 
     async Task OnPowerSettledAsync()
     {
-        var onLine = SwFrm.SystemInformation.PowerStatus.PowerLineStatus == SwFrm.PowerLineStatus.Online;
+        var onLine = Forms.SystemInformation.PowerStatus.PowerLineStatus == Forms.PowerLineStatus.Online;
         if (onLine == _lastPowerLineOnline) return;
         _lastPowerLineOnline = onLine;
         ApplyPerfBatteryLock();
