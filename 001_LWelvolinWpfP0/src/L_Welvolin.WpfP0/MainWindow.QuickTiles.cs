@@ -324,7 +324,7 @@ namespace L_Welvolin.WpfP0
             {
                 var on = map.TryGetValue(key, out var value) && value;
 
-                // R5-3：有挂起操作时，读到旧状态别闪回去 —— 到位清账、6 秒兜底。
+                // 有挂起操作时，读到旧状态别闪回去 —— 到位清账、6 秒兜底。
                 if (_quickTilePending.TryGetValue(key, out var pendingExpect))
                 {
                     if (on == pendingExpect)

@@ -134,7 +134,6 @@ namespace L_Welvolin.WpfP0
             }
 
             var plan = new GpuSwitchPlan(closeAll, GpuSwitchTransport.AcpiIgpu);
-            bool startedByApp = false;
             try
             {
                 if (closeAll)

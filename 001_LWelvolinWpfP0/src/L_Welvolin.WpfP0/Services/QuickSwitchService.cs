@@ -297,7 +297,6 @@ namespace L_Welvolin.WpfP0.Services
                 return ServiceResult.Success(on ? WpfStrings.QuickResultOn : WpfStrings.QuickResultOff);
             }
 
-            string backendKey = key;
             BackendProbe probe = _backend.Probe;
             if (probe == null)
             {
@@ -341,7 +340,7 @@ namespace L_Welvolin.WpfP0.Services
                     return verified ? ServiceResult.Success(on ? WpfStrings.QuickFanBoostOnConfirmed : WpfStrings.QuickFanBoostOffConfirmed) : ServiceResult.Fail(on ? WpfStrings.QuickFanBoostOnUnconfirmed : WpfStrings.QuickFanBoostOffUnconfirmed);
                 }
 
-                bool ok = await probe.SwitchQuickAsync(backendKey, on).ConfigureAwait(false);
+                bool ok = await probe.SwitchQuickAsync(key, on).ConfigureAwait(false);
                 // Show the on-screen notice when the switch succeeded, and always for these keys.
                 bool confirmsHere = string.Equals(key, "wifi", StringComparison.OrdinalIgnoreCase)
                                     || string.Equals(key, "bt", StringComparison.OrdinalIgnoreCase)
