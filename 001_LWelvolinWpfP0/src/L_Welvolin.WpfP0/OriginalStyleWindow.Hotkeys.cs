@@ -63,7 +63,7 @@ namespace L_Welvolin.WpfP0
                 _lastAirplaneHotkeyTick = now;
                 ToggleAirplaneHotkey();
             }
-            else if (code == 176 || code == 192 || code == 201)
+            else if (code == PerformanceKeyService.PerformanceKeyCode || code == 192 || code == 201)
             {
                 return;
             }

@@ -660,7 +660,7 @@ public partial class OriginalStyleWindow
             try { rgb.KbPowerOn = requested; }
             catch { }
         }
-        _keyboardLightUiLockUntil = Environment.TickCount64 + 5000;
+        _keyboardLightUiLockUntil = Environment.TickCount64 + BatteryModeLockMs;
         KeyboardLightSwitch.IsEnabled = false;
         bool ok;
         try

@@ -200,7 +200,7 @@ public partial class OriginalStyleWindow : Window
         {
             if (AppConfig.Get("acpi_igpu_auto", 0) != 0)
             {
-                if (_backendProbe?.CurrentGpuMode == 1)
+                if (_backendProbe?.CurrentGpuMode == BackendProbe.GcuModeAuto)
                     await SwitchAcpiIgpuSavingAsync("AUTO");
             }
         }

@@ -480,7 +480,7 @@ namespace L_Welvolin.WpfP0
         /// <summary>核显省电是否支持热切（支持显卡热切 + 当前为混合模式 + 无待重启的显卡切换）。</summary>
         internal bool WideIgpuSavingSupported
         {
-            get { return WpfBackend.SupportsGpuHotSwap && _backendProbe?.CurrentGpuMode == 1 && _backendProbe?.HasPendingGpuRestart != true; }
+            get { return WpfBackend.SupportsGpuHotSwap && _backendProbe?.CurrentGpuMode == BackendProbe.GcuModeAuto && _backendProbe?.HasPendingGpuRestart != true; }
         }
         /// <summary>核显省电当前档。</summary>
         internal int WideIgpuSavingMode => WpfBackend.IgpuOnlySaveMode;
