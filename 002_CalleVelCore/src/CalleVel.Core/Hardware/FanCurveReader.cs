@@ -82,17 +82,17 @@ internal static class FanCurveReader
                 ecGpu.Select(v => (byte)Math.Clamp(v, 0, 100)).ToArray());
         }
 
+        if (FanTableLooksSane(hw.CpuCurveUpT, hw.CpuCurveDuty) && FanTableLooksSane(hw.GpuCurveUpT, hw.GpuCurveDuty))
+        {
+            return new FanCurveLoadResult(
+                hw.CpuCurveUpT,
+                hw.CpuCurveDuty,
+                hw.GpuCurveUpT,
+                hw.GpuCurveDuty);
+        }
+
         if (modeId.StartsWith("custom", StringComparison.Ordinal) || modeId.StartsWith("fw", StringComparison.Ordinal))
         {
-            if (FanTableLooksSane(hw.CpuCurveUpT, hw.CpuCurveDuty) && FanTableLooksSane(hw.GpuCurveUpT, hw.GpuCurveDuty))
-            {
-                return new FanCurveLoadResult(
-                    hw.CpuCurveUpT,
-                    hw.CpuCurveDuty,
-                    hw.GpuCurveUpT,
-                    hw.GpuCurveDuty);
-            }
-
             return new FanCurveLoadResult(
                 FanCurve.FanCurveDefaults.CpuTemperatures,
                 FanCurve.FanCurveDefaults.CpuDutyBytes,
@@ -101,15 +101,6 @@ internal static class FanCurveReader
                 PersistIfMissing: hw.IsGcuConnected,
                 CpuSaved: ecCpu,
                 GpuSaved: ecGpu);
-        }
-
-        if (FanTableLooksSane(hw.CpuCurveUpT, hw.CpuCurveDuty) && FanTableLooksSane(hw.GpuCurveUpT, hw.GpuCurveDuty))
-        {
-            return new FanCurveLoadResult(
-                hw.CpuCurveUpT,
-                hw.CpuCurveDuty,
-                hw.GpuCurveUpT,
-                hw.GpuCurveDuty);
         }
 
         if (hw.TryGetBuiltInDefaultFanCurve(out var builtInCpuTemps, out var builtInCpuDuties, out var builtInGpuTemps, out var builtInGpuDuties))
