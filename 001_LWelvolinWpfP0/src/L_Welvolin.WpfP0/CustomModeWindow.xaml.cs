@@ -1219,6 +1219,37 @@ namespace L_Welvolin.WpfP0
             return v is >= 400 and <= 6000 ? v : (int?)null;
         }
 
+        /// <summary>表单上的当前值，叠在已载入的设置上（直写路线与服务路线共用）。</summary>
+        private PerfModeSettings EditedSettings() => _settings with
+        {
+            // CPU 功耗 + PL4 + 电源时间常量 + GPU + 风扇 + 系统项
+            Pl1 = (int)Math.Round(Pl1Slider.Value),
+            Pl2 = (int)Math.Round(Pl2Slider.Value),
+            Pl4 = (int)Math.Round(Pl4Slider.Value),
+            TccOn = TccSwitch.IsChecked == true,
+            TccTarget = (int)TccSlider.Value,
+            GpuDynamicBoostOn = DbSwitch.IsChecked == true,
+            GpuDynamicBoost = (int)DbSlider.Value,
+            GpuTgp = (int)GpuTgpSlider.Value,
+            GpuOverclockOn = GpuOcSwitch.IsChecked == true,
+            GpuCoreOffset = (int)CoreOffsetSlider.Value,
+            GpuMemoryOffset = (int)MemoryOffsetSlider.Value,
+            StapmTimeSeconds = StapmTimeRow.Visibility == Visibility.Visible ? (int)StapmTimeSlider.Value : null,
+            SmuSlowLimit = SmuSlowLimitRow.Visibility == Visibility.Visible ? (int)SmuSlowLimitSlider.Value : null,
+            SmuSlowTimeSeconds = SmuSlowTimeRow.Visibility == Visibility.Visible ? (int)SmuSlowTimeSlider.Value : null,
+            SmuFastTimeSeconds = SmuFastTimeRow.Visibility == Visibility.Visible ? (int)SmuFastTimeSlider.Value : null,
+            FanSwitchSpeedOn = FanSensitivitySwitch.IsChecked == true,
+            FanSwitchSpeedMs = (int)FanDelaySlider.Value,
+            WindowsPowerMode = SelectedTagInt(PowerModeCombo),
+            PowerPlanGuid = string.IsNullOrWhiteSpace(SelectedTag(PowerPlanCombo)) ? null : SelectedTag(PowerPlanCombo),
+            GpuPowerLimitW = GpuPowerLimitRow.Visibility == Visibility.Visible ? (int)GpuPowerLimitSlider.Value : null,
+            CpuBoost = SelectedTagInt(CpuBoostCombo),
+            FanBoost = null,
+            RefreshHz = SelectedTagInt(RefreshCombo),
+            ProcessorMaxFreqAc = ParseProcFreq(ProcFreqAcBox),
+            ProcessorMaxFreqDc = ParseProcFreq(ProcFreqDcBox)
+        };
+
         private void RefreshOptions(int? current)
         {
             RefreshCombo.Items.Clear();
@@ -1638,34 +1669,7 @@ namespace L_Welvolin.WpfP0
                 var sppt = (int)Math.Round(Pl2Slider.Value);
                 var spl = (int)Math.Round(Pl1Slider.Value);
                 var tccOn = TccSwitch.IsChecked == true ? (int?)(int)TccSlider.Value : null;
-                var settings = _settings with
-                {
-                    Pl1 = spl,
-                    Pl2 = sppt,
-                    Pl4 = fppt,
-                    TccOn = TccSwitch.IsChecked == true,
-                    TccTarget = (int)TccSlider.Value,
-                    GpuDynamicBoostOn = DbSwitch.IsChecked == true,
-                    GpuDynamicBoost = (int)DbSlider.Value,
-                    GpuTgp = (int)GpuTgpSlider.Value,
-                    GpuOverclockOn = GpuOcSwitch.IsChecked == true,
-                    GpuCoreOffset = (int)CoreOffsetSlider.Value,
-                    GpuMemoryOffset = (int)MemoryOffsetSlider.Value,
-                    StapmTimeSeconds = StapmTimeRow.Visibility == Visibility.Visible ? (int)StapmTimeSlider.Value : null,
-                    SmuSlowLimit = SmuSlowLimitRow.Visibility == Visibility.Visible ? (int)SmuSlowLimitSlider.Value : null,
-                    SmuSlowTimeSeconds = SmuSlowTimeRow.Visibility == Visibility.Visible ? (int)SmuSlowTimeSlider.Value : null,
-                    SmuFastTimeSeconds = SmuFastTimeRow.Visibility == Visibility.Visible ? (int)SmuFastTimeSlider.Value : null,
-                    FanSwitchSpeedOn = FanSensitivitySwitch.IsChecked == true,
-                    FanSwitchSpeedMs = (int)FanDelaySlider.Value,
-                    WindowsPowerMode = SelectedTagInt(PowerModeCombo),
-                    PowerPlanGuid = string.IsNullOrWhiteSpace(SelectedTag(PowerPlanCombo)) ? null : SelectedTag(PowerPlanCombo),
-                    GpuPowerLimitW = GpuPowerLimitRow.Visibility == Visibility.Visible ? (int)GpuPowerLimitSlider.Value : null,
-                    CpuBoost = SelectedTagInt(CpuBoostCombo),
-                    FanBoost = null,
-                    RefreshHz = SelectedTagInt(RefreshCombo),
-                    ProcessorMaxFreqAc = ParseProcFreq(ProcFreqAcBox),
-                    ProcessorMaxFreqDc = ParseProcFreq(ProcFreqDcBox)
-                };
+                var settings = EditedSettings();
                 // 超频开启但偏移为 0 时使用 105/500 默认值
                 if (settings.GpuOverclockOn == true)
                 {
@@ -1787,35 +1791,7 @@ namespace L_Welvolin.WpfP0
                     return;
                 }
 
-                var edited = _settings with
-                {
-                    // CPU 功耗 + PL4 + 电源时间常量 + GPU + 风扇 + 系统项
-                    Pl1 = (int)Math.Round(Pl1Slider.Value),
-                    Pl2 = (int)Math.Round(Pl2Slider.Value),
-                    Pl4 = (int)Math.Round(Pl4Slider.Value),
-                    TccOn = TccSwitch.IsChecked == true,
-                    TccTarget = (int)TccSlider.Value,
-                    GpuDynamicBoostOn = DbSwitch.IsChecked == true,
-                    GpuDynamicBoost = (int)DbSlider.Value,
-                    GpuTgp = (int)GpuTgpSlider.Value,
-                    GpuOverclockOn = GpuOcSwitch.IsChecked == true,
-                    GpuCoreOffset = (int)CoreOffsetSlider.Value,
-                    GpuMemoryOffset = (int)MemoryOffsetSlider.Value,
-                    StapmTimeSeconds = StapmTimeRow.Visibility == Visibility.Visible ? (int)StapmTimeSlider.Value : null,
-                    SmuSlowLimit = SmuSlowLimitRow.Visibility == Visibility.Visible ? (int)SmuSlowLimitSlider.Value : null,
-                    SmuSlowTimeSeconds = SmuSlowTimeRow.Visibility == Visibility.Visible ? (int)SmuSlowTimeSlider.Value : null,
-                    SmuFastTimeSeconds = SmuFastTimeRow.Visibility == Visibility.Visible ? (int)SmuFastTimeSlider.Value : null,
-                    FanSwitchSpeedOn = FanSensitivitySwitch.IsChecked == true,
-                    FanSwitchSpeedMs = (int)FanDelaySlider.Value,
-                    WindowsPowerMode = SelectedTagInt(PowerModeCombo),
-                    PowerPlanGuid = string.IsNullOrWhiteSpace(SelectedTag(PowerPlanCombo)) ? null : SelectedTag(PowerPlanCombo),
-                    GpuPowerLimitW = GpuPowerLimitRow.Visibility == Visibility.Visible ? (int)GpuPowerLimitSlider.Value : null,
-                    CpuBoost = SelectedTagInt(CpuBoostCombo),
-                    FanBoost = null,
-                    RefreshHz = SelectedTagInt(RefreshCombo),
-                    ProcessorMaxFreqAc = ParseProcFreq(ProcFreqAcBox),
-                    ProcessorMaxFreqDc = ParseProcFreq(ProcFreqDcBox)
-                };
+                var edited = EditedSettings();
 
                 if (!_firmwareMode)
                 {
