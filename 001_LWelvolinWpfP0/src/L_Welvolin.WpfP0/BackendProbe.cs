@@ -1209,7 +1209,7 @@ internal sealed class BackendProbe : IDisposable
     private static readonly Type? SleepType = typeof(WelvolinHw).Assembly.GetType("CalleVel.Helpers.PowerSleepGuard");
 
     /// <summary>系统级快读键 — null ⇒ 未命中</summary>
-    private static bool? ReadSystemQuick(string key)
+    internal static bool? ReadSystemQuick(string key)
     {
         try
         {
@@ -1243,7 +1243,7 @@ internal sealed class BackendProbe : IDisposable
         return null;
     }
 
-    private static bool? SetSystemQuick(string key, bool on)
+    internal static bool? SetSystemQuick(string key, bool on)
     {
         try
         {

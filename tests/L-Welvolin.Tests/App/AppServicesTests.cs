@@ -61,6 +61,19 @@ public class AppServicesTests
         => Assert.Equal(supported, new AppServices(backend ? Probe() : null).QuickSwitches.Supports(key));
 
     [Fact]
+    public async Task QuickLocalKey_SetsAndReadsWithoutBackend()
+    {
+        var quick = new AppServices().QuickSwitches;  // 后端未连接，本机开关照样可用
+        Assert.True(quick.Supports("apuboost"));
+
+        await quick.SetAsync("apuboost", true);
+        Assert.True(quick.GetState("apuboost"));
+        await quick.SetAsync("apuboost", false);
+        Assert.False(quick.GetState("apuboost"));
+        AppConfig.Remove("apuboost");
+    }
+
+    [Fact]
     public void TrayMenu_SavesKnownKeysInCatalogOrder()
     {
         var tray = new AppServices().TrayMenu;

@@ -255,7 +255,7 @@ namespace L_Welvolin.WpfP0.Services
             BackendProbe probe = _backend.Probe;
             if (probe == null)
             {
-                return false;
+                return Supports(key) && BackendProbe.ReadSystemQuick(key) == true;
             }
 
             if (string.Equals(key, "gcuosd", StringComparison.OrdinalIgnoreCase))
@@ -298,7 +298,7 @@ namespace L_Welvolin.WpfP0.Services
             }
 
             BackendProbe probe = _backend.Probe;
-            if (probe == null)
+            if (probe == null && !Supports(key))
             {
                 return ServiceResult.Fail(WpfStrings.QuickBackendOffline);
             }
@@ -340,7 +340,7 @@ namespace L_Welvolin.WpfP0.Services
                     return verified ? ServiceResult.Success(on ? WpfStrings.QuickFanBoostOnConfirmed : WpfStrings.QuickFanBoostOffConfirmed) : ServiceResult.Fail(on ? WpfStrings.QuickFanBoostOnUnconfirmed : WpfStrings.QuickFanBoostOffUnconfirmed);
                 }
 
-                bool ok = await probe.SwitchQuickAsync(key, on).ConfigureAwait(false);
+                bool ok = probe != null ? await probe.SwitchQuickAsync(key, on).ConfigureAwait(false) : BackendProbe.SetSystemQuick(key, on) == true;
                 // Show the on-screen notice when the switch succeeded, and always for these keys.
                 bool confirmsHere = string.Equals(key, "wifi", StringComparison.OrdinalIgnoreCase)
                                     || string.Equals(key, "bt", StringComparison.OrdinalIgnoreCase)
